@@ -1,0 +1,11 @@
+using Android.OS;
+
+namespace CalbeRix
+{
+	class SettingDialog
+	{
+		public SettingDialog ()
+		{
+		}
+	}
+}
