@@ -7,7 +7,7 @@ using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using DrameTia;
-using DrameTia.DataAccess;
+using static DrameTia.DataAccess;
 using ElmeTro.Assist;
 using Android.Content.PM;
 using ElmeTro.Assist;

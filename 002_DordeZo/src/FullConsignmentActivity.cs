@@ -26,7 +26,7 @@ using Fragment = Android.Support.V4.App.Fragment;
 using Android.Preferences;
 using Android.Support.V4.Widget;
 using Android.Media;
-using PhotoView;
+using ImageViews.Photo;
 using Android.Support.V4.Content;
 
 using Android.Support.V4.App;

@@ -6,7 +6,7 @@ using Android.OS;
 using Android.Views;
 using Android.Widget;
 using DrameTia;
-using DrameTia.DataAccess;
+using static DrameTia.DataAccess;
 using Plugin.Media;
 using System;
 using System.Collections.Generic;

@@ -9,7 +9,7 @@ using DrameTia;
 using Android.Content;
 using Android.Graphics;
 using Android.Graphics.Drawables;
-using DrameTia.DataAccess;
+using static DrameTia.DataAccess;
 using Android.Views;
 using Java.Lang;
 using System.Globalization;

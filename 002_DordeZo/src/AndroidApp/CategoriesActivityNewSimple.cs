@@ -11,7 +11,7 @@ using Android.Content;
 using Android.Content.PM;
 using Android.Views;
 using DrameTia;
-using DrameTia.DataAccess;
+using static DrameTia.DataAccess;
 using System.Runtime.CompilerServices;
 using Android.OS.Storage;
 using Android.Text;

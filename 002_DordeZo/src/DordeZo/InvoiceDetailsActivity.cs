@@ -11,7 +11,7 @@ using DrameTia;
 using Message = Android.OS.Message;
 using Object = Java.Lang.Object;
 using String = System.String;
-using DrameTia.DataAccess;
+using static DrameTia.DataAccess;
 using System.Threading;
 using System.IO;
 

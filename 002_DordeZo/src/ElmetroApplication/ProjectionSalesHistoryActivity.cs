@@ -9,7 +9,7 @@ using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using DrameTia;
-using DrameTia.DataAccess;
+using static DrameTia.DataAccess;
 using static Android.Widget.AdapterView;
 using System.Collections.Generic;
 using System.Threading;

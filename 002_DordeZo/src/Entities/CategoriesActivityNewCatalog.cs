@@ -11,7 +11,7 @@ using Android.OS;
 using Android.Views;
 using Android.Views.InputMethods;
 using Android.Widget;
-using PhotoView;
+using ImageViews.Photo;
 using DrameTia;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;

@@ -12,7 +12,7 @@ using Android.OS;
 using System.Linq;
 using Android.Text;
 using static DrameTia.OrderStatus;
-using static ElmetroMigration.ExceptionLogging;
+using static DrameTia.Logger;
 using System.Timers;
 using Android.Hardware;
 using ZXing.Mobile;

@@ -35,7 +35,7 @@ using System.Security.Authentication;
 
 namespace CalbeRix
 {
-    public partial class SuperOrderTemplateActivity : Elmetro.Shared.ElmetroScannerActivity, DatePickerDialog.IOnDateSetListener
+    public partial class SuperOrderTemplateActivity : ElmetroScannerActivity, DatePickerDialog.IOnDateSetListener
     {
         partial class ListAdapter : ElmeTroTemplateAdapter
         {

@@ -9,7 +9,7 @@ using Android.Views;
 using Android.Widget;
 using Android.Runtime;
 using DrameTia;
-using DrameTia.DataAccess;
+using static DrameTia.DataAccess;
 using Android.Graphics;
 using Android.Support.V7.Widget;
 using Android.Content.PM;

@@ -17,7 +17,7 @@ using Android.Webkit;
 using Android.Widget;
 using DrameTia;
 using System.Globalization;
-using DrameTia.DataAccess;
+using static DrameTia.DataAccess;
 
 namespace CalbeRix
 {

@@ -10,7 +10,7 @@ using Android.Content;
 using System.Globalization;
 using DrameTia;
 using Android.Views;
-using DrameTia.DataAccess;
+using static DrameTia.DataAccess;
 
 namespace CalbeRix
 {

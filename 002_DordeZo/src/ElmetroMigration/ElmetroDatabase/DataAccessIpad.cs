@@ -8,7 +8,7 @@ using System.Threading;
 
 namespace DrameTia
 {
-		public class DataAccess : DataAccessEx
+		public partial class DataAccess : DataAccessEx
 	{
 
 		public static bool MustEndOfDay ()

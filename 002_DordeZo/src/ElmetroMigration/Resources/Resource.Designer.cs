@@ -17,7 +17,7 @@ namespace DordeZo
 			}
 		}
 
-		public class Integer
+		public partial class Integer
 		{
 			// aapt resource value: 0x7f090000
 
@@ -79,7 +79,7 @@ namespace DordeZo
 			}
 		}
 
-		public class Interpolator
+		public partial class Interpolator
 		{
 			// aapt resource value: 0x7f0a0000
 			public const int mtrl_fast_out_linear_in = 2131361792;
@@ -103,7 +103,7 @@ namespace DordeZo
 			}
 		}
 
-		public class Layout
+		public partial class Layout
 		{
 			// aapt resource value: 0x7f0b0000
 			public const int abc_action_bar_title_item = 2131427328;
@@ -1018,7 +1018,7 @@ namespace DordeZo
 			}
 		}
 
-		public class Menu
+		public partial class Menu
 		{
 			// aapt resource value: 0x7f0c0000
 			public const int acceptOrdersMenu = 2131492864;
@@ -1117,7 +1117,7 @@ namespace DordeZo
 			}
 		}
 
-		public class Mipmap
+		public partial class Mipmap
 		{
 			// aapt resource value: 0x7f0d0000
 			public const int ic_launcher = 2131558400;
@@ -1138,7 +1138,7 @@ namespace DordeZo
 			}
 		}
 
-		public class Raw
+		public partial class Raw
 		{
 			// aapt resource value: 0x7f0e0000
 			public const int beep = 2131623936;

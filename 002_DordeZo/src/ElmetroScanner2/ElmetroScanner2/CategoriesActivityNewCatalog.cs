@@ -7,7 +7,7 @@ using Android.Content.PM;
 using Android.OS;
 using Android.Views;
 using DrameTia;
-using DrameTia.DataAccess;
+using static DrameTia.DataAccess;
 using Android.Widget;
 using Debug = System.Diagnostics.Debug;
 

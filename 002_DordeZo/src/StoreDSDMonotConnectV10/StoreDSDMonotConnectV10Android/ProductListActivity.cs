@@ -11,7 +11,7 @@ using Android.Graphics;
 using Android.Runtime;
 using DrameTia;
 using System.Globalization;
-using DrameTia.DataAccess;
+using static DrameTia.DataAccess;
 using static CalbeRix.ActivityExtensionMethods;
 
 namespace CalbeRix

@@ -15,7 +15,7 @@ using Android.Webkit;
 using Android.Widget;
 using Java.IO;
 using DrameTia;
-using DrameTia.DataAccess;
+using static DrameTia.DataAccess;
 using Environment = Android.OS.Environment;
 
 namespace CalbeRix

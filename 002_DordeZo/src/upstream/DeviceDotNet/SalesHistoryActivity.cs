@@ -13,7 +13,7 @@ using Android.Graphics;
 using Android.Text.Method;
 using Android.Content;
 using Android.Text;
-using DrameTia.DataAccess;
+using static DrameTia.DataAccess;
 
 namespace CalbeRix
 {

@@ -14,8 +14,6 @@ using System.Linq;
 
 namespace CalbeRix
 {
-	[Activity(Label = "@string/consigment", MainLauncher = false, LaunchMode = LaunchMode.SingleTop)]
-	[IntentFilter(new[] { "elmetro.fullconsignment" }, Categories = new[] { "android.intent.category.DEFAULT" })]
 	public partial class FullConsignmentActivity : ElmetroScannerActivity
 	{
 		private partial class ConsParAdapter : ListBatteryAdapter

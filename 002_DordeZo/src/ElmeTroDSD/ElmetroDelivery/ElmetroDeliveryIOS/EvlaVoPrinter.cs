@@ -6,7 +6,7 @@ using System.Linq.Expressions;
 using Android.Runtime;
 using Android.Text;
 using Com.Zebra.Sdk.Comm;
-using DataAccess;
+using static DrameTia.DataAccess;
 using Java.Util;
 using Expression = System.Linq.Expressions.Expression;
 using Console = System.Console;

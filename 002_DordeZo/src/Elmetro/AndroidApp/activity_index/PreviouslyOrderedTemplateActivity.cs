@@ -20,8 +20,6 @@ namespace CalbeRix
 		partial class ListAdapter : ElmeTroTemplateAdapter
 		{
 
-			protected PreviouslyOrderedTemplateActivity activity;
-			public Order Order { get; set; }
 
 			void AddNewLot(Product product, List<TruckInventory> availableLots, T2 t2)
 			{

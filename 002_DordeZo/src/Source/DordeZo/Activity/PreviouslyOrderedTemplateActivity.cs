@@ -100,7 +100,6 @@ namespace CalbeRix
 			}
 		}
 
-		List<OdLine> lines;
 		void PrepareList()
 		{
 			if (Config.BrilenixCustomization)

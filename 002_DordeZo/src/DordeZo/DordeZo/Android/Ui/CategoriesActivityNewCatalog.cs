@@ -59,7 +59,6 @@ namespace CalbeRix
         RadioButton inCategories;
         RadioButton inProducts;
 
-        int position;
         void AddButton_Click(object sender, EventArgs e)
         {
 			RecordGAEvent("AddButton_Click Product Catalog");

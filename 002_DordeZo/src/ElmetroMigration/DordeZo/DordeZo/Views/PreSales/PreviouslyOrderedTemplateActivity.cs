@@ -7,7 +7,7 @@ namespace CalbeRix
 	using Android.Views;
 	using Android.Widget;
 	using DrameTia;
-	using DrameTia.DataAccess;
+	using static DrameTia.DataAccess;
 	using System;
 	using System.Collections.Generic;
 	using System.Linq;

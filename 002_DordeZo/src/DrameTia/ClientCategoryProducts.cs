@@ -1,0 +1,19 @@
+using System;
+using System.Linq;
+using System.Collections.Generic;
+
+namespace DrameTia
+{
+	// the products the clients of a client category may buy
+	public class ClientCategoryProducts
+	{
+		public int CategoryId { get; set; }
+		public List<Product> Products { get; set; }
+
+		public static ClientCategoryProducts Find(int categoryId)
+		{
+			var ids = new HashSet<int>(ProductVisibleSalesman.List.Where(x => x.Id == categoryId).Select(x => x.ProductId));
+			return new ClientCategoryProducts { CategoryId = categoryId, Products = Product.Products.Where(x => ids.Contains(x.ProductId)).ToList() };
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace DrameTia
+{
+	public enum DiscountType
+	{
+		Amount,
+		Percent,
+		Percentage = Percent
+	}
+}

@@ -1,0 +1,24 @@
+using System;
+
+namespace DrameTia
+{
+	// carries a plain .NET object where Android wants a Java object, as a view's tag
+	public static class ObjectTypeHelper
+	{
+		class JavaHolder : Java.Lang.Object
+		{
+			public object Value;
+		}
+
+		public static Java.Lang.Object ToJavaObject<T>(T value)
+		{
+			return new JavaHolder { Value = value };
+		}
+
+		public static T ToNetObject<T>(Java.Lang.Object value)
+		{
+			var holder = value as JavaHolder;
+			return holder == null ? default(T) : (T)holder.Value;
+		}
+	}
+}

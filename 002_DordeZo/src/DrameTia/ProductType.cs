@@ -1,0 +1,12 @@
+using System;
+
+namespace DrameTia
+{
+	public enum ProductType
+	{
+		Inventory,
+		NonInventory,
+		Discount,
+		Asset
+	}
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace DrameTia
+{
+	public enum TransferAction
+	{
+		On,
+		Off
+	}
+}

@@ -1,0 +1,22 @@
+// Stand-in for Android.Content.ComponentName (Mono.Android): the package and class of an activity.
+using System;
+
+namespace Android.Content
+{
+	public sealed class ComponentName : Java.Lang.Object
+	{
+		public ComponentName(string pkg, string cls)
+		{
+			PackageName = pkg;
+			ClassName = cls;
+		}
+
+		public ComponentName(Context pkg, System.Type cls) : this(Android.App.Host.PackageName, cls.FullName)
+		{
+		}
+
+		public string PackageName { get; private set; }
+
+		internal string ClassName { get; private set; }
+	}
+}

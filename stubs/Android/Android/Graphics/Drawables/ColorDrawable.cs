@@ -1,0 +1,15 @@
+// Stand-in for Android.Graphics.Drawables.ColorDrawable (Mono.Android): a view background of one colour.
+using System;
+
+namespace Android.Graphics.Drawables
+{
+	public class ColorDrawable : Drawable
+	{
+		public ColorDrawable(Color color)
+		{
+			Color = color;
+		}
+
+		public Color Color { get; set; }
+	}
+}

@@ -1,0 +1,12 @@
+// Stand-in for Android.Views.DescendantFocusability (Mono.Android): which of a group's views take focus.
+using System;
+
+namespace Android.Views
+{
+	public enum DescendantFocusability
+	{
+		BeforeDescendants = 131072,
+		AfterDescendants = 262144,
+		BlockDescendants = 393216
+	}
+}

@@ -1,0 +1,12 @@
+// Stand-in for Android.Widget.ChoiceMode (Mono.Android): how a ListView lets rows be chosen.
+using System;
+
+namespace Android.Widget
+{
+	public enum ChoiceMode
+	{
+		None = 0,
+		Single = 1,
+		Multiple = 2
+	}
+}

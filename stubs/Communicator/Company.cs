@@ -1,0 +1,213 @@
+// Stand-in for the company's server (the "Communicator" the DordeZo app syncs with): the company's data.
+// The data folder holds plain files: settings.txt (the app settings, Name=Value), devices.txt (salesmanId|deviceId
+// of the devices allowed to sync), salesman_settings/<id>.txt (Name=Value), tables/<TABLE>.txt (rows with | between
+// fields, # starts a comment), loadorders/<salesmanId>.txt, logo.png; what the app sends is kept in received/.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml.Linq;
+
+namespace Communicator
+{
+	public class Company
+	{
+		// the order the app loads them in: a row may point at rows of the tables before it
+		public static readonly string[] Tables = { "SALESMEN", "COMPANIES", "UNITOFMEASURES", "CATEGORIES", "PRODUCTS", "CATEGORYPRODUCTS",
+			"CLIENTS", "PRODUCTPRICES", "OFFERS", "CLIENTOFFERS", "INVOICES", "INVOICEDETAILS", "ROUTES", "INVENTORY" };
+
+		public const char DataLineSplitter = (char)20;
+
+		readonly object locker = new object();
+
+		public Company(string folder)
+		{
+			Folder = Path.GetFullPath(folder);
+		}
+
+		public string Folder { get; private set; }
+
+		public string ReceivedFolder
+		{
+			get { return Path.Combine(Folder, "received"); }
+		}
+
+		// "salesmanId|deviceId|version": the salesman is active and the device is registered for him
+		public bool CheckAuth(string auth, out int salesmanId)
+		{
+			salesmanId = 0;
+			var parts = (auth ?? string.Empty).Split('|');
+			if (parts.Length < 2 || !int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out salesmanId))
+				return false;
+
+			var salesman = FindSalesman(salesmanId);
+			if (salesman == null || (salesman.Length > 8 && salesman[8] == "0"))
+				return false;
+
+			string device = parts[1];
+			return ReadRows(Path.Combine(Folder, "devices.txt")).Any(x => x.Length > 1 && x[0] == parts[0] && x[1] == device);
+		}
+
+		public string[] FindSalesman(int salesmanId)
+		{
+			string id = salesmanId.ToString(CultureInfo.InvariantCulture);
+			return ReadTable("SALESMEN").FirstOrDefault(x => x[0] == id);
+		}
+
+		public string ReadText(string name)
+		{
+			string path = Path.Combine(Folder, name);
+			return File.Exists(path) ? File.ReadAllText(path) : string.Empty;
+		}
+
+		public byte[] ReadFile(string name)
+		{
+			string path = Path.Combine(Folder, name);
+			return File.Exists(path) ? File.ReadAllBytes(path) : new byte[0];
+		}
+
+		public List<string[]> ReadTable(string table)
+		{
+			return ReadRows(Path.Combine(Folder, "tables", table + ".txt"));
+		}
+
+		// the sections the app downloads: a name line, the rows, ENDOFTABLE; the route and the truck are the salesman's
+		public string Download(int salesmanId, IEnumerable<string> tables)
+		{
+			string id = salesmanId.ToString(CultureInfo.InvariantCulture);
+			var salesman = FindSalesman(salesmanId);
+			string site = salesman != null && salesman.Length > 6 ? salesman[6] : string.Empty;
+
+			var sb = new StringBuilder();
+			foreach (var table in tables)
+			{
+				sb.Append(table).Append('\n');
+				foreach (var row in ReadTable(table))
+				{
+					if (table == "ROUTES" && row[1] != id)
+						continue;
+					if (table == "INVENTORY")
+					{
+						if (row[0] != site)
+							continue;
+						sb.Append(string.Join(DataLineSplitter.ToString(), row.Skip(1))).Append('\n');
+						continue;
+					}
+					sb.Append(string.Join(DataLineSplitter.ToString(), row)).Append('\n');
+				}
+				sb.Append("ENDOFTABLE\n");
+			}
+			return sb.ToString();
+		}
+
+		// the header line, then id,"name",originalId,email,password,loginname
+		public string SalesmenList()
+		{
+			var sb = new StringBuilder("Id,Name,OriginalId,Email,Password,Loginname\n");
+			foreach (var row in ReadTable("SALESMEN"))
+				sb.AppendFormat("{0},\"{1}\",{2},{3},{4},{5}\n", row[0], row[1], row.Length > 9 ? row[9] : row[0], row[3], row[4], row.Length > 19 ? row[19] : row[1]);
+			return sb.ToString();
+		}
+
+		// what the app sends stays in received/<kind>/
+		public string Keep(string kind, int salesmanId, byte[] content)
+		{
+			lock (locker)
+			{
+				string dir = Path.Combine(ReceivedFolder, kind);
+				Directory.CreateDirectory(dir);
+				string path = Path.Combine(dir, string.Format(CultureInfo.InvariantCulture, "{0:yyyyMMdd-HHmmss-fffffff}-{1}", DateTime.Now, salesmanId));
+				File.WriteAllBytes(path, content);
+				return path;
+			}
+		}
+
+		public string Keep(string kind, int salesmanId, string text)
+		{
+			return Keep(kind, salesmanId, Encoding.UTF8.GetBytes(text));
+		}
+
+		// one line per thing received of that kind from the salesman: when, size
+		public string Report(string kind, int salesmanId)
+		{
+			var sb = new StringBuilder();
+			string dir = Path.Combine(ReceivedFolder, kind);
+			if (!Directory.Exists(dir))
+				return string.Empty;
+			string suffix = "-" + salesmanId.ToString(CultureInfo.InvariantCulture);
+			foreach (var file in Directory.GetFiles(dir).Where(x => x.EndsWith(suffix, StringComparison.Ordinal)).OrderBy(x => x))
+				sb.AppendFormat(CultureInfo.InvariantCulture, "{0}{1}{2}\n", File.GetLastWriteTime(file).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), DataLineSplitter, new FileInfo(file).Length);
+			return sb.ToString();
+		}
+
+		#region routes made on the devices, kept as the app's xml in driverroutes/
+
+		string RoutesFolder
+		{
+			get { return Path.Combine(Folder, "driverroutes"); }
+		}
+
+		public void SaveRoute(byte[] content)
+		{
+			var root = XElement.Load(new MemoryStream(content));
+			Directory.CreateDirectory(RoutesFolder);
+			File.WriteAllBytes(RouteFile((int)root.Attribute("DriverId"), (long)root.Attribute("DateTicks")), content);
+		}
+
+		public byte[] Route(int driverId, long dateTicks)
+		{
+			string file = RouteFile(driverId, dateTicks);
+			return File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
+		}
+
+		string RouteFile(int driverId, long dateTicks)
+		{
+			return Path.Combine(RoutesFolder, string.Format(CultureInfo.InvariantCulture, "{0}_{1:yyyyMMdd}.xml", driverId, new DateTime(dateTicks)));
+		}
+
+		IEnumerable<XElement> RouteDetails(Func<XElement, bool> which)
+		{
+			if (!Directory.Exists(RoutesFolder))
+				return Enumerable.Empty<XElement>();
+			return Directory.GetFiles(RoutesFolder).Select(x => XElement.Load(x)).Where(which)
+				.SelectMany(x => x.Elements("Detail")).Where(x => !(bool)x.Attribute("Deleted"));
+		}
+
+		public IEnumerable<string> ClientsInRoutes(long dateTicks)
+		{
+			var date = new DateTime(dateTicks).Date;
+			return RouteDetails(x => new DateTime((long)x.Attribute("DateTicks")).Date == date).Select(x => (string)x.Attribute("ClientId")).Distinct();
+		}
+
+		// ORDERSTOROUTE: id|client|client name|number|type|status|driver|driver name|ship date
+		public IEnumerable<string> OrdersToRoute()
+		{
+			var routed = new HashSet<string>(RouteDetails(x => true).Select(x => x.Element("Order")).Where(x => x != null).Select(x => (string)x.Attribute("Id")));
+			return ReadTable("ORDERSTOROUTE").Where(x => !routed.Contains(x[0])).Select(x => string.Join(DataLineSplitter.ToString(),
+				x.Take(8).Concat(new[] { DateTime.Parse(x[8], CultureInfo.InvariantCulture).Ticks.ToString(CultureInfo.InvariantCulture) })));
+		}
+
+		// the orders whose status, driver or ship date differ from what the device has: id|status|driver|ship date ticks
+		public IEnumerable<string> ChangedOrders(string lines)
+		{
+			var current = OrdersToRoute().Select(x => x.Split(DataLineSplitter)).ToDictionary(x => x[0], x => string.Join("|", x[5], x[6], x[8]));
+			foreach (var line in lines.Split('\n').Where(x => x.Length > 0).Select(x => x.Split(DataLineSplitter)))
+			{
+				string values;
+				if (current.TryGetValue(line[0], out values) && values != string.Join("|", line[1], line[2], line[3]))
+					yield return line[0];
+			}
+		}
+
+		#endregion
+
+		static List<string[]> ReadRows(string path)
+		{
+			if (!File.Exists(path))
+				return new List<string[]>();
+			return File.ReadAllLines(path).Where(x => x.Length > 0 && !x.StartsWith("#", StringComparison.Ordinal)).Select(x => x.Split('|')).ToList();
+		}
+	}
+}

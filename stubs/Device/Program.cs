@@ -1,0 +1,36 @@
+// Stand-in for an Android phone running the app (the host's device): starts the launcher activity of
+// 002_DordeZo/Properties/AndroidManifest.xml, writes the screen, and takes one command a line from standard input.
+// Usage: Device [--data FOLDER] [--manifest PATH]  (commands: see Phone; "quit" ends)
+using System;
+
+namespace Device
+{
+	public static class Program
+	{
+		public static int Main(string[] args)
+		{
+			string data = Environment.GetEnvironmentVariable("DORDEZO_DEVICE_DATA");
+			string manifest = null;
+			for (int i = 0; i + 1 < args.Length; i += 2)
+			{
+				if (args[i] == "--data")
+					data = args[i + 1];
+				else if (args[i] == "--manifest")
+					manifest = args[i + 1];
+			}
+			var phone = Phone.Start(manifest, data);
+			Console.Write(phone.Screen());
+			string line;
+			while ((line = Console.ReadLine()) != null)
+			{
+				if (line.Trim() == "quit")
+					break;
+				if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#"))
+					continue;
+				Console.WriteLine("> " + line.Trim());
+				Console.Write(phone.Do(line));
+			}
+			return 0;
+		}
+	}
+}

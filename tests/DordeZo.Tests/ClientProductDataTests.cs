@@ -1,0 +1,115 @@
+using System;
+using System.IO;
+using System.Linq;
+using DrameTia;
+using Xunit;
+
+namespace DordeZo.Tests
+{
+	// Rows of the server's data read by the DataAccess readers, kept by the app and read back.
+	[Collection("DrameTia data")]
+	public class ClientProductDataTests
+	{
+		class DataTestActivity : Android.App.Activity
+		{
+		}
+
+		static readonly object gate = new object();
+
+		// the app's folders live under a device data folder of their own
+		static void StartDevice()
+		{
+			lock (gate)
+			{
+				if (Android.App.Application.Context != null)
+					return;
+				Android.App.Host.DataFolder = Path.Combine(Path.GetTempPath(), "dordezo-data-" + Guid.NewGuid().ToString("N"));
+				Android.App.Host.AppAssembly = typeof(Config).Assembly;
+				Android.App.Host.Start(typeof(DataTestActivity));
+				Config.Initialize();
+			}
+		}
+
+		static string Row(params string[] values)
+		{
+			return string.Join(((char)20).ToString(), values);
+		}
+
+		static string[] ClientRow()
+		{
+			return new[] { "12", "Corner Store", "1 Main St|Apt 2|Town|ST|11111", "3", "back door", "Ann", "555-1234", "", "C-12", "150.5", "4", "1",
+				"DUNS=998877|email=ann@store.com", "40.5", "-73.25", "0.08", "OneOrder=yes", "1", "PO Box 9", "LIC-9", "V-7", "call first", "500", "U-12", "2",
+				new DateTime(1, 1, 1, 8, 0, 0).Ticks.ToString(), new DateTime(1, 1, 1, 12, 0, 0).Ticks.ToString(), "0", "0", "1" };
+		}
+
+		static void CheckClient(Client client)
+		{
+			Assert.NotNull(client);
+			Assert.Equal("Corner Store", client.ClientName);
+			Assert.Equal("1 Main St|Apt 2|Town|ST|11111", client.ShipToAddress);
+			Assert.Equal(3, client.PriceLevel);
+			Assert.Equal(4, client.CategoryId);
+			Assert.True(client.OverCreditLimit);
+			Assert.Equal("998877", client.DUNS);
+			Assert.DoesNotContain(client.ExtraProperties, x => x.Item1 == "DUNS");
+			Assert.Contains(client.ExtraProperties, x => x.Item1 == "email" && x.Item2 == "ann@store.com");
+			Assert.Equal(0.08f, client.TaxRate);
+			Assert.True(client.OneOrderPerDepartment);
+			Assert.True(client.OneDoc);
+			Assert.Equal("PO Box 9", client.BillToAddress);
+			Assert.Equal("LIC-9", client.LicenceNumber);
+			Assert.Equal(500, client.CreditLimit);
+			Assert.Equal("U-12", client.UniqueId);
+			Assert.Equal(2, client.RetailPriceLevelId);
+			Assert.Equal(8, client.StartTimeWindows1.Hour);
+			Assert.Equal(12, client.EndTimeWindows1.Hour);
+			Assert.True(client.Taxable);
+			Assert.False(client.SalesmanClient);
+		}
+
+		[Fact]
+		public void ClientRowIsReadAndComesBackFromTheStoreFile()
+		{
+			StartDevice();
+			Client.Clear();
+
+			DataAccess.CreateClient(ClientRow(), false);
+			CheckClient(Client.Find(12));
+
+			Client.Save();
+			Client.Clear();
+			Assert.Null(Client.Find(12));
+
+			foreach (var line in File.ReadAllLines(Config.ClientStoreFile))
+				DataAccess.CreateClient(line.Split((char)20), false);
+			CheckClient(Client.Find(12));
+		}
+
+		[Fact]
+		public void ProductRowIsReadWithItsUnitsOfMeasure()
+		{
+			StartDevice();
+			File.WriteAllLines(Path.Combine(Config.DataPath, "unitofmeasures.cvs"), new[] { Row("1", "Each", "1", "FAM1", "1", "0", "E"), Row("2", "Case", "24", "FAM1", "0", "1", "C") });
+			File.WriteAllLines(Config.ProductStoreFile, new[] { Row("7", "Cola 12oz", "C-7", "0123456789", "2", "1.25", "1.00", "FAM1", "1", "0", "0.75", "24", "0.80", "1", "relateditem=8"),
+				Row("8", "Cola Crate", "CR-8", "", "0", "5", "5", "", "0", "0", "0", "", "5", "0") });
+
+			DataAccessEx.Initialize();
+
+			var product = Product.Find(7);
+			Assert.NotNull(product);
+			Assert.Equal("Cola 12oz", product.Name);
+			Assert.Equal("0123456789", product.Upc);
+			Assert.Equal(1.25, product.PriceLevel0);
+			Assert.True(product.Taxable);
+			Assert.True(product.UseLot);
+			Assert.Equal(24, product.CaseCount);
+			Assert.Equal(new[] { "Case", "Each" }, product.UnitOfMeasures.Select(x => x.Name).OrderBy(x => x).ToArray());
+			Assert.Equal(24, product.UnitOfMeasures.First(x => x.IsDefault).Conversion);
+			Assert.Contains(product.ExtraProperties, x => x.Item1 == "relateditem" && x.Item2 == "8");
+
+			// a product out of every category is found only when asked for
+			Assert.Null(Product.Find(8));
+			Assert.NotNull(Product.Find(8, true));
+		}
+	}
+}

@@ -1,0 +1,77 @@
+using System;
+using System.Linq;
+using DrameTia;
+using Xunit;
+
+namespace DordeZo.Tests
+{
+	// The price a client pays (own price, price level, list price, offers) and the units of measure.
+	[Collection("DrameTia data")]
+	public class PriceAndUnitRulesTests
+	{
+		readonly Product cola = new Product { ProductId = 501, Name = "Cola", CategoryId = 2, PriceLevel0 = 1.25, UoMFamily = "F501" };
+		readonly UnitOfMeasure each = new UnitOfMeasure { Id = 5011, Name = "Each", Conversion = 1, FamilyId = "F501", IsBase = true };
+		readonly UnitOfMeasure box = new UnitOfMeasure { Id = 5012, Name = "Box", Conversion = 24, FamilyId = "F501", IsDefault = true };
+
+		public PriceAndUnitRulesTests()
+		{
+			Product.Products.RemoveAll(x => x.ProductId == cola.ProductId);
+			Product.Products.Add(cola);
+			ProductPrice.Pricelist.RemoveAll(x => x.ProductId == cola.ProductId);
+			Offer.OfferList.RemoveAll(x => x.ProductId == cola.ProductId);
+			UnitOfMeasure.List.RemoveAll(x => x.FamilyId == "F501");
+			UnitOfMeasure.List.Add(each);
+			UnitOfMeasure.List.Add(box);
+		}
+
+		[Fact]
+		public void ClientPaysItsOwnPriceElseItsLevelElseTheListPrice()
+		{
+			var client = new Client { ClientId = 601, PriceLevel = 3 };
+			Assert.Equal(1.25, Product.GetPriceForProduct(cola, client));
+
+			ProductPrice.Add(new ProductPrice { ProductId = 501, IsBasedOnPriceLevel = true, PriceLevelId = 3, Price = 1.10 });
+			ProductPrice.Add(new ProductPrice { ProductId = 501, IsBasedOnPriceLevel = true, PriceLevelId = 4, Price = 0.90 });
+			Assert.Equal(1.10, Product.GetPriceForProduct(cola, client));
+			Assert.Equal(1.25, Product.GetPriceForProduct(cola, new Client { ClientId = 602 }));
+
+			ProductPrice.Add(new ProductPrice { ProductId = 501, ClientId = 601, Price = 1.05 });
+			Assert.Equal(1.05, Product.GetPriceForProduct(cola, client));
+		}
+
+		[Fact]
+		public void OfferPriceGoesToTheUnitAskedForAndOnlyToItsClients()
+		{
+			var client = new Client { ClientId = 611 };
+			var other = new Client { ClientId = 612 };
+			Offer.AddOffer(new Offer { OfferId = 5001, ProductId = 501, Product = cola, Type = OfferType.Price, Price = 21.60, UnitOfMeasureId = box.Id,
+				FromDate = DateTime.Today.AddDays(-1), ToDate = DateTime.Today.AddDays(1), ClienBased = true });
+			ClientsOffer.AddClientsOffer(new ClientsOffer { OfferId = 5001, ClientId = 611 });
+
+			double price;
+			Assert.True(Offer.ProductHasSpecialPriceForClient(cola, client, out price, each));
+			Assert.Equal(0.90, price, 6);
+			Assert.True(Offer.ProductHasSpecialPriceForClient(cola, client, out price, box));
+			Assert.Equal(21.60, price, 6);
+			Assert.False(Offer.ProductHasSpecialPriceForClient(cola, other, out price));
+		}
+
+		[Fact]
+		public void OfferQuantitiesInItsUnitCountInBaseUnits()
+		{
+			var offer = new Offer { OfferId = 5002, ProductId = 501, Product = cola, Type = OfferType.QtyQty, MinimunQty = 2, FreeQty = 1, UnitOfMeasureId = box.Id };
+			Assert.Equal(48, offer.GetBaseMinQty());
+			Assert.Equal(24, offer.GetBaseFreeQty());
+		}
+
+		[Fact]
+		public void InventoryMovesInBaseUnits()
+		{
+			cola.SetCurrentInventory(100, "", DateTime.MinValue);
+			cola.UpdateInventory(2, box, -1);
+			Assert.Equal(52, cola.CurrentInventory);
+			cola.UpdateInventory(3, null, 1);
+			Assert.Equal(55, cola.GetInventory(false));
+		}
+	}
+}
