@@ -232,6 +232,13 @@ namespace Communicator
 						: null;
 					frames.Write(backup != null ? File.ReadAllBytes(backup) : new byte[0]);
 					break;
+				case "BackgroundDataSyncBackupCommand":
+					// the app names it device=salesman=id=time, as the sessions above list it
+					string session = Path.GetFileName(frames.ReadString());
+					Directory.CreateDirectory(Path.Combine(Company.Folder, "backups"));
+					File.WriteAllBytes(Path.Combine(Company.Folder, "backups", session), frames.Read());
+					frames.Write(GotIt);
+					break;
 				case "GetDeepLinkCommand":
 					Company.Keep("deeplink", salesmanId, frames.ReadString());
 					frames.Write(string.Empty);
@@ -329,6 +336,15 @@ namespace Communicator
 					break;
 				case "AssetTrackingCommand":
 					Keep("assettracking", salesmanId, frames);
+					break;
+				case "BackgroundDataSyncOrdersCommand":
+					Keep("backgroundorders", salesmanId, frames);
+					break;
+				case "BackgroundDataSyncRouteCommand":
+					Keep("backgroundroutes", salesmanId, frames);
+					break;
+				case "BackgroundDataSyncInventoryCommand":
+					Keep("backgroundinventory", salesmanId, frames);
 					break;
 				case "SessionCommand":
 					Keep("sessions", salesmanId, frames);

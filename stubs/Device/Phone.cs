@@ -145,6 +145,8 @@ namespace Device
 				}
 			}
 			var view = Find(name);
+			if (view == null && activity.Dialogs.Count > 0)
+				return Dialog(activity, name);
 			if (view == null)
 				return "no view " + name + " on the screen";
 			if (!view.Enabled)
@@ -228,19 +230,24 @@ namespace Device
 			return null;
 		}
 
-		// an item of the options menu by its title or id name; "home" is the action bar's up button
+		// Opens the options menu (the activity's OnMenuOpened) and picks an item by its title or id name;
+		// "home" is the action bar's up button. "menu" alone only opens the menu.
 		string Menu(Activity activity, string title)
 		{
-			IMenuItem item;
 			if (string.Equals(title, "home", StringComparison.OrdinalIgnoreCase))
-				item = new Android.Views.Menu.Item(Android.Resource.Id.Home, "home");
-			else
-				item = activity.GetOptionsMenu().Items.FirstOrDefault(i => i.IsVisible && (string.Equals(i.Title, title, StringComparison.OrdinalIgnoreCase) || Android.Content.Res.ResourceTable.NameOf(i.ItemId) == title));
-			if (item == null)
+			{
+				activity.OnOptionsItemSelected(new Android.Views.Menu.Item(Android.Resource.Id.Home, "home"));
+				return null;
+			}
+			var menu = activity.GetOptionsMenu();
+			var item = menu.Items.FirstOrDefault(i => i.IsVisible && (string.Equals(i.Title, title, StringComparison.OrdinalIgnoreCase) || Android.Content.Res.ResourceTable.NameOf(i.ItemId) == title));
+			if (title.Length > 0 && item == null)
 				return "no menu item " + title;
-			if (!((Android.Views.Menu.Item)item).IsEnabled)
+			if (item != null && !item.IsEnabled)
 				return title + " is disabled";
-			activity.OnOptionsItemSelected(item);
+			activity.OnMenuOpened((int)WindowFeatures.ActionBar, menu);
+			if (item != null && !activity.IsFinishing)
+				activity.OnOptionsItemSelected(item);
 			return null;
 		}
 

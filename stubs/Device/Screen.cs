@@ -55,7 +55,15 @@ namespace Device
 			int position = spinner.SelectedItemPosition;
 			if (position < 0 || position >= spinner.Count)
 				return "";
-			return RowText(spinner.Adapter.GetView(position, null, spinner));
+			try
+			{
+				return RowText(spinner.Adapter.GetView(position, null, spinner));
+			}
+			catch (Exception e)
+			{
+				Host.Errors.Add(e);
+				return "";
+			}
 		}
 
 		// a list row on one line: the texts and states of its shown views
@@ -76,17 +84,30 @@ namespace Device
 		{
 			if (view == null || view.Visibility != ViewStates.Visible)
 				yield break;
-			yield return view;
 			var list = view as AdapterView;
+			if (list != null && !(list is Spinner))
+				LayOut(list);
+			yield return view;
 			if (list is Spinner)
 				yield break;
-			if (list != null)
-				list.Rows(MaxRows);
 			var group = view as ViewGroup;
 			if (group != null)
 				foreach (var child in group.Children.ToList())
 					foreach (var shown in Shown(child))
 						yield return shown;
+		}
+
+		// the app's adapters run here (GetView); what they throw is shown as an error
+		static void LayOut(AdapterView list)
+		{
+			try
+			{
+				list.Rows(MaxRows);
+			}
+			catch (Exception e)
+			{
+				Host.Errors.Add(e);
+			}
 		}
 
 		static IEnumerable<View> Leaves(View view)
@@ -110,7 +131,7 @@ namespace Device
 				if (tabs.Count > 0)
 					text.AppendLine("tabs: " + string.Join(" | ", tabs.Select(t => (t == tabs[activity.ActionBar.SelectedNavigationIndex] ? "*" : "") + TabText(t))));
 				WriteViews(text, activity.Content, "  ");
-				var menu = activity.GetOptionsMenu().Items.Where(i => i.IsVisible).ToList();
+				var menu = activity.OptionsMenu != null ? activity.OptionsMenu.Items.Where(i => i.IsVisible).ToList() : new List<Android.Views.Menu.Item>();
 				if (menu.Count > 0)
 					text.AppendLine("menu: " + string.Join(" | ", menu.Select(i => i.Title + (i.IsEnabled ? "" : " (disabled)"))));
 				foreach (var dialog in activity.Dialogs)
@@ -150,7 +171,7 @@ namespace Device
 				if (list != null && !(list is Spinner))
 				{
 					text.Append(indent).Append(Describe(view)).Append(" ").Append(list.Count).AppendLine(" rows");
-					var rows = list.Rows(MaxRows);
+					var rows = list.Children;
 					for (int i = 0; i < rows.Count; i++)
 						text.Append(indent).Append("  #").Append(i).Append(" ").AppendLine(RowText(rows[i]));
 					if (list.Count > rows.Count)

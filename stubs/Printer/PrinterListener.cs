@@ -56,6 +56,10 @@ namespace Printer
 			{
 				// stopped
 			}
+			catch (InvalidOperationException)
+			{
+				// stopped before it listened again
+			}
 		}
 
 		void Receive(TcpClient client)

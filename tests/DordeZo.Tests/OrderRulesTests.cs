@@ -16,6 +16,7 @@ namespace DordeZo.Tests
 		}
 
 		static readonly object gate = new object();
+		static bool started;
 
 		readonly Product soda = new Product { ProductId = 701, Name = "Soda", CategoryId = 3, PriceLevel0 = 1.25, UoMFamily = "F701", Taxable = true, Weight = 0.5f };
 		readonly Product bread = new Product { ProductId = 702, Name = "Bread", CategoryId = 3, PriceLevel0 = 3 };
@@ -27,12 +28,13 @@ namespace DordeZo.Tests
 		{
 			lock (gate)
 			{
-				if (Android.App.Application.Context == null)
+				if (!started)
 				{
 					Android.App.Host.DataFolder = Path.Combine(Path.GetTempPath(), "dordezo-data-" + Guid.NewGuid().ToString("N"));
 					Android.App.Host.AppAssembly = typeof(Config).Assembly;
 					Android.App.Host.Start(typeof(OrderTestActivity));
 					Config.Initialize();
+					started = true;
 				}
 			}
 
@@ -41,6 +43,7 @@ namespace DordeZo.Tests
 			UnitOfMeasure.List.RemoveAll(x => x.FamilyId == "F701");
 			UnitOfMeasure.List.Add(each);
 			UnitOfMeasure.List.Add(box);
+			Offer.OfferList.RemoveAll(x => x.ProductId >= 701 && x.ProductId <= 703);
 			Config.AllowDiscount = true;
 			Config.AllowDiscountPerLine = true;
 			Config.Round = 2;
@@ -117,6 +120,28 @@ namespace DordeZo.Tests
 		}
 
 		[Fact]
+		public void QuantityOfferPricesTheLinesOnceReached()
+		{
+			// 27.60 a box from 10 boxes on
+			Offer.AddOffer(new Offer { OfferId = 7002, ProductId = 701, Product = soda, Type = OfferType.QtyPrice, MinimunQty = 10, Price = 27.60, UnitOfMeasureId = box.Id,
+				FromDate = DateTime.Today.AddDays(-1), ToDate = DateTime.Today.AddDays(1) });
+			var order = new Order(NewClient(810), false);
+			var cases = Line(order, soda, 5, 30, box);
+			var typed = Line(order, soda, 3, 29, box);
+			Assert.False(order.RecalculateDiscounts());
+
+			cases.Qty = 7;
+			Assert.True(order.RecalculateDiscounts());
+			Assert.Equal(27.60, cases.Price, 6);
+			Assert.True(cases.FromOfferPrice);
+			Assert.Equal(29, typed.Price);
+
+			cases.Qty = 2;
+			Assert.True(order.RecalculateDiscounts());
+			Assert.Equal(30, cases.Price, 6);
+		}
+
+		[Fact]
 		public void NoDiscountWhereTheClientHasNone()
 		{
 			var client = NewClient(804);
@@ -155,10 +180,14 @@ namespace DordeZo.Tests
 		}
 
 		[Fact]
-		public void FreeItemsAreAddedAtNoCharge()
+		public void FreeItemsOfTheOffersAreAddedAtNoCharge()
 		{
+			// a box free for every 12 boxes
+			Offer.AddOffer(new Offer { OfferId = 7001, ProductId = 701, Product = soda, Type = OfferType.QtyQty, MinimunQty = 12, FreeQty = 1, UnitOfMeasureId = box.Id,
+				FromDate = DateTime.Today.AddDays(-1), ToDate = DateTime.Today.AddDays(1) });
 			var order = new Order(NewClient(807), false);
-			Line(order, soda, 25, 30, box);
+			Line(order, soda, 20, 30, box);
+			Line(order, soda, 5 * 24, 1.25, each);
 			order.TaltavelCalculateDiscount();
 
 			var free = order.Details.Single(x => x.IsFreeItem);
@@ -166,6 +195,11 @@ namespace DordeZo.Tests
 			Assert.Equal(0, free.Price);
 			Assert.Equal(box, free.UnitOfMeasure);
 			Assert.Equal(750, order.CalculateItemCost(), 6);
+
+			// fewer boxes, fewer free
+			order.Details.First(x => x.UnitOfMeasure == each).Qty = 0;
+			order.SimoneCalculateDiscount();
+			Assert.Equal(1, order.Details.Single(x => x.IsFreeItem).Qty);
 
 			// figured again, not added twice
 			order.TaltavelCalculateDiscount();

@@ -13,6 +13,7 @@ using Android.Locations;
 using Android.Content.PM;
 using Android.Runtime;
 using Android.Text;
+using DrameTia;
 
 namespace CalbeRix
 {

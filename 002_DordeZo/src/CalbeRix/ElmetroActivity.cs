@@ -6,6 +6,7 @@ using System.Threading;
 using Android.App;
 using Android.Content;
 using DrameTia;
+using Microsoft.AppCenter.Crashes;
 
 namespace CalbeRix
 {
@@ -15,6 +16,9 @@ namespace CalbeRix
 	/// </summary>
 	public abstract class ElmetroActivity : Activity
 	{
+		// the main screen, named as the saved states name it
+		const string MainActivityType = "CalbeRix.MainActivity";
+
 		bool onTop;
 
 		protected override void OnResume()
@@ -47,7 +51,7 @@ namespace CalbeRix
 
 		public void TrackError(Exception ex)
 		{
-			Logger.CreateLog(ex);
+			Crashes.TrackError(ex);
 		}
 
 		// the dialogs of ActivityExtensionMethods, for the screens that call them without "this."
@@ -102,9 +106,9 @@ namespace CalbeRix
 
 		public void GoBackToMainActivity()
 		{
-			ActivityState.RemoveStatesUntilGetType(typeof(MainActivity).FullName);
+			ActivityState.RemoveStatesUntilGetType(MainActivityType);
 
-			var intent = new Intent(this, typeof(MainActivity));
+			var intent = new Intent(this, Type.GetType(MainActivityType));
 			intent.AddFlags(ActivityFlags.ClearTop);
 			StartActivity(intent);
 			Finish();

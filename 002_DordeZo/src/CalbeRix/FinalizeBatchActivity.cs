@@ -41,26 +41,6 @@ namespace CalbeRix
 			FindViewById<Button>(Resource.Id.finalizeactivitylayoutDone).Click += Done_Click;
 		}
 
-		protected override void OnStart()
-		{
-			base.OnStart();
-
-			var state = ActivityState.GetState(GetType().FullName);
-			if (state == null)
-			{
-				state = new ActivityState();
-				state.ActivityType = GetType().FullName;
-				state.State[ordersIdIntent] = ordersId;
-				ActivityState.AddState(state);
-			}
-		}
-
-		protected override void OnResume()
-		{
-			base.OnResume();
-			LoadNextActivity();
-		}
-
 		void Signature_Click(object sender, EventArgs e)
 		{
 			RecordGAEvent("Signature button");
@@ -109,7 +89,7 @@ namespace CalbeRix
 				order.Save();
 			}
 
-			GoToPreviousActivity();
+			Finish();
 		}
 	}
 }

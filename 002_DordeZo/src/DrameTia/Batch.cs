@@ -20,6 +20,8 @@ namespace DrameTia
 		public DateTime ClockedOut { get; set; }
 		public string PrintedId { get; set; }
 		public BatchStatus Status { get; set; }
+		// the client's dolly was picked up in this visit
+		public bool DollyPicked { get; set; }
 
 		public Batch(Client client)
 		{
@@ -55,7 +57,7 @@ namespace DrameTia
 			var fields = new string[]
 			{
 				Id.ToString(c), Client != null ? Client.ClientId.ToString(c) : "0", ClockedIn.Ticks.ToString(c), ClockedOut.Ticks.ToString(c),
-				PrintedId ?? string.Empty, UniqueId ?? string.Empty, ((int)Status).ToString(c)
+				PrintedId ?? string.Empty, UniqueId ?? string.Empty, ((int)Status).ToString(c), DollyPicked ? "1" : "0"
 			};
 
 			lock (FileOperationsLocker.lockFilesObject)
@@ -97,6 +99,7 @@ namespace DrameTia
 				batch.PrintedId = parts[4];
 				batch.UniqueId = parts[5];
 				batch.Status = (BatchStatus)Convert.ToInt32(parts[6], c);
+				batch.DollyPicked = parts[7] == "1";
 
 				List.RemoveAll(x => x.Id == batch.Id);
 				List.Add(batch);

@@ -13,9 +13,12 @@ namespace DrameTia
 {
 	public static class Config
 	{
-		public enum Scanners
+		// the values of ScannerToUse; the screens name them ScannerType and ScanType too (see DordeZo.csproj)
+		public static class Scanners
 		{
-			AppMethod = 4
+			public const int None = 0;
+			public const int Datalogic = 1;
+			public const int AppMethod = 4;
 		}
 
 		#region connection and device (SaveSystemSettings)

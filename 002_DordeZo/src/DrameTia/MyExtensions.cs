@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using Android.Content;
 using DordeZo;
 
@@ -36,6 +37,12 @@ namespace DrameTia
 				default:
 					return type.ToString();
 			}
+		}
+
+		// a name, an @ and a domain with a dot in it, no spaces
+		public static bool IsValidEmail(this string email)
+		{
+			return Regex.IsMatch(email, @"^[^@\s]+@[^@\s]+\.[^@\s]+$");
 		}
 	}
 }

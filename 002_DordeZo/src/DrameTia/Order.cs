@@ -193,11 +193,12 @@ namespace DrameTia
 			return Details.FirstOrDefault(x => x.OrderDetailId == orderDetailId);
 		}
 
-		public void DeleteDetail(OrderDetail detail, bool updateInventory = false)
+		// harvest: the detail's goods go back to the truck
+		public void DeleteDetail(OrderDetail detail, bool harvest = false)
 		{
 			if (detail == null)
 				return;
-			if (updateInventory)
+			if (harvest)
 				UpdateInventory(detail, 1);
 			Details.Remove(detail);
 		}
@@ -309,59 +310,82 @@ namespace DrameTia
 
 		#region discounts and offers
 
-		// reprices the lines whose offer depends on the quantity; true when a price changed
+		// reprices the lines at the list price or an offer's price as the quantities now ordered reach the offers;
+		// a price the salesman typed stays. True when a price changed
 		public bool RecalculateDiscounts()
 		{
 			if (Client == null || Locked())
 				return false;
 
 			bool changed = false;
-			foreach (var detail in Details.Where(x => !x.IsCredit && !x.IsFreeItem && (!x.FromOffer || x.FromOfferPrice)).ToList())
+			foreach (var detail in Details.Where(x => !x.IsCredit && !x.IsFreeItem).ToList())
 			{
-				double price;
-				if (!Offer.ProductHasSpecialPriceForClient(detail.Product, Client, out price, detail.UnitOfMeasure))
+				float conversion = detail.UnitOfMeasure != null ? detail.UnitOfMeasure.Conversion : 1;
+				double regular = Math.Round(Product.GetPriceForProduct(detail.Product, Client, false, false) * conversion, Config.Round);
+				if (!detail.FromOfferPrice && detail.Price != regular)
 					continue;
 
-				float qty = Details.Where(x => x.Product.ProductId == detail.Product.ProductId && !x.IsCredit).Sum(x => x.Qty);
-				var offer = Offer.GetOffersVisibleToClient(Client, false).FirstOrDefault(x => x.ProductId == detail.Product.ProductId && x.MinimunQty > 0);
-				if (offer != null && qty < offer.MinimunQty)
-					price = Product.GetPriceForProduct(detail.Product, this, false, false) * (detail.UnitOfMeasure != null ? detail.UnitOfMeasure.Conversion : 1);
+				double price = regular;
+				bool fromOffer = false;
+				double offerPrice;
+				if (Offer.ProductHasSpecialPriceForClient(detail.Product, Client, out offerPrice, detail.UnitOfMeasure))
+				{
+					var offer = Offer.GetOffersVisibleToClient(Client, false).FirstOrDefault(x => x.ProductId == detail.Product.ProductId && x.Type == OfferType.QtyPrice);
+					float ordered = Details.Where(x => x.Product.ProductId == detail.Product.ProductId && !x.IsCredit && !x.IsFreeItem)
+						.Sum(x => x.Qty * (x.UnitOfMeasure != null ? x.UnitOfMeasure.Conversion : 1));
+					if (offer == null || ordered >= offer.GetBaseMinQty())
+					{
+						price = Math.Round(offerPrice, Config.Round);
+						fromOffer = true;
+					}
+				}
 
-				price = Math.Round(price, Config.Round);
 				if (price != detail.Price)
 				{
 					detail.Price = price;
-					detail.FromOfferPrice = offer == null || qty >= offer.MinimunQty;
 					changed = true;
 				}
+				detail.FromOfferPrice = fromOffer;
 			}
 			return changed;
 		}
 
-		// the customer's own rule: one free case for every ten cases of the same product
 		public void SimoneCalculateDiscount()
 		{
-			CalculateFreeItems(10);
+			AddFreeItems();
+			RecalculateDiscounts();
 		}
 
-		// the customer's own rule: one free case for every twelve cases of the same product
 		public void TaltavelCalculateDiscount()
 		{
-			CalculateFreeItems(12);
+			AddFreeItems();
+			RecalculateDiscounts();
 		}
 
-		void CalculateFreeItems(int every)
+		// the free goods of the client's buy-x-get-y offers for what the whole order holds of each product
+		void AddFreeItems()
 		{
 			foreach (var free in Details.Where(x => x.IsFreeItem && x.FromOffer).ToList())
 				Details.Remove(free);
 
 			foreach (var group in Details.Where(x => !x.IsCredit && !x.IsFreeItem).GroupBy(x => x.Product.ProductId).ToList())
 			{
-				var first = group.First();
-				int freeQty = (int)(group.Sum(x => x.Qty) / every);
-				if (freeQty <= 0)
+				var offer = Offer.GetOffersVisibleToClient(Client, false).FirstOrDefault(x => x.ProductId == group.Key && x.Type == OfferType.QtyQty && x.MinimunQty > 0);
+				if (offer == null)
 					continue;
-				var free = new OrderDetail(first.Product, freeQty, this) { Price = 0, ExpectedPrice = 0, IsFreeItem = true, FromOffer = true, UnitOfMeasure = first.UnitOfMeasure };
+
+				float ordered = group.Sum(x => x.Qty * (x.UnitOfMeasure != null ? x.UnitOfMeasure.Conversion : 1));
+				int times = (int)(ordered / offer.GetBaseMinQty());
+				if (times <= 0)
+					continue;
+
+				var free = new OrderDetail(group.First().Product, times * offer.FreeQty, this);
+				free.UnitOfMeasure = UnitOfMeasure.List.FirstOrDefault(x => x.Id == offer.UnitOfMeasureId);
+				free.Price = 0;
+				free.ExpectedPrice = 0;
+				free.IsFreeItem = true;
+				free.FromOffer = true;
+				free.FromOfferType = (int)offer.Type;
 				AddDetail(free);
 			}
 		}

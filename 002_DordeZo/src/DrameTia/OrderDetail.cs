@@ -40,6 +40,8 @@ namespace DrameTia
 		public string ExtraFields { get; set; }
 		public int ReasonId { get; set; }
 		public string ProductDepartment { get; set; }
+		// the unique id of the QR label scanned for the line
+		public string LabelUniqueId { get; set; }
 
 		public bool IsCredit { get; set; }
 		public bool Damaged { get; set; }
@@ -304,7 +306,7 @@ namespace DrameTia
 				ConsignmentOld.ToString(c), ConsignmentNew.ToString(c), ConsignmentCount.ToString(c), ConsignmentPick.ToString(c), ConsignmentPicked.ToString(c),
 				ConsignmentNewPrice.ToString(c), Text(ConsignmentComment),
 				GetConsLotsAsString(ConsignmentCountedLots), GetConsLotsAsString(ConsignmentPickedLots),
-				string.Join(",", DeliveryQty.Select(x => x.ToString(c)))
+				string.Join(",", DeliveryQty.Select(x => x.ToString(c))), Text(LabelUniqueId), Text(ProductDepartment)
 			};
 			return string.Join(FieldSeparator.ToString(), fields);
 		}
@@ -381,6 +383,8 @@ namespace DrameTia
 				var delivered = parts[35].Split(',').Select(x => Convert.ToInt32(x, c)).ToArray();
 				Array.Copy(delivered, detail.DeliveryQty, Math.Min(delivered.Length, detail.DeliveryQty.Length));
 			}
+			detail.LabelUniqueId = parts[36];
+			detail.ProductDepartment = parts[37];
 			return detail;
 		}
 	}

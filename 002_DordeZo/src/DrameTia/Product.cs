@@ -115,6 +115,12 @@ namespace DrameTia
 			return (Name ?? string.Empty).ToLowerInvariant().Contains(lower) || (Code ?? string.Empty).ToLowerInvariant().Contains(lower) || (Upc ?? string.Empty).Contains(text);
 		}
 
+		// every word of the search is in the name, the code or the upc
+		public bool MatchInName(List<string> words)
+		{
+			return words.All(MatchInName);
+		}
+
 		public string GetPartNumberForCustomer(Client client)
 		{
 			var price = ProductPrice.Pricelist.FirstOrDefault(x => x.ClientId == client.ClientId && x.ProductId == ProductId && !string.IsNullOrEmpty(x.PartNumber));
@@ -148,10 +154,10 @@ namespace DrameTia
 
 		#region prices
 
-		// the price a client pays: its own price, else its price level's, else the list price
-		public static double GetPriceForProduct(Product product, Client client, bool isCredit = false, bool damaged = false)
+		// the price a client pays: its own price, else its price level's, else the list price (the list price alone with noPricing)
+		public static double GetPriceForProduct(Product product, Client client, bool isCredit = false, bool damaged = false, bool noPricing = false)
 		{
-			if (client != null)
+			if (client != null && !noPricing)
 			{
 				var own = ProductPrice.Pricelist.FirstOrDefault(x => x.ProductId == product.ProductId && x.ClientId == client.ClientId && !x.IsBasedOnPriceLevel);
 				if (own != null)
@@ -167,11 +173,12 @@ namespace DrameTia
 			return product.PriceLevel0;
 		}
 
-		// the price in the order: a special price from an offer for the client wins over the client's price
-		public static double GetPriceForProduct(Product product, Order order, bool isCredit = false, bool damaged = false, bool asPresale = false, bool hasExc = false)
+		// the price in the order: a special price from an offer for the client wins over the client's price,
+		// unless customPrices asks for the client's own prices alone
+		public static double GetPriceForProduct(Product product, Order order, bool isCredit = false, bool damaged = false, bool asPresale = false, bool hasExc = false, bool customPrices = false)
 		{
 			double offerPrice;
-			if (!isCredit && Offer.ProductHasSpecialPriceForClient(product, order.Client, out offerPrice))
+			if (!isCredit && !customPrices && Offer.ProductHasSpecialPriceForClient(product, order.Client, out offerPrice))
 				return offerPrice;
 			return GetPriceForProduct(product, order.Client, isCredit, damaged);
 		}

@@ -27,7 +27,7 @@ namespace DrameTia
 		// the orders that closed the stop
 		List<string> closedBy = new List<string>();
 
-		static string RoutesFile
+		internal static string RoutesFile
 		{
 			get { return Path.Combine(Config.DataPath, "route.cvs"); }
 		}

@@ -29,7 +29,7 @@ namespace DrameTia
 		public string PresalePrefix { get; set; }
 		public string PrintedPrefix { get; set; }
 		public string SequencePrefix { get; set; }
-		public DateTime SequenceExpirationDate { get; set; }
+		public DateTime? SequenceExpirationDate { get; set; }
 		public int SequenceFrom { get; set; }
 		public int SequenceTo { get; set; }
 		public string SequenceCAI { get; set; }

@@ -10,6 +10,6 @@ namespace DrameTia
 		public int Id { get; set; }
 		public string Name { get; set; }
 		public int DriverId { get; set; }
-		public int InventorySiteId { get; set; }
+		public int? InventorySiteId { get; set; }
 	}
 }

@@ -367,7 +367,7 @@ namespace CalbeRix
 
 		void ParLevelButton_Click(object sender, EventArgs e)
 		{
-			parLevel = true;
+			EndOfDayActivity.parLevel = true;
 			canLeaveScreen = false;
 			UpdateStatus();
 			Intent parLevel = new Intent(this, typeof(SetParLevelActivity));
@@ -797,7 +797,7 @@ namespace CalbeRix
 						download.Hide();
 					});
 					errorDownloadingData = true;
-					responseMessage = GetString(Resource.String.sendingdataerror) + Environment.NewLine + GetString(Resource.String.checkinformaccuracy) + Environment.NewLine + GetString(Resource.String.sincenotsended);
+					responseMessage = GetString(Resource.String.sendingdataerror) + System.Environment.NewLine + GetString(Resource.String.checkinformaccuracy) + System.Environment.NewLine + GetString(Resource.String.sincenotsended);
 					DrameTia.Logger.CreateLog(ex);
 				}
 				finally

@@ -766,7 +766,7 @@ namespace CalbeRix
                 {
 					RunOnUiThread(new Action(() => { progress.Hide(); }));
 					errorDownloadingData = true;
-                    responseMessage = "Error submitting the cycle count" + Environment.NewLine + ex.Message;
+                    responseMessage = "Error submitting the cycle count" + System.Environment.NewLine + ex.Message;
 					Logger.CreateLog(ex);
                 }
                 finally
@@ -1066,7 +1066,7 @@ namespace CalbeRix
 			View view = inflater.Inflate(Resource.Layout.CustomAlert, null);
 
 			EditText edit1 = view.FindViewById<EditText> (Resource.Id.edit1);
-			edit1.InputType = Android.Text.InputTypes.ClassNumberDecimal;
+			edit1.InputType = Android.Text.InputTypes.ClassNumber | InputTypes.NumberFlagDecimal;
 			edit1.Text = "1";
 
 			LinearLayout caseLayout = view.FindViewById<LinearLayout> (Resource.Id.caseLayout);
@@ -1232,7 +1232,7 @@ namespace CalbeRix
 			View view = inflater.Inflate(Resource.Layout.CustomAlert, null);
 
 			EditText edit1 = view.FindViewById<EditText> (Resource.Id.edit1);
-			edit1.InputType = Android.Text.InputTypes.ClassNumberDecimal;
+			edit1.InputType = Android.Text.InputTypes.ClassNumber | InputTypes.NumberFlagDecimal;
 			edit1.Text = inventoryLine.Qty.ToString();
 
 			LinearLayout caseLayout = view.FindViewById<LinearLayout> (Resource.Id.caseLayout);

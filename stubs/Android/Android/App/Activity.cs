@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using Android.Content;
 using Android.Content.PM;
-using Android.Content.Res;
 using Android.OS;
 using Android.Runtime;
 using Android.Views;
@@ -54,7 +53,7 @@ namespace Android.App
 
 		public virtual MenuInflater MenuInflater
 		{
-			get { return new MenuInflater(this); }
+			get { return new MenuInflater(); }
 		}
 
 		public virtual ActionBar ActionBar
@@ -101,9 +100,6 @@ namespace Android.App
 
 		protected internal virtual void OnCreate(Bundle savedInstanceState)
 		{
-			var attribute = (ActivityAttribute)Attribute.GetCustomAttribute(GetType(), typeof(ActivityAttribute));
-			if (attribute != null && attribute.Label != null)
-				title = ResourceTable.Text(this, attribute.Label);
 		}
 
 		protected internal virtual void OnStart()
@@ -165,18 +161,25 @@ namespace Android.App
 		public virtual void InvalidateOptionsMenu()
 		{
 			OptionsMenu = null;
+			Host.Post(MakeOptionsMenu);
 		}
 
-		// the options menu as the action bar shows it, made when first asked for
+		// the action bar asks for the menu when it is next drawn
+		internal void MakeOptionsMenu()
+		{
+			if (State == Lifecycle.Resumed)
+				GetOptionsMenu();
+		}
+
 		internal Menu GetOptionsMenu()
 		{
 			if (OptionsMenu == null)
 			{
-				var menu = new Menu(this);
+				var menu = new Menu();
 				if (OnCreateOptionsMenu(menu) && OnPrepareOptionsMenu(menu))
 					OptionsMenu = menu;
 				else
-					OptionsMenu = new Menu(this);
+					OptionsMenu = new Menu();
 			}
 			return OptionsMenu;
 		}
@@ -209,10 +212,6 @@ namespace Android.App
 		}
 
 		public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults)
-		{
-		}
-
-		public virtual void OnLowMemory()
 		{
 		}
 
@@ -255,14 +254,16 @@ namespace Android.App
 			StartActivityForResult(intent, -1);
 		}
 
+		// the last intent's activity comes on top, the others under it in their order
+		public void StartActivities(Intent[] intents)
+		{
+			foreach (var intent in intents)
+				StartActivity(intent);
+		}
+
 		public virtual void StartActivityForResult(Intent intent, int requestCode)
 		{
 			Host.Post(() => ActivityStack.Launch(intent, this, requestCode));
-		}
-
-		public void StartActivityForResult(Type activityType, int requestCode)
-		{
-			StartActivityForResult(new Intent(this, activityType), requestCode);
 		}
 
 		public void SetResult([GeneratedEnum] Result resultCode)

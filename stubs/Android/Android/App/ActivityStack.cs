@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using Android.Content;
 using Android.Content.PM;
+using Android.Content.Res;
 using Android.OS;
 
 namespace Android.App
@@ -91,6 +92,9 @@ namespace Android.App
 
 			Pause(top);
 			var activity = (Activity)Activator.CreateInstance(type);
+			var declared = type.GetCustomAttribute<ActivityAttribute>();
+			if (declared != null && declared.Label != null)
+				activity.Title = ResourceTable.Text(declared.Label);
 			activity.Intent = intent;
 			activity.Caller = requestCode >= 0 ? from : null;
 			activity.RequestCode = requestCode;
@@ -178,6 +182,7 @@ namespace Android.App
 			activity.OnResume();
 			if (activity.Fragments != null)
 				activity.Fragments.Resume();
+			Host.Post(activity.MakeOptionsMenu);
 		}
 
 		static void Destroy(Activity activity)
@@ -193,8 +198,9 @@ namespace Android.App
 			if (activity.State != Activity.Lifecycle.Destroyed)
 			{
 				activity.State = Activity.Lifecycle.Destroyed;
-				foreach (var dialog in activity.Dialogs.ToList())
-					activity.Dialogs.Remove(dialog);
+				activity.Dialogs.Clear();
+				if (activity.Fragments != null)
+					activity.Fragments.RemoveAll();
 				activity.OnDestroy();
 			}
 		}

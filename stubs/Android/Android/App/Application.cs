@@ -10,13 +10,5 @@ namespace Android.App
 		{
 			get { return Host.Application; }
 		}
-
-		public virtual void OnCreate()
-		{
-		}
-
-		public virtual void OnLowMemory()
-		{
-		}
 	}
 }

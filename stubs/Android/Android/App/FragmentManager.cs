@@ -63,6 +63,12 @@ namespace Android.App
 			}
 		}
 
+		internal void RemoveAll()
+		{
+			foreach (var f in added.ToList())
+				Remove(f.Value);
+		}
+
 		internal void Resume()
 		{
 			foreach (var f in added.ToList())

@@ -15,6 +15,7 @@ namespace Android.App
 		static readonly object gate = new object();
 		static readonly Queue<Action> queue = new Queue<Action>();
 		static int running;
+		static DateTime quietSince = DateTime.MaxValue;
 		static Thread uiThread;
 
 		internal static readonly List<Activity> Stack = new List<Activity>();
@@ -58,18 +59,13 @@ namespace Android.App
 			get { return Stack.LastOrDefault(); }
 		}
 
-		public static IEnumerable<Activity> Activities
-		{
-			get { return Stack; }
-		}
-
 		internal static bool IsUiThread
 		{
 			get { return uiThread == null || Thread.CurrentThread == uiThread; }
 		}
 
 		// Starts the app on the calling thread, which becomes its UI thread, and runs until the first screen is idle.
-		public static void Start(Type launcher, Type applicationType = null)
+		public static void Start(Type launcher)
 		{
 			Stack.Clear();
 			Receivers.Clear();
@@ -80,14 +76,14 @@ namespace Android.App
 			lock (gate)
 			{
 				queue.Clear();
+				running = 0;
 			}
 			uiThread = Thread.CurrentThread;
 			SynchronizationContext.SetSynchronizationContext(new UiSynchronizationContext());
 			if (AppAssembly == null)
 				AppAssembly = launcher.Assembly;
 			Directory.CreateDirectory(DataFolder);
-			application = applicationType != null ? (Application)Activator.CreateInstance(applicationType) : new Application();
-			application.OnCreate();
+			application = new Application();
 			var intent = new Intent("android.intent.action.MAIN");
 			intent.ActivityType = launcher;
 			Post(() => ActivityStack.Launch(intent, null, -1));
@@ -120,29 +116,31 @@ namespace Android.App
 		public static void RunUntilIdle()
 		{
 			var deadline = DateTime.UtcNow.AddMilliseconds(IdleTimeoutMs);
-			while (true)
+			while (DateTime.UtcNow < deadline)
 			{
 				Action next = null;
 				lock (gate)
 				{
 					if (queue.Count > 0)
+					{
 						next = queue.Dequeue();
+						quietSince = DateTime.MaxValue;
+					}
 					else if (running == 0 && !Busy())
 					{
 						if (Settled())
 							return;
 					}
-					else if (DateTime.UtcNow > deadline)
-						return;
 					else
+					{
+						quietSince = DateTime.MaxValue;
 						Monitor.Wait(gate, 50);
+					}
 				}
 				if (next != null)
 					Run(next);
 			}
 		}
-
-		static DateTime quietSince = DateTime.MaxValue;
 
 		// idle only once nothing arrived for a short while, so work just handed to a thread can post back
 		static bool Settled()
@@ -155,8 +153,6 @@ namespace Android.App
 				return true;
 			}
 			Monitor.Wait(gate, 20);
-			if (queue.Count > 0)
-				quietSince = DateTime.MaxValue;
 			return false;
 		}
 

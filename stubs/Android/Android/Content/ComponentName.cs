@@ -11,7 +11,7 @@ namespace Android.Content
 			ClassName = cls;
 		}
 
-		public ComponentName(Context pkg, System.Type cls) : this(Android.App.Host.PackageName, cls.FullName)
+		public ComponentName(Context pkg, string cls) : this(pkg.PackageName, cls)
 		{
 		}
 

@@ -12,6 +12,7 @@ namespace Android.Content
 	{
 		public const string LocationService = "location";
 		public const string WifiService = "wifi";
+		public const string NotificationService = "notification";
 
 		static Resources resources;
 
@@ -77,6 +78,8 @@ namespace Android.Content
 					return new Android.Locations.LocationManager();
 				case WifiService:
 					return new Android.Net.Wifi.WifiManager();
+				case NotificationService:
+					return NotificationManager.Instance;
 			}
 			return null;
 		}

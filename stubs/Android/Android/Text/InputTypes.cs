@@ -13,8 +13,6 @@ namespace Android.Text
 		TextVariationPassword = 128,
 		NumberFlagSigned = 4096,
 		NumberFlagDecimal = 8192,
-		TextFlagMultiLine = 131072,
-		// not in Mono.Android; named by NewTransferActivity: a number with a decimal point
-		ClassNumberDecimal = ClassNumber | NumberFlagDecimal
+		TextFlagMultiLine = 131072
 	}
 }

@@ -106,10 +106,10 @@ namespace Android.Views
 			{
 				var value = (string)element.Attribute(ResourceTable.Android + "text");
 				if (value != null)
-					text.Text = ResourceTable.Text(context, value);
+					text.Text = ResourceTable.Text(value);
 				var hint = (string)element.Attribute(ResourceTable.Android + "hint");
 				if (hint != null)
-					text.Hint = ResourceTable.Text(context, hint);
+					text.Hint = ResourceTable.Text(hint);
 			}
 			var visibility = (string)element.Attribute(ResourceTable.Android + "visibility");
 			if (visibility == "gone")
@@ -123,7 +123,7 @@ namespace Android.Views
 				compound.Checked = true;
 			var tag = (string)element.Attribute(ResourceTable.Android + "tag");
 			if (tag != null)
-				view.Tag = ResourceTable.Text(context, tag);
+				view.Tag = ResourceTable.Text(tag);
 		}
 
 		// match_parent, wrap_content, 48dp, 10px (dp are 2 pixels on the device)

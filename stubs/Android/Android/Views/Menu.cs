@@ -2,17 +2,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Android.Content;
 
 namespace Android.Views
 {
 	internal class Menu : Java.Lang.Object, IMenu
 	{
 		internal readonly List<Item> Items = new List<Item>();
-
-		internal Menu(Context context)
-		{
-		}
 
 		public IMenuItem FindItem(int id)
 		{

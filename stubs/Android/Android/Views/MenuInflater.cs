@@ -1,27 +1,18 @@
 // Stand-in for Android.Views.MenuInflater (Mono.Android): fills a menu from Resources/menu/NAME.xml.
 using System;
 using System.Xml.Linq;
-using Android.App;
-using Android.Content;
 using Android.Content.Res;
 
 namespace Android.Views
 {
 	public class MenuInflater : Java.Lang.Object
 	{
-		readonly Context context;
-
-		internal MenuInflater(Context context)
-		{
-			this.context = context;
-		}
-
 		public void Inflate(int menuRes, IMenu menu)
 		{
 			var items = ((Menu)menu).Items;
 			foreach (var item in XDocument.Load(ResourceTable.FilePath(menuRes)).Root.Descendants("item"))
 			{
-				var title = ResourceTable.Text(context, (string)item.Attribute(ResourceTable.Android + "title"));
+				var title = ResourceTable.Text((string)item.Attribute(ResourceTable.Android + "title"));
 				var menuItem = new Menu.Item(ResourceTable.IdOf((string)item.Attribute(ResourceTable.Android + "id")), title);
 				if ((string)item.Attribute(ResourceTable.Android + "visible") == "false")
 					menuItem.SetVisible(false);

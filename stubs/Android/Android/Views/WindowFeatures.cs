@@ -5,6 +5,7 @@ namespace Android.Views
 {
 	public enum WindowFeatures
 	{
-		NoTitle = 1
+		NoTitle = 1,
+		ActionBar = 8
 	}
 }

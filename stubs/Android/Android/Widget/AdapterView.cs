@@ -1,4 +1,5 @@
-// Stand-in for Android.Widget.AdapterView (Mono.Android): a view whose rows come from an adapter's Count and GetView; the device clicks rows and picks items.
+// Stand-in for Android.Widget.AdapterView (Mono.Android): a view whose rows come from an adapter's Count and GetView;
+// the device clicks rows and picks items.
 using System;
 using System.Collections.Generic;
 using Android.Content;
@@ -49,7 +50,8 @@ namespace Android.Widget
 		public virtual void SetSelection(int position)
 		{
 			SelectedItemPosition = position;
-			Android.App.Host.Post(NotifySelection);
+			if (this is Spinner)
+				Android.App.Host.Post(NotifySelection);
 		}
 
 		// A new adapter (or new data) makes the rows be read again; a spinner selects its first item, as on Android.
@@ -59,6 +61,8 @@ namespace Android.Widget
 				old.Changed -= DataChanged;
 			if (adapter is BaseAdapter observed)
 				observed.Changed += DataChanged;
+			SelectedItemPosition = -1;
+			notified = -1;
 			DataChanged(null, EventArgs.Empty);
 		}
 

@@ -52,6 +52,12 @@ namespace Java.Lang
 			return boxed != null ? boxed.GetHashCode() : base.GetHashCode();
 		}
 
+		// the object's class, to look into with reflection
+		public Class Class
+		{
+			get { return new Class(GetType()); }
+		}
+
 		public void Dispose()
 		{
 			Dispose(true);

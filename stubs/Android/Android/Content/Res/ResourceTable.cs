@@ -27,7 +27,7 @@ namespace Android.Content.Res
 			names = new Dictionary<int, KeyValuePair<string, string>>();
 			ids = new Dictionary<string, int>();
 			var types = new List<Type> { typeof(global::Android.Resource) };
-			var app = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("DordeZo.Resource", false)).FirstOrDefault(t => t != null);
+			var app = Host.AppAssembly != null ? Host.AppAssembly.GetType("DordeZo.Resource", false) : null;
 			if (app != null)
 				types.Add(app);
 			foreach (var type in types)
@@ -119,12 +119,13 @@ namespace Android.Content.Res
 			return Unescape(value.Value);
 		}
 
-		// a layout's text attribute: "@string/name" or the text itself
-		internal static string Text(Context context, string text)
+		// a layout's text attribute: "@string/name" or the text itself (a name strings.xml lacks stays as it is)
+		internal static string Text(string text)
 		{
 			if (text == null || !text.StartsWith("@string/"))
 				return text;
-			return GetString(Find("String", text.Substring(8)));
+			var value = Value("string", text.Substring(8));
+			return value != null ? Unescape(value.Value) : text;
 		}
 
 		// Android's escapes in strings.xml: \n, \t, \', \", \\ and @/? at the start

@@ -1,0 +1,132 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using DrameTia;
+using Printer;
+using UglyToad.PdfPig;
+using Xunit;
+
+namespace DordeZo.Tests
+{
+	// Each printer prints an order of two lines to the printer stand-in on 127.0.0.1, and the PDF provider writes
+	// the order as a PDF: both hold the client, the products, their quantities and the total.
+	[Collection("DrameTia data")]
+	public class PrintingTests : IDisposable
+	{
+		class PrintTestActivity : CalbeRix.ElmetroActivity
+		{
+		}
+
+		static readonly object gate = new object();
+
+		readonly string folder = Path.Combine(Path.GetTempPath(), "dordezo-printer-" + Guid.NewGuid().ToString("N"));
+		readonly PrinterListener printer;
+		readonly Order order;
+
+		public PrintingTests()
+		{
+			lock (gate)
+			{
+				if (Android.App.Host.AppAssembly == null)
+				{
+					Android.App.Host.DataFolder = Path.Combine(Path.GetTempPath(), "dordezo-data-" + Guid.NewGuid().ToString("N"));
+					Android.App.Host.AppAssembly = typeof(Config).Assembly;
+					Config.Initialize();
+				}
+				// the app's resources give the PDF its titles
+				if (Android.App.Host.ResourcesFolder == null)
+					Android.App.Host.ResourcesFolder = Path.Combine(RepositoryFolder(), "002_DordeZo", "Resources");
+			}
+			CultureInfo.CurrentCulture = new CultureInfo("en-US");
+			Config.Round = 2;
+
+			printer = new PrinterListener(0, folder);
+			PrinterProvider.PrinterAddress = "127.0.0.1:" + printer.Port;
+
+			var client = new Client { ClientId = 901, ClientName = "Corner Market", ShipToAddress = "12 Main St||Springfield|IL|62701" };
+			order = new Order(client, false) { PrintedOrderId = "INV-77" };
+			var cola = new Product { ProductId = 911, Name = "Cola Can", Code = "C911" };
+			var chips = new Product { ProductId = 912, Name = "Chips Bag", Code = "C912" };
+			order.AddDetail(new OrderDetail(cola, 3, order) { Price = 2.5 });
+			order.AddDetail(new OrderDetail(chips, 2, order) { Price = 1.25 });
+		}
+
+		static string RepositoryFolder([System.Runtime.CompilerServices.CallerFilePath] string path = null)
+		{
+			return Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(path)));
+		}
+
+		public void Dispose()
+		{
+			printer.Dispose();
+		}
+
+		[Theory]
+		[InlineData("ZebraFourInchesPrinter1")]
+		[InlineData("ZebraThreeInchesPrinter1")]
+		[InlineData("RetailPricePrinter")]
+		[InlineData("ValtenexPrinter")]
+		[InlineData("DorneTecPrinter")]
+		[InlineData("EvlaVoPrinter")]
+		[InlineData("ButlerPrinter")]
+		[InlineData("GarriVoPrinter")]
+		[InlineData("DiscountPerLinePrinter")]
+		[InlineData("AssetTrackingPrinter")]
+		public void ThePrinterReceivesTheOrder(string printerName)
+		{
+			PrinterProvider.PrinterToUse = printerName;
+			var current = PrinterProvider.CurrentPrinter();
+			Assert.Equal(printerName, current.GetType().Name);
+
+			Assert.True(current.PrintOrder(order, false));
+
+			string job = printer.WaitForJob(TimeSpan.FromSeconds(10));
+			Assert.NotNull(job);
+			string text = File.ReadAllText(job);
+			Assert.StartsWith("^XA", text);
+			Assert.EndsWith("^XZ", text);
+			Assert.Contains("^FDCorner Market^FS", text);
+			Assert.Contains("Cola Can", text);
+			Assert.Contains("Chips Bag", text);
+			Assert.Contains("^FD3^FS", text);
+			Assert.Contains("^FD2^FS", text);
+			Assert.Contains("$10.00", text);
+		}
+
+		[Fact]
+		public void NoPrinterListeningIsAFailedPrint()
+		{
+			var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			closed.Start();
+			PrinterProvider.PrinterAddress = "127.0.0.1:" + ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
+			closed.Stop();
+			PrinterProvider.PrinterToUse = "ZebraFourInchesPrinter1";
+
+			Assert.False(PrinterProvider.CurrentPrinter().PrintOrder(order, false));
+		}
+
+		[Fact]
+		public void ThePdfOfTheOrderHoldsItsLinesAndTotal()
+		{
+			CompanyInfo.SelectedCompany = new CompanyInfo { CompanyName = "DordeZo Foods", CompanyAddress1 = "1 Depot Rd" };
+			string file = new DefaultPdfProvider().GetOrderPdf(order, new PrintTestActivity());
+
+			using (var pdf = PdfDocument.Open(file))
+			{
+				var words = pdf.GetPages().SelectMany(x => x.GetWords()).Select(x => x.Text).ToList();
+				string text = string.Join(" ", words);
+				Assert.Contains("DordeZo Foods", text);
+				Assert.Contains("Corner Market", text);
+				Assert.Contains("Cola Can", text);
+				Assert.Contains("Chips Bag", text);
+				Assert.Contains("INV-77", text);
+				Assert.Contains("$7.50", text);
+				Assert.Contains("$2.50", text);
+				Assert.Contains("3", words);
+				Assert.Contains("2", words);
+				Assert.Contains("$10.00", text);
+			}
+		}
+	}
+}
