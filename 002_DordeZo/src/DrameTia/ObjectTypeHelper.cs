@@ -10,12 +10,12 @@ namespace DrameTia
 			public object Value;
 		}
 
-		public static Java.Lang.Object ToJavaObject<T>(T value)
+		public static Java.Lang.Object ToJavaObject<T>(this T value)
 		{
 			return new JavaHolder { Value = value };
 		}
 
-		public static T ToNetObject<T>(Java.Lang.Object value)
+		public static T ToNetObject<T>(this Java.Lang.Object value)
 		{
 			var holder = value as JavaHolder;
 			return holder == null ? default(T) : (T)holder.Value;

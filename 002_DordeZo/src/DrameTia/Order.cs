@@ -575,23 +575,21 @@ namespace DrameTia
 
 		#region warranty
 
-		public string GetWarrantyPerClient(Product product)
+		// the warranty time the client gets, kept like the product's own ("time") in the client's hidden properties
+		public Tuple<string, string> GetWarrantyPerClient(Product product)
 		{
-			string warranty = DataAccess.GetSingleUDF("warranty", product.ExtraPropertiesAsString);
-			if (Client != null && Client.ExtraProperties != null)
-			{
-				var prop = Client.ExtraProperties.FirstOrDefault(x => x.Item1.ToUpperInvariant() == "WARRANTY");
-				if (prop != null)
-					warranty = prop.Item2;
-			}
-			return warranty;
+			if (Client == null || Client.NonVisibleExtraProperties == null)
+				return null;
+			return Client.NonVisibleExtraProperties.FirstOrDefault(x => x.Item1 == "time");
 		}
 
 		public int GetIntWarrantyPerClient(Product product)
 		{
-			int days;
-			int.TryParse(GetWarrantyPerClient(product), NumberStyles.Integer, CultureInfo.InvariantCulture, out days);
-			return days;
+			var field = GetWarrantyPerClient(product);
+			int time;
+			if (field == null || !int.TryParse(field.Item2, NumberStyles.Integer, CultureInfo.InvariantCulture, out time))
+				return 0;
+			return time;
 		}
 
 		#endregion

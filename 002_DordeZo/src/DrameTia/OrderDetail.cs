@@ -204,31 +204,28 @@ namespace DrameTia
 			return copy;
 		}
 
-		// the price of the line follows the client's offer for the quantity now ordered
-		public void CalculateOfferDetail()
+		// the price of the line follows the client's offer for the quantity now ordered; true when the price changed
+		public bool CalculateOfferDetail()
 		{
 			if (Order == null || Order.Client == null || IsCredit || IsFreeItem)
-				return;
+				return false;
 
+			double before = Price;
+			double offerPrice;
 			var offer = Offer.GetOffersVisibleToClient(Order.Client, false).FirstOrDefault(x => x.ProductId == Product.ProductId && (x.Type == OfferType.Price || x.Type == OfferType.QtyPrice));
-			if (offer == null)
+			if (offer != null && Offer.ProductHasSpecialPriceForClient(Product, Order.Client, out offerPrice, UnitOfMeasure)
+				&& (offer.Type == OfferType.Price || Qty * (UnitOfMeasure != null ? UnitOfMeasure.Conversion : 1) >= offer.GetBaseMinQty()))
 			{
-				FromOffer = false;
-				return;
-			}
-
-			double conversion = UnitOfMeasure != null ? UnitOfMeasure.Conversion : 1;
-			if (offer.Type == OfferType.Price || Qty * conversion >= offer.MinimunQty)
-			{
-				Price = Math.Round(offer.Price * conversion, Config.Round);
+				Price = Math.Round(offerPrice, Config.Round);
 				FromOffer = true;
 				FromOfferType = (int)offer.Type;
 			}
-			else
+			else if (FromOffer)
 			{
 				FromOffer = false;
 				Price = ExpectedPrice;
 			}
+			return Price != before;
 		}
 
 		public void AdjustExtraFieldForConsignment()

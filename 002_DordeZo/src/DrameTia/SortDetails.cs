@@ -67,12 +67,12 @@ namespace DrameTia
 			return sorted.ToList().AsQueryable();
 		}
 
-		public static IQueryable<OrderDetail> SortedDetails(IEnumerable<OrderDetail> details)
+		public static IQueryable<OrderDetail> SortedDetails(this IEnumerable<OrderDetail> details)
 		{
 			return Sort(details, x => x.Product, x => x.Qty);
 		}
 
-		public static IQueryable<OrderLine> SortedDetails(IEnumerable<OrderLine> lines)
+		public static IQueryable<OrderLine> SortedDetails(this IEnumerable<OrderLine> lines)
 		{
 			return Sort(lines, x => x.Product, x => x.Qty);
 		}
@@ -84,28 +84,28 @@ namespace DrameTia
 		}
 
 		// in stock means on the truck, or in the warehouse for presales
-		public static IQueryable<OdLine> SortedDetails(IEnumerable<OdLine> lines, bool asPresale = false)
+		public static IQueryable<OdLine> SortedDetails(this IEnumerable<OdLine> lines, bool asPresale = false)
 		{
 			return Sort(lines, x => x.Product, x => x.Qty, x => x.GetInventory(asPresale));
 		}
 
-		public static IQueryable<TemplateLine> SortedDetails(IEnumerable<TemplateLine> lines)
+		public static IQueryable<TemplateLine> SortedDetails(this IEnumerable<TemplateLine> lines)
 		{
 			bool asPresale = lines.Any(x => x.AsPresale);
 			return Sort(lines, x => x.Product, x => 0, x => x.GetInventory(asPresale));
 		}
 
-		public static IQueryable<Line> SortedDetails(IEnumerable<Line> lines)
+		public static IQueryable<Line> SortedDetails(this IEnumerable<Line> lines)
 		{
 			return Sort(lines, x => x.Product, x => x.OrderDetail != null ? x.OrderDetail.Qty : 0);
 		}
 
-		public static IQueryable<LineStruct> SortedDetails(IEnumerable<LineStruct> lines)
+		public static IQueryable<LineStruct> SortedDetails(this IEnumerable<LineStruct> lines)
 		{
 			return Sort(lines, x => x.Product, x => x.Sold != null ? x.Sold.Qty : 0);
 		}
 
-		public static IQueryable<DailyParLevelLine> SortedDetails(IEnumerable<DailyParLevelLine> lines)
+		public static IQueryable<DailyParLevelLine> SortedDetails(this IEnumerable<DailyParLevelLine> lines)
 		{
 			return Sort(lines, x => x.Product, x => x.Sold != null ? x.Sold.Qty : 0);
 		}
@@ -116,22 +116,27 @@ namespace DrameTia
 			return SortedDetails(lines);
 		}
 
-		public static IQueryable<InventoryLine> SortedDetails(IEnumerable<InventoryLine> lines)
+		public static IQueryable<InventoryLine> SortedDetails(this IEnumerable<InventoryLine> lines)
 		{
 			return Sort(lines, x => x.Product, x => x.Real);
 		}
 
-		public static IQueryable<InventorySettlementRow> SortedDetails(IEnumerable<InventorySettlementRow> rows)
+		public static IQueryable<InventorySettlementRow> SortedDetails(this IEnumerable<InventorySettlementRow> rows)
 		{
 			return Sort(rows, x => x.Product, x => x.Sales);
 		}
 
-		public static IQueryable<Product> SortedDetails(IEnumerable<Product> products)
+		public static IQueryable<Product> SortedDetails(this IEnumerable<Product> products)
 		{
 			return Sort(products, x => x, x => 0);
 		}
 
-		public static IQueryable<Product> SortedDetailsInProduct(IEnumerable<Product> products)
+		public static IQueryable<CatalogItem> SortedDetailsInProduct(this IEnumerable<CatalogItem> items)
+		{
+			return Sort(items, x => x.Product, x => x.Product.CurrentInventory);
+		}
+
+		public static IQueryable<Product> SortedDetailsInProduct(this IEnumerable<Product> products)
 		{
 			return Sort(products, x => x, x => x.CurrentInventory);
 		}

@@ -230,7 +230,7 @@ namespace CalbeRix
                     moreCons.Click += More_Click;
                 }
 
-                CustomIndex index = new CustomIndex()
+                T index = new T()
                 {
                     NewCons = newCons,
                     Counted = countedCons,
@@ -362,7 +362,7 @@ namespace CalbeRix
             protected virtual void NewCons_Click(object sender, EventArgs e)
             {
                 Button button = sender as Button;
-                CustomIndex index = button.Tag as CustomIndex;
+                T index = button.Tag as T;
 
                 Action Dialogo = () =>
                 {
@@ -440,7 +440,7 @@ namespace CalbeRix
             protected virtual void ConsignmentNewHandler(EditText edit1, EditText edit2)
             {
                 EditText text = edit1;
-                CustomIndex index = text.Tag as CustomIndex;
+                T index = text.Tag as T;
 
                 float quantity;
                 if (!float.TryParse(text.Text, out quantity))
@@ -519,7 +519,7 @@ namespace CalbeRix
             protected virtual void CountedCons_Click(object sender, EventArgs e)
             {
                 Button button = sender as Button;
-                CustomIndex index = button.Tag as CustomIndex;
+                T index = button.Tag as T;
 
                 AlertDialog.Builder builder = new AlertDialog.Builder(activity);
 
@@ -566,7 +566,7 @@ namespace CalbeRix
             protected virtual void ConsignmentCountedHandler(EditText edit)
             {
                 EditText text = edit;
-                CustomIndex index = text.Tag as CustomIndex;
+                T index = text.Tag as T;
 
                 float quantity;
                 if (!float.TryParse(text.Text, out quantity))
@@ -630,7 +630,7 @@ namespace CalbeRix
                 ContinueConsCount(index);
             }
 
-            protected virtual void ContinueConsCount(CustomIndex index)
+            protected virtual void ContinueConsCount(T index)
             {
                 Order.Save();
                 activity.UpdateUI();
@@ -639,7 +639,7 @@ namespace CalbeRix
             protected virtual void Picked_Click(object sender, EventArgs e)
             {
                 Button button = sender as Button;
-                CustomIndex index = button.Tag as CustomIndex;
+                T index = button.Tag as T;
 
                 AlertDialog.Builder builder = new AlertDialog.Builder(activity);
 

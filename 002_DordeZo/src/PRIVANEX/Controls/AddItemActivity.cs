@@ -475,7 +475,7 @@ namespace CalbeRix
 
             if (orderDetail != null && orderDetail.FromOffer)
             {
-                qtyLabel.Enabled = orderDetail.FromOfferType != OfferType.PriceOnly;
+                qtyLabel.Enabled = orderDetail.FromOfferType != (int)OfferType.PriceOnly;
                 priceLabel.Enabled = false;
                 uomSpinner.Enabled = false;
             }
