@@ -1,6 +1,6 @@
 // Stand-in for an Android phone running the app (the host's device): starts the launcher activity of
 // 002_DordeZo/Properties/AndroidManifest.xml, writes the screen, and takes one command a line from standard input.
-// Usage: Device [--data FOLDER] [--manifest PATH]  (commands: see Phone; "quit" ends)
+// Usage: Device [--data FOLDER] [--manifest PATH] [--device-id ID]  (commands: see Phone; "quit" ends)
 using System;
 
 namespace Device
@@ -17,6 +17,8 @@ namespace Device
 					data = args[i + 1];
 				else if (args[i] == "--manifest")
 					manifest = args[i + 1];
+				else if (args[i] == "--device-id")
+					Android.App.Host.AndroidId = args[i + 1];
 			}
 			var phone = Phone.Start(manifest, data);
 			Console.Write(phone.Screen());

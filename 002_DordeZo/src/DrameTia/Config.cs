@@ -513,7 +513,7 @@ namespace DrameTia
 
 			if (string.IsNullOrEmpty(DeviceId))
 			{
-				DeviceId = Guid.NewGuid().ToString("N").Substring(0, 12);
+				DeviceId = Android.Provider.Settings.Secure.GetString(Android.App.Application.Context.ContentResolver, Android.Provider.Settings.Secure.AndroidId);
 				SaveSystemSettings();
 			}
 

@@ -47,6 +47,9 @@ namespace Android.App
 		// how long RunUntilIdle waits for the app's background work
 		public static int IdleTimeoutMs = 60000;
 
+		// the device's own id, as Settings.Secure.AndroidId gives it
+		public static string AndroidId = Environment.MachineName.ToLowerInvariant();
+
 		static Application application;
 
 		public static Application Application

@@ -1,4 +1,4 @@
-// Stand-in for Android.Provider.Settings (Mono.Android): this machine has none of the secure settings the app reads.
+// Stand-in for Android.Provider.Settings (Mono.Android): of the secure settings only the device's id (Host.AndroidId).
 using System;
 using Android.Content;
 
@@ -8,9 +8,11 @@ namespace Android.Provider
 	{
 		public sealed class Secure : Java.Lang.Object
 		{
+			public const string AndroidId = "android_id";
+
 			public static string GetString(ContentResolver resolver, string name)
 			{
-				return null;
+				return name == AndroidId ? Android.App.Host.AndroidId : null;
 			}
 		}
 	}

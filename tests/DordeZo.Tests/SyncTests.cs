@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Linq;
+using Communicator;
+using DrameTia;
+using Xunit;
+
+namespace DordeZo.Tests
+{
+	// The app syncs with the server replacement on 127.0.0.1: its data comes into the app's lists,
+	// what the app sends lands in the server's data folder, and an unknown device stays unauthorized.
+	[Collection("DrameTia data")]
+	public class SyncTests : IDisposable
+	{
+		class StartActivity : Android.App.Activity
+		{
+		}
+
+		static readonly object gate = new object();
+		static bool started;
+
+		readonly string root = Path.Combine(Path.GetTempPath(), "dordezo-sync-" + Guid.NewGuid().ToString("N"));
+		readonly CommunicatorServer server;
+
+		public SyncTests()
+		{
+			string data = Path.Combine(root, "server");
+			string source = Path.Combine(AppContext.BaseDirectory, "data");
+			foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+			{
+				string target = Path.Combine(data, Path.GetRelativePath(source, file));
+				Directory.CreateDirectory(Path.GetDirectoryName(target));
+				File.Copy(file, target);
+			}
+			server = new CommunicatorServer(data, 0);
+			server.Start();
+
+			lock (gate)
+			{
+				if (!started)
+				{
+					Android.App.Host.DataFolder = Path.Combine(root, "device");
+					Android.App.Host.AppAssembly = typeof(Config).Assembly;
+					Android.App.Host.Start(typeof(StartActivity));
+					started = true;
+				}
+			}
+			Config.Initialize();
+			Config.IPAddressGateway = "127.0.0.1";
+			Config.Port = server.Port;
+			Config.SalesmanId = 1;
+			Config.DeviceId = "dev-ana-0001";
+			Config.AuthorizationFailed = false;
+		}
+
+		public void Dispose()
+		{
+			server.Stop();
+		}
+
+		[Fact]
+		public void SyncLoadsTheServersClientsAndProducts()
+		{
+			Assert.Null(DataAccessEx.DownloadData(true, true));
+
+			Assert.Equal(new[] { 1001, 1002, 1003, 1004, 1005 }, Client.Clients.Select(x => x.ClientId).OrderBy(x => x));
+			Assert.Equal("Corner Market", Client.Find(1001).ClientName);
+			Assert.Equal(new[] { 101, 102, 103, 201, 202 }, Product.Products.Select(x => x.ProductId).OrderBy(x => x));
+			Assert.Equal(1.25, Product.Find(101).PriceLevel0);
+			Assert.Equal(96, Product.Find(101).RequestedLoadInventory);
+			Assert.Equal("A", Config.InvoicePrefix);
+
+			Client.Clear();
+			Product.Clear();
+			DataAccessEx.Initialize();
+			Assert.Equal(5, Client.Clients.Count);
+			Assert.Equal(5, Product.Products.Count);
+		}
+
+		[Fact]
+		public void SentOrderReachesTheServersDataFolder()
+		{
+			Assert.Null(DataAccessEx.DownloadData(false, false));
+			var client = Client.Find(1002);
+			var batch = new Batch(client);
+			batch.Save();
+			var order = new Order(client, true) { BatchId = batch.Id };
+			order.AddDetail(new OrderDetail(Product.Find(201), 12, order));
+			order.Save();
+
+			DataAccess.SendTheOrders(new[] { batch });
+
+			string orders = Path.Combine(server.Company.ReceivedFolder, "orders");
+			Assert.Single(Directory.GetFiles(orders));
+			Assert.DoesNotContain(Batch.List, x => x.Id == batch.Id);
+		}
+
+		[Fact]
+		public void WrongAuthStringLeavesTheAppUnauthorized()
+		{
+			Config.DeviceId = "not-registered";
+
+			DataAccess.CheckAuthorization();
+
+			Assert.True(Config.AuthorizationFailed);
+			Assert.NotNull(DataAccessEx.DownloadData(false, false));
+			string file = Path.Combine(root, "orders.zip");
+			File.WriteAllText(file, "orders");
+			Assert.Throws<AuthorizationException>(() => NetAccess.SendTheOrders(file));
+			Assert.False(Directory.Exists(Path.Combine(server.Company.ReceivedFolder, "orders")));
+		}
+	}
+}
