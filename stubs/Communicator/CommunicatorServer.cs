@@ -12,7 +12,7 @@ namespace Communicator
 {
 	public class CommunicatorServer : IDisposable
 	{
-		public const string Version = "30.0.0.0";
+		public const string Version = "37.0.0.0";
 		const string InvalidAuth = "invalid auth info";
 		const string GotIt = "got it";
 
@@ -219,7 +219,7 @@ namespace Communicator
 					frames.Write(Company.Download(salesmanId, new[] { "INVENTORY" }));
 					break;
 				case "ProductImages":
-					frames.Write(Company.ReadFile("product_images.txt"));
+					frames.Write(Company.ProductImages());
 					break;
 				case "BackgroundDataSyncAvailableSessionsCommand":
 					string backups = Path.Combine(Company.Folder, "backups");
@@ -248,7 +248,7 @@ namespace Communicator
 					frames.Write(Company.ReadFile(Company.Keep("excel", salesmanId, frames.Read())));
 					break;
 
-				// reports: what the server received from the salesman, one line each
+				// reports: the salesman's orders between two dates, or what the server received from him, one line each
 				case "DailySalesReportCommand":
 				case "SalesReportCommand":
 				case "SalesReportWithDetailsCommand":
@@ -257,6 +257,8 @@ namespace Communicator
 				case "CommissionReportCommand":
 				case "SalesmenCommReportCommand":
 				case "SalesmanCommByCustReportCommand":
+					frames.Write(Company.SalesReport(salesmanId, frames.ReadString()));
+					break;
 				case "TransmissionReportCommand":
 					frames.ReadString();
 					frames.Write(Company.Report("orders", salesmanId));
@@ -272,7 +274,7 @@ namespace Communicator
 
 				// what the app sends without waiting for an answer
 				case "InvoicesAR":
-					Company.Keep("invoicesar", salesmanId, frames.Read());
+					Company.Keep("payments", salesmanId, frames.Read());
 					break;
 				case "ReceiveTransferCommand":
 					Company.Keep("transfers", salesmanId, frames.Read());
@@ -365,6 +367,16 @@ namespace Communicator
 					string clientId = frames.ReadString();
 					Company.Keep("clientnotes", salesmanId, clientId + "\n" + frames.ReadString());
 					frames.Write(GotIt);
+					break;
+				case "GetClientPictures":
+					frames.Write(Company.ReadFile(Path.Combine("clientpictures", frames.ReadString() + ".zip")));
+					break;
+				case "SendClientPictures":
+					string picturesOf = frames.ReadString();
+					var pictures = frames.Read();
+					Company.Keep("clientpictures", salesmanId, pictures);
+					Directory.CreateDirectory(Path.Combine(Company.Folder, "clientpictures"));
+					File.WriteAllBytes(Path.Combine(Company.Folder, "clientpictures", picturesOf + ".zip"), pictures);
 					break;
 				case "ClientLocationCommand":
 					Company.Keep("clientlocations", salesmanId, frames.ReadString());

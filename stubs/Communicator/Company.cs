@@ -1,13 +1,17 @@
 // Stand-in for the company's server (the "Communicator" the DordeZo app syncs with): the company's data.
 // The data folder holds plain files: settings.txt (the app settings, Name=Value), devices.txt (salesmanId|deviceId
 // of the devices allowed to sync), salesman_settings/<id>.txt (Name=Value), tables/<TABLE>.txt (rows with | between
-// fields, # starts a comment), loadorders/<salesmanId>.txt, logo.png; what the app sends is kept in received/.
+// fields, \| for a | inside a field, # starts a comment), loadorders/<salesmanId>.txt, logo.png, product_images/<productId>.png (the products'
+// pictures), clientpictures/<clientId>.zip (the client's pictures, as the app last sent them); what the app sends is
+// kept in received/.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 namespace Communicator
@@ -16,7 +20,7 @@ namespace Communicator
 	{
 		// the order the app loads them in: a row may point at rows of the tables before it
 		public static readonly string[] Tables = { "SALESMEN", "COMPANIES", "UNITOFMEASURES", "CATEGORIES", "PRODUCTS", "CATEGORYPRODUCTS",
-			"CLIENTS", "PRODUCTPRICES", "OFFERS", "CLIENTOFFERS", "INVOICES", "INVOICEDETAILS", "ROUTES", "INVENTORY" };
+			"CLIENTS", "PRODUCTPRICES", "OFFERS", "CLIENTOFFERS", "INVOICES", "INVOICEDETAILS", "ROUTES", "CONSIGNMENT", "CLIENTDAILYPARLEVEL", "PARLEVELHISTORY", "ORDERHISTORY", "INVENTORY" };
 
 		public const char DataLineSplitter = (char)20;
 
@@ -68,6 +72,21 @@ namespace Communicator
 			return File.Exists(path) ? File.ReadAllBytes(path) : new byte[0];
 		}
 
+		// the products' pictures, product_images/<productId>.<ext>, in one zip as the app unpacks it (empty: none)
+		public byte[] ProductImages()
+		{
+			string folder = Path.Combine(Folder, "product_images");
+			if (!Directory.Exists(folder))
+				return new byte[0];
+			using (var stream = new MemoryStream())
+			{
+				using (var zip = new ZipArchive(stream, ZipArchiveMode.Create))
+					foreach (var file in Directory.GetFiles(folder))
+						zip.CreateEntryFromFile(file, Path.GetFileName(file));
+				return stream.ToArray();
+			}
+		}
+
 		public List<string[]> ReadTable(string table)
 		{
 			return ReadRows(Path.Combine(Folder, "tables", table + ".txt"));
@@ -111,9 +130,11 @@ namespace Communicator
 			return sb.ToString();
 		}
 
-		// what the app sends stays in received/<kind>/
+		// what the app sends stays in received/<kind>/; nothing when the app closed the connection before sending it
 		public string Keep(string kind, int salesmanId, byte[] content)
 		{
+			if (content == null)
+				return null;
 			lock (locker)
 			{
 				string dir = Path.Combine(ReceivedFolder, kind);
@@ -126,10 +147,10 @@ namespace Communicator
 
 		public string Keep(string kind, int salesmanId, string text)
 		{
-			return Keep(kind, salesmanId, Encoding.UTF8.GetBytes(text));
+			return Keep(kind, salesmanId, text == null ? null : Encoding.UTF8.GetBytes(text));
 		}
 
-		// one line per thing received of that kind from the salesman: when, size
+		// one line per thing received of that kind from the salesman: when, size in bytes
 		public string Report(string kind, int salesmanId)
 		{
 			var sb = new StringBuilder();
@@ -138,7 +159,46 @@ namespace Communicator
 				return string.Empty;
 			string suffix = "-" + salesmanId.ToString(CultureInfo.InvariantCulture);
 			foreach (var file in Directory.GetFiles(dir).Where(x => x.EndsWith(suffix, StringComparison.Ordinal)).OrderBy(x => x))
-				sb.AppendFormat(CultureInfo.InvariantCulture, "{0}{1}{2}\n", File.GetLastWriteTime(file).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), DataLineSplitter, new FileInfo(file).Length);
+				sb.AppendFormat(CultureInfo.InvariantCulture, "{0} {1} bytes\n", File.GetLastWriteTime(file).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), new FileInfo(file).Length);
+			return sb.ToString();
+		}
+
+		// the salesman's orders received with a date between the report's dates ("salesmanId|from|to"): date, number,
+		// client and the total of the lines, one line each (the app sends its orders as a zipped DataSet xml)
+		public string SalesReport(int salesmanId, string command)
+		{
+			var dates = command.Split('|');
+			var from = DateTime.Parse(dates[1], CultureInfo.InvariantCulture).Date;
+			var to = DateTime.Parse(dates[2], CultureInfo.InvariantCulture).Date;
+			var clients = ReadTable("CLIENTS").ToDictionary(x => x[0], x => x[1]);
+			var sb = new StringBuilder();
+			string dir = Path.Combine(ReceivedFolder, "orders");
+			if (!Directory.Exists(dir))
+				return string.Empty;
+			string suffix = "-" + salesmanId.ToString(CultureInfo.InvariantCulture);
+			foreach (var file in Directory.GetFiles(dir).Where(x => x.EndsWith(suffix, StringComparison.Ordinal)).OrderBy(x => x))
+			{
+				using (var zip = ZipFile.OpenRead(file))
+				{
+					foreach (var entry in zip.Entries)
+					{
+						XElement orders;
+						using (var stream = entry.Open())
+							orders = XElement.Load(stream);
+						foreach (var order in orders.Elements("Order"))
+						{
+							var date = (DateTime)order.Element("Date");
+							if (date.Date < from || date.Date > to)
+								continue;
+							string id = (string)order.Element("OrderID");
+							double total = orders.Elements("OrderDetail").Where(x => (string)x.Element("OrderID") == id).Sum(x => (double)x.Element("Qty") * (double)x.Element("Price"));
+							string client;
+							clients.TryGetValue((string)order.Element("ClientID"), out client);
+							sb.AppendFormat(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd} {1} {2} {3:0.00}\n", date, (string)order.Element("PrintedOrderID"), client, total);
+						}
+					}
+				}
+			}
 			return sb.ToString();
 		}
 
@@ -156,10 +216,22 @@ namespace Communicator
 			File.WriteAllBytes(RouteFile((int)root.Attribute("DriverId"), (long)root.Attribute("DateTicks")), content);
 		}
 
+		// the route saved for the driver and day, else the day's stops of the driver's ROUTES (day 0 is Monday)
 		public byte[] Route(int driverId, long dateTicks)
 		{
 			string file = RouteFile(driverId, dateTicks);
-			return File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
+			if (File.Exists(file))
+				return File.ReadAllBytes(file);
+			var date = new DateTime(dateTicks);
+			string id = driverId.ToString(CultureInfo.InvariantCulture);
+			string day = (((int)date.DayOfWeek + 6) % 7).ToString(CultureInfo.InvariantCulture);
+			var clients = ReadTable("CLIENTS").ToDictionary(x => x[0], x => x[1]);
+			var route = new XElement("DriverRoute", new XAttribute("DateTicks", dateTicks), new XAttribute("DriverId", driverId), new XAttribute("Locked", false),
+				ReadTable("ROUTES").Where(x => x[1] == id && x[3] == day).Select(x => new XElement("Detail", new XAttribute("RouteId", x[0]), new XAttribute("Stop", x[4]),
+					new XAttribute("ClientId", x[2]), new XAttribute("ClientName", clients.ContainsKey(x[2]) ? clients[x[2]] : string.Empty), new XAttribute("Deleted", false))));
+			var stream = new MemoryStream();
+			route.Save(stream);
+			return stream.ToArray();
 		}
 
 		string RouteFile(int driverId, long dateTicks)
@@ -177,8 +249,8 @@ namespace Communicator
 
 		public IEnumerable<string> ClientsInRoutes(long dateTicks)
 		{
-			var date = new DateTime(dateTicks).Date;
-			return RouteDetails(x => new DateTime((long)x.Attribute("DateTicks")).Date == date).Select(x => (string)x.Attribute("ClientId")).Distinct();
+			return ReadTable("SALESMEN").SelectMany(x => XElement.Load(new MemoryStream(Route(int.Parse(x[0], CultureInfo.InvariantCulture), new DateTime(dateTicks).Date.Ticks))).Elements("Detail"))
+				.Where(x => !(bool)x.Attribute("Deleted")).Select(x => (string)x.Attribute("ClientId")).Distinct();
 		}
 
 		// ORDERSTOROUTE: id|client|client name|number|type|status|driver|driver name|ship date
@@ -207,7 +279,8 @@ namespace Communicator
 		{
 			if (!File.Exists(path))
 				return new List<string[]>();
-			return File.ReadAllLines(path).Where(x => x.Length > 0 && !x.StartsWith("#", StringComparison.Ordinal)).Select(x => x.Split('|')).ToList();
+			return File.ReadAllLines(path).Where(x => x.Length > 0 && !x.StartsWith("#", StringComparison.Ordinal))
+				.Select(x => Regex.Split(x, @"(?<!\\)\|").Select(f => f.Replace("\\|", "|")).ToArray()).ToList();
 		}
 	}
 }

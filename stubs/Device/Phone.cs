@@ -5,6 +5,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Reflection;
 using Android.App;
 using Android.Content;
@@ -15,9 +16,10 @@ namespace Device
 {
 	public class Phone
 	{
-		// the scanner's broadcast (CalbeRix.ElmetroScannerActivity.ScanAction and BarcodeExtra)
+		// the scanner's broadcast (CalbeRix.ElmetroScannerActivity.ScanAction, BarcodeExtra and SymbologyExtra)
 		public const string ScanAction = "com.dordezo.SCAN";
 		public const string BarcodeExtra = "barcode";
+		public const string SymbologyExtra = "symbology";
 
 		// the extra Zebra DataWedge puts the code in, read by the screens' OnNewIntent
 		public const string DataWedgeExtra = "com.motorolasolutions.emdk.datawedge.data_string";
@@ -124,12 +126,17 @@ namespace Device
 			return new View[] { activity.Content };
 		}
 
-		// a shown view by its id name, else by its text
+		// a shown view by its id name ("ID#N": the N-th of that id, from 0, as in the rows of a list), else by its text,
+		// else (a view made in code, without an id) by its class name
 		static View Find(string name)
 		{
 			var shown = Roots().SelectMany(Device.Screen.Shown).ToList();
+			var nth = Regex.Match(name, @"^(.+)#(\d+)$");
+			if (nth.Success)
+				return shown.Where(v => Device.Screen.IdName(v) == nth.Groups[1].Value).ElementAtOrDefault(int.Parse(nth.Groups[2].Value));
 			return shown.FirstOrDefault(v => Device.Screen.IdName(v) == name)
-				?? shown.FirstOrDefault(v => v is TextView && string.Equals(((TextView)v).Text, name, StringComparison.OrdinalIgnoreCase));
+				?? shown.FirstOrDefault(v => v is TextView && string.Equals(((TextView)v).Text, name, StringComparison.OrdinalIgnoreCase))
+				?? shown.FirstOrDefault(v => Device.Screen.IdName(v) == null && v.GetType().Name == name);
 		}
 
 		string Tap(string name)
@@ -153,8 +160,26 @@ namespace Device
 				return name + " is disabled";
 			if (view is EditText)
 				view.RequestFocus();
-			view.PerformClick();
+			Touch(view);
 			return null;
+		}
+
+		// A touch goes from the view touched up to the first that takes it: one with a click of its own, a button or a text
+		// field (they take touches even without one), or a list's row.
+		static void Touch(View view)
+		{
+			for (; view != null; view = view.Parent)
+			{
+				if (view.PerformClick() || view is Button || view is EditText)
+					return;
+				var list = view.Parent as AdapterView;
+				if (list != null && !(list is Spinner))
+				{
+					int position = list.Children.IndexOf(view);
+					list.PerformItemClick(view, position, list.RawAdapter.GetItemId(position));
+					return;
+				}
+			}
 		}
 
 		string Type(string rest)
@@ -223,7 +248,10 @@ namespace Device
 			list.Rows(Device.Screen.MaxRows);
 			var row = list.GetRow(position);
 			long id = list.RawAdapter.GetItemId(position);
-			if (longClick)
+			// a row with a click of its own takes the touch, as on Android, and the list's ItemClick does not come
+			if (!longClick && row.HasOnClickListeners)
+				row.PerformClick();
+			else if (longClick)
 				list.PerformItemLongClick(row, position, id);
 			else
 				list.PerformItemClick(row, position, id);
@@ -305,11 +333,16 @@ namespace Device
 			return null;
 		}
 
-		// The scanner broadcasts the code to the screen in front (ElmetroScannerActivity listens while resumed);
-		// a screen that takes DataWedge intents instead gets one with the action of its intent filter.
+		// The scanner broadcasts the code to the screen in front (ElmetroScannerActivity listens while resumed),
+		// "scan qr CODE" as a QR code; a screen that takes DataWedge intents instead gets one with the action of its intent filter.
 		string Scan(Activity activity, string barcode)
 		{
 			var broadcast = new Intent(ScanAction);
+			if (barcode.StartsWith("qr ", StringComparison.OrdinalIgnoreCase))
+			{
+				barcode = barcode.Substring(3).Trim();
+				broadcast.PutExtra(SymbologyExtra, "QR");
+			}
 			broadcast.PutExtra(BarcodeExtra, barcode);
 			if (Host.Receivers.Any(r => r.Key == activity && Host.Filters[r.Value].Matches(broadcast)))
 			{

@@ -45,6 +45,9 @@ namespace Device
 			var spinner = view as Spinner;
 			if (spinner != null)
 				text.Append(" = \"").Append(SpinnerText(spinner)).Append("\" of ").Append(spinner.Count);
+			var image = view as ImageView;
+			if (image != null && image.ImageUri != null)
+				text.Append(" picture ").Append(System.IO.Path.GetFileName(image.ImageUri.Path ?? image.ImageUri.ToString()));
 			if (!view.Enabled)
 				text.Append(" (disabled)");
 			return text.ToString();
@@ -182,7 +185,7 @@ namespace Device
 					continue;
 				if (view is ViewGroup && !(view is SearchView) && !(view is Spinner))
 					continue;
-				if (IdName(view) == null && !(view is TextView && !string.IsNullOrEmpty(((TextView)view).Text)))
+				if (IdName(view) == null && !(view is EditText) && !(view is TextView && !string.IsNullOrEmpty(((TextView)view).Text)))
 					continue;
 				text.Append(indent).AppendLine(Describe(view));
 			}

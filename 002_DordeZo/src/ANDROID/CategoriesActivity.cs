@@ -364,7 +364,7 @@ namespace CalbeRix
 			Category category;
 			if (string.IsNullOrEmpty(_searchCriteria))
 			{
-				category = _categories[e.Position];
+				category = categoryList[e.Position].Category;
 			}
 			else
 			{

@@ -869,7 +869,7 @@ namespace CalbeRix
             Category category;
 
             if (string.IsNullOrEmpty(_searchCriteria))
-                category = _categories[e.Position];
+                category = categoryList[e.Position].Category;
             else
                 category = _categories.Where(x => x.Name.ToUpper().Contains(_searchCriteria)).ToList()[e.Position];
 

@@ -33,6 +33,18 @@ namespace CalbeRix
 			base.OnPause();
 		}
 
+		// the screens close themselves with OnKeyDown(Keycode.Back, null) (their Done and Home buttons): with no key
+		// event there is no key up to wait for, the screen goes back now
+		public override bool OnKeyDown(Android.Views.Keycode keyCode, Android.Views.KeyEvent e)
+		{
+			if (keyCode == Android.Views.Keycode.Back && e == null)
+			{
+				OnBackPressed();
+				return true;
+			}
+			return base.OnKeyDown(keyCode, e);
+		}
+
 		// whether this screen is the one in front of the user
 		public bool IsActivityOnTop()
 		{

@@ -72,7 +72,7 @@ namespace CalbeRix
 			listView.Adapter = new ArrayAdapter<string>(this, Android.Resource.Layout.SimpleListItem1, products.Select(x =>
 			{
 				var detail = FindDetail(x);
-				return x.Name + "  " + GetString(Resource.String.onHandData) + Math.Round(x.CurrentInventory, Config.Round)
+				return x.Name + "  " + GetString(Resource.String.onHandData) + Math.Round(x.GetInventory(order.AsPresale), Config.Round)
 					+ (order.OrderType == OrderType.Load ? string.Empty : "  " + Product.GetPriceForProduct(x, order, asCreditItem).ToString("C"))
 					+ (detail != null ? "  " + GetString(Resource.String.qtyData) + detail.Qty : string.Empty);
 			}).ToList());

@@ -35,8 +35,12 @@ namespace CalbeRix
 		{
 			base.OnStart();
 
+			// the clients come right after the login screen that opened them: any screen left open before is done
 			if (ActivityState.GetState(GetType().FullName) == null)
+			{
+				ActivityState.RemoveStatesUntilGetType(typeof(LoginConfigActivity).FullName);
 				ActivityState.AddState(new ActivityState { ActivityType = GetType().FullName });
+			}
 		}
 
 		protected override void OnResume()

@@ -83,6 +83,11 @@ namespace DrameTia
 		public static string PrintInvoiceSort = string.Empty;
 		public static string PrintTaxLabel = "Tax";
 		public static string RouteName = string.Empty;
+		// the company's own order and credit screens (the screen's class name); empty: the standard ones (DataAccess.ActivityProvider)
+		public static string OrderScreen = string.Empty;
+		public static string CreditScreen = string.Empty;
+		// the company's own add-item screen, the same way
+		public static string AddItemScreen = string.Empty;
 		public static string VersatileDEXVersion = string.Empty;
 		public static string ElmetroVersion = string.Empty;
 
@@ -520,16 +525,20 @@ namespace DrameTia
 			initialized = true;
 		}
 
-		// The app starts here: the first time in this process the settings are read back.
+		// The app starts here: the first time in this process the settings and the data are read back.
 		public static void CheckIfNeedToCopyConfig(Context context)
 		{
-			if (!initialized)
-				Initialize();
+			if (initialized)
+				return;
+			Initialize();
+			DataAccessEx.Initialize();
 		}
 
+		// every setting; the status file is read after it at start, so it gets the same values
 		public static void SaveSettings()
 		{
 			File.WriteAllText(SerializedConfigFile, SerializeConfig());
+			SaveAppStatus();
 		}
 
 		public static void SaveSystemSettings()

@@ -169,10 +169,13 @@ namespace DrameTia
 				switch (name)
 				{
 					case "OrderDetailsActivity":
-						name = Config.UseFullTemplate ? "FullTemplateActivity" : "PreviouslyOrderedTemplateActivity";
+						name = !string.IsNullOrEmpty(Config.OrderScreen) ? Config.OrderScreen : Config.UseFullTemplate ? "FullTemplateActivity" : "PreviouslyOrderedTemplateActivity";
 						break;
 					case "OrderCreditActivity":
-						name = "NewCreditTemplateActivity";
+						name = !string.IsNullOrEmpty(Config.CreditScreen) ? Config.CreditScreen : "NewCreditTemplateActivity";
+						break;
+					case "AddItemActivity":
+						name = !string.IsNullOrEmpty(Config.AddItemScreen) ? Config.AddItemScreen : name;
 						break;
 				}
 				return (Activity)Activator.CreateInstance(typeof(DataAccess).Assembly.GetType("CalbeRix." + name, true));

@@ -18,7 +18,8 @@ namespace DrameTia
 
 		// the order they load in: a row may point at rows of the sections before it
 		static readonly string[] Tables = { "SALESMEN", "COMPANIES", "UNITOFMEASURES", "CATEGORIES", "PRODUCTS", "CATEGORYPRODUCTS",
-			"CLIENTS", "PRODUCTPRICES", "OFFERS", "CLIENTOFFERS", "INVOICES", "INVOICEDETAILS", "ROUTES" };
+			"CLIENTS", "PRODUCTPRICES", "OFFERS", "CLIENTOFFERS", "INVOICES", "INVOICEDETAILS", "ROUTES", "CONSIGNMENT", "CLIENTDAILYPARLEVEL",
+			"PARLEVELHISTORY", "ORDERHISTORY" };
 
 		public static string Topic;
 
@@ -34,6 +35,9 @@ namespace DrameTia
 				foreach (var line in File.ReadAllLines(file))
 					Create(table, line.Split(DataLineSplitter));
 			}
+			ClientDailyParLevel.LoadCreatedParLevels(false);
+			DataAccess.LoadParLevelHistory();
+			DataAccess.LoadOrderHistory();
 
 			if (File.Exists(Config.InventoryStoreFile))
 			{
@@ -75,6 +79,8 @@ namespace DrameTia
 		{
 			// the salesman's settings need the companies: the first time they come again after the data
 			bool firstSync = CompanyInfo.Companies.Count == 0;
+			// what the screens may ask of this server (client pictures, notes...) goes by its version
+			NetAccess.GetCommunicatorVersion();
 			if (getSettings)
 				DataAccess.GetSalesmanSettings();
 
@@ -84,6 +90,8 @@ namespace DrameTia
 
 			LoadSections(file, updateInventory);
 			File.Delete(file);
+			// the company's trucks, for route management and transfers between them
+			GetTrucks();
 
 			if (getSettings && firstSync)
 				DataAccess.GetSalesmanSettings();
@@ -250,9 +258,13 @@ namespace DrameTia
 					Create(table, row);
 				File.WriteAllLines(TableFile(table), sections[table].Select(x => string.Join(DataLineSplitter.ToString(), x)));
 			}
+			ClientDailyParLevel.LoadCreatedParLevels(false);
+			DataAccess.LoadParLevelHistory();
+			DataAccess.LoadOrderHistory();
 
+			// what the warehouse has comes with the products; the truck's load only with the whole sync
 			List<string[]> inventory;
-			if (updateInventory && sections.TryGetValue("INVENTORY", out inventory))
+			if (sections.TryGetValue("INVENTORY", out inventory))
 			{
 				foreach (var parts in inventory)
 				{
@@ -260,9 +272,11 @@ namespace DrameTia
 					if (product == null)
 						continue;
 					product.CurrentWarehouseInventory = Convert.ToSingle(parts[1], CultureInfo.InvariantCulture);
-					product.ProductInv.GetLot(string.Empty, DateTime.MinValue).RequestedLoad = Convert.ToSingle(parts[2], CultureInfo.InvariantCulture);
+					if (updateInventory)
+						product.ProductInv.GetLot(string.Empty, DateTime.MinValue).RequestedLoad = Convert.ToSingle(parts[2], CultureInfo.InvariantCulture);
 				}
-				DataAccess.PendingLoadToAccept = Product.Products.Any(x => x.RequestedLoadInventory > 0);
+				if (updateInventory)
+					DataAccess.PendingLoadToAccept = Product.Products.Any(x => x.RequestedLoadInventory > 0);
 				SaveInventory();
 			}
 		}
@@ -275,6 +289,10 @@ namespace DrameTia
 					return Config.ClientStoreFile;
 				case "PRODUCTS":
 					return Config.ProductStoreFile;
+				case "PARLEVELHISTORY":
+					return Config.ParLevelHistoryFile;
+				case "ORDERHISTORY":
+					return Config.OrderHistoryFile;
 			}
 			return Path.Combine(Config.DataPath, table.ToLowerInvariant() + ".cvs");
 		}
@@ -322,6 +340,13 @@ namespace DrameTia
 				case "ROUTES":
 					RouteEx.ClearAll();
 					break;
+				case "CONSIGNMENT":
+					foreach (var client in Client.Clients)
+						client.ConsignmentTemplate = null;
+					break;
+				case "CLIENTDAILYPARLEVEL":
+					ClientDailyParLevel.Clear();
+					break;
 			}
 		}
 
@@ -368,11 +393,17 @@ namespace DrameTia
 				case "ROUTES":
 					DataAccess.CreateRoute(row);
 					break;
+				case "CONSIGNMENT":
+					DataAccess.CreateConsignment(row);
+					break;
+				case "CLIENTDAILYPARLEVEL":
+					DataAccess.CreateClientDailyParLevel(row);
+					break;
 			}
 		}
 
 		// id, name, code, upc, category, price, lowest price, unit of measure family, taxable, sold by weight,
-		// weight, package, cost, lots, extra properties, hidden extra properties
+		// weight, package, cost, lots, extra properties, hidden extra properties, product type (ProductType: 0 inventory .. 3 asset)
 		static void CreateProduct(string[] currentrow)
 		{
 			try
@@ -396,6 +427,8 @@ namespace DrameTia
 					product.ExtraPropertiesAsString = currentrow[14];
 				if (currentrow.Length > 15)
 					product.NonVisibleExtraFieldsAsString = currentrow[15];
+				if (currentrow.Length > 16)
+					product.ProductType = (ProductType)Convert.ToInt32(currentrow[16], CultureInfo.InvariantCulture);
 				Product.Products.Add(product);
 			}
 			catch (Exception ex)

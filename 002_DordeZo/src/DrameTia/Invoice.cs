@@ -51,10 +51,19 @@ namespace DrameTia
 			get { return Signature == null ? null : Convert.ToBase64String(Signature); }
 		}
 
+		// an invoice still owed is in the open list and its total at once; the aging lists are made again when shown
 		public static void Add(Invoice invoice)
 		{
 			OpenInvoices.Add(invoice);
-			ClearAging();
+			Over1.Clear();
+			Over30.Clear();
+			Over60.Clear();
+			Over90.Clear();
+			if (invoice.Balance > 0)
+			{
+				AllOpen.Add(invoice);
+				AllOpenAmount += invoice.Balance;
+			}
 		}
 
 		public static void Clear()

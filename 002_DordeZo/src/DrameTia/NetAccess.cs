@@ -172,9 +172,11 @@ namespace DrameTia
 			Send("ParLevelCommand", file);
 		}
 
+		// the pars as the visits left them (ClientDailyParLevel.Save keeps them in the saved file)
 		public static void SendClientDailyParLevel()
 		{
-			Send("ClientDailyParLevelCommand", Config.DailyParLevelFile);
+			ClientDailyParLevel.Save();
+			Send("ClientDailyParLevelCommand", Config.SavedDailyParLevelFile);
 		}
 
 		public static void SendTheLoadOrder(string file, int salesmanId)

@@ -60,7 +60,12 @@ namespace DrameTia
 		public bool IsQuote { get; set; }
 		public bool IsScanBasedTrading { get; set; }
 		public bool SplitedByDepartment { get; set; }
-		public bool HasDisolSurvey { get; set; }
+		// the survey the presale template asks for is the container census (NewCensoDeEnvasesActivity), which marks HasVelbevikSurvey
+		public bool HasDisolSurvey
+		{
+			get { return HasVelbevikSurvey; }
+			set { HasVelbevikSurvey = value; }
+		}
 		public bool HasVelbevikSurvey { get; set; }
 
 		public int ReasonId { get; set; }
@@ -427,24 +432,19 @@ namespace DrameTia
 
 		#region consignment
 
-		// the client's consignment template becomes lines of this order
+		// the consignment lines keep their values in the extra fields, and the client's par levels of today come in
+		// as lines of their own, as the consignment screen's reset builds them again
 		public void AddParInConsignment()
 		{
-			if (Client == null || Client.ConsignmentTemplate == null)
-				return;
-			foreach (var cons in Client.ConsignmentTemplate)
+			foreach (var detail in Details)
+				detail.AdjustExtraFieldForConsignment();
+			foreach (var par in ClientDailyParLevel.List.Where(x => x.ClientId == Client.ClientId && x.MatchDayOfWeek(DateTime.Now.DayOfWeek) && x.Product != null))
 			{
-				var detail = Details.FirstOrDefault(x => x.Product.ProductId == cons.Product.ProductId);
-				if (detail == null)
-				{
-					detail = new OrderDetail(cons.Product, 0, this);
-					AddDetail(detail);
-				}
-				detail.ConsignmentOld = cons.Qty;
-				detail.ConsignmentNew = cons.Qty;
-				detail.Price = cons.Price;
-				detail.ConsignmentNewPrice = cons.Price;
-				detail.ExtraFields = DataAccess.SyncSingleUDF("frompar", "1", detail.ExtraFields);
+				var detail = new OrderDetail(par.Product, 0, this);
+				detail.Price = Product.GetPriceForProduct(par.Product, Client, true, true);
+				detail.ParLevelDetail = true;
+				detail.AdjustExtraFieldForParLevel(par);
+				AddDetail(detail);
 			}
 		}
 

@@ -359,11 +359,11 @@ namespace DrameTia
 			CurrentWarehouseInventory += ToBase(qty, uom) * factor;
 		}
 
+		// the loaded and transferred amounts of the day; the truck's quantity moves with UpdateInventory
 		public void AddLoadedInventory(float qty, UnitOfMeasure uom, string lot = "", DateTime expiration = default(DateTime))
 		{
 			var inv = ProductInv.GetLot(lot, expiration);
 			inv.Loaded += ToBase(qty, uom);
-			inv.CurrentQty += ToBase(qty, uom);
 			ProductInv.InventoryChanged = true;
 		}
 
@@ -374,7 +374,6 @@ namespace DrameTia
 				inv.TransferredOn += ToBase(qty, uom);
 			else
 				inv.TransferredOff += ToBase(qty, uom);
-			inv.CurrentQty += ToBase(qty, uom) * factor;
 			ProductInv.InventoryChanged = true;
 		}
 

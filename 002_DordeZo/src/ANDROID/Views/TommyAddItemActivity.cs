@@ -329,6 +329,7 @@ namespace CalbeRix
 			if (!isVendor)
 			{
 				var tmpDoubleValue = Math.Round(Product.GetPriceForProduct(product, order, asCreditItem, damaged, true) * uom.Conversion, Config.Round);
+				price = tmpDoubleValue;
 				if (Config.Round == 2)
 					priceLabel.Text = tmpDoubleValue.ToString("C");
 				else

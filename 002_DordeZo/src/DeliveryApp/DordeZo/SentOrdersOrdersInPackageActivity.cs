@@ -201,7 +201,7 @@ namespace CalbeRix
 				title = GetString(Resource.String.error);
 			}
 
-			this.DisplayDialog(message, title);
+			this.DisplayDialog(title, message);
 		}
 
 		class PackageAdapter : BaseAdapter

@@ -134,7 +134,7 @@ namespace CalbeRix
 
             if (string.IsNullOrEmpty(_searchCriteria))
             {
-                category = _categories[e.Position];
+                category = categoryList[e.Position].Category;
             }
             else
             {

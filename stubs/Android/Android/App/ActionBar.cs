@@ -53,16 +53,13 @@ namespace Android.App
 			return index >= 0 && index < tabs.Count ? tabs[index] : null;
 		}
 
+		// a removed selected tab is unselected and the one before it selected, as on Android
 		public void RemoveTabAt(int position)
 		{
 			var tab = tabs[position];
 			tabs.RemoveAt(position);
 			if (tab == selected)
-			{
-				selected = null;
-				if (tabs.Count > 0)
-					SelectTab(tabs[Math.Min(position, tabs.Count - 1)]);
-			}
+				SelectTab(tabs.Count > 0 ? tabs[Math.Max(0, position - 1)] : null);
 		}
 
 		public void SetSelectedNavigationItem(int position)

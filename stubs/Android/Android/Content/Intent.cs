@@ -181,7 +181,7 @@ namespace Android.Content
 
 		public override string ToString()
 		{
-			return "Intent { " + (Action != null ? "act=" + Action + " " : "") + (Component != null ? "cmp=" + Component.ClassName + " " : "") + "}";
+			return "Intent { " + (Action != null ? "act=" + Action + " " : "") + (Data != null ? "dat=" + Data + " " : "") + (Component != null ? "cmp=" + Component.ClassName + " " : "") + "}";
 		}
 	}
 }

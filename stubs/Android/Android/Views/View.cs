@@ -87,6 +87,11 @@ namespace Android.Views
 
 		public event EventHandler Click;
 
+		public bool HasOnClickListeners
+		{
+			get { return Click != null; }
+		}
+
 		public event EventHandler<LongClickEventArgs> LongClick;
 
 		public event EventHandler<FocusChangeEventArgs> FocusChange;

@@ -54,7 +54,7 @@ namespace Android.Widget
 				Android.App.Host.Post(NotifySelection);
 		}
 
-		// A new adapter (or new data) makes the rows be read again; a spinner selects its first item, as on Android.
+		// A new adapter (or new data) makes the rows be read again (a new adapter gets no old rows back); a spinner selects its first item, as on Android.
 		internal void AdapterChanged(BaseAdapter old, IAdapter adapter)
 		{
 			if (old != null)
@@ -63,6 +63,7 @@ namespace Android.Widget
 				observed.Changed += DataChanged;
 			SelectedItemPosition = -1;
 			notified = -1;
+			rowTypes.Clear();
 			DataChanged(null, EventArgs.Empty);
 		}
 
@@ -98,7 +99,7 @@ namespace Android.Widget
 				for (int i = 0; i < Math.Min(max, Count); i++)
 				{
 					int type = RawAdapter.GetItemViewType(i);
-					var convertView = i < old.Count && oldTypes[i] == type ? old[i] : null;
+					var convertView = i < oldTypes.Count && oldTypes[i] == type ? old[i] : null;
 					var row = RawAdapter.GetView(i, convertView, this);
 					if (row.Parent != null)
 						row.Parent.RemoveView(row);

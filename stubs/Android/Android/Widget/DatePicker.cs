@@ -17,9 +17,31 @@ namespace Android.Widget
 		{
 		}
 
-		public DateTime DateTime { get; set; }
+		DateTime date;
+		long minDate;
 
-		public long MinDate { get; set; }
+		// a day before MinDate can't be chosen: the picker stays at MinDate's day
+		public DateTime DateTime
+		{
+			get { return date; }
+			set { date = minDate != 0 && value.Date < Min ? Min : value; }
+		}
+
+		// milliseconds from 1970-01-01
+		public long MinDate
+		{
+			get { return minDate; }
+			set
+			{
+				minDate = value;
+				DateTime = date;
+			}
+		}
+
+		DateTime Min
+		{
+			get { return new DateTime(1970, 1, 1).AddMilliseconds(minDate).Date; }
+		}
 
 		public int Year
 		{

@@ -77,7 +77,7 @@ namespace Android.Content.Res
 			return id != 0 ? id : View.NoId;
 		}
 
-		// the file of a layout or menu resource: Resources/layout/NAME.xml (the name in any case, .xml or .axml)
+		// the file of a layout or menu resource: Resources/layout/NAME.xml (the name as it is, else in any case; .xml or .axml)
 		internal static string FilePath(int id)
 		{
 			var kind = KindOf(id);
@@ -85,7 +85,9 @@ namespace Android.Content.Res
 			if (kind == null)
 				throw new Resources.NotFoundException("Resource ID #0x" + id.ToString("x"));
 			var folder = Path.Combine(Host.FindResourcesFolder(), kind.ToLowerInvariant());
-			var file = Directory.Exists(folder) ? Directory.GetFiles(folder).FirstOrDefault(f => string.Equals(Path.GetFileNameWithoutExtension(f), name, StringComparison.OrdinalIgnoreCase)) : null;
+			var files = Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
+			var file = files.FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == name)
+				?? files.FirstOrDefault(f => string.Equals(Path.GetFileNameWithoutExtension(f), name, StringComparison.OrdinalIgnoreCase));
 			if (file == null)
 				throw new Resources.NotFoundException("Resource " + kind.ToLowerInvariant() + "/" + name + " not found in " + folder);
 			return file;

@@ -1,0 +1,374 @@
+using System;
+using System.IO;
+using System.Linq;
+using Android.Content;
+using DrameTia;
+using Xunit;
+
+namespace DordeZo.Screens.Tests
+{
+	// The catalog and the add-item screens: the main menu's product catalog (categories, products, a product's details
+	// and picture) and, from a new order of Lakeside Gas (the first client of the day), its categories, products and the
+	// add-item screen the company uses (Config.AddItemScreen, OrderScreen, UseCatalog from the server's settings).
+	[Collection("App")]
+	public class Catalog
+	{
+		readonly AppFixture app;
+
+		public Catalog(AppFixture app)
+		{
+			this.app = app;
+		}
+
+		// a new presale order of Lakeside Gas, from its details' menu
+		string NewOrder()
+		{
+			app.Home();
+			app.Do("row clientlist 0");
+			return app.Do("menu Make order");
+		}
+
+		// the order on the screen is deleted from its menu, so no test order stays behind
+		void DeleteOrder()
+		{
+			app.Do("menu Delete");
+			app.Do("dialog Confirm");
+			app.Home();
+		}
+
+		// a company setting on for one job, as the server's ConfigSettings set it, and back to the company's own after it
+		void With(Action on, Action job)
+		{
+			var settings = app.Run(() => Config.SerializeConfig());
+			app.Run(() =>
+			{
+				on();
+				return 0;
+			});
+			try
+			{
+				job();
+			}
+			finally
+			{
+				app.Home();
+				app.Run(() =>
+				{
+					Config.SetConfigSettings(settings, false);
+					return 0;
+				});
+			}
+		}
+
+		[Fact]
+		public void FullCategoryActivity_ListsFiltersAndSearchesProducts()
+		{
+			app.Home();
+			var screen = app.Do("menu Product catalog");
+			Assert.Equal("FullCategoryActivity", app.Current);
+			Assert.Contains("#0 Beverages", screen);
+			Assert.Contains("#1 Snacks", screen);
+
+			screen = app.Do("type searchView sna");
+			Assert.Contains("listView [ListView] 1 rows", screen);
+			Assert.Contains("#0 Snacks", screen);
+
+			app.Do("check radioButton2");
+			screen = app.Do("type searchView soda");
+			Assert.Equal("FullProductListActivity", app.Current);
+			Assert.Contains("listView [ListView] 1 rows", screen);
+			Assert.Contains("#0 Orange Soda 12oz", screen);
+			app.Home();
+		}
+
+		[Fact]
+		public void FullProductListActivity_ShowsTheCategorysProductsInCasesAndEach()
+		{
+			app.Home();
+			app.Do("menu Product catalog");
+			var screen = app.Do("row 0");
+			Assert.Equal("FullProductListActivity", app.Current);
+			Assert.Contains("listView [ListView] 3 rows", screen);
+			Assert.Contains("#0 Cola 12oz | Price: $15.00 | Price: $1.25 | UoM: Case | UoM: Each", screen);
+			Assert.Contains("Spring Water 16oz | Price: $23.76 | Price: $0.99", screen);
+			Assert.DoesNotContain("Potato Chips", screen);
+			app.Home();
+		}
+
+		[Fact]
+		public void ProductDetailsActivity_OpenedFromACatalogRowShowsThatProduct()
+		{
+			app.Home();
+			app.Do("menu Product catalog");
+			app.Do("row 0");
+			var screen = app.Do("tap Orange Soda 12oz");
+			Assert.Equal("ProductDetailsActivity", app.Current);
+			Assert.Contains("ProductDetailsName [TextView] \"Orange Soda 12oz\"", screen);
+			Assert.Contains("ProductDetailsCode [TextView] \"ORNG12\"", screen);
+			Assert.Contains("UPC: 012345000028", screen);
+			Assert.Contains("Unit price: $1.20", screen);
+			app.Home();
+		}
+
+		[Fact]
+		public void ProductImageActivity_ShowsThePictureTheServerSent()
+		{
+			app.Home();
+			app.Do("menu Update product images");
+			app.Do("dialog OK");
+			app.Do("menu Product catalog");
+			app.Do("row 0");
+			var screen = app.Do("tap imageView");
+			Assert.Equal("ProductImageActivity", app.Current);
+			Assert.Contains("photo [PhotoView] picture 101.png", screen);
+			app.Home();
+		}
+
+		[Fact]
+		public void CategoriesActivity_FromTheOrderOpensTheProductsOfACategory()
+		{
+			NewOrder();
+			var screen = app.Do("tap categoriesButton");
+			Assert.Equal("CategoriesActivity", app.Current);
+			Assert.Contains("#0 Beverages", screen);
+			Assert.Contains("#1 Snacks", screen);
+
+			screen = app.Do("row 1");
+			Assert.Equal("ProductListActivity", app.Current);
+			Assert.Contains("Potato Chips 2oz", screen);
+			Assert.Contains("Pretzels 3oz", screen);
+			Assert.DoesNotContain("Cola", screen);
+			app.Do("back");
+			app.Do("back");
+			app.Home();
+		}
+
+		[Fact]
+		public void ProductListActivity_FromTheOrdersProductsButtonOpensTheLastLinesCategory()
+		{
+			NewOrder();
+			app.Do("tap categoriesButton");
+			app.Do("row 1");
+			app.Do("row 0");
+			app.Do("tap addToOrderButtonId");
+
+			var screen = app.Do("tap productsButton");
+			Assert.Equal("ProductListActivity", app.Current);
+			Assert.Contains("product_list_view [ListView] 2 rows", screen);
+			Assert.Contains("Pretzels 3oz", screen);
+
+			screen = app.Do("row 1");
+			Assert.Equal("AddItemActivity", app.Current);
+			Assert.Contains("productNameLabel [TextView] \"Pretzels 3oz\"", screen);
+			app.Do("back");
+			app.Do("back");
+			DeleteOrder();
+		}
+
+		[Fact]
+		public void AddItemActivity_AddsAQuantityInCasesToTheOrder()
+		{
+			With(() => Config.CanChangeUoM = true, () =>
+			{
+				NewOrder();
+				app.Do("tap categoriesButton");
+				app.Do("row 0");
+				var screen = app.Do("row 0");
+				Assert.Equal("AddItemActivity", app.Current);
+				Assert.Contains("priceLabel [EditText] \"1.25\"", screen);
+
+				screen = app.Do("pick uomSpinner 1");
+				Assert.Contains("uomSpinner [Spinner] = \"Case\"", screen);
+				Assert.Contains("priceLabel [EditText] \"15\"", screen);
+				screen = app.Do("type qtyLabel 2");
+				Assert.Contains("totalLabel [TextView] \"$30.00\"", screen);
+
+				screen = app.Do("tap addToOrderButtonId");
+				Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
+				Assert.Contains("Cola 12oz | UoM: Case | Price: $15.00", screen);
+				Assert.Contains("subtotalValue [TextView] \"Subtotal: $30.00\"", screen);
+				DeleteOrder();
+			});
+		}
+
+		// the company's add-item screen: a product of Beverages, quantity 3 (and the unit where the screen asks), back in the order
+		string AddWith(string screenName, string quantityField, string addButton, params string[] before)
+		{
+			string screen = null;
+			With(() => Config.AddItemScreen = screenName, () =>
+			{
+				NewOrder();
+				app.Do("tap categoriesButton");
+				app.Do("row 0");
+				screen = app.Do("row 0");
+				Assert.Equal(screenName, app.Current);
+				foreach (var command in before)
+					app.Do(command);
+				app.Do("type " + quantityField + " 3");
+				screen = app.Do("tap " + addButton);
+				Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
+				DeleteOrder();
+			});
+			return screen;
+		}
+
+		[Fact]
+		public void TommyAddItemActivity_AddsCasesAtTheCasePrice()
+		{
+			var screen = AddWith("TommyAddItemActivity", "addItemActivityLayout_qtyLabel", "addItemActivityLayout_addToOrderButton", "pick addItemActivityLayout_uOfM 1");
+			Assert.Contains("Cola 12oz | UoM: Case | Price: $15.00", screen);
+			Assert.Contains("Subtotal: $45.00", screen);
+		}
+
+		[Fact]
+		public void BrivovexAddItemActivity_AddsUnitsPricedByTheirWeight()
+		{
+			var screen = AddWith("BrivovexAddItemActivity", "qtyET", "addItemButton");
+			Assert.Contains("Cola 12oz | UoM: Each | Price: $0.50", screen);
+			Assert.Contains("Subtotal: $1.50", screen);
+		}
+
+		[Fact]
+		public void LorsaNexAddItemActivity_AddsTheQuantityToTheOrder()
+		{
+			var screen = AddWith("LorsaNexAddItemActivity", "qtyLabel", "addToOrderButton");
+			Assert.Contains("Cola 12oz | UoM: Each | Price: $1.25", screen);
+			Assert.Contains("Subtotal: $3.75", screen);
+		}
+
+		// Quavania sells from the truck only; a credit (returned goods) takes no truck stock
+		[Fact]
+		public void QuavaniaAddItemActivity_AddsAReturnedItemToTheCredit()
+		{
+			With(() => Config.AddItemScreen = "QuavaniaAddItemActivity", () =>
+			{
+				app.Home();
+				app.Do("row clientlist 0");
+				app.Do("menu Credit");
+				app.Do("tap categoriesBtn");
+				app.Do("row 0");
+				app.Do("row 0");
+				app.Do("dialog 1");
+				app.Do("dialog OK");
+				Assert.Equal("QuavaniaAddItemActivity", app.Current);
+				app.Do("type quantityEditText 3");
+				var screen = app.Do("tap addToOrderButton");
+				Assert.Equal("CreditSectionActivity", app.Current);
+				Assert.Contains("Cola 12oz | I return as saleable | Current price: -$1.25", screen);
+				Assert.Contains("Total: -$3.97", screen);
+				app.Do("menu Delete");
+				app.Do("dialog Yes");
+			});
+		}
+
+		[Fact]
+		public void AdvancedCategoriesActivity_ListsAndFiltersTheCategories()
+		{
+			With(() => Config.OrderScreen = "AdvancedTemplateActivity", () =>
+			{
+				NewOrder();
+				Assert.Equal("AdvancedTemplateActivity", app.Current);
+				var screen = app.Do("tap addSalesButton");
+				Assert.Equal("AdvancedCategoriesActivity", app.Current);
+				Assert.Contains("#0 Beverages", screen);
+				Assert.Contains("#1 Snacks", screen);
+
+				app.Do("check inCategories");
+				screen = app.Do("type searchView bev");
+				Assert.Contains("listview [ListView] 1 rows", screen);
+				app.Do("back");
+				app.Do("back");
+			});
+		}
+
+		[Fact]
+		public void AdvancedCatalogActivity_AddsUnitsOfACategorysProductToTheOrder()
+		{
+			With(() => Config.OrderScreen = "AdvancedTemplateActivity", () =>
+			{
+				NewOrder();
+				app.Do("tap addSalesButton");
+				var screen = app.Do("tap Beverages");
+				Assert.Equal("AdvancedCatalogActivity", app.Current);
+				Assert.Contains("#0 Cola 12oz | OH: 500 Each | UoM: Each", screen);
+
+				app.Do("tap incButton");
+				screen = app.Do("tap incButton");
+				Assert.Contains("itemsTotalTV [TextView] \"Qty: 2\"", screen);
+				Assert.Contains("subtotalTV [TextView] \"Subtotal: $2.50\"", screen);
+
+				screen = app.Do("tap doneButton");
+				Assert.Equal("AdvancedTemplateActivity", app.Current);
+				Assert.Contains("Cola 12oz | OH: 500 Each | UoM: Each | Price: $1.25 | 2", screen);
+				DeleteOrder();
+			});
+		}
+
+		[Fact]
+		public void ProductCatalogActivity_FromAScanInTheOrderSetsTheScannedProductsQuantity()
+		{
+			With(() => Config.UseCatalog = true, () =>
+			{
+				NewOrder();
+				var screen = app.Do("scan 012345000028");
+				Assert.Equal("ProductCatalogActivity", app.Current);
+				Assert.Contains("#0 Orange Soda 12oz  On hand: 400  $1.20", screen);
+
+				app.Do("row 0");
+				app.Do("type EditText 4");
+				screen = app.Do("dialog OK");
+				Assert.Contains("Orange Soda 12oz  On hand: 400  $1.20  Qty: 4", screen);
+
+				screen = app.Do("tap ProductCatalogImageActivityLayoutAdd");
+				Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
+				Assert.Contains("Orange Soda 12oz | Price: $1.20", screen);
+				Assert.Contains("Subtotal: $4.80", screen);
+				DeleteOrder();
+			});
+		}
+
+		// No first-commit file opens CategoriesActivityNewSimple or CategoriesActivityNewCatalog (every caller names
+		// CategoriesActivity): they are opened here from the order as its Categories button opens CategoriesActivity.
+		string OpenFromOrder(string screenName)
+		{
+			NewOrder();
+			app.Run(() =>
+			{
+				var order = Android.App.Host.Current;
+				var intent = new Intent(order, typeof(Config).Assembly.GetType("CalbeRix." + screenName));
+				intent.PutExtra("orderId", Order.Orders.Last().OrderId);
+				order.StartActivity(intent);
+				return 0;
+			});
+			var screen = app.Do("screen");
+			Assert.Equal(screenName, app.Current);
+			return screen;
+		}
+
+		[Fact]
+		public void CategoriesActivityNewSimple_OpensTheProductsOfACategory()
+		{
+			var screen = OpenFromOrder("CategoriesActivityNewSimple");
+			Assert.Contains("#0 Beverages", screen);
+			screen = app.Do("row 1");
+			Assert.Equal("ProductListActivity", app.Current);
+			Assert.Contains("Potato Chips 2oz", screen);
+			app.Do("back");
+			app.Do("back");
+			app.Home();
+		}
+
+		[Fact]
+		public void CategoriesActivityNewCatalog_OpensTheProductsOfACategory()
+		{
+			var screen = OpenFromOrder("CategoriesActivityNewCatalog");
+			Assert.Contains("#1 Snacks", screen);
+			screen = app.Do("row 0");
+			Assert.Equal("ProductListActivity", app.Current);
+			Assert.Contains("Cola 12oz", screen);
+			app.Do("back");
+			app.Do("back");
+			app.Home();
+		}
+	}
+}

@@ -1,0 +1,450 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text.RegularExpressions;
+using DrameTia;
+using Xunit;
+
+namespace DordeZo.Screens.Tests
+{
+	// Consignment and par levels, as salesman 1 does them from a client's details and the end of day. The company turns
+	// them on in its ConfigSettings (set here as the server sends them, put back after each test). Server data: Main St
+	// Pharmacy keeps Cola 24 (1.25) and Chips 12 (1.50) in consignment; Westside School keeps Chips 10 (1.35) and has
+	// the daily par levels Cola 12 and Pretzels 6 every day, with a history for Cola (11/23 and 11/30) and Cola's
+	// warranty is 12 (adjustment=101, time=12).
+	[Collection("App")]
+	public class Consignment : IDisposable
+	{
+		const string Settings = "UseFullConsignment PreSaleConsigment UseConsignmentLot UseBattery ParInConsignment Consignment ClientDailyPL SetParLevel";
+
+		readonly AppFixture app;
+
+		public Consignment(AppFixture app)
+		{
+			this.app = app;
+		}
+
+		// the settings put back; a visit left open (a failed test) is voided and clocked out so the next test can go home
+		public void Dispose()
+		{
+			Company(Settings, false);
+			for (int i = 0; i < 10 && app.Current != "BatchActivity" && app.Current != "MainActivity"; i++)
+				app.Run(() => app.Phone.Do(app.Phone.Current.GetType().Name == "FullConsignmentActivity" ? "menu Delete" : "back"));
+			app.Run(() => app.Phone.Do("dialog Yes"));
+			if (app.Current == "BatchActivity" && !app.Screen().Contains("clockOutButton [Button] \"Clock out\"\n"))
+			{
+				int rows = int.Parse(Regex.Match(app.Screen(), @"ordersList \[ListView\] (\d+) rows").Groups[1].Value);
+				for (int i = 0; i < rows; i++)
+					app.Run(() => app.Phone.Do("check itemCheckBox#" + i));
+				app.Run(() => app.Phone.Do("tap voidButton"));
+				app.Run(() => app.Phone.Do("dialog Yes"));
+			}
+			if (app.Current == "BatchActivity")
+			{
+				app.Run(() => app.Phone.Do("tap clockOutButton"));
+				app.Run(() => app.Phone.Do("dialog Yes"));
+			}
+			app.Home();
+		}
+
+		#region helpers
+
+		// the company's settings as the server's ConfigSettings send them
+		void Company(string names, bool on = true)
+		{
+			var lines = names.Split(' ').Select(x => x + "=" + on);
+			app.Run(() =>
+			{
+				Config.SetConfigSettings(string.Join("\n", lines), true);
+				return 0;
+			});
+		}
+
+		// the screen's line that shows the text, without the currency sign
+		static string Line(string screen, string text)
+		{
+			return Regex.Replace(screen.Split('\n').First(x => x.Contains(text)).TrimEnd(), @"[$\u00a4]", "");
+		}
+
+		string OpenClient(string name)
+		{
+			var screen = app.Home();
+			if (screen.Contains("\"Show all\""))
+				screen = app.Do("tap viewButton");
+			var row = Line(screen, name);
+			return app.Do("row clientlist " + Regex.Match(row, @"#(\d+)").Groups[1].Value);
+		}
+
+		// a visit (Deliveries): the client's batch with the menu of its orders
+		string Visit(string client)
+		{
+			OpenClient(client);
+			app.Do("menu Deliveries");
+			var screen = app.Do("dialog Yes");
+			Assert.Equal("BatchActivity", app.Current);
+			return screen;
+		}
+
+		// the batch's order finalized and the batch clocked out
+		void CloseVisit()
+		{
+			app.Do("check itemCheckBox");
+			app.Do("tap finalizeButton");
+			app.Do("dialog Yes");
+			app.Do("tap finalizeactivitylayoutDone");
+			app.Do("tap clockOutButton");
+			app.Do("dialog Yes");
+		}
+
+		// the presale consignment of Main St Pharmacy, on the full consignment screen
+		string OpenFullConsignment(string settings)
+		{
+			Company("UseFullConsignment PreSaleConsigment " + settings);
+			OpenClient("Main St Pharmacy");
+			var screen = app.Do("menu Consignment");
+			Assert.Equal("FullConsignmentActivity", app.Current);
+			return screen;
+		}
+
+		void DeleteConsignment()
+		{
+			app.Do("menu Delete");
+			app.Do("dialog Yes");
+		}
+
+		float Stock(int productId)
+		{
+			return app.Run(() => Product.Find(productId, true).CurrentInventory);
+		}
+
+		// the truck has the server's load (the visit sells from it)
+		void HaveStock()
+		{
+			if (Stock(101) >= 20)
+				return;
+			if (!app.Run(() => DataAccess.PendingLoadToAccept))
+			{
+				app.Home();
+				app.Do("menu End of day");
+				app.Do("dialog Yes");
+				EndTheDay();
+			}
+			app.Home();
+			app.Do("menu Inventory");
+			app.Do("tap InventoryMainActivityAcceptLoad");
+			app.Do("tap saveButton");
+			app.Do("dialog OK");
+			app.Do("tap doneButton");
+		}
+
+		// the end of day screen's last step and the next day's sync
+		void EndTheDay()
+		{
+			Assert.Equal("EndOfDayActivity", app.Current);
+			app.Do("tap endOfDayButton");
+			app.Do("dialog Yes");
+			Assert.Contains("EOD done", app.Screen());
+			app.Do("dialog OK");
+			Assert.Contains("Data sync success", app.Do("menu Sync data"));
+			app.Do("dialog OK");
+			app.Home();
+		}
+
+		// what the server got last of one kind (an order's data set unzipped)
+		string Last(string kind, int before)
+		{
+			var files = app.Received(kind).OrderBy(File.GetLastWriteTimeUtc).ToList();
+			Assert.True(files.Count > before, "nothing of " + kind + " reached the server");
+			if (kind != "orders")
+				return File.ReadAllText(files.Last()).Replace('\u0014', '|');
+			using (var zip = ZipFile.OpenRead(files.Last()))
+			using (var reader = new StreamReader(zip.Entries[0].Open()))
+				return reader.ReadToEnd();
+		}
+
+		#endregion
+
+		#region one test per screen
+
+		[Fact]
+		public void FullConsignmentCountsSetsTheNewConsignmentAndSendsIt()
+		{
+			int before = app.Received("orders").Length;
+			var screen = OpenFullConsignment("");
+			Assert.EndsWith("| Price: 1.25 | Current: 1.25 | Sold | Picked | 24 | + | + | 0 | 0", Line(screen, "Cola 12oz"));
+			Assert.Contains("Left qty: 36", screen);
+			app.Do("tap countedCons");
+			app.Do("type dialogEditText 20");
+			screen = app.Do("dialog OK");
+			// old 24, new 24, counted 20, picked 4, sold 4
+			Assert.EndsWith("| 24 | 24 | 20 | 4 | 4", Line(screen, "Cola 12oz"));
+			Assert.Contains("Lines floating: 4", screen);
+			Assert.EndsWith("Total cost: 5.35\"", Line(screen, "Total cost"));
+			app.Do("tap newCons");
+			app.Do("dialog Remove from consignment");
+			app.Do("type dialogEditText 30");
+			screen = app.Do("dialog OK");
+			Assert.EndsWith("| 24 | 30 | 20 | 10 | 4", Line(screen, "Cola 12oz"));
+			Assert.Contains("Left qty: 42", screen);
+			app.Do("menu Done");
+			Assert.Contains("Orders uploaded successfully", app.Do("dialog Yes"));
+			app.Do("dialog OK");
+			var sent = Last("orders", before);
+			Assert.Contains("<ConsignmentCounted>20</ConsignmentCounted>", sent);
+			Assert.Contains("<ConsignmentNew>30</ConsignmentNew>", sent);
+			Assert.False(app.Run(() => Order.Orders.Any(x => x.OrderType == OrderType.Consignment && x.Client.ClientId == 1004 && x.AsPresale)));
+		}
+
+		[Fact]
+		public void ConsignmentCountsTheClientsStockOnAVisit()
+		{
+			Company("Consignment");
+			Visit("Main St Pharmacy");
+			var screen = app.Do("menu Consignment order");
+			Assert.Equal("ConsignmentActivity", app.Current);
+			Assert.Contains("Consignment: 36", screen);
+			app.Do("tap ConsignmentItemInternState4EditText");
+			app.Do("type 0 20");
+			screen = app.Do("dialog OK");
+			// old 24, sold 4, picked 0, counted 20
+			Assert.EndsWith("| Cost: 1.25 | 24 | 4 | 0 | 20", Line(screen, "Cola 12oz"));
+			Assert.Contains("Items market: 4", screen);
+			Assert.EndsWith("Total equals: 5.35\"", Line(screen, "Total equals"));
+			screen = app.Do("tap ConsignmentOrderctivityLayoutDone");
+			Assert.EndsWith("Consignment x 5.35", Line(screen, "Consignment x"));
+			CloseVisit();
+		}
+
+		[Fact]
+		public void ConsignmentByLotCountsEachLot()
+		{
+			OpenFullConsignment("UseConsignmentLot");
+			var screen = app.Do("tap countedtext");
+			Assert.Equal("ConsignmentByLotActivty", app.Current);
+			app.Do("tap addButton");
+			app.Do("type value1 15");
+			app.Do("type value2 L100");
+			app.Do("dialog OK");
+			app.Do("tap addButton");
+			app.Do("type value1 3");
+			app.Do("type value2 L200");
+			screen = app.Do("dialog OK");
+			Assert.Contains("operationValue [TextView] \"18\"", screen);
+			Assert.Contains("#1 3 | L200", screen);
+			screen = app.Do("tap saveButton");
+			Assert.Equal("FullConsignmentActivity", app.Current);
+			// old 24, new 18, counted 18, sold 6
+			Assert.EndsWith("| 24 | 18 | 18 | 6 | 0", Line(screen, "Cola 12oz"));
+			Assert.Equal("L100:15,L200:3", app.Run(() => OrderDetail.GetConsLotsAsString(Order.Orders.Single(x => x.OrderType == OrderType.Consignment
+				&& x.Client.ClientId == 1004).Details.First(x => x.Product.ProductId == 101).ConsignmentCountedLots)));
+			DeleteConsignment();
+		}
+
+		[Fact]
+		public void ConsAdjustmentKeepsTheWarrantyOfEachAdjustedItem()
+		{
+			OpenFullConsignment("UseBattery");
+			app.Do("tap buttonMoreDetailsLine");
+			app.Do("dialog Adjust");
+			app.Do("dialog OK");
+			app.Do("type 0 2");
+			var screen = app.Do("dialog OK");
+			Assert.Equal("ConsAdjustmentActivity", app.Current);
+			Assert.Contains("toLoadCurrencyLabel [TextView] \"12\"", screen);
+			Assert.Contains("adjListView [ListView] 2 rows", screen);
+			app.Do("type adjustNumericUpDown 1");
+			app.Do("tap adjItemButton");
+			app.Do("type 0 6");
+			app.Do("dialog Update");
+			screen = app.Do("tap doneButton");
+			Assert.Equal("FullConsignmentActivity", app.Current);
+			// the adjusted line counts as counted in full
+			Assert.EndsWith("| 24 | 0 | 0 | + | 24", Line(screen, "Cola 12oz"));
+			Assert.Equal("6", app.Run(() => DataAccess.GetSingleUDF("adjustedQty", Order.Orders.Single(x => x.OrderType == OrderType.Consignment
+				&& x.Client.ClientId == 1004).Details.First(x => x.Product.ProductId == 101).ExtraFields)));
+			DeleteConsignment();
+		}
+
+		[Fact]
+		public void ClientDailyParLevelCountsSetsTheParAndSellsTheDifference()
+		{
+			HaveStock();
+			Company("ClientDailyPL");
+			Visit("Westside School");
+			var screen = app.Do("menu Par order");
+			Assert.Equal("ClientDailyParLevelActivity", app.Current);
+			Assert.Contains("Lines: 2", screen);
+			Assert.EndsWith("| 12 | 12 | + | 0 | 0", Line(screen, "Cola 12oz"));
+			app.Do("tap countedBt");
+			app.Do("type 0 5");
+			screen = app.Do("dialog Accept");
+			// par 12, new par 12, counted 5: sold 7
+			Assert.EndsWith("| 12 | 12 | 5 | 7 | 0", Line(screen, "Cola 12oz"));
+			app.Do("tap newBt");
+			app.Do("type 12 15");
+			screen = app.Do("dialog Accept");
+			Assert.EndsWith("| 12 | 15 | 5 | 10 | 0", Line(screen, "Cola 12oz"));
+			Assert.Contains("Sold qty: 10", screen);
+			screen = app.Do("tap doneButton");
+			Assert.Contains("Invoice x 12.50", Line(screen, "Invoice x"));
+			var par = app.Run(() => ClientDailyParLevel.List.First(x => x.ClientId == 1005 && x.ProductId == 101 && x.MatchDayOfWeek(DateTime.Now.DayOfWeek)));
+			Assert.Equal(15, par.NewQty);
+			Assert.Equal(10, par.Sold);
+			CloseVisit();
+		}
+
+		[Fact]
+		public void ClientDailyPLHistoryShowsTheProductsPastVisits()
+		{
+			Company("ClientDailyPL");
+			Visit("Westside School");
+			var screen = app.Do("menu Par order");
+			screen = app.Do("row listView " + Regex.Match(Line(screen, "Cola 12oz"), @"#(\d+)").Groups[1].Value);
+			Assert.Equal("ClientDailyPLHistoryActivity", app.Current);
+			Assert.Contains("productName [TextView] \"Cola 12oz\"", screen);
+			Assert.Contains("clientName [TextView] \"Westside School\"", screen);
+			// the latest first: day, old par, new par, counted, sold, credit
+			Assert.Contains("#0 Monday, 11/30/2026 | 12 | 14 | 2 | 10 | 0", screen);
+			Assert.Contains("#1 Monday, 11/23/2026 | 12 | 12 | 4 | 8 | 0", screen);
+			Assert.DoesNotContain("newParButton", screen);
+			app.Do("back");
+			app.Do("back");
+		}
+
+		[Fact]
+		public void SetParLevelAtTheEndOfTheDayIsSentWithIt()
+		{
+			int before = app.Received("parlevels").Length;
+			Company("SetParLevel");
+			app.Home();
+			app.Do("menu End of day");
+			app.Do("dialog Yes");
+			var screen = app.Do("tap loadParLevelButton");
+			Assert.Equal("SetParLevelActivity", app.Current);
+			screen = app.Do("tap active_button");
+			Assert.Contains("#0 Cola 12oz | 0 | On hand:", screen);
+			app.Do("tap detailsText");
+			app.Do("type 0 40");
+			screen = app.Do("dialog Save");
+			Assert.Contains("#0 Cola 12oz | 40 |", screen);
+			app.Do("tap save_button");
+			screen = app.Do("dialog Yes");
+			Assert.DoesNotContain("save_button", screen);
+			Assert.Equal(40, app.Run(() => ParLevel.List.Single(x => x.Product.ProductId == 101).Qty));
+			app.Do("back");
+			EndTheDay();
+			Assert.Contains("101|40", Last("parlevels", before));
+		}
+
+		#endregion
+
+		#region the rules the jobs rest on
+
+		// the counted quantity must be a number, and a count over the old consignment sells nothing and says by how much
+		[Fact]
+		public void FullConsignmentCountingRules()
+		{
+			OpenFullConsignment("");
+			app.Do("tap countedCons");
+			app.Do("type dialogEditText many");
+			var screen = app.Do("dialog OK");
+			Assert.Contains("Invalid consignment", screen);
+			app.Do("dialog OK");
+			app.Do("tap countedCons");
+			app.Do("type dialogEditText 26");
+			screen = app.Do("dialog OK");
+			Assert.Contains("Cola 12oz is over the consignment by 2", screen);
+			app.Do("dialog OK");
+			// old 24, new 24, counted 26: nothing sold, 2 to pay back
+			Assert.EndsWith("| Sold | Payment | 24 | 24 | 26 | 2 | 0", Line(screen, "Cola 12oz"));
+			DeleteConsignment();
+		}
+
+		// the visit's count can't be over the old consignment nor be no number
+		[Fact]
+		public void ConsignmentCountRefusesMoreThanTheOldConsignment()
+		{
+			Company("Consignment");
+			Visit("Westside School");
+			app.Do("menu Consignment order");
+			app.Do("tap ConsignmentItemInternState4EditText");
+			app.Do("type 0 11");
+			var screen = app.Do("dialog OK");
+			Assert.Contains("Greater than old consignment", screen);
+			app.Do("dialog OK");
+			app.Do("tap ConsignmentItemInternState4EditText");
+			app.Do("type 0 x");
+			Assert.Contains("Invalid quantity", app.Do("dialog OK"));
+			app.Do("dialog OK");
+			screen = app.Do("tap ConsignmentOrderctivityLayoutDone");
+			Assert.Contains("ordersList [ListView] 0 rows", screen);
+		}
+
+		// leaving the consignment with nothing set throws the order away
+		[Fact]
+		public void FullConsignmentLeftUntouchedIsDeleted()
+		{
+			OpenFullConsignment("");
+			var screen = app.Do("back");
+			Assert.Equal("ClientDetailsActivity", app.Current);
+			Assert.Contains("OrderList [ListView] 0 rows", screen);
+			Assert.False(app.Run(() => Order.Orders.Any(x => x.OrderType == OrderType.Consignment && x.Client.ClientId == 1004 && x.AsPresale)));
+		}
+
+		// with par in consignment the client's pars of today come as lines of their own beside the consignment; a counted
+		// par sells par - counted, and sending sends the pars and the consignment left
+		[Fact]
+		public void ParInConsignmentSellsTheParsAndSendsThem()
+		{
+			int pars = app.Received("dailyparlevels").Length;
+			int consignments = app.Received("consignments").Length;
+			Company("UseFullConsignment PreSaleConsigment ParInConsignment");
+			OpenClient("Westside School");
+			var screen = app.Do("menu Pickup");
+			Assert.Equal("FullConsignmentActivity", app.Current);
+			Assert.EndsWith("| Price: 1.75 | Par level | Consig. | Returned | 6 | + | + | 0 | 0", Line(screen, "Pretzels 3oz"));
+			Assert.EndsWith("| Price: 1.35 | Suggested price: 1.35 | Consigned | Stock | Count | Assign | Picked | 10 | + | + | 0 | 0", Line(screen, "Potato Chips 2oz"));
+			Assert.Contains("Left qty: 10", screen);
+			Assert.Contains("Left: 18", screen);
+			app.Do("tap button2#" + Regex.Match(Line(screen, "Pretzels 3oz"), @"#(\d+)").Groups[1].Value);
+			app.Do("type consCountTxt 2");
+			screen = app.Do("dialog OK");
+			Assert.EndsWith("| 6 | 6 | 2 | 4 | 0", Line(screen, "Pretzels 3oz"));
+			app.Do("menu Done");
+			Assert.Contains("Orders uploaded successfully", app.Do("dialog Yes"));
+			app.Do("dialog OK");
+			Assert.Contains("|1005|202|", Last("dailyparlevels", pars));
+			Assert.Contains("1005|201|10|1.35", Last("consignments", consignments));
+			Assert.False(app.Run(() => Order.Orders.Any(x => x.OrderType == OrderType.Consignment && x.Client.ClientId == 1005)));
+		}
+
+		// a warranty past the product's time is refused, and every adjusted item needs its warranty
+		[Fact]
+		public void ConsAdjustmentWarrantyRules()
+		{
+			OpenFullConsignment("UseBattery");
+			app.Do("tap buttonMoreDetailsLine");
+			app.Do("dialog Adjust");
+			app.Do("dialog OK");
+			app.Do("type 0 1");
+			app.Do("dialog OK");
+			app.Do("tap adjItemButton");
+			app.Do("type 0 13");
+			var screen = app.Do("dialog Update");
+			Assert.Contains("Past the warranty: it is 12 at most", screen);
+			app.Do("dialog OK");
+			screen = app.Do("tap doneButton");
+			Assert.Contains("Enter the warranty of every adjusted item", screen);
+			app.Do("dialog OK");
+			Assert.Equal("ConsAdjustmentActivity", app.Current);
+			app.Do("tap adjItemButton");
+			app.Do("type 0 12");
+			app.Do("dialog Update");
+			app.Do("tap doneButton");
+			DeleteConsignment();
+		}
+
+		#endregion
+	}
+}

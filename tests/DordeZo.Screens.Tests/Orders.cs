@@ -1,0 +1,652 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text.RegularExpressions;
+using DrameTia;
+using Printer;
+using Xunit;
+
+namespace DordeZo.Screens.Tests
+{
+	// Order taking, as salesman 1 does it from a client's details: the template the company uses (Config, the
+	// ActivityProvider's OrderScreen / CreditScreen), lines with quantities, totals, offers, the order sent to the server.
+	// Server data: Cola 101 (1.25, UPC 012345000011, offer buy 24 get 2), Orange Soda 102 (1.20), Water 103 (0.99, case of 24),
+	// Chips 201; Lakeside Gas (tax 6%) bought Pretzels and Water on 12/01; Sunrise Deli pays 1.15 for Cola.
+	[Collection("App")]
+	public class Orders
+	{
+		const string Cola = "012345000011";
+
+		readonly AppFixture app;
+
+		public Orders(AppFixture app)
+		{
+			this.app = app;
+		}
+
+		#region helpers
+
+		// back to the main screen; where it stuck when it can't
+		string Home()
+		{
+			try
+			{
+				return app.Home();
+			}
+			catch (Exception e)
+			{
+				throw new Exception("stuck at " + app.Screen(), e);
+			}
+		}
+
+		// a company setting as the server's ConfigSettings set it, put back after the job
+		void With(Action set, Action reset, Action job)
+		{
+			app.Run(() =>
+			{
+				set();
+				return 0;
+			});
+			try
+			{
+				job();
+			}
+			finally
+			{
+				app.Run(() =>
+				{
+					reset();
+					return 0;
+				});
+				Home();
+			}
+		}
+
+		void WithOrderScreen(string screen, Action job, string creditScreen = "")
+		{
+			With(() =>
+			{
+				Config.OrderScreen = screen;
+				Config.CreditScreen = creditScreen;
+			}, () =>
+			{
+				Config.OrderScreen = string.Empty;
+				Config.CreditScreen = string.Empty;
+			}, job);
+		}
+
+		// the row of a list on the screen that shows the text
+		static int Row(string screen, string text)
+		{
+			var line = screen.Split('\n').First(x => Regex.IsMatch(x, @"^\s+#\d+ ") && x.Contains(text));
+			return int.Parse(Regex.Match(line, @"#(\d+)").Groups[1].Value);
+		}
+
+		static string Line(string screen, string text)
+		{
+			return screen.Split('\n').First(x => x.Contains(text));
+		}
+
+		// the client's details, from the main screen's list of all clients
+		string OpenClient(string name)
+		{
+			var screen = Home();
+			if (screen.Contains("\"Show all\""))
+				screen = app.Do("tap viewButton");
+			screen = app.Do("row clientlist " + Row(screen, name));
+			Assert.Equal("ClientDetailsActivity", app.Current);
+			return screen;
+		}
+
+		// the truck has the load the server gave (the screens that sell from the truck need it)
+		void LoadTheTruck()
+		{
+			if (!app.Run(() => DataAccess.PendingLoadToAccept))
+				return;
+			Home();
+			app.Do("menu Inventory");
+			app.Do("tap InventoryMainActivityAcceptLoad");
+			app.Do("tap saveButton");
+			app.Do("dialog OK");
+			app.Do("tap doneButton");
+		}
+
+		// what the server got of the orders sent since the count before (the orders' data set, unzipped)
+		string SentSince(int before)
+		{
+			var files = app.Received("orders").OrderBy(File.GetLastWriteTimeUtc).ToList();
+			Assert.True(files.Count > before, "no order reached the server");
+			using (var zip = ZipFile.OpenRead(files.Last()))
+			using (var reader = new StreamReader(zip.Entries[0].Open()))
+				return reader.ReadToEnd();
+		}
+
+		static int serverOrderId = 9100;
+
+		// the server's route for salesman 1 (its deliveries file, RouteInformation): one order of the type for the client,
+		// lines of product|qty|price; answers the order's number on the server
+		int Deliver(int clientId, int type, params string[] lines)
+		{
+			int id = serverOrderId++;
+			const char s = (char)20;
+			var text = new System.Text.StringBuilder();
+			text.AppendLine("BATCHES").AppendLine(id + s.ToString() + clientId).AppendLine("ENDOFTABLE").AppendLine("ROUTEORDERS");
+			text.AppendLine(string.Join(s.ToString(), id, clientId, id, 1, "", DateTime.Today.ToString("yyyy-MM-dd"), type, "", "", "S-" + id, "", "", "", "", 0.07, "", "", "", "",
+				DateTime.Today.ToString("yyyy-MM-dd"), 0, Guid.NewGuid().ToString("N")));
+			text.AppendLine("ENDOFTABLE").AppendLine("ROUTEEX").AppendLine(string.Join(s.ToString(), id, clientId, DateTime.Today.ToString("yyyy-MM-dd"), 1, id));
+			text.AppendLine("ENDOFTABLE").AppendLine("ROUTEORDERDETAILS");
+			for (int i = 0; i < lines.Length; i++)
+			{
+				var f = lines[i].Split('|');
+				text.AppendLine(string.Join(s.ToString(), i + 1, id, f[0], f[1], f[2], "", "False", id + "-" + i, 0, 1, 0));
+			}
+			text.AppendLine("ENDOFTABLE");
+			Directory.CreateDirectory(Path.Combine(app.ServerFolder, "deliveries"));
+			File.WriteAllText(Path.Combine(app.ServerFolder, "deliveries", "1.txt"), text.ToString());
+			return id;
+		}
+
+		// a company that takes its route from the server when the load is accepted (menu Accept load, for a date)
+		void WithRoute(Action job, Action set = null, Action reset = null)
+		{
+			With(() =>
+			{
+				Config.SyncLoadOnDemand = Config.Delivery = true;
+				if (set != null)
+					set();
+				Android.App.Host.Current.InvalidateOptionsMenu();
+			}, () =>
+			{
+				Config.SyncLoadOnDemand = Config.Delivery = false;
+				if (reset != null)
+					reset();
+				File.Delete(Path.Combine(app.ServerFolder, "deliveries", "1.txt"));
+			}, job);
+		}
+
+		string AcceptLoad()
+		{
+			Home();
+			app.Do("menu Accept load");
+			return app.Do("dialog OK");
+		}
+
+		// the delivery of the server's order accepted on the truck and started from the client's details: its order
+		string StartDelivery(string client, int id)
+		{
+			var screen = AcceptLoad();
+			app.Do("row AcceptLoadList " + Row(screen, "S-" + id));
+			app.Do("back");
+			app.Do("check AcceptLoadCellCheckBox");
+			app.Do("tap AcceptLoadOrderNextButton");
+			app.Do("dialog Yes");
+			screen = OpenClient(client);
+			app.Do("row OrderList " + Row(screen, "S-" + id));
+			app.Do("dialog Yes");
+			Assert.Equal("BatchActivity", app.Current);
+			return app.Do("tap customerName");
+		}
+
+		#endregion
+
+		#region one test per screen
+
+		[Fact]
+		public void PreviouslyOrderedTemplateTakesAQuantityAndSendsTheOrder()
+		{
+			int before = app.Received("orders").Length;
+			OpenClient("Lakeside Gas");
+			var screen = app.Do("menu Make order");
+			Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
+			Assert.Contains("Pretzels 3oz", screen);
+			app.Do("tap +");
+			app.Do("type qtyEntry 5");
+			screen = app.Do("dialog OK");
+			Assert.True(Line(screen, "Pretzels 3oz").Contains("Subtotal: $8.75"), screen);
+			Assert.Contains("Lines: 1", screen);
+			Assert.Contains("Tax: $0.52", screen);
+			Assert.Contains("Total: $9.27", screen);
+			app.Do("tap sendOrderButton");
+			Assert.Contains("Order was sent successfully", app.Do("dialog Yes"));
+			Assert.Contains("<Qty>5</Qty>", SentSince(before));
+		}
+
+
+		[Fact]
+		public void SuperOrderTemplateTakesTheSoldQuantityAndSends()
+		{
+			With(() => Config.UseFullTemplate = true, () => Config.UseFullTemplate = false, () =>
+			{
+				int before = app.Received("orders").Length;
+				OpenClient("Lakeside Gas");
+				app.Do("menu Make order");
+				Assert.Equal("SuperOrderTemplateActivity", app.Current);
+				app.Do("tap soldButton");
+				app.Do("type qtyEntry 4");
+				var screen = app.Do("dialog OK");
+				Assert.Contains("Subtotal: $7.00", screen);
+				Assert.Contains("Total: $7.42", screen);
+				app.Do("tap sendButton");
+				Assert.Contains("Orders made success", app.Do("dialog Yes"));
+				Assert.Contains("<Qty>4</Qty>", SentSince(before));
+			});
+		}
+
+		[Fact]
+		public void FullTemplateAddsAProductAtTheClientsPriceAndSends()
+		{
+			Action oneDoc = () => Client.Clients.First(x => x.ClientName == "Sunrise Deli").OneDoc = !Config.UseFullTemplate;
+			With(() =>
+			{
+				Config.UseFullTemplate = true;
+				oneDoc();
+			}, () =>
+			{
+				Config.UseFullTemplate = false;
+				oneDoc();
+			}, () =>
+			{
+				int before = app.Received("orders").Length;
+				OpenClient("Sunrise Deli");
+				app.Do("menu Make order");
+				Assert.Equal("FullTemplateActivity", app.Current);
+				app.Do("tap prodButton");
+				var screen = app.Do("row listView 0");
+				app.Do("row product_list_view " + Row(screen, "Cola 12oz"));
+				Assert.Equal("FullTemplateActivity", app.Current);
+				app.Do("tap removeSoldButton");
+				app.Do("type qtyEntry 3");
+				screen = app.Do("dialog Accept");
+				Assert.Contains("Price: $1.15", Line(screen, "Cola 12oz"));
+				Assert.Contains("Subtotal: $3.45", screen);
+				Assert.Contains("Total currency: $3.69", screen);
+				app.Do("tap sendButton");
+				Assert.Contains("Success", app.Do("dialog Yes"));
+				Assert.Contains("<Price>1.15</Price>", SentSince(before));
+			});
+		}
+
+		[Fact]
+		public void NewCreditTemplateTakesAScannedDamagedItemAndSendsTheCredit()
+		{
+			int before = app.Received("orders").Length;
+			OpenClient("Lakeside Gas");
+			app.Do("menu Credit");
+			Assert.Equal("NewCreditTemplateActivity", app.Current);
+			Assert.Contains("Select detail type", app.Do("scan " + Cola));
+			var screen = app.Do("dialog OK");
+			Assert.Contains("Dump", Line(screen, "Cola 12oz"));
+			Assert.Contains("Subtotal:($1.25)", screen);
+			Assert.Contains("Total:($1.32)", screen);
+			app.Do("tap sendOrderBtn");
+			Assert.Contains("Order sent", app.Do("dialog Yes"));
+			Assert.Contains("<OrderType>1</OrderType>", SentSince(before));
+		}
+
+		[Fact]
+		public void CytazoTemplateSetsAQuantityFromTheTruck()
+		{
+			LoadTheTruck();
+			WithOrderScreen("CytazoTemplateActivity", () =>
+			{
+				OpenClient("Lakeside Gas");
+				app.Do("menu Make order");
+				Assert.Equal("CytazoTemplateActivity", app.Current);
+				app.Do("tap +");
+				app.Do("type EditText 6");
+				var screen = app.Do("dialog Set");
+				Assert.Contains("Lines :1", screen);
+				Assert.Contains("Qty Sold :6", screen);
+				Assert.Contains("Total: $10.50", screen);
+				screen = app.Do("tap PreviouslyOrderedTemplateActivityLayoutButtonDone");
+				Assert.Equal("ClientDetailsActivity", app.Current);
+				Assert.Contains("$10.50", Line(screen, "#0"));
+			});
+		}
+
+		[Fact]
+		public void CreditSectionTakesTheCreditOfAOneDocumentClient()
+		{
+			Action oneDoc = () => Client.Clients.First(x => x.ClientName == "Sunrise Deli").OneDoc = Config.OrderScreen.Length > 0;
+			LoadTheTruck();
+			With(() =>
+			{
+				Config.OrderScreen = "CytazoTemplateActivity";
+				oneDoc();
+			}, () =>
+			{
+				Config.OrderScreen = string.Empty;
+				oneDoc();
+			}, () =>
+			{
+				OpenClient("Sunrise Deli");
+				app.Do("menu Make order");
+				app.Do("tap PreviouslyOrderedTemplateActivityLayoutButtonAddCredit");
+				Assert.Equal("CreditSectionActivity", app.Current);
+				app.Do("scan 012345000028");
+				app.Do("dialog OK");
+				Assert.Equal("AddItemActivity", app.Current);
+				app.Do("type qtyLabel 2");
+				var screen = app.Do("tap addToOrderButtonId");
+				Assert.Equal("CreditSectionActivity", app.Current);
+				Assert.Contains("Orange Soda 12oz", screen);
+				Assert.Contains("Number of lines: 1", screen);
+				Assert.Contains("Total: ($2.57)", screen);
+			});
+		}
+
+		[Fact]
+		public void MineRenTemplateAddsAScannedItemAndSendsForADriver()
+		{
+			LoadTheTruck();
+			WithOrderScreen("MineRenTemplateActivity", () =>
+			{
+				int before = app.Received("orders").Length;
+				OpenClient("Lakeside Gas");
+				app.Do("menu Make order");
+				Assert.Equal("MineRenTemplateActivity", app.Current);
+				app.Do("scan " + Cola);
+				Assert.Equal("AddItemActivity", app.Current);
+				app.Do("type qtyLabel 10");
+				var screen = app.Do("tap addToOrderButtonId");
+				Assert.Contains("Lines :1", screen);
+				Assert.Contains("Total: $13.25", screen);
+				app.Do("tap previouslyOrderedTemplateActivityLayoutSendOrder");
+				app.Do("dialog Yes");
+				app.Do("dialog OK");
+				app.Do("dialog 0");
+				Assert.Contains("Send succeed", app.Do("dialog OK"));
+				Assert.Contains("<Qty>10</Qty>", SentSince(before));
+			});
+		}
+
+		[Fact]
+		public void MineRenOrderCreditTakesAReturnAndSendsIt()
+		{
+			LoadTheTruck();
+			WithOrderScreen("", () =>
+			{
+				int before = app.Received("orders").Length;
+				OpenClient("Lakeside Gas");
+				app.Do("menu Credit");
+				Assert.Equal("MineRenOrderCreditActivity", app.Current);
+				app.Do("scan " + Cola);
+				app.Do("dialog OK");
+				app.Do("type qtyLabel 3");
+				var screen = app.Do("tap addToOrderButtonId");
+				Assert.Contains("I return as damaged", Line(screen, "Cola 12oz"));
+				Assert.Contains("Total: ($3.97)", screen);
+				app.Do("tap CreditSectionActivityLayoutSendOrder");
+				app.Do("dialog Yes");
+				app.Do("dialog OK");
+				app.Do("dialog 0");
+				Assert.Contains("Order success", app.Do("dialog OK"));
+				Assert.Contains("<OrderType>1</OrderType>", SentSince(before));
+			}, "MineRenOrderCreditActivity");
+		}
+
+		[Fact]
+		public void NewOrderTemplateCountsEachScanAndSends()
+		{
+			WithOrderScreen("NewOrderTemplateActivity", () =>
+			{
+				int before = app.Received("orders").Length;
+				OpenClient("Lakeside Gas");
+				app.Do("menu Make order");
+				Assert.Equal("NewOrderTemplateActivity", app.Current);
+				app.Do("scan " + Cola);
+				var screen = app.Do("scan " + Cola);
+				Assert.Contains("Amount: $2.50", Line(screen, "Cola 12oz"));
+				Assert.Contains("Total: $2.65", screen);
+				app.Do("tap NewOrderTemplateActivityLayoutSendOrder");
+				Assert.Contains("Successfully sent", app.Do("dialog Yes"));
+				Assert.Contains("<Qty>2</Qty>", SentSince(before));
+			});
+		}
+
+		[Fact]
+		public void NewOrdertemplateDetailsTakesTheLotsOfAProduct()
+		{
+			Action lots = () => Product.Find(102, true).UseLot = Config.OrderScreen.Length > 0;
+			With(() =>
+			{
+				Config.OrderScreen = "NewOrderTemplateActivity";
+				lots();
+			}, () =>
+			{
+				Config.OrderScreen = string.Empty;
+				lots();
+			}, () =>
+			{
+				OpenClient("Lakeside Gas");
+				app.Do("menu Make order");
+				app.Do("scan 012345000028");
+				Assert.Equal("NewOrdertemplateDetailsActivity", app.Current);
+				app.Do("tap addRowButton");
+				app.Do("type qtyEditText 3");
+				app.Do("type lotEditText L-77");
+				var screen = app.Do("dialog OK");
+				Assert.Contains("L-77", screen);
+				screen = app.Do("tap doneButton");
+				Assert.Equal("NewOrderTemplateActivity", app.Current);
+				Assert.Contains("Amount: $3.60", Line(screen, "Orange Soda 12oz"));
+			});
+		}
+
+		[Fact]
+		public void TemplateByDepartmentOrdersForANewDepartmentAndSends()
+		{
+			With(() => Config.SalesByDepartment = true, () => Config.SalesByDepartment = false, () =>
+			{
+				int before = app.Received("orders").Length;
+				string department = "Kitchen " + Guid.NewGuid().ToString("N").Substring(0, 4);
+				OpenClient("Lakeside Gas");
+				app.Do("menu Make order");
+				Assert.Equal("BatchDepartmentActivity", app.Current);
+				app.Do("tap newDepartmentTv");
+				app.Do("type popup_input " + department);
+				app.Do("dialog OK");
+				app.Do("tap additemsButton");
+				Assert.Equal("TemplateByDepartmentActivity", app.Current);
+				app.Do("tap certainProductsButton");
+				var screen = app.Do("row listView 0");
+				app.Do("row product_list_view " + Row(screen, "Cola 12oz"));
+				app.Do("tap orderedEditTextLine");
+				app.Do("type dep_qsdialog_qtyEditText 10");
+				screen = app.Do("dialog Save");
+				Assert.Contains("Subtotal: $12.50", screen);
+				Assert.Contains("Total: $13.25", screen);
+				screen = app.Do("tap doneButton");
+				Assert.Equal("BatchDepartmentActivity", app.Current);
+				Assert.Contains("Department: " + department, screen);
+				app.Do("check pickCard_check");
+				app.Do("tap sendButton");
+				Assert.Contains("Send order completed", app.Do("dialog Yes"));
+				Assert.Contains("<Qty>10</Qty>", SentSince(before));
+			});
+		}
+
+		[Fact]
+		public void AdvancedTemplateSellsByTheCaseAndSends()
+		{
+			WithOrderScreen("AdvancedTemplateActivity", () =>
+			{
+				int before = app.Received("orders").Length;
+				OpenClient("Lakeside Gas");
+				app.Do("menu Make order");
+				Assert.Equal("AdvancedTemplateActivity", app.Current);
+				app.Do("tap qtyTV");
+				app.Do("type editText 2");
+				var screen = app.Do("dialog Don't skip");
+				Assert.Contains("UoM: Case | Price: $23.76 | 2", Line(screen, "Spring Water 16oz"));
+				Assert.Contains("Subtotal: $47.52", screen);
+				app.Do("menu Send order");
+				Assert.Contains("Order saved", app.Do("dialog Yes"));
+				Assert.Contains("<Qty>2</Qty>", SentSince(before));
+			});
+		}
+
+		[Fact]
+		public void OffersAddTheFreeItemsOfABuyXGetYOffer()
+		{
+			int before = app.Received("orders").Length;
+			OpenClient("Lakeside Gas");
+			app.Do("menu Make order");
+			var screen = app.Do("menu Offers");
+			Assert.Equal("OffersActivity", app.Current);
+			Assert.Contains("Cola 12oz | Mix | 24 | Qty free | 2", screen);
+			app.Do("tap addQtyButton");
+			app.Do("type EditText 48");
+			screen = app.Do("dialog Add");
+			Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
+			Assert.Contains("Qty: 52", screen);
+			Assert.Contains("Total: $63.60", screen);
+			app.Do("tap sendOrderButton");
+			app.Do("dialog Yes");
+			var sent = SentSince(before);
+			Assert.Contains("<Qty>48</Qty>", sent);
+			Assert.Contains("<Qty>4</Qty>", sent);
+		}
+
+		[Fact]
+		public void OrderSignatureKeepsWhoSignedTheOrder()
+		{
+			int before = app.Received("orders").Length;
+			OpenClient("Lakeside Gas");
+			app.Do("menu Make order");
+			app.Do("tap +");
+			app.Do("dialog OK");
+			app.Do("menu Signature");
+			Assert.Equal("OrderSignatureActivity", app.Current);
+			app.Do("type OrderSignatureLayoutSignatureName Ravi Patel");
+			app.Do("tap OrderSignatureLayoutSaveButton");
+			Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
+			app.Do("tap sendOrderButton");
+			app.Do("dialog Yes");
+			Assert.Contains("<SignatureName>Ravi Patel</SignatureName>", SentSince(before));
+		}
+
+		[Fact]
+		public void ModifyOrderToAcceptChangesAQuantityThatTheServerGetsOnAccept()
+		{
+			WithRoute(() =>
+			{
+				int id = Deliver(1004, 0, "101|12|1.25", "102|6|1.20");
+				int before = app.Received("acceptedloads").Length;
+				var screen = AcceptLoad();
+				Assert.Equal("AcceptLoadOrderList", app.Current);
+				screen = app.Do("row AcceptLoadList " + Row(screen, "S-" + id));
+				Assert.Equal("ModifyOrderToAcceptActivity", app.Current);
+				Assert.Contains("Main St Pharmacy", screen);
+				app.Do("tap itemInfoTextView");
+				app.Do("type edit1 10");
+				screen = app.Do("dialog OK option");
+				Assert.Contains("Cola 12oz | 10 | Ordered: 12", screen);
+				Assert.Contains("totalQtyTextView [TextView] \"16\"", screen);
+				Assert.Contains("$21.08", screen);
+				app.Do("tap doneButton");
+				app.Do("check AcceptLoadCellCheckBox");
+				app.Do("tap AcceptLoadOrderNextButton");
+				app.Do("dialog Yes");
+				var accepted = app.Received("acceptedloads").OrderBy(File.GetLastWriteTimeUtc).ToList();
+				Assert.True(accepted.Count > before);
+				Assert.Contains(id + "," + id + "-0,10", File.ReadAllText(accepted.Last()));
+			}, () => Config.AcceptLoadEditable = true, () => Config.AcceptLoadEditable = false);
+		}
+
+		[Fact]
+		public void QuoteFromTheRouteIsInvoicedOnTheTruck()
+		{
+			WithRoute(() =>
+			{
+				int id = Deliver(1005, 7, "101|24|1.25", "201|12|1.50");
+				AcceptLoad();
+				var screen = OpenClient("Westside School");
+				screen = app.Do("row OrderList " + Row(screen, "S-" + id));
+				Assert.Equal("QuoteActivity", app.Current);
+				Assert.Contains("Quote lines count: 2", screen);
+				Assert.Contains("Quote subtotal: $48.00", screen);
+				Assert.Contains("Quote total: $51.36", screen);
+				screen = app.Do("tap createInvoiceButton");
+				Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
+				Assert.Contains("Lines: 2", screen);
+				Assert.Contains("Total: $51.36", screen);
+				Assert.Contains("Invoice from Quote#: S-" + id, app.Run(() => Order.Orders.Last().Comments));
+			});
+		}
+
+		[Fact]
+		public void DeliveryCheckingCountsTheLabelsScannedOfALine()
+		{
+			LoadTheTruck();
+			WithRoute(() =>
+			{
+				int id = Deliver(1001, 0, "101|3|1.25", "102|2|1.20");
+				var screen = StartDelivery("Corner Market", id);
+				Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
+				Assert.Contains("Qty: 0", screen);
+				screen = app.Do("tap 0");
+				Assert.Equal("DeliveryCheckingActivity", app.Current);
+				Assert.Contains("Ordered: 3", screen);
+				app.Do("scan qr 0|1");
+				screen = app.Do("scan qr 0|3");
+				Assert.Contains("Delivered delivered: 2", screen);
+				Assert.Contains("#2 Delivery 3 of 3 | (x)", screen);
+				app.Do("tap saveButton");
+				screen = app.Do("dialog Save");
+				Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
+				Assert.Contains("Subtotal: $2.50", Line(screen, "Cola 12oz"));
+			}, () => Config.ScanDeliveryChecking = true, () => Config.ScanDeliveryChecking = false);
+		}
+
+		[Fact]
+		public void NonScannedProductsListsTheLinesNotDelivered()
+		{
+			LoadTheTruck();
+			WithRoute(() =>
+			{
+				int id = Deliver(1001, 0, "101|3|1.25", "102|2|1.20");
+				StartDelivery("Corner Market", id);
+				app.Do("tap 0");
+				app.Do("scan qr 0|1");
+				app.Do("tap saveButton");
+				app.Do("dialog Save");
+				app.Do("tap doneButton");
+				var screen = app.Do("dialog No");
+				Assert.Equal("NonScannedProductsActivity", app.Current);
+				Assert.Contains("Orange Soda 12oz", screen);
+				Assert.DoesNotContain("Cola 12oz", screen);
+			}, () => Config.ScanDeliveryChecking = true, () => Config.ScanDeliveryChecking = false);
+		}
+
+		[Fact]
+		public void PresaleIsPrintedOnThePrinter()
+		{
+			var folder = Path.Combine(Path.GetTempPath(), "dordezo-printer-" + Guid.NewGuid().ToString("N"));
+			using (var printer = new PrinterListener(0, folder))
+			{
+				string address = app.Run(() => PrinterProvider.PrinterAddress);
+				With(() => PrinterProvider.PrinterAddress = "127.0.0.1:" + printer.Port, () => PrinterProvider.PrinterAddress = address, () =>
+				{
+					OpenClient("Lakeside Gas");
+					app.Do("menu Make order");
+					app.Do("tap +");
+					app.Do("type qtyEntry 7");
+					app.Do("dialog OK");
+					app.Do("menu Print");
+					app.Do("dialog Print");
+					var job = printer.WaitForJob(TimeSpan.FromSeconds(10));
+					Assert.NotNull(job);
+					var text = File.ReadAllText(job);
+					Assert.Contains("Pretzels 3oz", text);
+					Assert.Contains("12.25", text);
+					app.Do("menu Delete");
+					app.Do("dialog Yes");
+				});
+			}
+		}
+
+		#endregion
+	}
+}
