@@ -20,11 +20,22 @@ namespace DordeZo.Screens.Tests
 			this.app = app;
 		}
 
+		// Lakeside Gas's details, from the clients tab as the other tests leave it (the day's route or all clients)
+		void OpenLakeside()
+		{
+			var screen = app.Home();
+			if (!screen.Contains("tabs: *Clients"))
+				app.Do("tap Clients");
+			screen = app.Do("type searchView");
+			var row = screen.Split('\n').Select(x => x.Trim()).First(x => x.StartsWith("#") && x.Contains("Lakeside Gas"));
+			app.Do("row clientlist " + row.Substring(1, row.IndexOf(' ') - 1));
+			Assert.Equal("ClientDetailsActivity", app.Current);
+		}
+
 		// a new presale order of Lakeside Gas, from its details' menu
 		string NewOrder()
 		{
-			app.Home();
-			app.Do("row clientlist 0");
+			OpenLakeside();
 			return app.Do("menu Make order");
 		}
 
@@ -33,6 +44,18 @@ namespace DordeZo.Screens.Tests
 		{
 			app.Do("menu Delete");
 			app.Do("dialog Confirm");
+			app.Home();
+		}
+
+		// the data again from the server; the truck's stock, if changed on the phone, stays as it is
+		void Sync()
+		{
+			app.Home();
+			var screen = app.Do("menu Sync data");
+			if (screen.Contains("buttons: [No] [Yes]"))
+				screen = app.Do("dialog Yes");
+			Assert.True(screen.Contains("Data sync success"), screen);
+			app.Do("dialog OK");
 			app.Home();
 		}
 
@@ -55,6 +78,7 @@ namespace DordeZo.Screens.Tests
 				app.Run(() =>
 				{
 					Config.SetConfigSettings(settings, false);
+					Config.SaveSettings();
 					return 0;
 				});
 			}
@@ -125,7 +149,7 @@ namespace DordeZo.Screens.Tests
 		}
 
 		[Fact]
-		public void CategoriesActivity_FromTheOrderOpensTheProductsOfACategory()
+		public void CategoriesActivity_FromTheOrderOpensTheProductsOfTheCategoryFound()
 		{
 			NewOrder();
 			var screen = app.Do("tap categoriesButton");
@@ -133,7 +157,9 @@ namespace DordeZo.Screens.Tests
 			Assert.Contains("#0 Beverages", screen);
 			Assert.Contains("#1 Snacks", screen);
 
-			screen = app.Do("row 1");
+			screen = app.Do("type searchView sna");
+			Assert.Contains("listView [ListView] 1 rows", screen);
+			screen = app.Do("row 0");
 			Assert.Equal("ProductListActivity", app.Current);
 			Assert.Contains("Potato Chips 2oz", screen);
 			Assert.Contains("Pretzels 3oz", screen);
@@ -200,7 +226,7 @@ namespace DordeZo.Screens.Tests
 				NewOrder();
 				app.Do("tap categoriesButton");
 				app.Do("row 0");
-				screen = app.Do("row 0");
+				app.Do("row 0");
 				Assert.Equal(screenName, app.Current);
 				foreach (var command in before)
 					app.Do(command);
@@ -242,8 +268,7 @@ namespace DordeZo.Screens.Tests
 		{
 			With(() => Config.AddItemScreen = "QuavaniaAddItemActivity", () =>
 			{
-				app.Home();
-				app.Do("row clientlist 0");
+				OpenLakeside();
 				app.Do("menu Credit");
 				app.Do("tap categoriesBtn");
 				app.Do("row 0");
@@ -346,11 +371,12 @@ namespace DordeZo.Screens.Tests
 		}
 
 		[Fact]
-		public void CategoriesActivityNewSimple_OpensTheProductsOfACategory()
+		public void CategoriesActivityNewSimple_OpensTheProductsOfTheCategoryFound()
 		{
 			var screen = OpenFromOrder("CategoriesActivityNewSimple");
 			Assert.Contains("#0 Beverages", screen);
-			screen = app.Do("row 1");
+			app.Do("type SearchbBarCategories sna");
+			screen = app.Do("row 0");
 			Assert.Equal("ProductListActivity", app.Current);
 			Assert.Contains("Potato Chips 2oz", screen);
 			app.Do("back");
@@ -359,16 +385,201 @@ namespace DordeZo.Screens.Tests
 		}
 
 		[Fact]
-		public void CategoriesActivityNewCatalog_OpensTheProductsOfACategory()
+		public void CategoriesActivityNewCatalog_OpensTheProductsOfTheCategoryFound()
 		{
 			var screen = OpenFromOrder("CategoriesActivityNewCatalog");
 			Assert.Contains("#1 Snacks", screen);
+			app.Do("type searchView sna");
 			screen = app.Do("row 0");
 			Assert.Equal("ProductListActivity", app.Current);
-			Assert.Contains("Cola 12oz", screen);
+			Assert.Contains("Pretzels 3oz", screen);
 			app.Do("back");
 			app.Do("back");
 			app.Home();
+		}
+
+		// the company's assets (a crate, a cooler) its clients hold: the visit's asset tracking picks one from their list
+		[Fact]
+		public void AssetProductListActivity_FindsAnAssetForTheVisitsTracking()
+		{
+			var products = Path.Combine(app.ServerFolder, "tables", "PRODUCTS.txt");
+			var before = File.ReadAllText(products);
+			File.AppendAllText(products, "901|Plastic crate|CRATE|012345000901|0|0|0|EA|0|0|1|1|5.00|0|||3\n"
+				+ "902|Cooler|COOLER|012345000902|0|0|0|EA|0|0|1|1|250.00|0|||3\n");
+			try
+			{
+				Sync();
+				With(() => Config.AssetTracking = true, () =>
+				{
+					OpenLakeside();
+					app.Do("menu Deliveries");
+					app.Do("dialog Yes");
+					app.Do("menu createAssetTrackingOrder");
+					var screen = app.Do("tap productButton");
+					Assert.Equal("AssetProductListActivity", app.Current);
+					Assert.Contains("listView [ListView] 2 rows", screen);
+
+					app.Do("tap searchButton");
+					app.Do("type input cool");
+					screen = app.Do("dialog OK");
+					Assert.Contains("listView [ListView] 1 rows", screen);
+					screen = app.Do("row 0");
+					Assert.Equal("AssetTrackingActivity", app.Current);
+					Assert.Contains("#0 Cooler | On hand: 0 | Cost: $250.00", screen);
+					app.Do("tap doneButton");
+					app.Do("tap clockOutButton");
+				});
+			}
+			finally
+			{
+				File.WriteAllText(products, before);
+				Sync();
+			}
+		}
+
+		// the rules and branches the jobs rest on
+
+		[Fact]
+		public void SearchingProductsFromTheCategoriesFindsNoneOneOrSeveral()
+		{
+			NewOrder();
+			app.Do("tap categoriesButton");
+			app.Do("check inProducts");
+
+			var screen = app.Do("type searchView xyz");
+			Assert.Contains("dialog \"Not found\"", screen);
+			app.Do("dialog OK");
+
+			screen = app.Do("type searchView chips");
+			Assert.Equal("AddItemActivity", app.Current);
+			Assert.Contains("productNameLabel [TextView] \"Potato Chips 2oz\"", screen);
+			app.Do("back");
+
+			screen = app.Do("type searchView 12oz");
+			Assert.Equal("ProductListActivity", app.Current);
+			Assert.Contains("product_list_view [ListView] 2 rows", screen);
+			Assert.Contains("Cola 12oz", screen);
+			Assert.Contains("Orange Soda 12oz", screen);
+			app.Do("back");
+			app.Do("back");
+			app.Home();
+		}
+
+		[Fact]
+		public void AddItemRefusesNoQuantityAndPastTheCreditLimitAndAddsToTheSameLine()
+		{
+			NewOrder();
+			app.Do("tap categoriesButton");
+			app.Do("row 0");
+			app.Do("row 0");
+
+			app.Do("type qtyLabel 0");
+			Assert.Contains("The quantity cannot be 0", app.Do("tap addToOrderButtonId"));
+			app.Do("dialog OK");
+
+			// Lakeside Gas owes $95.40 of its $1,000.00 limit: 900 more at $1.25 is $220.40 too much
+			app.Do("type qtyLabel 900");
+			Assert.Contains("Over the credit limit by $220.40", app.Do("tap addToOrderButtonId"));
+			app.Do("dialog OK");
+
+			app.Do("type qtyLabel 2");
+			app.Do("tap addToOrderButtonId");
+			app.Do("tap categoriesButton");
+			app.Do("row 0");
+			app.Do("row 0");
+			app.Do("type qtyLabel 3");
+			Assert.Contains("dialog \"Repeated product\"", app.Do("tap addToOrderButtonId"));
+			var screen = app.Do("dialog No");
+			Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
+			Assert.Contains("linesNumber [TextView] \"Lines: 1\"", screen);
+			Assert.Contains("qty [TextView] \"Qty: 5\"", screen);
+			Assert.Contains("Subtotal: $6.25", screen);
+			DeleteOrder();
+		}
+
+		[Fact]
+		public void ProductCatalogTakesOnlyNumbersChangesTheLineAndRemovesItAtZero()
+		{
+			With(() => Config.UseCatalog = true, () =>
+			{
+				NewOrder();
+				app.Do("scan 012345000028");
+				app.Do("row 0");
+				app.Do("type EditText abc");
+				Assert.Contains("Only numbers", app.Do("dialog OK"));
+				app.Do("dialog OK");
+
+				app.Do("row 0");
+				app.Do("type EditText 4");
+				app.Do("dialog OK");
+				app.Do("row 0");
+				Assert.Contains("[EditText] \"4\"", app.Screen());
+				app.Do("type EditText 6");
+				Assert.Contains("Orange Soda 12oz  On hand: 400  $1.20  Qty: 6", app.Do("dialog OK"));
+
+				app.Do("row 0");
+				app.Do("type EditText 0");
+				var screen = app.Do("dialog OK");
+				Assert.DoesNotContain("Qty:", screen);
+				screen = app.Do("tap ProductCatalogImageActivityLayoutAdd");
+				Assert.Contains("linesNumber [TextView] \"Lines: 0\"", screen);
+				app.Do("back");
+			});
+		}
+
+		// the server's pictures as they are now: a picture it no longer has is gone from the phone
+		[Fact]
+		public void UpdatingProductImagesReplacesThePhonesPictures()
+		{
+			var folder = Path.Combine(app.ServerFolder, "product_images");
+			app.Home();
+			app.Do("menu Update product images");
+			app.Do("dialog OK");
+			File.Move(Path.Combine(folder, "101.png"), Path.Combine(folder, "201.png"));
+			try
+			{
+				app.Do("menu Update product images");
+				app.Do("dialog OK");
+				Assert.Null(app.Run(() => ProductImage.GetProductImage(101)));
+
+				app.Do("menu Product catalog");
+				app.Do("row 1");
+				var screen = app.Do("tap imageView");
+				Assert.Equal("ProductImageActivity", app.Current);
+				Assert.Contains("photo [PhotoView] picture 201.png", screen);
+			}
+			finally
+			{
+				File.Move(Path.Combine(folder, "201.png"), Path.Combine(folder, "101.png"));
+				app.Home();
+				app.Do("menu Update product images");
+				app.Do("dialog OK");
+			}
+		}
+
+		// the company names its add-item screen in the settings the server sends at sync
+		[Fact]
+		public void TheAddItemScreenComesFromTheServersSettings()
+		{
+			var settings = Path.Combine(app.ServerFolder, "settings.txt");
+			var before = File.ReadAllText(settings);
+			With(() => { }, () =>
+			{
+				File.AppendAllText(settings, "AddItemScreen=LorsaNexAddItemActivity\n");
+				try
+				{
+					Sync();
+				}
+				finally
+				{
+					File.WriteAllText(settings, before);
+				}
+				NewOrder();
+				app.Do("tap categoriesButton");
+				app.Do("row 0");
+				app.Do("row 0");
+				Assert.Equal("LorsaNexAddItemActivity", app.Current);
+			});
 		}
 	}
 }

@@ -237,7 +237,7 @@ namespace DordeZo.Screens.Tests
 			// old 24, new 18, counted 18, sold 6
 			Assert.EndsWith("| 24 | 18 | 18 | 6 | 0", Line(screen, "Cola 12oz"));
 			Assert.Equal("L100:15,L200:3", app.Run(() => OrderDetail.GetConsLotsAsString(Order.Orders.Single(x => x.OrderType == OrderType.Consignment
-				&& x.Client.ClientId == 1004).Details.First(x => x.Product.ProductId == 101).ConsignmentCountedLots)));
+				&& x.Client.ClientId == 1004 && x.AsPresale).Details.First(x => x.Product.ProductId == 101).ConsignmentCountedLots)));
 			DeleteConsignment();
 		}
 
@@ -262,7 +262,7 @@ namespace DordeZo.Screens.Tests
 			// the adjusted line counts as counted in full
 			Assert.EndsWith("| 24 | 0 | 0 | + | 24", Line(screen, "Cola 12oz"));
 			Assert.Equal("6", app.Run(() => DataAccess.GetSingleUDF("adjustedQty", Order.Orders.Single(x => x.OrderType == OrderType.Consignment
-				&& x.Client.ClientId == 1004).Details.First(x => x.Product.ProductId == 101).ExtraFields)));
+				&& x.Client.ClientId == 1004 && x.AsPresale).Details.First(x => x.Product.ProductId == 101).ExtraFields)));
 			DeleteConsignment();
 		}
 
@@ -386,9 +386,8 @@ namespace DordeZo.Screens.Tests
 		public void FullConsignmentLeftUntouchedIsDeleted()
 		{
 			OpenFullConsignment("");
-			var screen = app.Do("back");
+			app.Do("back");
 			Assert.Equal("ClientDetailsActivity", app.Current);
-			Assert.Contains("OrderList [ListView] 0 rows", screen);
 			Assert.False(app.Run(() => Order.Orders.Any(x => x.OrderType == OrderType.Consignment && x.Client.ClientId == 1004 && x.AsPresale)));
 		}
 

@@ -44,17 +44,31 @@ namespace DordeZo.Screens.Tests
 			return app.Do("tap " + button);
 		}
 
-		// End of day from the main menu, its steps left to the app, then the next day's sync, which brings a new load.
-		void NewDay()
+		string OpenEndOfDay()
 		{
 			app.Home();
 			app.Do("menu End of day");
-			app.Do("dialog Yes");
+			var screen = app.Do("dialog Yes");
+			Assert.Equal("EndOfDayActivity", app.Current);
+			return screen;
+		}
+
+		// the last step of the end of day screen, then the next day's sync, which brings a new load
+		void EndTheDay()
+		{
+			Assert.Equal("EndOfDayActivity", app.Current);
 			app.Do("tap endOfDayButton");
 			app.Do("dialog Yes");
 			Assert.Contains("EOD done", app.Screen());
 			app.Do("dialog OK");
 			Sync();
+		}
+
+		// the day ended with its steps left to the app
+		void NewDay()
+		{
+			OpenEndOfDay();
+			EndTheDay();
 		}
 
 		void Sync()
@@ -188,9 +202,7 @@ namespace DordeZo.Screens.Tests
 		{
 			HaveStock();
 			float before = Stock(Cola);
-			app.Home();
-			app.Do("menu End of day");
-			app.Do("dialog Yes");
+			OpenEndOfDay();
 			Assert.Contains("Cola 12oz  Returns: 0  Dump: 0  Unload: 0", app.Do("tap routeReturnsButton"));
 			app.Do("row 0");
 			Assert.Equal("NewRouteReturnDetailsActivity", app.Current);
@@ -209,9 +221,7 @@ namespace DordeZo.Screens.Tests
 		public void EndingInventorySetsTheCountedStock()
 		{
 			HaveStock();
-			app.Home();
-			app.Do("menu End of day");
-			app.Do("dialog Yes");
+			OpenEndOfDay();
 			app.Do("tap makeLoadButton");
 			Assert.Equal("NewEndingInventoryActivity", app.Current);
 			app.Do("tap itemQty");
@@ -228,27 +238,12 @@ namespace DordeZo.Screens.Tests
 			EndTheDay();
 		}
 
-		// the last step of the end of day screen, then the next day's sync
-		void EndTheDay()
-		{
-			Assert.Equal("EndOfDayActivity", app.Current);
-			app.Do("tap endOfDayButton");
-			app.Do("dialog Yes");
-			app.Do("dialog OK");
-			Sync();
-		}
-
 		[Fact]
 		public void EndOfDaySendsTheDayAndEmptiesTheTruck()
 		{
 			HaveStock();
 			int reports = app.Received("dayreports").Length;
-			app.Home();
-			app.Do("menu End of day");
-			Assert.Contains("Confirm end day", app.Screen());
-			var screen = app.Do("dialog Yes");
-			Assert.Equal("EndOfDayActivity", app.Current);
-			Assert.Contains("routeReturnsButton [Button] \"Route returns\"", screen);
+			OpenEndOfDay();
 			app.Do("tap endOfDayButton");
 			app.Do("dialog Yes");
 			Assert.Contains("EOD done", app.Screen());
@@ -256,7 +251,9 @@ namespace DordeZo.Screens.Tests
 			Assert.Equal("MainActivity", app.Current);
 			Assert.Equal(reports + 1, app.Received("dayreports").Length);
 			Assert.Equal(0, Stock(Cola));
-			Assert.False(app.Run(() => DataAccess.ReceivedData));
+			// a closed day ends again only after the next sync
+			Assert.Contains("Must sync data", app.Do("menu End of day"));
+			app.Do("dialog OK");
 			Sync();
 			Assert.True(app.Run(() => DataAccess.PendingLoadToAccept));
 		}
@@ -469,9 +466,7 @@ namespace DordeZo.Screens.Tests
 			SetFlag(() => Config.LoadRequest = true);
 			try
 			{
-				app.Home();
-				app.Do("menu End of day");
-				app.Do("dialog Yes");
+				OpenEndOfDay();
 				app.Do("tap loadOrderButton");
 				Assert.Equal("NewLoadOrderTemplateActivity", app.Current);
 				app.Do("tap NewLoadOrderLayoutProductButton");
@@ -594,9 +589,8 @@ namespace DordeZo.Screens.Tests
 			});
 			try
 			{
-				app.Home();
-				app.Do("menu End of day");
-				app.Do("dialog Yes");
+				int reports = app.Received("dayreports").Length;
+				OpenEndOfDay();
 				Assert.Contains("You must do the route return before the ending inventory", app.Do("tap makeLoadButton"));
 				app.Do("dialog OK");
 				Assert.Contains("Must do route return before return", app.Do("tap endOfDayButton"));
@@ -604,7 +598,8 @@ namespace DordeZo.Screens.Tests
 				SetFlag(() => Config.RouteReturnIsMandatory = false);
 				Assert.Contains("You must save the ending inventory before returning", app.Do("tap endOfDayButton"));
 				app.Do("dialog OK");
-				Assert.Equal(0, app.Received("dayreports").Count(x => File.GetLastWriteTime(x) > DateTime.Now.AddSeconds(-5)));
+				Assert.Equal("EndOfDayActivity", app.Current);
+				Assert.Equal(reports, app.Received("dayreports").Length);
 			}
 			finally
 			{

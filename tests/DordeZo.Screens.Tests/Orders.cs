@@ -76,6 +76,24 @@ namespace DordeZo.Screens.Tests
 			}, job);
 		}
 
+		// the client's one-document setting (from the server's client list): its order and credit go on one document
+		static bool OneDocument(string client, bool oneDoc)
+		{
+			Client.Clients.First(x => x.ClientName == client).OneDoc = oneDoc;
+			return oneDoc;
+		}
+
+		// the printer stand-in on 127.0.0.1 as the app's printer for the job
+		void WithPrinter(Action<PrinterListener> job)
+		{
+			var folder = Path.Combine(Path.GetTempPath(), "dordezo-printer-" + Guid.NewGuid().ToString("N"));
+			using (var printer = new PrinterListener(0, folder))
+			{
+				string address = app.Run(() => PrinterProvider.PrinterAddress);
+				With(() => PrinterProvider.PrinterAddress = "127.0.0.1:" + printer.Port, () => PrinterProvider.PrinterAddress = address, () => job(printer));
+			}
+		}
+
 		// the row of a list on the screen that shows the text
 		static int Row(string screen, string text)
 		{
@@ -176,9 +194,7 @@ namespace DordeZo.Screens.Tests
 		string StartDelivery(string client, int id)
 		{
 			var screen = AcceptLoad();
-			app.Do("row AcceptLoadList " + Row(screen, "S-" + id));
-			app.Do("back");
-			app.Do("check AcceptLoadCellCheckBox");
+			app.Do("check AcceptLoadCellCheckBox#" + Row(screen, "S-" + id));
 			app.Do("tap AcceptLoadOrderNextButton");
 			app.Do("dialog Yes");
 			screen = OpenClient(client);
@@ -188,12 +204,26 @@ namespace DordeZo.Screens.Tests
 			return app.Do("tap customerName");
 		}
 
+		// the visit ended from the order's template: its batch finalized and clocked out
+		void FinishVisit()
+		{
+			if (app.Do("tap doneButton").Contains("dialog \"Alert\""))
+				app.Do("dialog Yes");
+			Assert.Equal("BatchActivity", app.Current);
+			app.Do("check itemCheckBox");
+			app.Do("tap finalizeButton");
+			app.Do("dialog Yes");
+			app.Do("tap finalizeactivitylayoutDone");
+			app.Do("tap clockOutButton");
+			app.Do("dialog Yes");
+		}
+
 		#endregion
 
 		#region one test per screen
 
 		[Fact]
-		public void PreviouslyOrderedTemplateTakesAQuantityAndSendsTheOrder()
+		public void PreviouslyOrderedTemplateTakesAQuantityAndACommentAndSendsTheOrder()
 		{
 			int before = app.Received("orders").Length;
 			OpenClient("Lakeside Gas");
@@ -203,13 +233,19 @@ namespace DordeZo.Screens.Tests
 			app.Do("tap +");
 			app.Do("type qtyEntry 5");
 			screen = app.Do("dialog OK");
-			Assert.True(Line(screen, "Pretzels 3oz").Contains("Subtotal: $8.75"), screen);
+			Assert.Contains("Subtotal: $8.75", Line(screen, "Pretzels 3oz"));
 			Assert.Contains("Lines: 1", screen);
 			Assert.Contains("Tax: $0.52", screen);
 			Assert.Contains("Total: $9.27", screen);
+			app.Do("menu Comments");
+			app.Do("type commentValue Leave at the back door");
+			app.Do("dialog OK");
 			app.Do("tap sendOrderButton");
 			Assert.Contains("Order was sent successfully", app.Do("dialog Yes"));
-			Assert.Contains("<Qty>5</Qty>", SentSince(before));
+			app.Do("dialog OK");
+			var sent = SentSince(before);
+			Assert.Contains("<Qty>5</Qty>", sent);
+			Assert.Contains("<Comments>Leave at the back door</Comments>", sent);
 		}
 
 
@@ -229,6 +265,7 @@ namespace DordeZo.Screens.Tests
 				Assert.Contains("Total: $7.42", screen);
 				app.Do("tap sendButton");
 				Assert.Contains("Orders made success", app.Do("dialog Yes"));
+				app.Do("dialog OK");
 				Assert.Contains("<Qty>4</Qty>", SentSince(before));
 			});
 		}
@@ -236,16 +273,7 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void FullTemplateAddsAProductAtTheClientsPriceAndSends()
 		{
-			Action oneDoc = () => Client.Clients.First(x => x.ClientName == "Sunrise Deli").OneDoc = !Config.UseFullTemplate;
-			With(() =>
-			{
-				Config.UseFullTemplate = true;
-				oneDoc();
-			}, () =>
-			{
-				Config.UseFullTemplate = false;
-				oneDoc();
-			}, () =>
+			With(() => Config.UseFullTemplate = OneDocument("Sunrise Deli", true), () => Config.UseFullTemplate = OneDocument("Sunrise Deli", false), () =>
 			{
 				int before = app.Received("orders").Length;
 				OpenClient("Sunrise Deli");
@@ -263,6 +291,7 @@ namespace DordeZo.Screens.Tests
 				Assert.Contains("Total currency: $3.69", screen);
 				app.Do("tap sendButton");
 				Assert.Contains("Success", app.Do("dialog Yes"));
+				app.Do("dialog OK");
 				Assert.Contains("<Price>1.15</Price>", SentSince(before));
 			});
 		}
@@ -277,10 +306,11 @@ namespace DordeZo.Screens.Tests
 			Assert.Contains("Select detail type", app.Do("scan " + Cola));
 			var screen = app.Do("dialog OK");
 			Assert.Contains("Dump", Line(screen, "Cola 12oz"));
-			Assert.Contains("Subtotal:($1.25)", screen);
-			Assert.Contains("Total:($1.32)", screen);
+			Assert.Contains("Subtotal:-$1.25", screen);
+			Assert.Contains("Total:-$1.32", screen);
 			app.Do("tap sendOrderBtn");
 			Assert.Contains("Order sent", app.Do("dialog Yes"));
+			app.Do("dialog OK");
 			Assert.Contains("<OrderType>1</OrderType>", SentSince(before));
 		}
 
@@ -301,25 +331,17 @@ namespace DordeZo.Screens.Tests
 				Assert.Contains("Total: $10.50", screen);
 				screen = app.Do("tap PreviouslyOrderedTemplateActivityLayoutButtonDone");
 				Assert.Equal("ClientDetailsActivity", app.Current);
-				Assert.Contains("$10.50", Line(screen, "#0"));
+				Assert.Contains("$10.50", Line(screen, "Amount"));
 			});
 		}
 
 		[Fact]
 		public void CreditSectionTakesTheCreditOfAOneDocumentClient()
 		{
-			Action oneDoc = () => Client.Clients.First(x => x.ClientName == "Sunrise Deli").OneDoc = Config.OrderScreen.Length > 0;
 			LoadTheTruck();
-			With(() =>
+			WithOrderScreen("CytazoTemplateActivity", () =>
 			{
-				Config.OrderScreen = "CytazoTemplateActivity";
-				oneDoc();
-			}, () =>
-			{
-				Config.OrderScreen = string.Empty;
-				oneDoc();
-			}, () =>
-			{
+				app.Run(() => OneDocument("Sunrise Deli", true));
 				OpenClient("Sunrise Deli");
 				app.Do("menu Make order");
 				app.Do("tap PreviouslyOrderedTemplateActivityLayoutButtonAddCredit");
@@ -332,8 +354,11 @@ namespace DordeZo.Screens.Tests
 				Assert.Equal("CreditSectionActivity", app.Current);
 				Assert.Contains("Orange Soda 12oz", screen);
 				Assert.Contains("Number of lines: 1", screen);
-				Assert.Contains("Total: ($2.57)", screen);
-			});
+				Assert.Contains("Total: -$2.57", screen);
+				app.Do("tap CreditSectionActivityLayoutDone");
+				Assert.Equal("CytazoTemplateActivity", app.Current);
+				app.Run(() => OneDocument("Sunrise Deli", false));
+			}, "CreditSectionActivity");
 		}
 
 		[Fact]
@@ -357,6 +382,7 @@ namespace DordeZo.Screens.Tests
 				app.Do("dialog OK");
 				app.Do("dialog 0");
 				Assert.Contains("Send succeed", app.Do("dialog OK"));
+				app.Do("dialog OK");
 				Assert.Contains("<Qty>10</Qty>", SentSince(before));
 			});
 		}
@@ -376,12 +402,13 @@ namespace DordeZo.Screens.Tests
 				app.Do("type qtyLabel 3");
 				var screen = app.Do("tap addToOrderButtonId");
 				Assert.Contains("I return as damaged", Line(screen, "Cola 12oz"));
-				Assert.Contains("Total: ($3.97)", screen);
+				Assert.Contains("Total: -$3.97", screen);
 				app.Do("tap CreditSectionActivityLayoutSendOrder");
 				app.Do("dialog Yes");
 				app.Do("dialog OK");
 				app.Do("dialog 0");
 				Assert.Contains("Order success", app.Do("dialog OK"));
+				app.Do("dialog OK");
 				Assert.Contains("<OrderType>1</OrderType>", SentSince(before));
 			}, "MineRenOrderCreditActivity");
 		}
@@ -401,6 +428,7 @@ namespace DordeZo.Screens.Tests
 				Assert.Contains("Total: $2.65", screen);
 				app.Do("tap NewOrderTemplateActivityLayoutSendOrder");
 				Assert.Contains("Successfully sent", app.Do("dialog Yes"));
+				app.Do("dialog OK");
 				Assert.Contains("<Qty>2</Qty>", SentSince(before));
 			});
 		}
@@ -441,7 +469,7 @@ namespace DordeZo.Screens.Tests
 			{
 				int before = app.Received("orders").Length;
 				string department = "Kitchen " + Guid.NewGuid().ToString("N").Substring(0, 4);
-				OpenClient("Lakeside Gas");
+				OpenClient("Main St Pharmacy");
 				app.Do("menu Make order");
 				Assert.Equal("BatchDepartmentActivity", app.Current);
 				app.Do("tap newDepartmentTv");
@@ -453,17 +481,18 @@ namespace DordeZo.Screens.Tests
 				var screen = app.Do("row listView 0");
 				app.Do("row product_list_view " + Row(screen, "Cola 12oz"));
 				app.Do("tap orderedEditTextLine");
-				app.Do("type dep_qsdialog_qtyEditText 10");
+				app.Do("type dep_qsdialog_qtyEditText 20");
 				screen = app.Do("dialog Save");
-				Assert.Contains("Subtotal: $12.50", screen);
-				Assert.Contains("Total: $13.25", screen);
+				Assert.Contains("Subtotal: $25.00", screen);
+				Assert.Contains("Total: $26.75", screen);
 				screen = app.Do("tap doneButton");
 				Assert.Equal("BatchDepartmentActivity", app.Current);
 				Assert.Contains("Department: " + department, screen);
 				app.Do("check pickCard_check");
 				app.Do("tap sendButton");
 				Assert.Contains("Send order completed", app.Do("dialog Yes"));
-				Assert.Contains("<Qty>10</Qty>", SentSince(before));
+				app.Do("dialog OK");
+				Assert.Contains("<Qty>20</Qty>", SentSince(before));
 			});
 		}
 
@@ -483,6 +512,7 @@ namespace DordeZo.Screens.Tests
 				Assert.Contains("Subtotal: $47.52", screen);
 				app.Do("menu Send order");
 				Assert.Contains("Order saved", app.Do("dialog Yes"));
+				app.Do("dialog OK");
 				Assert.Contains("<Qty>2</Qty>", SentSince(before));
 			});
 		}
@@ -504,6 +534,7 @@ namespace DordeZo.Screens.Tests
 			Assert.Contains("Total: $63.60", screen);
 			app.Do("tap sendOrderButton");
 			app.Do("dialog Yes");
+			app.Do("dialog OK");
 			var sent = SentSince(before);
 			Assert.Contains("<Qty>48</Qty>", sent);
 			Assert.Contains("<Qty>4</Qty>", sent);
@@ -524,13 +555,14 @@ namespace DordeZo.Screens.Tests
 			Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
 			app.Do("tap sendOrderButton");
 			app.Do("dialog Yes");
+			app.Do("dialog OK");
 			Assert.Contains("<SignatureName>Ravi Patel</SignatureName>", SentSince(before));
 		}
 
 		[Fact]
-		public void ModifyOrderToAcceptChangesAQuantityThatTheServerGetsOnAccept()
+		public void ModifyOrderToAcceptChangesAQuantityPrintsItAndTheServerGetsItOnAccept()
 		{
-			WithRoute(() =>
+			WithPrinter(printer => WithRoute(() =>
 			{
 				int id = Deliver(1004, 0, "101|12|1.25", "102|6|1.20");
 				int before = app.Received("acceptedloads").Length;
@@ -545,14 +577,19 @@ namespace DordeZo.Screens.Tests
 				Assert.Contains("Cola 12oz | 10 | Ordered: 12", screen);
 				Assert.Contains("totalQtyTextView [TextView] \"16\"", screen);
 				Assert.Contains("$21.08", screen);
-				app.Do("tap doneButton");
-				app.Do("check AcceptLoadCellCheckBox");
+				app.Do("tap printButton");
+				app.Do("dialog Print");
+				var job = printer.WaitForJob(TimeSpan.FromSeconds(10));
+				Assert.NotNull(job);
+				Assert.Contains("Cola 12oz", File.ReadAllText(job));
+				screen = app.Do("tap doneButton");
+				app.Do("check AcceptLoadCellCheckBox#" + Row(screen, "S-" + id));
 				app.Do("tap AcceptLoadOrderNextButton");
 				app.Do("dialog Yes");
 				var accepted = app.Received("acceptedloads").OrderBy(File.GetLastWriteTimeUtc).ToList();
 				Assert.True(accepted.Count > before);
 				Assert.Contains(id + "," + id + "-0,10", File.ReadAllText(accepted.Last()));
-			}, () => Config.AcceptLoadEditable = true, () => Config.AcceptLoadEditable = false);
+			}, () => Config.AcceptLoadEditable = true, () => Config.AcceptLoadEditable = false));
 		}
 
 		[Fact]
@@ -573,6 +610,26 @@ namespace DordeZo.Screens.Tests
 				Assert.Contains("Lines: 2", screen);
 				Assert.Contains("Total: $51.36", screen);
 				Assert.Contains("Invoice from Quote#: S-" + id, app.Run(() => Order.Orders.Last().Comments));
+				FinishVisit();
+			});
+		}
+
+		[Fact]
+		public void QuoteMadeFromTheClientReachesTheServerAsAQuote()
+		{
+			With(() => Config.UseQuote = true, () => Config.UseQuote = false, () =>
+			{
+				int before = app.Received("orders").Length;
+				OpenClient("Lakeside Gas");
+				app.Do("menu Quote");
+				Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
+				app.Do("tap +");
+				app.Do("type qtyEntry 3");
+				app.Do("dialog OK");
+				app.Do("tap sendOrderButton");
+				Assert.Contains("Order was sent successfully", app.Do("dialog Yes"));
+				app.Do("dialog OK");
+				Assert.Contains("<OrderType>7</OrderType>", SentSince(before));
 			});
 		}
 
@@ -597,6 +654,7 @@ namespace DordeZo.Screens.Tests
 				screen = app.Do("dialog Save");
 				Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
 				Assert.Contains("Subtotal: $2.50", Line(screen, "Cola 12oz"));
+				FinishVisit();
 			}, () => Config.ScanDeliveryChecking = true, () => Config.ScanDeliveryChecking = false);
 		}
 
@@ -617,34 +675,180 @@ namespace DordeZo.Screens.Tests
 				Assert.Equal("NonScannedProductsActivity", app.Current);
 				Assert.Contains("Orange Soda 12oz", screen);
 				Assert.DoesNotContain("Cola 12oz", screen);
+				app.Do("back");
+				FinishVisit();
 			}, () => Config.ScanDeliveryChecking = true, () => Config.ScanDeliveryChecking = false);
 		}
 
 		[Fact]
 		public void PresaleIsPrintedOnThePrinter()
 		{
-			var folder = Path.Combine(Path.GetTempPath(), "dordezo-printer-" + Guid.NewGuid().ToString("N"));
-			using (var printer = new PrinterListener(0, folder))
+			WithPrinter(printer =>
 			{
-				string address = app.Run(() => PrinterProvider.PrinterAddress);
-				With(() => PrinterProvider.PrinterAddress = "127.0.0.1:" + printer.Port, () => PrinterProvider.PrinterAddress = address, () =>
+				OpenClient("Lakeside Gas");
+				app.Do("menu Make order");
+				app.Do("tap +");
+				app.Do("type qtyEntry 7");
+				app.Do("dialog OK");
+				app.Do("menu Print");
+				app.Do("dialog Print");
+				var job = printer.WaitForJob(TimeSpan.FromSeconds(10));
+				Assert.NotNull(job);
+				var text = File.ReadAllText(job);
+				Assert.Contains("Pretzels 3oz", text);
+				Assert.Contains("12.25", text);
+				app.Do("menu Delete");
+				app.Do("dialog Confirm");
+			});
+		}
+
+		#endregion
+
+		#region the rules the jobs rest on
+
+		[Fact]
+		public void PresaleIsNotSentEmptyNorBelowTheCompanysMinimumAmount()
+		{
+			With(() => Config.MinimumAmount = 20, () => Config.MinimumAmount = 0, () =>
+			{
+				int before = app.Received("orders").Length;
+				OpenClient("Lakeside Gas");
+				app.Do("menu Make order");
+				Assert.Contains("Order can't be empty", app.Do("tap sendOrderButton"));
+				app.Do("dialog OK");
+				app.Do("tap +");
+				app.Do("type qtyEntry 2");
+				app.Do("dialog OK");
+				Assert.Contains("The minimum order amount is $20.00. This order is $3.71", app.Do("tap sendOrderButton"));
+				app.Do("dialog OK");
+				Assert.Equal(before, app.Received("orders").Length);
+				app.Do("menu Delete");
+				app.Do("dialog Confirm");
+			});
+		}
+
+		[Fact]
+		public void ScannedCodeOfNoProductGivesTheScreensMessage()
+		{
+			WithOrderScreen("NewOrderTemplateActivity", () =>
+			{
+				OpenClient("Lakeside Gas");
+				app.Do("menu Make order");
+				var screen = app.Do("scan 999999999999");
+				Assert.Contains("dialog \"Attention\"", screen);
+				Assert.Contains("No products found", screen);
+				app.Do("dialog OK");
+				Assert.Contains("Lines: 0", app.Screen());
+			});
+			WithRoute(() =>
+			{
+				int id = Deliver(1004, 0, "101|12|1.25");
+				var screen = AcceptLoad();
+				app.Do("row AcceptLoadList " + Row(screen, "S-" + id));
+				Assert.Contains("No product scanned code", app.Do("scan 999999999999"));
+				app.Do("dialog OK");
+			});
+		}
+
+		[Fact]
+		public void QuantityOverTheTrucksStockIsRefused()
+		{
+			LoadTheTruck();
+			WithOrderScreen("CytazoTemplateActivity", () =>
+			{
+				float stock = app.Run(() => Product.Products.First(x => x.Name == "Pretzels 3oz").CurrentInventory);
+				OpenClient("Lakeside Gas");
+				app.Do("menu Make order");
+				app.Do("tap +");
+				app.Do("type EditText " + (stock + 1));
+				var screen = app.Do("dialog Set");
+				Assert.Contains("Pretzels 3oz can't have negative inventory", screen);
+				app.Do("dialog OK");
+				Assert.Contains("Qty Sold :" + stock, app.Screen());
+				app.Do("tap PreviouslyOrderedTemplateActivityLayoutButtonDone");
+			});
+		}
+
+		[Fact]
+		public void OfferIsNotGivenBelowItsMinimumQuantity()
+		{
+			OpenClient("Lakeside Gas");
+			app.Do("menu Make order");
+			app.Do("menu Offers");
+			app.Do("tap addQtyButton");
+			app.Do("type EditText 23");
+			Assert.Contains("You need to add at least 24 items to qualify for this offer.", app.Do("dialog Add"));
+			app.Do("dialog OK");
+			Assert.Equal("OffersActivity", app.Current);
+			app.Do("back");
+			Assert.Contains("Lines: 0", app.Screen());
+		}
+
+		[Fact]
+		public void PriceChangesOnlyWhereTheCompanyLetsAndNotBelowTheLowest()
+		{
+			WithOrderScreen("AdvancedTemplateActivity", () =>
+			{
+				OpenClient("Lakeside Gas");
+				app.Do("menu Make order");
+				Assert.Contains("You cannot change the price", app.Do("tap priceTV#1"));
+				app.Do("dialog OK");
+				app.Run(() => Config.UserCanChangePrices = true);
+				try
 				{
-					OpenClient("Lakeside Gas");
-					app.Do("menu Make order");
-					app.Do("tap +");
-					app.Do("type qtyEntry 7");
+					app.Do("tap priceTV#1");
+					app.Do("type editText 0.50");
+					Assert.Contains("Price error", app.Do("dialog Don't skip"));
 					app.Do("dialog OK");
-					app.Do("menu Print");
-					app.Do("dialog Print");
-					var job = printer.WaitForJob(TimeSpan.FromSeconds(10));
-					Assert.NotNull(job);
-					var text = File.ReadAllText(job);
-					Assert.Contains("Pretzels 3oz", text);
-					Assert.Contains("12.25", text);
-					app.Do("menu Delete");
-					app.Do("dialog Yes");
-				});
-			}
+					Assert.Contains("UoM: Each | Price: $0.99", Line(app.Screen(), "Spring Water 16oz"));
+					app.Do("tap priceTV#1");
+					app.Do("type editText 0.85");
+					Assert.Contains("UoM: Each | 0.85 |", Line(app.Do("dialog Don't skip"), "Spring Water 16oz"));
+				}
+				finally
+				{
+					app.Run(() => Config.UserCanChangePrices = false);
+				}
+			});
+		}
+
+		[Fact]
+		public void LoadChangesLeftWithoutSavingGoBackToTheOrderedQuantities()
+		{
+			WithRoute(() =>
+			{
+				int id = Deliver(1004, 0, "101|12|1.25");
+				var screen = AcceptLoad();
+				app.Do("row AcceptLoadList " + Row(screen, "S-" + id));
+				app.Do("tap itemInfoTextView");
+				app.Do("type edit1 5");
+				app.Do("dialog OK option");
+				Assert.Contains("Do you want to exit without saving?", app.Do("back"));
+				screen = app.Do("dialog Yes");
+				Assert.Equal("AcceptLoadOrderList", app.Current);
+				Assert.Contains("Qty12", Line(screen, "S-" + id));
+			}, () => Config.AcceptLoadEditable = true, () => Config.AcceptLoadEditable = false);
+		}
+
+		[Fact]
+		public void DeliveryCheckingRefusesARepeatedLabelAndAnotherLinesLabel()
+		{
+			LoadTheTruck();
+			WithRoute(() =>
+			{
+				int id = Deliver(1001, 0, "101|3|1.25");
+				StartDelivery("Corner Market", id);
+				app.Do("tap 0");
+				app.Do("scan qr 0|2");
+				Assert.Contains("Repeated scan", app.Do("scan qr 0|2"));
+				app.Do("dialog OK");
+				Assert.Contains("Scanned product not found", app.Do("scan qr 7|1"));
+				app.Do("dialog OK");
+				Assert.Contains("Delivered delivered: 1", app.Screen());
+				app.Do("tap saveButton");
+				app.Do("dialog Save");
+				FinishVisit();
+			}, () => Config.ScanDeliveryChecking = true, () => Config.ScanDeliveryChecking = false);
 		}
 
 		#endregion

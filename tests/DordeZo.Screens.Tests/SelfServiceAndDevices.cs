@@ -15,13 +15,11 @@ namespace DordeZo.Screens.Tests
 	[Collection("App")]
 	public class SelfServiceAndDevices
 	{
-		readonly DbgApp app;
-		readonly Xunit.Abstractions.ITestOutputHelper dbg;
+		readonly AppFixture app;
 
-		public SelfServiceAndDevices(AppFixture app, Xunit.Abstractions.ITestOutputHelper dbg)
+		public SelfServiceAndDevices(AppFixture app)
 		{
-			this.app = new DbgApp(app, dbg);
-			this.dbg = dbg;
+			this.app = app;
 		}
 
 		#region self service
@@ -184,6 +182,86 @@ namespace DordeZo.Screens.Tests
 			}
 		}
 
+		#endregion
+
+		#region devices
+
+		[Fact]
+		public void ScannerSetupWalksToTheAddressStep()
+		{
+			app.Home();
+			app.Do("menu Configuration");
+			var screen = app.Do("tap setupScanner");
+			Assert.Equal("SetupScanner", app.Current);
+			Assert.DoesNotContain("toast", screen);
+			Assert.Contains("Set up scanner: step 2", app.Do("tap nextButton"));
+			Assert.Contains("Set up scanner: step 3", app.Do("tap nextButton"));
+			Assert.Contains("Set up scanner: step 4", app.Do("tap nextButton"));
+			app.Home();
+		}
+
+		// No Bluetooth address can be read here: the user types the scanner's and gets its barcode.
+		[Fact]
+		public void Step4ShowsTheAddressTypedForItsBarcode()
+		{
+			var screen = WalkToScannerStep(4);
+			Assert.Contains("enteredAddressEdit", screen);
+			app.Do("type enteredAddressEdit 00:11:22:aa:bb:cc");
+			screen = app.Do("tap generateAddress");
+			Assert.Contains("bluetox [TextView] \"Bluetooth address: 001122AABBCC\"", screen);
+			app.Home();
+		}
+
+		// The companion app is not on the device: step 5 offers it from the store.
+		[Fact]
+		public void Step5OpensTheStoreForTheCompanionApp()
+		{
+			WalkToScannerStep(5);
+			var screen = app.Do("tap bttnInstall");
+			Assert.Contains("opened outside the app: Intent { act=android.intent.action.VIEW dat=http://play.google.com/store/apps/details?id=com.socketmobile.companion }", screen);
+			Assert.Equal("Step5_Activity", app.Current);
+			app.Home();
+		}
+
+		// No scanner connects here: step 6 stays connecting; Done goes back to the configuration without the steps.
+		[Fact]
+		public void Step6FinishesBackAtTheConfiguration()
+		{
+			var screen = WalkToScannerStep(6);
+			Assert.Contains("GifImageView", screen);
+			app.Do("tap finishButton");
+			Assert.Equal("ConfigurationActivity", app.Current);
+			app.Do("back");
+			Assert.Equal("MainActivity", app.Current);
+		}
+
+		// The company's camera scanner (ScannerToUse 4) puts Scan in an order's menu.
+		[Fact]
+		public void ScanMenuOpensTheBarcodeReader()
+		{
+			app.Run(() => Config.ScannerToUse = 4);
+			try
+			{
+				app.Home();
+				app.Do("row clientlist 0");
+				app.Do("menu Make order");
+				var screen = app.Do("menu Scan");
+				Assert.Equal("BarcodeReaderActivity", app.Current);
+				Assert.Contains("Barcode Reader", screen);
+				app.Do("back");
+				Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
+			}
+			finally
+			{
+				app.Run(() => Config.ScannerToUse = 0);
+				app.Home();
+			}
+		}
+
+		#endregion
+
+		#region rules and error paths of self service
+
 		// The company's least quantity and least total for an order (OrderMinimumQty, OrderMinimumTotalPrice).
 		[Fact]
 		public void CheckOutRefusesAnOrderUnderTheCompanysMinimums()
@@ -276,6 +354,32 @@ namespace DordeZo.Screens.Tests
 			}
 		}
 
+		// Backing out of the catalog with lines goes to the check out; an order left there opens again for its client.
+		[Fact]
+		public void OrderLeftAtTheCheckOutOpensAgainForItsClient()
+		{
+			StartSelfService();
+			try
+			{
+				AddFromCatalog("Sunrise Deli", "Beverages", 1);
+				app.Do("back");
+				app.Do("back");
+				Assert.Equal("SelfServiceCheckOutActivity", app.Current);
+				Assert.Contains("Are you sure you want to leave the order?", app.Do("back"));
+				app.Do("dialog Yes");
+				Assert.Equal("SelfServiceClientListActivity", app.Current);
+
+				var screen = app.Do("tap Sunrise Deli");
+				Assert.Equal("SelfServiceCheckOutActivity", app.Current);
+				Assert.Contains("#0 Cola 12oz | Unit of Measure: Each | $1.15 | In Stock | 1", screen);
+				DeleteOrder("moreButtonLayout");
+			}
+			finally
+			{
+				EndSelfService();
+			}
+		}
+
 		// The categories' search and their "Previously Ordered" filter, and the search from the recently ordered screen.
 		[Fact]
 		public void FindingProducts()
@@ -305,108 +409,6 @@ namespace DordeZo.Screens.Tests
 			finally
 			{
 				EndSelfService();
-			}
-		}
-
-		#endregion
-
-		// Backing out of the catalog with lines goes to the check out; an order left there opens again for its client.
-		[Fact]
-		public void OrderLeftAtTheCheckOutOpensAgainForItsClient()
-		{
-			StartSelfService();
-			try
-			{
-				AddFromCatalog("Sunrise Deli", "Beverages", 1);
-				app.Do("back");
-				app.Do("back");
-				Assert.Equal("SelfServiceCheckOutActivity", app.Current);
-				Assert.Contains("Are you sure you want to leave the order?", app.Do("back"));
-				app.Do("dialog Yes");
-				Assert.Equal("SelfServiceClientListActivity", app.Current);
-
-				var screen = app.Do("tap Sunrise Deli");
-				Assert.Equal("SelfServiceCheckOutActivity", app.Current);
-				Assert.Contains("#0 Cola 12oz | Unit of Measure: Each | $1.15 | In Stock | 1", screen);
-				DeleteOrder("moreButtonLayout");
-			}
-			finally
-			{
-				EndSelfService();
-			}
-		}
-
-		#region devices
-
-		[Fact]
-		public void ScannerSetupWalksToTheAddressStep()
-		{
-			app.Home();
-			app.Do("menu Configuration");
-			var screen = app.Do("tap setupScanner");
-			Assert.Equal("SetupScanner", app.Current);
-			Assert.DoesNotContain("toast", screen);
-			Assert.Contains("Set up scanner: step 2", app.Do("tap nextButton"));
-			Assert.Contains("Set up scanner: step 3", app.Do("tap nextButton"));
-			Assert.Contains("Set up scanner: step 4", app.Do("tap nextButton"));
-			app.Home();
-		}
-
-		// No Bluetooth address can be read here: the user types the scanner's and gets its barcode.
-		[Fact]
-		public void Step4ShowsTheAddressTypedForItsBarcode()
-		{
-			var screen = WalkToScannerStep(4);
-			Assert.Contains("enteredAddressEdit", screen);
-			app.Do("type enteredAddressEdit 00:11:22:aa:bb:cc");
-			screen = app.Do("tap generateAddress");
-			Assert.Contains("bluetox [TextView] \"Bluetooth address: 001122AABBCC\"", screen);
-			app.Home();
-		}
-
-		// The companion app is not on the device: step 5 offers it from the store.
-		[Fact]
-		public void Step5OpensTheStoreForTheCompanionApp()
-		{
-			WalkToScannerStep(5);
-			var screen = app.Do("tap bttnInstall");
-			Assert.Contains("opened outside the app: Intent { act=android.intent.action.VIEW dat=http://play.google.com/store/apps/details?id=com.socketmobile.companion }", screen);
-			Assert.Equal("Step5_Activity", app.Current);
-			app.Home();
-		}
-
-		// No scanner connects here: step 6 stays connecting; Done goes back to the configuration without the steps.
-		[Fact]
-		public void Step6FinishesBackAtTheConfiguration()
-		{
-			var screen = WalkToScannerStep(6);
-			Assert.Contains("GifImageView", screen);
-			app.Do("tap finishButton");
-			Assert.Equal("ConfigurationActivity", app.Current);
-			app.Do("back");
-			Assert.Equal("MainActivity", app.Current);
-		}
-
-		// The company's camera scanner (ScannerToUse 4) puts Scan in an order's menu.
-		[Fact]
-		public void ScanMenuOpensTheBarcodeReader()
-		{
-			app.Run(() => Config.ScannerToUse = 4);
-			try
-			{
-				app.Home();
-				app.Do("row clientlist 0");
-				app.Do("menu Make order");
-				var screen = app.Do("menu Scan");
-				Assert.Equal("BarcodeReaderActivity", app.Current);
-				Assert.Contains("Barcode Reader", screen);
-				app.Do("back");
-				Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
-			}
-			finally
-			{
-				app.Run(() => Config.ScannerToUse = 0);
-				app.Home();
 			}
 		}
 
@@ -503,18 +505,5 @@ namespace DordeZo.Screens.Tests
 		{
 			return Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(path))), "002_DordeZo", "Properties", "AndroidManifest.xml");
 		}
-	}
-
-	public class DbgApp
-	{
-		readonly AppFixture a; readonly Xunit.Abstractions.ITestOutputHelper o;
-		public DbgApp(AppFixture a, Xunit.Abstractions.ITestOutputHelper o) { this.a = a; this.o = o; }
-		public string Do(string c) { var s = a.Do(c); if (c != "screen") o.WriteLine("> " + c + "\n" + s); return s; }
-		public string Screen() { return a.Screen(); }
-		public string Home() { var s = a.Home(); o.WriteLine("> HOME\n" + s); return s; }
-		public string Current { get { return a.Current; } }
-		public T Run<T>(Func<T> f) { return a.Run(f); }
-		public string[] Received(string k) { return a.Received(k); }
-		public string DataFolder { get { return a.DataFolder; } }
 	}
 }

@@ -137,6 +137,13 @@ namespace DordeZo.Screens.Tests
 				Assert.Contains("loginSalesmanIdConfig [EditText] \"1\"", screen);
 				Assert.Equal(0, app.Run(() => Client.Clients.Count + Order.Orders.Count));
 				Assert.False(app.Run(() => Config.SignedIn));
+				// the next start reads the settings back: the terms stay accepted
+				Assert.True(app.Run(() =>
+				{
+					Config.AcceptedTermsAndConditions = false;
+					Config.Initialize();
+					return Config.AcceptedTermsAndConditions;
+				}));
 			}
 			finally
 			{

@@ -72,6 +72,7 @@ namespace DrameTia
 		public static string InventoryPassword = string.Empty;
 		public static string RouteReturnPassword = string.Empty;
 		public static string TransferPassword = string.Empty;
+		public static string TransferOffPassword = string.Empty;
 		public static string InventoryRequestEmail = string.Empty;
 		public static string DefaultCreditDetType = string.Empty;
 		public static string GroupClientsByCat = string.Empty;
@@ -534,10 +535,11 @@ namespace DrameTia
 			DataAccessEx.Initialize();
 		}
 
-		// every setting; the status file is read after it at start, so it gets the same values
+		// every setting; the system and status files are read after it at start, so they get the same values
 		public static void SaveSettings()
 		{
 			File.WriteAllText(SerializedConfigFile, SerializeConfig());
+			SaveSystemSettings();
 			SaveAppStatus();
 		}
 

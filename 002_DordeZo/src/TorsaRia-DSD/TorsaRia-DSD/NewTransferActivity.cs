@@ -467,7 +467,7 @@ namespace CalbeRix
 				alert.SetPositiveButton (GetString(Resource.String.ok), (sender1, e1) => {
 
 					string formatString = edit.Text;
-					if (string.Compare(formatString, transferAction==TransferAction.On ? Config.TransferPassword : Config.TransferOffFile, StringComparison.CurrentCultureIgnoreCase) == 0) {
+					if (string.Compare(formatString, transferAction==TransferAction.On ? Config.TransferPassword : Config.TransferOffPassword, StringComparison.CurrentCultureIgnoreCase) == 0) {
 						ApplyTransfer ();
 						SaveInFinalFile ();
 

@@ -168,7 +168,7 @@ namespace CalbeRix
             private void DeleteButton_Click(object sender, EventArgs e)
             {
                 var tag = (int)(sender as Button).Tag;
-                activity.DisplayDialog(activity.GetString(Resource.String.Warning), activity.GetString(Resource.String.yes), false, activity.GetString(Resource.String.no), activity.GetString(Resource.String.cancel), (object a, DialogClickEventArgs b) =>
+                activity.DisplayDialog(activity.GetString(Resource.String.Warning), activity.GetString(Resource.String.delete_img_confirmation), false, activity.GetString(Resource.String.yes), activity.GetString(Resource.String.no), (object a, DialogClickEventArgs b) =>
                  {
                      activity.DeleteImage(tag);
                  },
