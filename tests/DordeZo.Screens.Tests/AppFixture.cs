@@ -47,6 +47,16 @@ namespace DordeZo.Screens.Tests
 			Do("type loginPortConfig " + Server.Port);
 			Do("type loginSalesmanIdConfig 1");
 			Do("tap buttonSingConfig");
+			// the sync ends with its dialog on the main screen; on a busy machine it may come after the device is idle
+			for (int i = 0; i < 100 && !(Current == "MainActivity" && Screen().Contains("dialog \"")); i++)
+			{
+				Thread.Sleep(100);
+				Run(() =>
+				{
+					Android.App.Host.RunUntilIdle();
+					return 0;
+				});
+			}
 			Do("dialog OK");
 		}
 

@@ -485,7 +485,7 @@ namespace DordeZo.Screens.Tests
 		{
 			With(() => Config.SalesByDepartment = true, () => Config.SalesByDepartment = false, () =>
 			{
-				OpenClient("Lakeside Gas");
+				OpenClient("Westside School");
 				app.Do("menu Manage departments");
 				Assert.Equal("ManageDepartmentsActivity", app.Current);
 				foreach (var name in new[] { "Bakery", "Dairy" })
@@ -498,7 +498,7 @@ namespace DordeZo.Screens.Tests
 				// a name the client has already is refused
 				app.Do("tap manageDepartmentsAddDepartment");
 				app.Do("type editTextDialogUserInput Dairy");
-				Assert.Contains("Client Lakeside Gas already has a department named Dairy", app.Do("dialog OK"));
+				Assert.Contains("Client Westside School already has a department named Dairy", app.Do("dialog OK"));
 				var screen = app.Do("dialog OK");
 				Assert.Contains("manageDepartmentsList [ListView] 2 rows", screen);
 
@@ -513,7 +513,7 @@ namespace DordeZo.Screens.Tests
 				app.Do("tap manageDepartmentsSavebtn");
 				Assert.Equal("ClientDetailsActivity", app.Current);
 
-				var departments = app.Run(() => ClientDepartment.GetDepartmentsForClient(Client.Find(1003)).Select(x => x.Name + (x.IsActive ? "" : " (off)")).OrderBy(x => x).ToList());
+				var departments = app.Run(() => ClientDepartment.GetDepartmentsForClient(Client.Find(1005)).Select(x => x.Name + (x.IsActive ? "" : " (off)")).OrderBy(x => x).ToList());
 				Assert.Equal(new[] { "Bread (off)", "Dairy" }, departments);
 			});
 		}

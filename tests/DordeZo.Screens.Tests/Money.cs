@@ -289,7 +289,8 @@ namespace DordeZo.Screens.Tests
 			Assert.Contains("Invoice number: A-0991 | Date: 11/20/2026 | Balance: $70.00", screen);
 
 			app.Do("check checkBox");
-			app.Do("tap addPayment");
+			screen = app.Do("tap addPayment");
+			Assert.Contains("Open: $70.00", screen);
 			AddComponent(0, "70");
 			app.Do("tap PaymentSetValuesActivityLayoutSavePayment");
 
@@ -563,7 +564,7 @@ namespace DordeZo.Screens.Tests
 			{
 				app.Run(() => Config.Port = port);
 			}
-			Assert.DoesNotContain("Payments sent successfully", screen);
+			Assert.Contains("Payment send failed", screen);
 			Assert.Contains("Corner Market | A-0995 | Cash | $30.00", screen);
 			DeletePayments();
 		}

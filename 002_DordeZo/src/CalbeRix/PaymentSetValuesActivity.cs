@@ -126,7 +126,9 @@ namespace CalbeRix
 
 		void RefreshUI()
 		{
-			double open = Invoices().Sum(x => x.Balance) + orders.Sum(x => x.OrderTotalCost());
+			// what other payments already took of an invoice is no longer open, as SelectInvoiceActivity counts it
+			double open = Invoices().Sum(x => Math.Max(0, x.Balance - InvoicePayment.List.Where(p => p != payment && p.Invoices().Contains(x)).Sum(p => p.TotalPaid)))
+				+ orders.Sum(x => x.OrderTotalCost());
 			double paid = components.Sum(x => x.Amount);
 
 			openAmount.Text = GetString(Resource.String.openData) + open.ToString("C");
