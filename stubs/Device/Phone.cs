@@ -24,8 +24,6 @@ namespace Device
 		// the extra Zebra DataWedge puts the code in, read by the screens' OnNewIntent
 		public const string DataWedgeExtra = "com.motorolasolutions.emdk.datawedge.data_string";
 
-		public Manifest Manifest { get; private set; }
-
 		// Starts the app from its manifest on the calling thread (which becomes its UI thread).
 		public static Phone Start(string manifestPath = null, string dataFolder = null)
 		{
@@ -42,7 +40,7 @@ namespace Device
 			if (launcher == null)
 				throw new InvalidOperationException("The launcher activity " + manifest.Launcher + " is not in the app");
 			Host.Start(launcher);
-			return new Phone { Manifest = manifest };
+			return new Phone();
 		}
 
 		public Activity Current

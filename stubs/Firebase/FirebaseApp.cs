@@ -1,5 +1,5 @@
 // Stand-in for Firebase.FirebaseApp (Xamarin.Firebase.Common): the app's connection to Firebase, made once from
-// the app's context. Here no service is reached; the default app keeps the context it was made from.
+// the app's context. Here no service is reached.
 using System;
 using Android.Content;
 
@@ -9,17 +9,10 @@ namespace Firebase
 	{
 		static FirebaseApp defaultApp;
 
-		readonly Context context;
-
-		FirebaseApp(Context context)
-		{
-			this.context = context;
-		}
-
 		public static FirebaseApp InitializeApp(Context context)
 		{
 			if (defaultApp == null)
-				defaultApp = new FirebaseApp(context);
+				defaultApp = new FirebaseApp();
 			return defaultApp;
 		}
 	}

@@ -5,8 +5,6 @@ namespace Com.Zebra.Sdk.Comm
 {
 	public interface Connection
 	{
-		bool IsConnected { get; }
-
 		void Open();
 
 		void Write(byte[] data);

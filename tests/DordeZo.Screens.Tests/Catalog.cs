@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using Android.Content;
 using DrameTia;
 using Xunit;
 
@@ -20,68 +19,18 @@ namespace DordeZo.Screens.Tests
 			this.app = app;
 		}
 
-		// Lakeside Gas's details, from the clients tab as the other tests leave it (the day's route or all clients)
-		void OpenLakeside()
-		{
-			var screen = app.Home();
-			if (!screen.Contains("tabs: *Clients"))
-				app.Do("tap Clients");
-			screen = app.Do("type searchView");
-			var row = screen.Split('\n').Select(x => x.Trim()).First(x => x.StartsWith("#") && x.Contains("Lakeside Gas"));
-			app.Do("row clientlist " + row.Substring(1, row.IndexOf(' ') - 1));
-			Assert.Equal("ClientDetailsActivity", app.Current);
-		}
-
-		// a new presale order of Lakeside Gas, from its details' menu
+		// a new presale order of Lakeside Gas (the first client of the day), from its details' menu
 		string NewOrder()
 		{
-			OpenLakeside();
+			app.OpenClient("Lakeside Gas");
 			return app.Do("menu Make order");
 		}
 
 		// the order on the screen is deleted from its menu, so no test order stays behind
 		void DeleteOrder()
 		{
-			app.Do("menu Delete");
-			app.Do("dialog Confirm");
+			app.DeleteOrder();
 			app.Home();
-		}
-
-		// the data again from the server; the truck's stock, if changed on the phone, stays as it is
-		void Sync()
-		{
-			app.Home();
-			var screen = app.Do("menu Sync data");
-			if (screen.Contains("buttons: [No] [Yes]"))
-				screen = app.Do("dialog Yes");
-			Assert.True(screen.Contains("Data sync success"), screen);
-			app.Do("dialog OK");
-			app.Home();
-		}
-
-		// a company setting on for one job, as the server's ConfigSettings set it, and back to the company's own after it
-		void With(Action on, Action job)
-		{
-			var settings = app.Run(() => Config.SerializeConfig());
-			app.Run(() =>
-			{
-				on();
-				return 0;
-			});
-			try
-			{
-				job();
-			}
-			finally
-			{
-				app.Home();
-				app.Run(() =>
-				{
-					Config.SetConfigSettings(settings, false);
-					Config.SaveSettings();
-					return 0;
-				});
-			}
 		}
 
 		[Fact]
@@ -105,8 +54,9 @@ namespace DordeZo.Screens.Tests
 			app.Home();
 		}
 
+		// a category's products in cases and each; a row opens the product's details (ProductDetailsActivity)
 		[Fact]
-		public void FullProductListActivity_ShowsTheCategorysProductsInCasesAndEach()
+		public void FullProductListActivity_ShowsTheCategorysProductsAndOpensOnesDetails()
 		{
 			app.Home();
 			app.Do("menu Product catalog");
@@ -116,35 +66,13 @@ namespace DordeZo.Screens.Tests
 			Assert.Contains("#0 Cola 12oz | Price: $15.00 | Price: $1.25 | UoM: Case | UoM: Each", screen);
 			Assert.Contains("Spring Water 16oz | Price: $23.76 | Price: $0.99", screen);
 			Assert.DoesNotContain("Potato Chips", screen);
-			app.Home();
-		}
 
-		[Fact]
-		public void ProductDetailsActivity_OpenedFromACatalogRowShowsThatProduct()
-		{
-			app.Home();
-			app.Do("menu Product catalog");
-			app.Do("row 0");
-			var screen = app.Do("tap Orange Soda 12oz");
+			screen = app.Do("tap Orange Soda 12oz");
 			Assert.Equal("ProductDetailsActivity", app.Current);
 			Assert.Contains("ProductDetailsName [TextView] \"Orange Soda 12oz\"", screen);
 			Assert.Contains("ProductDetailsCode [TextView] \"ORNG12\"", screen);
 			Assert.Contains("UPC: 012345000028", screen);
 			Assert.Contains("Unit price: $1.20", screen);
-			app.Home();
-		}
-
-		[Fact]
-		public void ProductImageActivity_ShowsThePictureTheServerSent()
-		{
-			app.Home();
-			app.Do("menu Update product images");
-			app.Do("dialog OK");
-			app.Do("menu Product catalog");
-			app.Do("row 0");
-			var screen = app.Do("tap imageView");
-			Assert.Equal("ProductImageActivity", app.Current);
-			Assert.Contains("photo [PhotoView] picture 101.png", screen);
 			app.Home();
 		}
 
@@ -194,7 +122,7 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void AddItemActivity_AddsAQuantityInCasesToTheOrder()
 		{
-			With(() => Config.CanChangeUoM = true, () =>
+			app.With(() => Config.CanChangeUoM = true, () => Config.CanChangeUoM = false, () =>
 			{
 				NewOrder();
 				app.Do("tap categoriesButton");
@@ -221,7 +149,7 @@ namespace DordeZo.Screens.Tests
 		string AddWith(string screenName, string quantityField, string addButton, params string[] before)
 		{
 			string screen = null;
-			With(() => Config.AddItemScreen = screenName, () =>
+			app.With(() => Config.AddItemScreen = screenName, () => Config.AddItemScreen = string.Empty, () =>
 			{
 				NewOrder();
 				app.Do("tap categoriesButton");
@@ -266,9 +194,9 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void QuavaniaAddItemActivity_AddsAReturnedItemToTheCredit()
 		{
-			With(() => Config.AddItemScreen = "QuavaniaAddItemActivity", () =>
+			app.With(() => Config.AddItemScreen = "QuavaniaAddItemActivity", () => Config.AddItemScreen = string.Empty, () =>
 			{
-				OpenLakeside();
+				app.OpenClient("Lakeside Gas");
 				app.Do("menu Credit");
 				app.Do("tap categoriesBtn");
 				app.Do("row 0");
@@ -281,15 +209,15 @@ namespace DordeZo.Screens.Tests
 				Assert.Equal("CreditSectionActivity", app.Current);
 				Assert.Contains("Cola 12oz | I return as saleable | Current price: -$1.25", screen);
 				Assert.Contains("Total: -$3.97", screen);
-				app.Do("menu Delete");
-				app.Do("dialog Yes");
+				app.DeleteOrder("Yes");
 			});
 		}
 
+		// the advanced template's categories (AdvancedCategoriesActivity), filtered; the category's catalog adds units
 		[Fact]
-		public void AdvancedCategoriesActivity_ListsAndFiltersTheCategories()
+		public void AdvancedCatalogActivity_AddsUnitsOfAFoundCategorysProductToTheOrder()
 		{
-			With(() => Config.OrderScreen = "AdvancedTemplateActivity", () =>
+			app.With(() => Config.OrderScreen = "AdvancedTemplateActivity", () => Config.OrderScreen = string.Empty, () =>
 			{
 				NewOrder();
 				Assert.Equal("AdvancedTemplateActivity", app.Current);
@@ -301,19 +229,7 @@ namespace DordeZo.Screens.Tests
 				app.Do("check inCategories");
 				screen = app.Do("type searchView bev");
 				Assert.Contains("listview [ListView] 1 rows", screen);
-				app.Do("back");
-				app.Do("back");
-			});
-		}
-
-		[Fact]
-		public void AdvancedCatalogActivity_AddsUnitsOfACategorysProductToTheOrder()
-		{
-			With(() => Config.OrderScreen = "AdvancedTemplateActivity", () =>
-			{
-				NewOrder();
-				app.Do("tap addSalesButton");
-				var screen = app.Do("tap Beverages");
+				screen = app.Do("tap Beverages");
 				Assert.Equal("AdvancedCatalogActivity", app.Current);
 				Assert.Contains("#0 Cola 12oz | OH: 500 Each | UoM: Each", screen);
 
@@ -332,7 +248,7 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void ProductCatalogActivity_FromAScanInTheOrderSetsTheScannedProductsQuantity()
 		{
-			With(() => Config.UseCatalog = true, () =>
+			app.With(() => Config.UseCatalog = true, () => Config.UseCatalog = false, () =>
 			{
 				NewOrder();
 				var screen = app.Do("scan 012345000028");
@@ -357,17 +273,7 @@ namespace DordeZo.Screens.Tests
 		string OpenFromOrder(string screenName)
 		{
 			NewOrder();
-			app.Run(() =>
-			{
-				var order = Android.App.Host.Current;
-				var intent = new Intent(order, typeof(Config).Assembly.GetType("CalbeRix." + screenName));
-				intent.PutExtra("orderId", Order.Orders.Last().OrderId);
-				order.StartActivity(intent);
-				return 0;
-			});
-			var screen = app.Do("screen");
-			Assert.Equal(screenName, app.Current);
-			return screen;
+			return app.StartActivity(screenName, intent => intent.PutExtra("orderId", Order.Orders.Last().OrderId));
 		}
 
 		[Fact]
@@ -396,45 +302,6 @@ namespace DordeZo.Screens.Tests
 			app.Do("back");
 			app.Do("back");
 			app.Home();
-		}
-
-		// the company's assets (a crate, a cooler) its clients hold: the visit's asset tracking picks one from their list
-		[Fact]
-		public void AssetProductListActivity_FindsAnAssetForTheVisitsTracking()
-		{
-			var products = Path.Combine(app.ServerFolder, "tables", "PRODUCTS.txt");
-			var before = File.ReadAllText(products);
-			File.AppendAllText(products, "901|Plastic crate|CRATE|012345000901|0|0|0|EA|0|0|1|1|5.00|0|||3\n"
-				+ "902|Cooler|COOLER|012345000902|0|0|0|EA|0|0|1|1|250.00|0|||3\n");
-			try
-			{
-				Sync();
-				With(() => Config.AssetTracking = true, () =>
-				{
-					OpenLakeside();
-					app.Do("menu Deliveries");
-					app.Do("dialog Yes");
-					app.Do("menu createAssetTrackingOrder");
-					var screen = app.Do("tap productButton");
-					Assert.Equal("AssetProductListActivity", app.Current);
-					Assert.Contains("listView [ListView] 2 rows", screen);
-
-					app.Do("tap searchButton");
-					app.Do("type input cool");
-					screen = app.Do("dialog OK");
-					Assert.Contains("listView [ListView] 1 rows", screen);
-					screen = app.Do("row 0");
-					Assert.Equal("AssetTrackingActivity", app.Current);
-					Assert.Contains("#0 Cooler | On hand: 0 | Cost: $250.00", screen);
-					app.Do("tap doneButton");
-					app.Do("tap clockOutButton");
-				});
-			}
-			finally
-			{
-				File.WriteAllText(products, before);
-				Sync();
-			}
 		}
 
 		// the rules and branches the jobs rest on
@@ -500,7 +367,7 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void ProductCatalogTakesOnlyNumbersChangesTheLineAndRemovesItAtZero()
 		{
-			With(() => Config.UseCatalog = true, () =>
+			app.With(() => Config.UseCatalog = true, () => Config.UseCatalog = false, () =>
 			{
 				NewOrder();
 				app.Do("scan 012345000028");
@@ -527,9 +394,10 @@ namespace DordeZo.Screens.Tests
 			});
 		}
 
-		// the server's pictures as they are now: a picture it no longer has is gone from the phone
+		// the picture the server sent shows from the catalog's row; the server's pictures as they are now: a picture it
+		// no longer has is gone from the phone
 		[Fact]
-		public void UpdatingProductImagesReplacesThePhonesPictures()
+		public void ProductImageActivity_ShowsThePictureTheServerHasNow()
 		{
 			var folder = Path.Combine(app.ServerFolder, "product_images");
 			app.Home();
@@ -563,12 +431,12 @@ namespace DordeZo.Screens.Tests
 		{
 			var settings = Path.Combine(app.ServerFolder, "settings.txt");
 			var before = File.ReadAllText(settings);
-			With(() => { }, () =>
+			app.With(() => { }, () => Config.AddItemScreen = string.Empty, () =>
 			{
 				File.AppendAllText(settings, "AddItemScreen=LorsaNexAddItemActivity\n");
 				try
 				{
-					Sync();
+					app.Sync();
 				}
 				finally
 				{

@@ -1,12 +1,11 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using Android.App;
 using DrameTia;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
+using static DordeZo.Screens.Tests.AppFixture;
 
 namespace DordeZo.Screens.Tests
 {
@@ -26,61 +25,6 @@ namespace DordeZo.Screens.Tests
 
 		#region helpers
 
-		// the clients tab with every client, no search
-		string AllClients()
-		{
-			var screen = app.Home();
-			if (!screen.Contains("tabs: *Clients"))
-				app.Do("tap Clients");
-			screen = app.Do("type searchView");
-			if (screen.Contains("viewButton [Button] \"Show all\""))
-				screen = app.Do("tap viewButton");
-			return screen;
-		}
-
-		string OpenClient(string name)
-		{
-			var screen = app.Do("row clientlist " + RowOf(AllClients(), "clientlist", name));
-			Assert.Equal("ClientDetailsActivity", app.Current);
-			return screen;
-		}
-
-		// the number of the first row of a list that shows the text
-		static int RowOf(string screen, string list, string text)
-		{
-			var lines = screen.Split('\n').Select(x => x.Trim()).ToList();
-			int row = lines.FindIndex(x => x.StartsWith(list + " ["));
-			for (row++; row > 0 && row < lines.Count && lines[row].StartsWith("#"); row++)
-				if (lines[row].Contains(text))
-					return int.Parse(lines[row].Substring(1, lines[row].IndexOf(' ') - 1));
-			throw new Xunit.Sdk.XunitException(text + " is not in " + list + ":\n" + screen);
-		}
-
-		// a company setting as the server's ConfigSettings give it, put back after the job
-		void With(Action set, Action reset, Action job)
-		{
-			app.Home();
-			app.Run(() =>
-			{
-				set();
-				Host.Current.InvalidateOptionsMenu();
-				return 0;
-			});
-			try
-			{
-				job();
-			}
-			finally
-			{
-				app.Run(() =>
-				{
-					reset();
-					return 0;
-				});
-				app.Home();
-			}
-		}
-
 		// the camera's next shot: a small picture
 		void NextPhoto()
 		{
@@ -92,26 +36,6 @@ namespace DordeZo.Screens.Tests
 				Plugin.Media.CrossMedia.NextPhotoPath = path;
 				return 0;
 			});
-		}
-
-		// the Transactions tab's Send orders, back on the clients tab after
-		void SendOrders()
-		{
-			app.Home();
-			if (!app.Do("tap Transactions").Contains("No orders to send"))
-			{
-				app.Do("tap button2");
-				Assert.Contains("Result sending OK", app.Do("dialog Send"));
-				app.Do("dialog OK");
-			}
-			app.Do("tap Clients");
-		}
-
-		// the texts of a zip the app sent
-		static string Unzip(string file)
-		{
-			using (var zip = ZipFile.OpenRead(file))
-				return string.Concat(zip.Entries.Select(x => x.Name + "\n" + new StreamReader(x.Open()).ReadToEnd()));
 		}
 
 		void AddClient(string name, string contact)
@@ -128,14 +52,6 @@ namespace DordeZo.Screens.Tests
 		Client Find(string name)
 		{
 			return app.Run(() => Client.Clients.FirstOrDefault(x => x.ClientName == name));
-		}
-
-		void Sync()
-		{
-			app.Home();
-			Assert.Contains("Data sync success", app.Do("menu Sync data"));
-			app.Do("dialog OK");
-			app.Home();
 		}
 
 		#endregion
@@ -185,7 +101,7 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void ClientDetailsShowTheClientAndItsOpenInvoices()
 		{
-			var screen = OpenClient("Corner Market");
+			var screen = app.OpenClient("Corner Market");
 			Assert.Contains("#1 Contact: Maria Lopez", screen);
 			Assert.Contains("#2 Ship to: 12 Oak Ave, Springfield", screen);
 			Assert.Contains("#3 Phone number: 555-0201", screen);
@@ -194,7 +110,7 @@ namespace DordeZo.Screens.Tests
 			Assert.Contains("A-0995 | Date: 11/27/2026 | Due date: 12/27/2026 | Amount$60.00 | Balance: $60.00", screen);
 			Assert.Contains("A-0991 | Date: 11/20/2026 | Due date: 12/20/2026 | Amount$120.00 | Balance: $120.00", screen);
 
-			app.Do("row invoiceList " + RowOf(screen, "invoiceList", "A-0991"));
+			app.Do("row invoiceList " + Row(screen, "A-0991"));
 			Assert.Equal("InvoiceDetailsActivity", app.Current);
 			app.Do("back");
 			Assert.Equal("ClientDetailsActivity", app.Current);
@@ -217,19 +133,16 @@ namespace DordeZo.Screens.Tests
 			app.Do("tap btnSave");
 			Assert.Equal("MainActivity", app.Current);
 
-			var screen = OpenClient("Parkview Cafe");
+			var screen = app.OpenClient("Parkview Cafe");
 			Assert.Contains("#1 Contact: Ana Ruiz", screen);
 			Assert.Contains("#2 Ship to: 77 Park Ln  Springfield IL 62701", screen);
 
 			// the server learns of the client with the first thing sent for it, a no service here
 			int sent = app.Received("orders").Length;
-			app.Do("menu No service");
-			app.Do("type dialog_input Opens next week");
-			app.Do("dialog Accept");
-			SendOrders();
-			var orders = app.Received("orders").OrderBy(x => x).ToList();
-			Assert.Equal(sent + 1, orders.Count);
-			var text = Unzip(orders.Last());
+			app.NoService("Opens next week");
+			app.SendOrders();
+			Assert.Equal(sent + 1, app.Received("orders").Length);
+			var text = app.LastReceived("orders", sent);
 			Assert.Contains("<Name>Parkview Cafe</Name>", text);
 			Assert.Contains("<ContactPhone>555-0300</ContactPhone>", text);
 			Assert.Contains("<Address1>77 Park Ln</Address1>", text);
@@ -267,7 +180,7 @@ namespace DordeZo.Screens.Tests
 		public void EditedClientShowsItsNewContact()
 		{
 			AddClient("Lakeview Diner", "Tom Hale");
-			var screen = OpenClient("Lakeview Diner");
+			var screen = app.OpenClient("Lakeview Diner");
 			Assert.Contains("#1 Contact: Tom Hale", screen);
 
 			app.Do("menu Edit client");
@@ -283,7 +196,7 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void ClientPicturesAreTakenShownAndSentToTheServer()
 		{
-			OpenClient("Westside School");
+			app.OpenClient("Westside School");
 			var screen = app.Do("menu Add images");
 			Assert.Equal("ClientImagesActivity", app.Current);
 			Assert.Contains("listView [ListView] 0 rows", screen);
@@ -298,10 +211,9 @@ namespace DordeZo.Screens.Tests
 			int sent = app.Received("clientpictures").Length;
 			app.Do("tap doneButton");
 			Assert.Equal("ClientDetailsActivity", app.Current);
-			var pictures = app.Received("clientpictures").OrderBy(x => x).ToList();
-			Assert.Equal(sent + 1, pictures.Count);
+			Assert.Equal(sent + 1, app.Received("clientpictures").Length);
 			var picture = app.Run(() => Client.Find(1005).ImageList.Single());
-			var text = Unzip(pictures.Last());
+			var text = app.LastReceived("clientpictures", sent);
 			Assert.Contains(picture + ".png", text);
 			Assert.Contains("ordersImgMap\n1005," + picture, text);
 
@@ -310,15 +222,15 @@ namespace DordeZo.Screens.Tests
 			app.Do("tap deleteButton");
 			Assert.Contains("listView [ListView] 0 rows", app.Do("dialog Yes"));
 			app.Do("tap doneButton");
-			Assert.DoesNotContain(picture, Unzip(app.Received("clientpictures").OrderBy(x => x).Last()));
+			Assert.DoesNotContain(picture, app.LastReceived("clientpictures", sent + 1));
 		}
 
 		[Fact]
 		public void OrderPicturesAreTakenAndShown()
 		{
-			With(() => Config.CaptureImages = true, () => Config.CaptureImages = false, () =>
+			app.With(() => Config.CaptureImages = true, () => Config.CaptureImages = false, () =>
 			{
-				OpenClient("Main St Pharmacy");
+				app.OpenClient("Main St Pharmacy");
 				app.Do("menu Make order");
 				var order = app.Run(() => Order.Orders.Last().OrderId);
 				app.Do("menu View captured LSP images");
@@ -338,9 +250,9 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void NoServiceWithAPictureAndAReasonIsSent()
 		{
-			With(() => Config.CaptureImages = true, () => Config.CaptureImages = false, () =>
+			app.With(() => Config.CaptureImages = true, () => Config.CaptureImages = false, () =>
 			{
-				OpenClient("Sunrise Deli");
+				app.OpenClient("Sunrise Deli");
 				app.Do("menu No service");
 				Assert.Equal("NoServiceActivity", app.Current);
 				NextPhoto();
@@ -351,9 +263,9 @@ namespace DordeZo.Screens.Tests
 				Assert.Contains("Sunrise Deli | No service | Amount$0.00 | Finished", screen);
 
 				int sent = app.Received("orders").Length, images = app.Received("orderimages").Length;
-				SendOrders();
-				var text = Unzip(app.Received("orders").OrderBy(x => x).Last());
+				app.SendOrders();
 				Assert.Equal(sent + 1, app.Received("orders").Length);
+				var text = app.LastReceived("orders", sent);
 				Assert.Contains("<ClientID>1002</ClientID>", text);
 				Assert.Contains("<OrderType>6</OrderType>", text);
 				Assert.Contains("<Comments>Store closed for inventory</Comments>", text);
@@ -364,9 +276,9 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void SurveyAnswersAreKeptOnTheOrder()
 		{
-			With(() => Config.SurveyQuestions = "Shelves clean?;Posters up?", () => Config.SurveyQuestions = string.Empty, () =>
+			app.With(() => Config.SurveyQuestions = "Shelves clean?;Posters up?", () => Config.SurveyQuestions = string.Empty, () =>
 			{
-				OpenClient("Main St Pharmacy");
+				app.OpenClient("Main St Pharmacy");
 				app.Do("menu Make order");
 				var order = app.Run(() => Order.Orders.Last());
 				var screen = app.Do("menu Take survey");
@@ -384,7 +296,7 @@ namespace DordeZo.Screens.Tests
 		public void ContainerCensusIsAskedBeforeLeavingTheOrderAndKept()
 		{
 			string flags = null;
-			With(() =>
+			app.With(() =>
 			{
 				Config.UseDisolSurvey = true;
 				Config.VelbevikSurveyProducts = "101,102";
@@ -398,12 +310,12 @@ namespace DordeZo.Screens.Tests
 				Client.Find(1004).ExtraPropertiesAsString = flags;
 			}, () =>
 			{
-				OpenClient("Main St Pharmacy");
+				app.OpenClient("Main St Pharmacy");
 				app.Do("menu Make order");
 				var order = app.Run(() => Order.Orders.Last());
 				app.Do("tap productsButton");
 				app.Do("row listView 0");
-				app.Do("row product_list_view " + RowOf(app.Screen(), "product_list_view", "Cola 12oz"));
+				app.Do("row product_list_view " + Row(app.Screen(), "Cola 12oz"));
 				app.Do("tap addToOrderButtonId");
 				Assert.Contains("Debe completar una encuesta", app.Do("back"));
 
@@ -421,25 +333,25 @@ namespace DordeZo.Screens.Tests
 				// done once, the order is left without asking again
 				app.Do("back");
 				Assert.Equal("ClientDetailsActivity", app.Current);
-				SendOrders();
+				app.SendOrders();
 			});
 		}
 
+		// the visit's asset tracking picks the asset from the company's assets (AssetProductListActivity, searched) and counts it
 		[Fact]
 		public void AssetCountsOfAVisitAreKept()
 		{
-			// the company adds an asset, a crate its clients hold, to its products
+			// the company adds assets its clients hold, a crate and a cooler, to its products
 			var products = Path.Combine(app.ServerFolder, "tables", "PRODUCTS.txt");
 			var before = File.ReadAllText(products);
-			File.AppendAllText(products, "901|Plastic crate|CRATE|012345000901|0|0|0|EA|0|0|1|1|5.00|0|||3\n");
+			File.AppendAllText(products, "901|Plastic crate|CRATE|012345000901|0|0|0|EA|0|0|1|1|5.00|0|||3\n"
+				+ "902|Cooler|COOLER|012345000902|0|0|0|EA|0|0|1|1|250.00|0|||3\n");
 			try
 			{
-				Sync();
-				With(() => Config.AssetTracking = true, () => Config.AssetTracking = false, () =>
+				app.Sync();
+				app.With(() => Config.AssetTracking = true, () => Config.AssetTracking = false, () =>
 				{
-					OpenClient("Sunrise Deli");
-					app.Do("menu Deliveries");
-					app.Do("dialog Yes");
+					app.Visit("Sunrise Deli");
 					app.Do("menu Asset tracking order");
 					Assert.Equal("AssetTrackingActivity", app.Current);
 
@@ -454,8 +366,12 @@ namespace DordeZo.Screens.Tests
 					app.Do("menu Asset tracking order");
 					var screen = app.Do("tap productButton");
 					Assert.Equal("AssetProductListActivity", app.Current);
+					Assert.Contains("listView [ListView] 2 rows", screen);
+					app.Do("tap searchButton");
+					app.Do("type input crate");
+					screen = app.Do("dialog OK");
 					Assert.Contains("listView [ListView] 1 rows", screen);
-					app.Do("row listView " + RowOf(screen, "listView", "Plastic crate"));
+					app.Do("row listView " + Row(screen, "Plastic crate"));
 					Assert.Equal("AssetTrackingActivity", app.Current);
 
 					foreach (var count in new[] { "staysTV 4", "insTV 10", "outsTV 3" })
@@ -476,16 +392,16 @@ namespace DordeZo.Screens.Tests
 			finally
 			{
 				File.WriteAllText(products, before);
-				Sync();
+				app.Sync();
 			}
 		}
 
 		[Fact]
 		public void DepartmentsOfAClientAreAddedRenamedAndDeactivated()
 		{
-			With(() => Config.SalesByDepartment = true, () => Config.SalesByDepartment = false, () =>
+			app.With(() => Config.SalesByDepartment = true, () => Config.SalesByDepartment = false, () =>
 			{
-				OpenClient("Westside School");
+				app.OpenClient("Westside School");
 				app.Do("menu Manage departments");
 				Assert.Equal("ManageDepartmentsActivity", app.Current);
 				foreach (var name in new[] { "Bakery", "Dairy" })
@@ -521,7 +437,7 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void TimeSheetClocksInTakesABreakAndClocksOutOnceTheOrdersAreSent()
 		{
-			With(() => Config.TimeSheetCustomization = true, () => Config.TimeSheetCustomization = false, () =>
+			app.With(() => Config.TimeSheetCustomization = true, () => Config.TimeSheetCustomization = false, () =>
 			{
 				app.Do("menu Time sheet");
 				Assert.Equal("TimeSheetActivity", app.Current);
@@ -534,14 +450,12 @@ namespace DordeZo.Screens.Tests
 				Assert.Contains("endBreak [Button] \"End break\" (disabled)", screen);
 
 				// an order not sent keeps the salesman clocked in
-				OpenClient("Westside School");
-				app.Do("menu No service");
-				app.Do("type dialog_input Gate locked");
-				app.Do("dialog Accept");
+				app.OpenClient("Westside School");
+				app.NoService("Gate locked");
 				app.Do("menu Time sheet");
 				Assert.Contains("toast: Clock out is disabled", app.Do("tap clockOut"));
 
-				SendOrders();
+				app.SendOrders();
 				int sent = app.Received("sessions").Length;
 				app.Do("menu Time sheet");
 				screen = app.Do("tap clockOut");
@@ -574,7 +488,7 @@ namespace DordeZo.Screens.Tests
 		public void EditedClientIsRefusedWithoutANameOrWithAnotherClientsName()
 		{
 			AddClient("Maple Grill", "Eva Stone");
-			OpenClient("Maple Grill");
+			app.OpenClient("Maple Grill");
 			app.Do("menu Edit client");
 			app.Do("type ClientNameEditText");
 			Assert.Contains("Provide clients name", app.Do("tap saveOrderButton"));
@@ -605,14 +519,14 @@ namespace DordeZo.Screens.Tests
 		public void NoServiceNeedsAReasonAndThePictureTheCompanyAsksFor()
 		{
 			// without pictures: the observations are the reason, none makes no order
-			OpenClient("Corner Market");
+			app.OpenClient("Corner Market");
 			int orders = app.Run(() => Order.Orders.Count);
 			app.Do("menu No service");
 			Assert.Contains("You have made no comment", app.Do("dialog Accept"));
 			app.Do("dialog OK");
 			Assert.Equal(orders, app.Run(() => Order.Orders.Count));
 
-			With(() =>
+			app.With(() =>
 			{
 				Config.CaptureImages = true;
 				Config.ImageInNoServiceMandatory = true;
@@ -622,7 +536,7 @@ namespace DordeZo.Screens.Tests
 				Config.ImageInNoServiceMandatory = false;
 			}, () =>
 			{
-				OpenClient("Corner Market");
+				app.OpenClient("Corner Market");
 				app.Do("menu No service");
 				Assert.Contains("Please enter the no service reason", app.Do("tap doneButton"));
 				app.Do("dialog OK");
@@ -640,11 +554,11 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void ClientSearchWithoutMatchSaysSoAndKeepsTheList()
 		{
-			var screen = AllClients();
+			app.AllClients();
 			int rows = app.Run(() => Client.Clients.Count(x => !x.SalesmanClient));
 			app.Do("tap searchButton");
 			app.Do("type pricebreak zzz");
-			screen = app.Do("dialog Continue");
+			var screen = app.Do("dialog Continue");
 			Assert.Contains("No results found", screen);
 			Assert.Contains("clientlist [ListView] " + rows + " rows", screen);
 			app.Do("dialog OK");

@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
 using DrameTia;
@@ -67,100 +65,20 @@ namespace DordeZo.Screens.Tests
 			return Regex.Replace(screen.Split('\n').First(x => x.Contains(text)).TrimEnd(), @"[$\u00a4]", "");
 		}
 
-		string OpenClient(string name)
-		{
-			var screen = app.Home();
-			if (screen.Contains("\"Show all\""))
-				screen = app.Do("tap viewButton");
-			var row = Line(screen, name);
-			return app.Do("row clientlist " + Regex.Match(row, @"#(\d+)").Groups[1].Value);
-		}
-
-		// a visit (Deliveries): the client's batch with the menu of its orders
-		string Visit(string client)
-		{
-			OpenClient(client);
-			app.Do("menu Deliveries");
-			var screen = app.Do("dialog Yes");
-			Assert.Equal("BatchActivity", app.Current);
-			return screen;
-		}
-
-		// the batch's order finalized and the batch clocked out
-		void CloseVisit()
-		{
-			app.Do("check itemCheckBox");
-			app.Do("tap finalizeButton");
-			app.Do("dialog Yes");
-			app.Do("tap finalizeactivitylayoutDone");
-			app.Do("tap clockOutButton");
-			app.Do("dialog Yes");
-		}
-
 		// the presale consignment of Main St Pharmacy, on the full consignment screen
 		string OpenFullConsignment(string settings)
 		{
 			Company("UseFullConsignment PreSaleConsigment " + settings);
-			OpenClient("Main St Pharmacy");
+			app.OpenClient("Main St Pharmacy");
 			var screen = app.Do("menu Consignment");
 			Assert.Equal("FullConsignmentActivity", app.Current);
 			return screen;
 		}
 
-		void DeleteConsignment()
-		{
-			app.Do("menu Delete");
-			app.Do("dialog Yes");
-		}
-
-		float Stock(int productId)
-		{
-			return app.Run(() => Product.Find(productId, true).CurrentInventory);
-		}
-
-		// the truck has the server's load (the visit sells from it)
-		void HaveStock()
-		{
-			if (Stock(101) >= 20)
-				return;
-			if (!app.Run(() => DataAccess.PendingLoadToAccept))
-			{
-				app.Home();
-				app.Do("menu End of day");
-				app.Do("dialog Yes");
-				EndTheDay();
-			}
-			app.Home();
-			app.Do("menu Inventory");
-			app.Do("tap InventoryMainActivityAcceptLoad");
-			app.Do("tap saveButton");
-			app.Do("dialog OK");
-			app.Do("tap doneButton");
-		}
-
-		// the end of day screen's last step and the next day's sync
-		void EndTheDay()
-		{
-			Assert.Equal("EndOfDayActivity", app.Current);
-			app.Do("tap endOfDayButton");
-			app.Do("dialog Yes");
-			Assert.Contains("EOD done", app.Screen());
-			app.Do("dialog OK");
-			Assert.Contains("Data sync success", app.Do("menu Sync data"));
-			app.Do("dialog OK");
-			app.Home();
-		}
-
-		// what the server got last of one kind (an order's data set unzipped)
+		// what the server got last of one kind, its fields apart by |
 		string Last(string kind, int before)
 		{
-			var files = app.Received(kind).OrderBy(File.GetLastWriteTimeUtc).ToList();
-			Assert.True(files.Count > before, "nothing of " + kind + " reached the server");
-			if (kind != "orders")
-				return File.ReadAllText(files.Last()).Replace('\u0014', '|');
-			using (var zip = ZipFile.OpenRead(files.Last()))
-			using (var reader = new StreamReader(zip.Entries[0].Open()))
-				return reader.ReadToEnd();
+			return app.LastReceived(kind, before).Replace('\u0014', '|');
 		}
 
 		#endregion
@@ -200,7 +118,7 @@ namespace DordeZo.Screens.Tests
 		public void ConsignmentCountsTheClientsStockOnAVisit()
 		{
 			Company("Consignment");
-			Visit("Main St Pharmacy");
+			app.Visit("Main St Pharmacy");
 			var screen = app.Do("menu Consignment order");
 			Assert.Equal("ConsignmentActivity", app.Current);
 			Assert.Contains("Consignment: 36", screen);
@@ -213,7 +131,7 @@ namespace DordeZo.Screens.Tests
 			Assert.EndsWith("Total equals: 5.35\"", Line(screen, "Total equals"));
 			screen = app.Do("tap ConsignmentOrderctivityLayoutDone");
 			Assert.EndsWith("Consignment x 5.35", Line(screen, "Consignment x"));
-			CloseVisit();
+			app.CloseVisit();
 		}
 
 		[Fact]
@@ -238,7 +156,7 @@ namespace DordeZo.Screens.Tests
 			Assert.EndsWith("| 24 | 18 | 18 | 6 | 0", Line(screen, "Cola 12oz"));
 			Assert.Equal("L100:15,L200:3", app.Run(() => OrderDetail.GetConsLotsAsString(Order.Orders.Single(x => x.OrderType == OrderType.Consignment
 				&& x.Client.ClientId == 1004 && x.AsPresale).Details.First(x => x.Product.ProductId == 101).ConsignmentCountedLots)));
-			DeleteConsignment();
+			app.DeleteOrder("Yes");
 		}
 
 		[Fact]
@@ -263,15 +181,15 @@ namespace DordeZo.Screens.Tests
 			Assert.EndsWith("| 24 | 0 | 0 | + | 24", Line(screen, "Cola 12oz"));
 			Assert.Equal("6", app.Run(() => DataAccess.GetSingleUDF("adjustedQty", Order.Orders.Single(x => x.OrderType == OrderType.Consignment
 				&& x.Client.ClientId == 1004 && x.AsPresale).Details.First(x => x.Product.ProductId == 101).ExtraFields)));
-			DeleteConsignment();
+			app.DeleteOrder("Yes");
 		}
 
 		[Fact]
 		public void ClientDailyParLevelCountsSetsTheParAndSellsTheDifference()
 		{
-			HaveStock();
+			app.HaveStock();
 			Company("ClientDailyPL");
-			Visit("Westside School");
+			app.Visit("Westside School");
 			var screen = app.Do("menu Par order");
 			Assert.Equal("ClientDailyParLevelActivity", app.Current);
 			Assert.Contains("Lines: 2", screen);
@@ -291,16 +209,16 @@ namespace DordeZo.Screens.Tests
 			var par = app.Run(() => ClientDailyParLevel.List.First(x => x.ClientId == 1005 && x.ProductId == 101 && x.MatchDayOfWeek(DateTime.Now.DayOfWeek)));
 			Assert.Equal(15, par.NewQty);
 			Assert.Equal(10, par.Sold);
-			CloseVisit();
+			app.CloseVisit();
 		}
 
 		[Fact]
 		public void ClientDailyPLHistoryShowsTheProductsPastVisits()
 		{
 			Company("ClientDailyPL");
-			Visit("Westside School");
+			app.Visit("Westside School");
 			var screen = app.Do("menu Par order");
-			screen = app.Do("row listView " + Regex.Match(Line(screen, "Cola 12oz"), @"#(\d+)").Groups[1].Value);
+			screen = app.Do("row listView " + AppFixture.Row(screen, "Cola 12oz"));
 			Assert.Equal("ClientDailyPLHistoryActivity", app.Current);
 			Assert.Contains("productName [TextView] \"Cola 12oz\"", screen);
 			Assert.Contains("clientName [TextView] \"Westside School\"", screen);
@@ -317,9 +235,7 @@ namespace DordeZo.Screens.Tests
 		{
 			int before = app.Received("parlevels").Length;
 			Company("SetParLevel");
-			app.Home();
-			app.Do("menu End of day");
-			app.Do("dialog Yes");
+			app.OpenEndOfDay();
 			var screen = app.Do("tap loadParLevelButton");
 			Assert.Equal("SetParLevelActivity", app.Current);
 			screen = app.Do("tap active_button");
@@ -333,7 +249,7 @@ namespace DordeZo.Screens.Tests
 			Assert.DoesNotContain("save_button", screen);
 			Assert.Equal(40, app.Run(() => ParLevel.List.Single(x => x.Product.ProductId == 101).Qty));
 			app.Do("back");
-			EndTheDay();
+			app.EndTheDay();
 			Assert.Contains("101|40", Last("parlevels", before));
 		}
 
@@ -341,10 +257,16 @@ namespace DordeZo.Screens.Tests
 
 		#region the rules the jobs rest on
 
-		// the counted quantity must be a number, and a count over the old consignment sells nothing and says by how much
+		// leaving the consignment with nothing set throws the order away; the counted quantity must be a number, and a
+		// count over the old consignment sells nothing and says by how much
 		[Fact]
 		public void FullConsignmentCountingRules()
 		{
+			OpenFullConsignment("");
+			app.Do("back");
+			Assert.Equal("ClientDetailsActivity", app.Current);
+			Assert.False(app.Run(() => Order.Orders.Any(x => x.OrderType == OrderType.Consignment && x.Client.ClientId == 1004 && x.AsPresale)));
+
 			OpenFullConsignment("");
 			app.Do("tap countedCons");
 			app.Do("type dialogEditText many");
@@ -358,7 +280,7 @@ namespace DordeZo.Screens.Tests
 			app.Do("dialog OK");
 			// old 24, new 24, counted 26: nothing sold, 2 to pay back
 			Assert.EndsWith("| Sold | Payment | 24 | 24 | 26 | 2 | 0", Line(screen, "Cola 12oz"));
-			DeleteConsignment();
+			app.DeleteOrder("Yes");
 		}
 
 		// the visit's count can't be over the old consignment nor be no number
@@ -366,7 +288,7 @@ namespace DordeZo.Screens.Tests
 		public void ConsignmentCountRefusesMoreThanTheOldConsignment()
 		{
 			Company("Consignment");
-			Visit("Westside School");
+			app.Visit("Westside School");
 			app.Do("menu Consignment order");
 			app.Do("tap ConsignmentItemInternState4EditText");
 			app.Do("type 0 11");
@@ -381,16 +303,6 @@ namespace DordeZo.Screens.Tests
 			Assert.Contains("ordersList [ListView] 0 rows", screen);
 		}
 
-		// leaving the consignment with nothing set throws the order away
-		[Fact]
-		public void FullConsignmentLeftUntouchedIsDeleted()
-		{
-			OpenFullConsignment("");
-			app.Do("back");
-			Assert.Equal("ClientDetailsActivity", app.Current);
-			Assert.False(app.Run(() => Order.Orders.Any(x => x.OrderType == OrderType.Consignment && x.Client.ClientId == 1004 && x.AsPresale)));
-		}
-
 		// with par in consignment the client's pars of today come as lines of their own beside the consignment; a counted
 		// par sells par - counted, and sending sends the pars and the consignment left
 		[Fact]
@@ -399,14 +311,14 @@ namespace DordeZo.Screens.Tests
 			int pars = app.Received("dailyparlevels").Length;
 			int consignments = app.Received("consignments").Length;
 			Company("UseFullConsignment PreSaleConsigment ParInConsignment");
-			OpenClient("Westside School");
+			app.OpenClient("Westside School");
 			var screen = app.Do("menu Pickup");
 			Assert.Equal("FullConsignmentActivity", app.Current);
 			Assert.EndsWith("| Price: 1.75 | Par level | Consig. | Returned | 6 | + | + | 0 | 0", Line(screen, "Pretzels 3oz"));
 			Assert.EndsWith("| Price: 1.35 | Suggested price: 1.35 | Consigned | Stock | Count | Assign | Picked | 10 | + | + | 0 | 0", Line(screen, "Potato Chips 2oz"));
 			Assert.Contains("Left qty: 10", screen);
 			Assert.Contains("Left: 18", screen);
-			app.Do("tap button2#" + Regex.Match(Line(screen, "Pretzels 3oz"), @"#(\d+)").Groups[1].Value);
+			app.Do("tap button2#" + AppFixture.Row(screen, "Pretzels 3oz"));
 			app.Do("type consCountTxt 2");
 			screen = app.Do("dialog OK");
 			Assert.EndsWith("| 6 | 6 | 2 | 4 | 0", Line(screen, "Pretzels 3oz"));
@@ -441,7 +353,7 @@ namespace DordeZo.Screens.Tests
 			app.Do("type 0 12");
 			app.Do("dialog Update");
 			app.Do("tap doneButton");
-			DeleteConsignment();
+			app.DeleteOrder("Yes");
 		}
 
 		#endregion

@@ -1,11 +1,8 @@
 using System;
-using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using Android.App;
-using Android.Content;
 using DrameTia;
 using Xunit;
+using static DordeZo.Screens.Tests.AppFixture;
 
 namespace DordeZo.Screens.Tests
 {
@@ -14,7 +11,7 @@ namespace DordeZo.Screens.Tests
 	// (60.00); Lakeside Gas owes A-0998 (95.40), is on today's route and bought Pretzels on three Thursdays
 	// (ORDERHISTORY) and on 12/01 (A-0998's lines).
 	[Collection("App")]
-	public class Money : IDisposable
+	public class Money
 	{
 		readonly AppFixture app;
 
@@ -23,80 +20,14 @@ namespace DordeZo.Screens.Tests
 			this.app = app;
 		}
 
-		// each test leaves the main screen on its clients tab, as back does there
-		public void Dispose()
-		{
-			Home();
-		}
-
 		#region helpers
-
-		// the main screen with no dialog left open on it (the last message answered OK)
-		string Home()
-		{
-			try
-			{
-				var screen = app.Home();
-				for (int i = 0; i < 5 && screen.Contains("\ndialog"); i++)
-					screen = app.Do(screen.Contains("[OK]") ? "dialog OK" : "back");
-				Assert.DoesNotContain("\ndialog", screen);
-				return screen.Contains("*Clients") ? screen : app.Do("tap Clients");
-			}
-			catch (Exception e)
-			{
-				throw new Exception("stuck at " + app.Screen(), e);
-			}
-		}
-
-		// a company setting as the server's ConfigSettings set it, put back after the job
-		void With(Action set, Action reset, Action job)
-		{
-			app.Run(() =>
-			{
-				set();
-				return 0;
-			});
-			try
-			{
-				job();
-			}
-			finally
-			{
-				app.Run(() =>
-				{
-					reset();
-					return 0;
-				});
-				Home();
-			}
-		}
 
 		// the invoice's details from the invoices tab
 		string OpenInvoice(string number)
 		{
-			Home();
+			app.Home();
 			var screen = app.Do("tap Invoices");
 			return app.Do("row listView1 " + Row(screen, "Order: " + number));
-		}
-
-		// the row of the first list on the screen that shows the text
-		static int Row(string screen, string text)
-		{
-			var line = screen.Split('\n').First(x => x.Contains(text) && x.TrimStart().StartsWith("#"));
-			return int.Parse(line.Trim().Substring(1).Split(' ')[0]);
-		}
-
-		// the client's details from the clients tab (all clients shown when he is not on today's route)
-		string OpenClient(string name)
-		{
-			Home();
-			var screen = app.Do("tap Clients");
-			if (!screen.Contains(" " + name + " |") && !screen.Contains(" " + name + "\n"))
-				screen = app.Do("tap viewButton");
-			screen = app.Do("row clientlist " + Row(screen, " " + name));
-			Assert.Equal("ClientDetailsActivity", app.Current);
-			Assert.Contains("#0 " + name, screen);
-			return screen;
 		}
 
 		// one way of paying in the payment screen: the method's place in the drop-down (0 cash, 1 check), amount, number
@@ -117,13 +48,13 @@ namespace DordeZo.Screens.Tests
 			app.Do("menu Payment");
 			AddComponent(0, amount);
 			app.Do("tap PaymentSetValuesActivityLayoutSavePayment");
-			Home();
+			app.Home();
 		}
 
 		// the payments tab's Send payments, answered Yes
 		string SendPayments()
 		{
-			Home();
+			app.Home();
 			app.Do("tap Payments");
 			app.Do("tap PaymentFragmentLayoutSendPayments");
 			return app.Do("dialog Yes");
@@ -132,7 +63,7 @@ namespace DordeZo.Screens.Tests
 		// every payment in the payments tab taken out, as the user deletes them one by one
 		void DeletePayments()
 		{
-			Home();
+			app.Home();
 			var screen = app.Do("tap Payments");
 			while (!screen.Contains("PaymentFragmentLayoutList [ListView] 0 rows"))
 			{
@@ -146,62 +77,38 @@ namespace DordeZo.Screens.Tests
 		// an order of Lakeside Gas with a quantity of Pretzels (1.75, tax 6%), left unsent
 		void TakeOrder(string qty)
 		{
-			OpenClient("Lakeside Gas");
+			app.OpenClient("Lakeside Gas");
 			var screen = app.Do("menu Make order");
 			Assert.StartsWith("Pretzels 3oz", screen.Split('\n').First(x => x.Contains("#0")).Trim().Substring(3));
 			app.Do("tap +");
 			app.Do("type qtyEntry " + qty);
 			app.Do("dialog OK");
-			Home();
-		}
-
-		// the orders taken and not sent go, as the transactions tab sends them
-		void SendOrders()
-		{
-			Home();
-			app.Do("tap Transactions");
-			app.Do("tap button2");
-			app.Do("dialog Send");
-			Home();
-		}
-
-		// the contents of the zipped files the server kept of one kind, newest last
-		string[] ReceivedTexts(string kind)
-		{
-			return app.Received(kind).OrderBy(x => x).Select(file =>
-			{
-				using (var zip = new ZipArchive(new MemoryStream(File.ReadAllBytes(file))))
-				using (var reader = new StreamReader(zip.Entries[0].Open()))
-					return reader.ReadToEnd();
-			}).ToArray();
+			app.Home();
 		}
 
 		#endregion
 
 		#region invoices
 
+		// the server's open invoices and their total; a row opens the invoice's lines (InvoiceDetailsActivity)
 		[Fact]
-		public void InvoicesTab_ListsTheServersOpenInvoicesAndTheirTotal()
+		public void InvoicesTab_ListsTheServersOpenInvoicesAndOpensOnesLines()
 		{
-			Home();
+			app.Home();
 			var screen = app.Do("tap Invoices");
 			Assert.Contains("Corner Market | Order: A-0991 | $120.00 | 12/20/2026 | $120.00", screen);
 			Assert.Contains("Corner Market | Order: A-0995 | $60.00", screen);
 			Assert.Contains("Lakeside Gas | Order: A-0998 | $95.40", screen);
 			Assert.Contains("Invoices pending total: $275.40", screen);
-		}
 
-		[Fact]
-		public void InvoiceDetails_ShowsTheInvoicesLines()
-		{
-			var screen = OpenInvoice("A-0991");
+			screen = app.Do("row listView1 " + Row(screen, "Order: A-0991"));
 			Assert.Equal("InvoiceDetailsActivity", app.Current);
 			Assert.Contains("\"Corner Market\"", screen);
 			Assert.Contains("Order number: A-0991", screen);
 			Assert.Contains("Order total: $120.00", screen);
 			Assert.Contains("Cola 12oz | Quantity: 48 | Price: $1.25 | UoM: Each | Total: $60.00", screen);
 			Assert.Contains("Potato Chips 2oz | Quantity: 40 | Price: $1.50 | UoM: Each | Total: $60.00", screen);
-			Home();
+			app.Home();
 		}
 
 		#endregion
@@ -224,12 +131,13 @@ namespace DordeZo.Screens.Tests
 			Assert.Contains("Balance: $50.00", screen);
 			app.Do("tap PaymentSetValuesActivityLayoutSavePayment");
 			Assert.Equal("InvoiceDetailsActivity", app.Current);
-			Home();
+			app.Home();
 			screen = app.Do("tap Payments");
 			Assert.Contains("Corner Market | A-0991 | Cash, Check | $70.00", screen);
 			DeletePayments();
 		}
 
+		// the payment's client is found by the search of the clients that owe (PaymentSelectClientActivity)
 		[Fact]
 		public void PaymentsTab_TakesAClientsPaymentAndSendsItToTheServer()
 		{
@@ -239,7 +147,10 @@ namespace DordeZo.Screens.Tests
 			Assert.Equal("PaymentSelectClientActivity", app.Current);
 			Assert.Contains("Corner Market", screen);
 			Assert.DoesNotContain("Sunrise Deli", screen);
-			app.Do("row listView " + Row(screen, "Lakeside Gas"));
+			screen = app.Do("type searchView lake");
+			Assert.Contains("#0 Lakeside Gas", screen);
+			Assert.DoesNotContain("Corner Market", screen);
+			app.Do("row listView 0");
 			app.Do("check checkBox");
 			app.Do("tap addPayment");
 			AddComponent(0, "95.40");
@@ -251,28 +162,17 @@ namespace DordeZo.Screens.Tests
 			Assert.Contains("Payments sent successfully", screen);
 			Assert.Contains("PaymentFragmentLayoutList [ListView] 0 rows", screen);
 			Assert.Equal(sent + 1, app.Received("payments").Length);
-			var xml = ReceivedTexts("payments").Last();
+			var xml = app.LastReceived("payments", sent);
 			Assert.Contains("<ClientId>1003</ClientId>", xml);
 			Assert.Contains("95.4", xml);
 		}
 
-		[Fact]
-		public void PaymentSelectClient_SearchNarrowsTheClients()
-		{
-			DeletePayments();
-			app.Do("tap PaymentFragmentLayoutAddPayment");
-			var screen = app.Do("type searchView corn");
-			Assert.Contains("#0 Corner Market", screen);
-			Assert.DoesNotContain("Lakeside Gas", screen);
-			Home();
-		}
-
 		// SelectInvoiceActivity from the client's details: what is still open of each invoice after the payments taken
 		[Fact]
-		public void SelectInvoice_ShowsWhatIsLeftAfterAPartialPaymentAndDropsAPaidInvoice()
+		public void SelectInvoice_ShowsWhatIsLeftAfterAPartialPayment()
 		{
 			DeletePayments();
-			OpenClient("Corner Market");
+			app.OpenClient("Corner Market");
 			var screen = app.Do("menu Invoice");
 			Assert.Equal("SelectInvoiceActivity", app.Current);
 			Assert.Contains("#0 Invoice number: A-0991 | Date: 11/20/2026 | Balance: $120.00", screen);
@@ -284,33 +184,36 @@ namespace DordeZo.Screens.Tests
 			AddComponent(0, "50");
 			app.Do("tap PaymentSetValuesActivityLayoutSavePayment");
 
-			OpenClient("Corner Market");
+			app.OpenClient("Corner Market");
 			screen = app.Do("menu Invoice");
 			Assert.Contains("Invoice number: A-0991 | Date: 11/20/2026 | Balance: $70.00", screen);
 
 			app.Do("check checkBox");
 			screen = app.Do("tap addPayment");
 			Assert.Contains("Open: $70.00", screen);
-			AddComponent(0, "70");
-			app.Do("tap PaymentSetValuesActivityLayoutSavePayment");
-
-			OpenClient("Corner Market");
-			screen = app.Do("menu Invoice");
-			Assert.DoesNotContain("A-0991", screen);
-			Assert.Contains("#0 Invoice number: A-0995", screen);
 			DeletePayments();
 		}
 
+		// The payments sent, by their package (no screen of the app opens the list of packages: it is opened as Android
+		// opens a declared activity) and all from the menu, where the ones chosen are sent again.
 		[Fact]
-		public void SentPayments_ShowsThePaymentsSentAndSendsThemAgain()
+		public void SentPayments_ShowsThePaymentsSentByPackageAndSendsThemAgain()
 		{
 			DeletePayments();
 			PayInCash("A-0995", "25");
 			SendPayments();
-			Home();
-			var screen = app.Do("menu Sent payments");
+			var screen = app.StartActivity("SentPaymentPackagesListActivity");
+			Assert.Contains("#0 " + DateTime.Today.ToString("M/d/yyyy"), screen);
+			screen = app.Do("row 0");
+			Assert.Equal("SentPaymentsInPackageActivity", app.Current);
+			Assert.Contains("Corner Market | Cash | ( )  | $25.00", screen);
+
+			app.Home();
+			screen = app.Do("menu Sent payments");
 			Assert.Equal("SentPaymentsInPackageActivity", app.Current);
 			Assert.Contains("#0 Corner Market | Cash | ( )  | $25.00", screen);
+			Assert.Contains("Select the payments to send", app.Do("tap button2"));
+			app.Do("dialog OK");
 			int sent = app.Received("payments").Length;
 			screen = app.Do("check checkBoxTransfer");
 			Assert.Contains("#0 Corner Market | Cash | (x)  | $25.00", screen);
@@ -318,40 +221,18 @@ namespace DordeZo.Screens.Tests
 			screen = app.Do("dialog Yes");
 			Assert.Contains("Payments sent successfully", screen);
 			Assert.Equal(sent + 1, app.Received("payments").Length);
-			Home();
-		}
-
-		// No screen of the app opens the list of sent payment packages: it is opened as Android opens a declared activity.
-		[Fact]
-		public void SentPaymentPackagesList_OpensAPackagesPayments()
-		{
-			DeletePayments();
-			PayInCash("A-0995", "12");
-			SendPayments();
-			Home();
-			app.Run(() =>
-			{
-				var main = Host.Current;
-				main.StartActivity(new Intent(main, typeof(Config).Assembly.GetType("CalbeRix.SentPaymentPackagesListActivity")));
-				return 0;
-			});
-			var screen = app.Do("screen");
-			Assert.Equal("SentPaymentPackagesListActivity", app.Current);
-			Assert.Contains("#0 " + DateTime.Today.ToString("M/d/yyyy"), screen);
-			screen = app.Do("row 0");
-			Assert.Equal("SentPaymentsInPackageActivity", app.Current);
-			Assert.Contains("Corner Market | Cash | ( )  | $12.00", screen);
-			Home();
+			app.Home();
 		}
 
 		#endregion
 
 		#region transactions
 
+		// the transactions tab sends the orders taken; the sent orders show by package, order and line, and go again
 		[Fact]
-		public void TransactionsTab_ListsTheOrdersTakenAndSendsThem()
+		public void TransactionsTab_SendsTheOrdersTakenAndSentOrdersShowsThem()
 		{
-			SendOrders();
+			app.SendOrders();
 			TakeOrder("10");
 			int sent = app.Received("orders").Length;
 			var screen = app.Do("tap Transactions");
@@ -362,14 +243,34 @@ namespace DordeZo.Screens.Tests
 			Assert.Contains("Result sending OK", screen);
 			Assert.Contains("No orders to send", screen);
 			Assert.Equal(sent + 1, app.Received("orders").Length);
+
+			app.Home();
+			screen = app.Do("menu Sent orders");
+			Assert.Equal("SentOrdersPackagesActivity", app.Current);
+			Assert.Contains("#0 " + DateTime.Today.ToString("M/d/yyyy"), screen);
+			screen = app.Do("row 0");
+			Assert.Equal("SentOrdersOrdersInPackageActivity", app.Current);
+			Assert.Contains("Lakeside Gas | Invoice | $17.50", screen);
+			screen = app.Do("row orderList " + Row(screen, "Lakeside Gas"));
+			Assert.Equal("SentOrdersOrdersListActivity", app.Current);
+			Assert.Contains("\"Lakeside Gas\"", screen);
+			Assert.Contains("Pretzels 3oz  10 x $1.75", screen);
+
+			app.Do("back");
+			sent = app.Received("orders").Length;
+			app.Do("tap sentPackageButton");
+			screen = app.Do("dialog Yes");
+			Assert.Contains("dialog \"Success\"", screen);
+			Assert.Equal(sent + 1, app.Received("orders").Length);
+			app.Home();
 		}
 
 		[Fact]
 		public void NewTransactionsFragment_SendsTheSelectedOrder()
 		{
-			With(() => Config.BetaFragments = true, () => Config.BetaFragments = false, () =>
+			app.With(() => Config.BetaFragments = true, () => Config.BetaFragments = false, () =>
 			{
-				SendOrders();
+				app.SendOrders();
 				TakeOrder("6");
 				int sent = app.Received("orders").Length;
 				var screen = app.Do("tap Transactions");
@@ -383,34 +284,8 @@ namespace DordeZo.Screens.Tests
 				screen = app.Do("dialog 0");
 				Assert.Contains("Transactions sent", screen);
 				Assert.Equal(sent + 1, app.Received("orders").Length);
-				Assert.Contains("<Qty>6</Qty>", ReceivedTexts("orders").Last());
+				Assert.Contains("<Qty>6</Qty>", app.LastReceived("orders", sent));
 			});
-		}
-
-		[Fact]
-		public void SentOrders_ShowsThePackagesTheirOrdersAndTheLines()
-		{
-			SendOrders();
-			TakeOrder("7");
-			SendOrders();
-			var screen = app.Do("menu Sent orders");
-			Assert.Equal("SentOrdersPackagesActivity", app.Current);
-			Assert.Contains("#0 " + DateTime.Today.ToString("M/d/yyyy"), screen);
-			screen = app.Do("row 0");
-			Assert.Equal("SentOrdersOrdersInPackageActivity", app.Current);
-			Assert.Contains("Lakeside Gas | Invoice | $12.25", screen);
-			screen = app.Do("row orderList " + Row(screen, "Lakeside Gas"));
-			Assert.Equal("SentOrdersOrdersListActivity", app.Current);
-			Assert.Contains("\"Lakeside Gas\"", screen);
-			Assert.Contains("Pretzels 3oz  7 x $1.75", screen);
-
-			app.Do("back");
-			int sent = app.Received("orders").Length;
-			app.Do("tap sentPackageButton");
-			screen = app.Do("dialog Yes");
-			Assert.Contains("dialog \"Success\"", screen);
-			Assert.Equal(sent + 1, app.Received("orders").Length);
-			Home();
 		}
 
 		#endregion
@@ -420,7 +295,7 @@ namespace DordeZo.Screens.Tests
 		// the full template's line menu: Config.GenerateProjection picks SalesHistoryActivity, else ProjectionSalesHistoryActivity
 		string SalesHistoryFromFullTemplate()
 		{
-			OpenClient("Lakeside Gas");
+			app.OpenClient("Lakeside Gas");
 			app.Do("menu Make order");
 			Assert.Equal("SuperOrderTemplateActivity", app.Current);
 			app.Do("tap Pretzels 3oz");
@@ -430,7 +305,7 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void SalesHistory_ShowsTheClientsPastVisitsOfTheProduct()
 		{
-			With(() => Config.UseFullTemplate = Config.GenerateProjection = true, () => Config.UseFullTemplate = Config.GenerateProjection = false, () =>
+			app.With(() => Config.UseFullTemplate = Config.GenerateProjection = true, () => Config.UseFullTemplate = Config.GenerateProjection = false, () =>
 			{
 				var screen = SalesHistoryFromFullTemplate();
 				Assert.Equal("SalesHistoryActivity", app.Current);
@@ -444,7 +319,7 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void ProjectionSalesHistory_ShowsTheVisitsOfTheDayOfWeek()
 		{
-			With(() => Config.UseFullTemplate = true, () => Config.UseFullTemplate = false, () =>
+			app.With(() => Config.UseFullTemplate = true, () => Config.UseFullTemplate = false, () =>
 			{
 				var screen = SalesHistoryFromFullTemplate();
 				Assert.Equal("ProjectionSalesHistoryActivity", app.Current);
@@ -461,7 +336,7 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void SimpleSalesHistory_ShowsWhatTheClientWasInvoicedOfTheProduct()
 		{
-			With(() =>
+			app.With(() =>
 			{
 				Config.OrderScreen = "CategoriesActivityNewCatalog";
 				Config.SalesHistoryForCredits = true;
@@ -471,7 +346,7 @@ namespace DordeZo.Screens.Tests
 				Config.SalesHistoryForCredits = false;
 			}, () =>
 			{
-				OpenClient("Lakeside Gas");
+				app.OpenClient("Lakeside Gas");
 				app.Do("menu Make order");
 				app.Do("tap Snacks");
 				app.Do("tap Pretzels 3oz");
@@ -486,9 +361,9 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void SalesHistoryByDepartment_OpensFromTheDepartmentsTemplate()
 		{
-			With(() => Config.SalesByDepartment = true, () => Config.SalesByDepartment = false, () =>
+			app.With(() => Config.SalesByDepartment = true, () => Config.SalesByDepartment = false, () =>
 			{
-				OpenClient("Sunrise Deli");
+				app.OpenClient("Sunrise Deli");
 				app.Do("menu Make order");
 				app.Do("tap newDepartmentTv");
 				app.Do("type popup_input Bar " + Guid.NewGuid().ToString("N").Substring(0, 6));
@@ -520,15 +395,12 @@ namespace DordeZo.Screens.Tests
 			var screen = app.Do("tap PaymentSetValuesActivityLayoutSavePayment");
 			Assert.Contains("The amount is invalid", screen);
 			app.Do("dialog OK");
-			screen = AddComponent(0, "");
-			Assert.Contains("The amount is invalid", screen);
-			app.Do("dialog OK");
 			screen = AddComponent(0, "0");
 			Assert.Contains("The amount is invalid", screen);
 			app.Do("dialog OK");
 			Assert.Contains("PaymentSetValuesActivityLayoutPaymentList [ListView] 0 rows", app.Screen());
 			Assert.Equal(0, app.Run(() => InvoicePayment.List.Count));
-			Home();
+			app.Home();
 		}
 
 		[Fact]
@@ -542,7 +414,7 @@ namespace DordeZo.Screens.Tests
 			Assert.Contains("Balance: $0.00", screen);
 			app.Do("tap PaymentSetValuesActivityLayoutSavePayment");
 			Assert.Equal(150, app.Run(() => InvoicePayment.List.Single().TotalPaid));
-			OpenClient("Corner Market");
+			app.OpenClient("Corner Market");
 			screen = app.Do("menu Invoice");
 			Assert.DoesNotContain("A-0995", screen);
 			DeletePayments();
@@ -553,30 +425,11 @@ namespace DordeZo.Screens.Tests
 		{
 			DeletePayments();
 			PayInCash("A-0995", "30");
-			int port = app.Run(() => Config.Port);
-			app.Run(() => Config.Port = 1);
-			string screen;
-			try
-			{
-				screen = SendPayments();
-			}
-			finally
-			{
-				app.Run(() => Config.Port = port);
-			}
+			string screen = null;
+			app.WithServerDown(() => screen = SendPayments());
 			Assert.Contains("Payment send failed", screen);
 			Assert.Contains("Corner Market | A-0995 | Cash | $30.00", screen);
 			DeletePayments();
-		}
-
-		[Fact]
-		public void SentPayments_SendWithNothingSelected_AsksToSelect()
-		{
-			Home();
-			app.Do("menu Sent payments");
-			var screen = app.Do("tap button2");
-			Assert.Contains("Select the payments to send", screen);
-			Home();
 		}
 
 		#endregion

@@ -1,11 +1,9 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Text.RegularExpressions;
 using DrameTia;
-using Printer;
 using Xunit;
+using static DordeZo.Screens.Tests.AppFixture;
 
 namespace DordeZo.Screens.Tests
 {
@@ -27,45 +25,9 @@ namespace DordeZo.Screens.Tests
 
 		#region helpers
 
-		// back to the main screen; where it stuck when it can't
-		string Home()
-		{
-			try
-			{
-				return app.Home();
-			}
-			catch (Exception e)
-			{
-				throw new Exception("stuck at " + app.Screen(), e);
-			}
-		}
-
-		// a company setting as the server's ConfigSettings set it, put back after the job
-		void With(Action set, Action reset, Action job)
-		{
-			app.Run(() =>
-			{
-				set();
-				return 0;
-			});
-			try
-			{
-				job();
-			}
-			finally
-			{
-				app.Run(() =>
-				{
-					reset();
-					return 0;
-				});
-				Home();
-			}
-		}
-
 		void WithOrderScreen(string screen, Action job, string creditScreen = "")
 		{
-			With(() =>
+			app.With(() =>
 			{
 				Config.OrderScreen = screen;
 				Config.CreditScreen = creditScreen;
@@ -81,63 +43,6 @@ namespace DordeZo.Screens.Tests
 		{
 			Client.Clients.First(x => x.ClientName == client).OneDoc = oneDoc;
 			return oneDoc;
-		}
-
-		// the printer stand-in on 127.0.0.1 as the app's printer for the job
-		void WithPrinter(Action<PrinterListener> job)
-		{
-			var folder = Path.Combine(Path.GetTempPath(), "dordezo-printer-" + Guid.NewGuid().ToString("N"));
-			using (var printer = new PrinterListener(0, folder))
-			{
-				string address = app.Run(() => PrinterProvider.PrinterAddress);
-				With(() => PrinterProvider.PrinterAddress = "127.0.0.1:" + printer.Port, () => PrinterProvider.PrinterAddress = address, () => job(printer));
-			}
-		}
-
-		// the row of a list on the screen that shows the text
-		static int Row(string screen, string text)
-		{
-			var line = screen.Split('\n').First(x => Regex.IsMatch(x, @"^\s+#\d+ ") && x.Contains(text));
-			return int.Parse(Regex.Match(line, @"#(\d+)").Groups[1].Value);
-		}
-
-		static string Line(string screen, string text)
-		{
-			return screen.Split('\n').First(x => x.Contains(text));
-		}
-
-		// the client's details, from the main screen's list of all clients
-		string OpenClient(string name)
-		{
-			var screen = Home();
-			if (screen.Contains("\"Show all\""))
-				screen = app.Do("tap viewButton");
-			screen = app.Do("row clientlist " + Row(screen, name));
-			Assert.Equal("ClientDetailsActivity", app.Current);
-			return screen;
-		}
-
-		// the truck has the load the server gave (the screens that sell from the truck need it)
-		void LoadTheTruck()
-		{
-			if (!app.Run(() => DataAccess.PendingLoadToAccept))
-				return;
-			Home();
-			app.Do("menu Inventory");
-			app.Do("tap InventoryMainActivityAcceptLoad");
-			app.Do("tap saveButton");
-			app.Do("dialog OK");
-			app.Do("tap doneButton");
-		}
-
-		// what the server got of the orders sent since the count before (the orders' data set, unzipped)
-		string SentSince(int before)
-		{
-			var files = app.Received("orders").OrderBy(File.GetLastWriteTimeUtc).ToList();
-			Assert.True(files.Count > before, "no order reached the server");
-			using (var zip = ZipFile.OpenRead(files.Last()))
-			using (var reader = new StreamReader(zip.Entries[0].Open()))
-				return reader.ReadToEnd();
 		}
 
 		static int serverOrderId = 9100;
@@ -168,12 +73,11 @@ namespace DordeZo.Screens.Tests
 		// a company that takes its route from the server when the load is accepted (menu Accept load, for a date)
 		void WithRoute(Action job, Action set = null, Action reset = null)
 		{
-			With(() =>
+			app.With(() =>
 			{
 				Config.SyncLoadOnDemand = Config.Delivery = true;
 				if (set != null)
 					set();
-				Android.App.Host.Current.InvalidateOptionsMenu();
 			}, () =>
 			{
 				Config.SyncLoadOnDemand = Config.Delivery = false;
@@ -185,7 +89,7 @@ namespace DordeZo.Screens.Tests
 
 		string AcceptLoad()
 		{
-			Home();
+			app.Home();
 			app.Do("menu Accept load");
 			return app.Do("dialog OK");
 		}
@@ -197,7 +101,7 @@ namespace DordeZo.Screens.Tests
 			app.Do("check AcceptLoadCellCheckBox#" + Row(screen, "S-" + id));
 			app.Do("tap AcceptLoadOrderNextButton");
 			app.Do("dialog Yes");
-			screen = OpenClient(client);
+			screen = app.OpenClient(client);
 			app.Do("row OrderList " + Row(screen, "S-" + id));
 			app.Do("dialog Yes");
 			Assert.Equal("BatchActivity", app.Current);
@@ -210,12 +114,7 @@ namespace DordeZo.Screens.Tests
 			if (app.Do("tap doneButton").Contains("dialog \"Alert\""))
 				app.Do("dialog Yes");
 			Assert.Equal("BatchActivity", app.Current);
-			app.Do("check itemCheckBox");
-			app.Do("tap finalizeButton");
-			app.Do("dialog Yes");
-			app.Do("tap finalizeactivitylayoutDone");
-			app.Do("tap clockOutButton");
-			app.Do("dialog Yes");
+			app.CloseVisit();
 		}
 
 		#endregion
@@ -226,7 +125,7 @@ namespace DordeZo.Screens.Tests
 		public void PreviouslyOrderedTemplateTakesAQuantityAndACommentAndSendsTheOrder()
 		{
 			int before = app.Received("orders").Length;
-			OpenClient("Lakeside Gas");
+			app.OpenClient("Lakeside Gas");
 			var screen = app.Do("menu Make order");
 			Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
 			Assert.Contains("Pretzels 3oz", screen);
@@ -243,7 +142,7 @@ namespace DordeZo.Screens.Tests
 			app.Do("tap sendOrderButton");
 			Assert.Contains("Order was sent successfully", app.Do("dialog Yes"));
 			app.Do("dialog OK");
-			var sent = SentSince(before);
+			var sent = app.LastReceived("orders", before);
 			Assert.Contains("<Qty>5</Qty>", sent);
 			Assert.Contains("<Comments>Leave at the back door</Comments>", sent);
 		}
@@ -252,10 +151,10 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void SuperOrderTemplateTakesTheSoldQuantityAndSends()
 		{
-			With(() => Config.UseFullTemplate = true, () => Config.UseFullTemplate = false, () =>
+			app.With(() => Config.UseFullTemplate = true, () => Config.UseFullTemplate = false, () =>
 			{
 				int before = app.Received("orders").Length;
-				OpenClient("Lakeside Gas");
+				app.OpenClient("Lakeside Gas");
 				app.Do("menu Make order");
 				Assert.Equal("SuperOrderTemplateActivity", app.Current);
 				app.Do("tap soldButton");
@@ -266,17 +165,17 @@ namespace DordeZo.Screens.Tests
 				app.Do("tap sendButton");
 				Assert.Contains("Orders made success", app.Do("dialog Yes"));
 				app.Do("dialog OK");
-				Assert.Contains("<Qty>4</Qty>", SentSince(before));
+				Assert.Contains("<Qty>4</Qty>", app.LastReceived("orders", before));
 			});
 		}
 
 		[Fact]
 		public void FullTemplateAddsAProductAtTheClientsPriceAndSends()
 		{
-			With(() => Config.UseFullTemplate = OneDocument("Sunrise Deli", true), () => Config.UseFullTemplate = OneDocument("Sunrise Deli", false), () =>
+			app.With(() => Config.UseFullTemplate = OneDocument("Sunrise Deli", true), () => Config.UseFullTemplate = OneDocument("Sunrise Deli", false), () =>
 			{
 				int before = app.Received("orders").Length;
-				OpenClient("Sunrise Deli");
+				app.OpenClient("Sunrise Deli");
 				app.Do("menu Make order");
 				Assert.Equal("FullTemplateActivity", app.Current);
 				app.Do("tap prodButton");
@@ -292,7 +191,7 @@ namespace DordeZo.Screens.Tests
 				app.Do("tap sendButton");
 				Assert.Contains("Success", app.Do("dialog Yes"));
 				app.Do("dialog OK");
-				Assert.Contains("<Price>1.15</Price>", SentSince(before));
+				Assert.Contains("<Price>1.15</Price>", app.LastReceived("orders", before));
 			});
 		}
 
@@ -300,7 +199,7 @@ namespace DordeZo.Screens.Tests
 		public void NewCreditTemplateTakesAScannedDamagedItemAndSendsTheCredit()
 		{
 			int before = app.Received("orders").Length;
-			OpenClient("Lakeside Gas");
+			app.OpenClient("Lakeside Gas");
 			app.Do("menu Credit");
 			Assert.Equal("NewCreditTemplateActivity", app.Current);
 			Assert.Contains("Select detail type", app.Do("scan " + Cola));
@@ -311,16 +210,16 @@ namespace DordeZo.Screens.Tests
 			app.Do("tap sendOrderBtn");
 			Assert.Contains("Order sent", app.Do("dialog Yes"));
 			app.Do("dialog OK");
-			Assert.Contains("<OrderType>1</OrderType>", SentSince(before));
+			Assert.Contains("<OrderType>1</OrderType>", app.LastReceived("orders", before));
 		}
 
 		[Fact]
 		public void CytazoTemplateSetsAQuantityFromTheTruck()
 		{
-			LoadTheTruck();
+			app.HaveStock();
 			WithOrderScreen("CytazoTemplateActivity", () =>
 			{
-				OpenClient("Lakeside Gas");
+				app.OpenClient("Lakeside Gas");
 				app.Do("menu Make order");
 				Assert.Equal("CytazoTemplateActivity", app.Current);
 				app.Do("tap +");
@@ -338,11 +237,11 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void CreditSectionTakesTheCreditOfAOneDocumentClient()
 		{
-			LoadTheTruck();
+			app.HaveStock();
 			WithOrderScreen("CytazoTemplateActivity", () =>
 			{
 				app.Run(() => OneDocument("Sunrise Deli", true));
-				OpenClient("Sunrise Deli");
+				app.OpenClient("Sunrise Deli");
 				app.Do("menu Make order");
 				app.Do("tap PreviouslyOrderedTemplateActivityLayoutButtonAddCredit");
 				Assert.Equal("CreditSectionActivity", app.Current);
@@ -364,11 +263,11 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void MineRenTemplateAddsAScannedItemAndSendsForADriver()
 		{
-			LoadTheTruck();
+			app.HaveStock();
 			WithOrderScreen("MineRenTemplateActivity", () =>
 			{
 				int before = app.Received("orders").Length;
-				OpenClient("Lakeside Gas");
+				app.OpenClient("Lakeside Gas");
 				app.Do("menu Make order");
 				Assert.Equal("MineRenTemplateActivity", app.Current);
 				app.Do("scan " + Cola);
@@ -383,18 +282,18 @@ namespace DordeZo.Screens.Tests
 				app.Do("dialog 0");
 				Assert.Contains("Send succeed", app.Do("dialog OK"));
 				app.Do("dialog OK");
-				Assert.Contains("<Qty>10</Qty>", SentSince(before));
+				Assert.Contains("<Qty>10</Qty>", app.LastReceived("orders", before));
 			});
 		}
 
 		[Fact]
 		public void MineRenOrderCreditTakesAReturnAndSendsIt()
 		{
-			LoadTheTruck();
+			app.HaveStock();
 			WithOrderScreen("", () =>
 			{
 				int before = app.Received("orders").Length;
-				OpenClient("Lakeside Gas");
+				app.OpenClient("Lakeside Gas");
 				app.Do("menu Credit");
 				Assert.Equal("MineRenOrderCreditActivity", app.Current);
 				app.Do("scan " + Cola);
@@ -409,7 +308,7 @@ namespace DordeZo.Screens.Tests
 				app.Do("dialog 0");
 				Assert.Contains("Order success", app.Do("dialog OK"));
 				app.Do("dialog OK");
-				Assert.Contains("<OrderType>1</OrderType>", SentSince(before));
+				Assert.Contains("<OrderType>1</OrderType>", app.LastReceived("orders", before));
 			}, "MineRenOrderCreditActivity");
 		}
 
@@ -419,7 +318,7 @@ namespace DordeZo.Screens.Tests
 			WithOrderScreen("NewOrderTemplateActivity", () =>
 			{
 				int before = app.Received("orders").Length;
-				OpenClient("Lakeside Gas");
+				app.OpenClient("Lakeside Gas");
 				app.Do("menu Make order");
 				Assert.Equal("NewOrderTemplateActivity", app.Current);
 				app.Do("scan " + Cola);
@@ -429,7 +328,7 @@ namespace DordeZo.Screens.Tests
 				app.Do("tap NewOrderTemplateActivityLayoutSendOrder");
 				Assert.Contains("Successfully sent", app.Do("dialog Yes"));
 				app.Do("dialog OK");
-				Assert.Contains("<Qty>2</Qty>", SentSince(before));
+				Assert.Contains("<Qty>2</Qty>", app.LastReceived("orders", before));
 			});
 		}
 
@@ -437,7 +336,7 @@ namespace DordeZo.Screens.Tests
 		public void NewOrdertemplateDetailsTakesTheLotsOfAProduct()
 		{
 			Action lots = () => Product.Find(102, true).UseLot = Config.OrderScreen.Length > 0;
-			With(() =>
+			app.With(() =>
 			{
 				Config.OrderScreen = "NewOrderTemplateActivity";
 				lots();
@@ -447,7 +346,7 @@ namespace DordeZo.Screens.Tests
 				lots();
 			}, () =>
 			{
-				OpenClient("Lakeside Gas");
+				app.OpenClient("Lakeside Gas");
 				app.Do("menu Make order");
 				app.Do("scan 012345000028");
 				Assert.Equal("NewOrdertemplateDetailsActivity", app.Current);
@@ -462,23 +361,27 @@ namespace DordeZo.Screens.Tests
 			});
 		}
 
+		// with sales by department the order is taken for a department of the client (BatchDepartmentActivity), a new one here
 		[Fact]
 		public void TemplateByDepartmentOrdersForANewDepartmentAndSends()
 		{
-			With(() => Config.SalesByDepartment = true, () => Config.SalesByDepartment = false, () =>
+			app.With(() => Config.SalesByDepartment = true, () => Config.SalesByDepartment = false, () =>
 			{
 				int before = app.Received("orders").Length;
 				string department = "Kitchen " + Guid.NewGuid().ToString("N").Substring(0, 4);
-				OpenClient("Main St Pharmacy");
+				app.OpenClient("Main St Pharmacy");
 				app.Do("menu Make order");
 				Assert.Equal("BatchDepartmentActivity", app.Current);
 				app.Do("tap newDepartmentTv");
 				app.Do("type popup_input " + department);
-				app.Do("dialog OK");
-				app.Do("tap additemsButton");
+				Assert.Contains("selectedDepTV [TextView] \"" + department + "\"", app.Do("dialog OK"));
+				var screen = app.Do("tap additemsButton");
 				Assert.Equal("TemplateByDepartmentActivity", app.Current);
+				Assert.Contains("Department no: " + department, screen);
+				Assert.Equal(department, app.Run(() => Order.Orders.OrderBy(x => x.OrderId).Last().Department.Name));
+				Assert.Contains(department, app.Run(() => ClientDepartment.GetDepartmentsForClient(Client.Find(1004)).Select(x => x.Name).ToList()));
 				app.Do("tap certainProductsButton");
-				var screen = app.Do("row listView 0");
+				screen = app.Do("row listView 0");
 				app.Do("row product_list_view " + Row(screen, "Cola 12oz"));
 				app.Do("tap orderedEditTextLine");
 				app.Do("type dep_qsdialog_qtyEditText 20");
@@ -492,7 +395,7 @@ namespace DordeZo.Screens.Tests
 				app.Do("tap sendButton");
 				Assert.Contains("Send order completed", app.Do("dialog Yes"));
 				app.Do("dialog OK");
-				Assert.Contains("<Qty>20</Qty>", SentSince(before));
+				Assert.Contains("<Qty>20</Qty>", app.LastReceived("orders", before));
 			});
 		}
 
@@ -502,7 +405,7 @@ namespace DordeZo.Screens.Tests
 			WithOrderScreen("AdvancedTemplateActivity", () =>
 			{
 				int before = app.Received("orders").Length;
-				OpenClient("Lakeside Gas");
+				app.OpenClient("Lakeside Gas");
 				app.Do("menu Make order");
 				Assert.Equal("AdvancedTemplateActivity", app.Current);
 				app.Do("tap qtyTV");
@@ -513,7 +416,7 @@ namespace DordeZo.Screens.Tests
 				app.Do("menu Send order");
 				Assert.Contains("Order saved", app.Do("dialog Yes"));
 				app.Do("dialog OK");
-				Assert.Contains("<Qty>2</Qty>", SentSince(before));
+				Assert.Contains("<Qty>2</Qty>", app.LastReceived("orders", before));
 			});
 		}
 
@@ -521,7 +424,7 @@ namespace DordeZo.Screens.Tests
 		public void OffersAddTheFreeItemsOfABuyXGetYOffer()
 		{
 			int before = app.Received("orders").Length;
-			OpenClient("Lakeside Gas");
+			app.OpenClient("Lakeside Gas");
 			app.Do("menu Make order");
 			var screen = app.Do("menu Offers");
 			Assert.Equal("OffersActivity", app.Current);
@@ -535,7 +438,7 @@ namespace DordeZo.Screens.Tests
 			app.Do("tap sendOrderButton");
 			app.Do("dialog Yes");
 			app.Do("dialog OK");
-			var sent = SentSince(before);
+			var sent = app.LastReceived("orders", before);
 			Assert.Contains("<Qty>48</Qty>", sent);
 			Assert.Contains("<Qty>4</Qty>", sent);
 		}
@@ -544,7 +447,7 @@ namespace DordeZo.Screens.Tests
 		public void OrderSignatureKeepsWhoSignedTheOrder()
 		{
 			int before = app.Received("orders").Length;
-			OpenClient("Lakeside Gas");
+			app.OpenClient("Lakeside Gas");
 			app.Do("menu Make order");
 			app.Do("tap +");
 			app.Do("dialog OK");
@@ -556,13 +459,13 @@ namespace DordeZo.Screens.Tests
 			app.Do("tap sendOrderButton");
 			app.Do("dialog Yes");
 			app.Do("dialog OK");
-			Assert.Contains("<SignatureName>Ravi Patel</SignatureName>", SentSince(before));
+			Assert.Contains("<SignatureName>Ravi Patel</SignatureName>", app.LastReceived("orders", before));
 		}
 
 		[Fact]
 		public void ModifyOrderToAcceptChangesAQuantityPrintsItAndTheServerGetsItOnAccept()
 		{
-			WithPrinter(printer => WithRoute(() =>
+			app.WithPrinter(printed => WithRoute(() =>
 			{
 				int id = Deliver(1004, 0, "101|12|1.25", "102|6|1.20");
 				int before = app.Received("acceptedloads").Length;
@@ -579,9 +482,7 @@ namespace DordeZo.Screens.Tests
 				Assert.Contains("$21.08", screen);
 				app.Do("tap printButton");
 				app.Do("dialog Print");
-				var job = printer.WaitForJob(TimeSpan.FromSeconds(10));
-				Assert.NotNull(job);
-				Assert.Contains("Cola 12oz", File.ReadAllText(job));
+				Assert.Contains("Cola 12oz", printed());
 				screen = app.Do("tap doneButton");
 				app.Do("check AcceptLoadCellCheckBox#" + Row(screen, "S-" + id));
 				app.Do("tap AcceptLoadOrderNextButton");
@@ -599,7 +500,7 @@ namespace DordeZo.Screens.Tests
 			{
 				int id = Deliver(1005, 7, "101|24|1.25", "201|12|1.50");
 				AcceptLoad();
-				var screen = OpenClient("Westside School");
+				var screen = app.OpenClient("Westside School");
 				screen = app.Do("row OrderList " + Row(screen, "S-" + id));
 				Assert.Equal("QuoteActivity", app.Current);
 				Assert.Contains("Quote lines count: 2", screen);
@@ -617,10 +518,10 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void QuoteMadeFromTheClientReachesTheServerAsAQuote()
 		{
-			With(() => Config.UseQuote = true, () => Config.UseQuote = false, () =>
+			app.With(() => Config.UseQuote = true, () => Config.UseQuote = false, () =>
 			{
 				int before = app.Received("orders").Length;
-				OpenClient("Lakeside Gas");
+				app.OpenClient("Lakeside Gas");
 				app.Do("menu Quote");
 				Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
 				app.Do("tap +");
@@ -629,14 +530,15 @@ namespace DordeZo.Screens.Tests
 				app.Do("tap sendOrderButton");
 				Assert.Contains("Order was sent successfully", app.Do("dialog Yes"));
 				app.Do("dialog OK");
-				Assert.Contains("<OrderType>7</OrderType>", SentSince(before));
+				Assert.Contains("<OrderType>7</OrderType>", app.LastReceived("orders", before));
 			});
 		}
 
+		// the labels scanned of a line count as delivered; the lines none was scanned of are listed when the order is done
 		[Fact]
-		public void DeliveryCheckingCountsTheLabelsScannedOfALine()
+		public void DeliveryCheckingCountsTheLabelsScannedOfALineAndListsTheLinesNotScanned()
 		{
-			LoadTheTruck();
+			app.HaveStock();
 			WithRoute(() =>
 			{
 				int id = Deliver(1001, 0, "101|3|1.25", "102|2|1.20");
@@ -654,24 +556,9 @@ namespace DordeZo.Screens.Tests
 				screen = app.Do("dialog Save");
 				Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
 				Assert.Contains("Subtotal: $2.50", Line(screen, "Cola 12oz"));
-				FinishVisit();
-			}, () => Config.ScanDeliveryChecking = true, () => Config.ScanDeliveryChecking = false);
-		}
 
-		[Fact]
-		public void NonScannedProductsListsTheLinesNotDelivered()
-		{
-			LoadTheTruck();
-			WithRoute(() =>
-			{
-				int id = Deliver(1001, 0, "101|3|1.25", "102|2|1.20");
-				StartDelivery("Corner Market", id);
-				app.Do("tap 0");
-				app.Do("scan qr 0|1");
-				app.Do("tap saveButton");
-				app.Do("dialog Save");
 				app.Do("tap doneButton");
-				var screen = app.Do("dialog No");
+				screen = app.Do("dialog No");
 				Assert.Equal("NonScannedProductsActivity", app.Current);
 				Assert.Contains("Orange Soda 12oz", screen);
 				Assert.DoesNotContain("Cola 12oz", screen);
@@ -683,22 +570,19 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void PresaleIsPrintedOnThePrinter()
 		{
-			WithPrinter(printer =>
+			app.WithPrinter(printed =>
 			{
-				OpenClient("Lakeside Gas");
+				app.OpenClient("Lakeside Gas");
 				app.Do("menu Make order");
 				app.Do("tap +");
 				app.Do("type qtyEntry 7");
 				app.Do("dialog OK");
 				app.Do("menu Print");
 				app.Do("dialog Print");
-				var job = printer.WaitForJob(TimeSpan.FromSeconds(10));
-				Assert.NotNull(job);
-				var text = File.ReadAllText(job);
+				var text = printed();
 				Assert.Contains("Pretzels 3oz", text);
 				Assert.Contains("12.25", text);
-				app.Do("menu Delete");
-				app.Do("dialog Confirm");
+				app.DeleteOrder();
 			});
 		}
 
@@ -709,10 +593,10 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void PresaleIsNotSentEmptyNorBelowTheCompanysMinimumAmount()
 		{
-			With(() => Config.MinimumAmount = 20, () => Config.MinimumAmount = 0, () =>
+			app.With(() => Config.MinimumAmount = 20, () => Config.MinimumAmount = 0, () =>
 			{
 				int before = app.Received("orders").Length;
-				OpenClient("Lakeside Gas");
+				app.OpenClient("Lakeside Gas");
 				app.Do("menu Make order");
 				Assert.Contains("Order can't be empty", app.Do("tap sendOrderButton"));
 				app.Do("dialog OK");
@@ -722,8 +606,7 @@ namespace DordeZo.Screens.Tests
 				Assert.Contains("The minimum order amount is $20.00. This order is $3.71", app.Do("tap sendOrderButton"));
 				app.Do("dialog OK");
 				Assert.Equal(before, app.Received("orders").Length);
-				app.Do("menu Delete");
-				app.Do("dialog Confirm");
+				app.DeleteOrder();
 			});
 		}
 
@@ -732,7 +615,7 @@ namespace DordeZo.Screens.Tests
 		{
 			WithOrderScreen("NewOrderTemplateActivity", () =>
 			{
-				OpenClient("Lakeside Gas");
+				app.OpenClient("Lakeside Gas");
 				app.Do("menu Make order");
 				var screen = app.Do("scan 999999999999");
 				Assert.Contains("dialog \"Attention\"", screen);
@@ -753,11 +636,11 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void QuantityOverTheTrucksStockIsRefused()
 		{
-			LoadTheTruck();
+			app.HaveStock();
 			WithOrderScreen("CytazoTemplateActivity", () =>
 			{
 				float stock = app.Run(() => Product.Products.First(x => x.Name == "Pretzels 3oz").CurrentInventory);
-				OpenClient("Lakeside Gas");
+				app.OpenClient("Lakeside Gas");
 				app.Do("menu Make order");
 				app.Do("tap +");
 				app.Do("type EditText " + (stock + 1));
@@ -772,7 +655,7 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void OfferIsNotGivenBelowItsMinimumQuantity()
 		{
-			OpenClient("Lakeside Gas");
+			app.OpenClient("Lakeside Gas");
 			app.Do("menu Make order");
 			app.Do("menu Offers");
 			app.Do("tap addQtyButton");
@@ -789,7 +672,7 @@ namespace DordeZo.Screens.Tests
 		{
 			WithOrderScreen("AdvancedTemplateActivity", () =>
 			{
-				OpenClient("Lakeside Gas");
+				app.OpenClient("Lakeside Gas");
 				app.Do("menu Make order");
 				Assert.Contains("You cannot change the price", app.Do("tap priceTV#1"));
 				app.Do("dialog OK");
@@ -833,7 +716,7 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void DeliveryCheckingRefusesARepeatedLabelAndAnotherLinesLabel()
 		{
-			LoadTheTruck();
+			app.HaveStock();
 			WithRoute(() =>
 			{
 				int id = Deliver(1001, 0, "101|3|1.25");

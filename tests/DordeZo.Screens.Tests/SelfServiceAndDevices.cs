@@ -1,8 +1,5 @@
 using System;
 using System.Globalization;
-using System.IO;
-using System.IO.Compression;
-using System.Linq;
 using System.Threading;
 using DrameTia;
 using Xunit;
@@ -24,8 +21,9 @@ namespace DordeZo.Screens.Tests
 
 		#region self service
 
+		// The client list opens the order of the client picked, with the products it ordered before.
 		[Fact]
-		public void ClientListOpensTheOrderOfTheClientPicked()
+		public void ClientListOpensTheOrderOfTheClientPickedWithItsRecentlyOrderedProducts()
 		{
 			StartSelfService();
 			try
@@ -34,25 +32,11 @@ namespace DordeZo.Screens.Tests
 				foreach (var client in new[] { "Corner Market", "Lakeside Gas", "Main St Pharmacy", "Sunrise Deli", "Westside School" })
 					Assert.Contains(client, screen);
 
-				screen = app.Do("tap Main St Pharmacy");
-				Assert.Equal("SelfServiceTemplateActivity", app.Current);
-				Assert.Contains("clientName [TextView] \"Main St Pharmacy\"", screen);
-				Assert.Contains("Lines: 0", screen);
-			}
-			finally
-			{
-				EndSelfService();
-			}
-		}
-
-		[Fact]
-		public void RecentlyOrderedAddsAProductToTheOrder()
-		{
-			StartSelfService();
-			try
-			{
 				// Corner Market bought cola, orange soda and chips before
-				var screen = app.Do("tap Corner Market");
+				screen = app.Do("tap Corner Market");
+				Assert.Equal("SelfServiceTemplateActivity", app.Current);
+				Assert.Contains("clientName [TextView] \"Corner Market\"", screen);
+				Assert.Contains("Lines: 0", screen);
 				Assert.Contains("#0 Cola 12oz", screen);
 				Assert.Contains("#1 Orange Soda 12oz", screen);
 				Assert.Contains("#2 Potato Chips 2oz", screen);
@@ -71,43 +55,28 @@ namespace DordeZo.Screens.Tests
 			}
 		}
 
+		// The categories open the catalog of one category, which adds products with the warehouse's stock; the check out
+		// shows them and sends the order to the server.
 		[Fact]
-		public void CategoriesOpenTheCatalogOfTheCategory()
+		public void CatalogOfACategoryAddsProductsAndTheCheckOutSendsThem()
 		{
 			StartSelfService();
 			try
 			{
+				int sent = app.Received("orders").Length;
 				app.Do("tap Sunrise Deli");
 				var screen = app.Do("tap catalogLayout");
 				Assert.Equal("SelfServiceCategoriesActivity", app.Current);
 				Assert.Contains("#0 Beverages", screen);
 				Assert.Contains("#1 Snacks", screen);
 
-				screen = app.Do("tap Snacks");
+				screen = app.Do("tap Beverages");
 				Assert.Equal("SelfServiceCatalogActivity", app.Current);
-				Assert.Contains("categoryName [TextView] \"Snacks\"", screen);
-				Assert.Contains("#0 Potato Chips 2oz", screen);
-				Assert.Contains("#1 Pretzels 3oz", screen);
-				Assert.DoesNotContain("Cola", screen);
-			}
-			finally
-			{
-				EndSelfService();
-			}
-		}
-
-		[Fact]
-		public void CatalogAddsProductsAndShowsTheWarehouseStock()
-		{
-			StartSelfService();
-			try
-			{
-				app.Do("tap Sunrise Deli");
-				app.Do("tap catalogLayout");
-				var screen = app.Do("tap Beverages");
+				Assert.Contains("categoryName [TextView] \"Beverages\"", screen);
 				// the warehouse has every beverage (the sign-in's data brings its stock)
 				Assert.Contains("#0 Cola 12oz | Unit of Measure: Each | $1.15 | In Stock", screen);
 				Assert.DoesNotContain("Out of Stock", screen);
+				Assert.DoesNotContain("Potato Chips", screen);
 
 				app.Do("tap qtyButton");
 				app.Do("type editText 6");
@@ -119,34 +88,16 @@ namespace DordeZo.Screens.Tests
 				Assert.Contains("Lines: 1", screen);
 				Assert.Contains("Qty: 6", screen);
 				Assert.Contains("#0 Cola 12oz | Unit of Measure: Each | $1.15 | In Stock | 6", screen);
-				DeleteOrder("moreButtonLayout");
-			}
-			finally
-			{
-				EndSelfService();
-			}
-		}
-
-		[Fact]
-		public void CheckOutSendsTheOrderToTheServer()
-		{
-			StartSelfService();
-			try
-			{
-				int sent = app.Received("orders").Length;
-				AddFromCatalog("Westside School", "Snacks", 2);
-				var screen = app.Do("menu Close");
-				Assert.Contains("Total: $2.70", screen);
+				Assert.Contains("Total: $7.38", screen);
 
 				Assert.Contains("Are you sure you want to send the order?", app.Do("tap sendButton"));
 				Assert.Contains("Successful", app.Do("dialog Yes"));
 				app.Do("dialog OK");
 				Assert.Equal("SelfServiceClientListActivity", app.Current);
-
 				Assert.Equal(sent + 1, app.Received("orders").Length);
-				var order = LastSentOrder();
-				Assert.Contains("<ClientID>1005</ClientID>", order);
-				Assert.Contains("<ProductID>201</ProductID><Qty>2</Qty><Price>1.35</Price>", order);
+				var order = app.LastReceived("orders", sent);
+				Assert.Contains("<ClientID>1002</ClientID>", order);
+				Assert.Contains("<ProductID>101</ProductID><Qty>6</Qty><Price>1.15</Price>", order);
 			}
 			finally
 			{
@@ -186,8 +137,11 @@ namespace DordeZo.Screens.Tests
 
 		#region devices
 
+		// The scanner pairing from the configuration, step by step: no Bluetooth address can be read here, so the user
+		// types the scanner's and gets its barcode; the companion app is not on the device, so step 5 offers it from the
+		// store; no scanner connects, so step 6 stays connecting and Done goes back to the configuration.
 		[Fact]
-		public void ScannerSetupWalksToTheAddressStep()
+		public void ScannerSetupWalksThroughItsSteps()
 		{
 			app.Home();
 			app.Do("menu Configuration");
@@ -196,39 +150,20 @@ namespace DordeZo.Screens.Tests
 			Assert.DoesNotContain("toast", screen);
 			Assert.Contains("Set up scanner: step 2", app.Do("tap nextButton"));
 			Assert.Contains("Set up scanner: step 3", app.Do("tap nextButton"));
-			Assert.Contains("Set up scanner: step 4", app.Do("tap nextButton"));
-			app.Home();
-		}
+			screen = app.Do("tap nextButton");
+			Assert.Contains("Set up scanner: step 4", screen);
 
-		// No Bluetooth address can be read here: the user types the scanner's and gets its barcode.
-		[Fact]
-		public void Step4ShowsTheAddressTypedForItsBarcode()
-		{
-			var screen = WalkToScannerStep(4);
 			Assert.Contains("enteredAddressEdit", screen);
 			app.Do("type enteredAddressEdit 00:11:22:aa:bb:cc");
 			screen = app.Do("tap generateAddress");
 			Assert.Contains("bluetox [TextView] \"Bluetooth address: 001122AABBCC\"", screen);
-			app.Home();
-		}
 
-		// The companion app is not on the device: step 5 offers it from the store.
-		[Fact]
-		public void Step5OpensTheStoreForTheCompanionApp()
-		{
-			WalkToScannerStep(5);
-			var screen = app.Do("tap bttnInstall");
+			app.Do("tap nextButton");
+			screen = app.Do("tap bttnInstall");
 			Assert.Contains("opened outside the app: Intent { act=android.intent.action.VIEW dat=http://play.google.com/store/apps/details?id=com.socketmobile.companion }", screen);
 			Assert.Equal("Step5_Activity", app.Current);
-			app.Home();
-		}
 
-		// No scanner connects here: step 6 stays connecting; Done goes back to the configuration without the steps.
-		[Fact]
-		public void Step6FinishesBackAtTheConfiguration()
-		{
-			var screen = WalkToScannerStep(6);
-			Assert.Contains("GifImageView", screen);
+			Assert.Contains("GifImageView", app.Do("tap nextButton"));
 			app.Do("tap finishButton");
 			Assert.Equal("ConfigurationActivity", app.Current);
 			app.Do("back");
@@ -239,37 +174,33 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void ScanMenuOpensTheBarcodeReader()
 		{
-			app.Run(() => Config.ScannerToUse = 4);
-			try
+			app.With(() => Config.ScannerToUse = 4, () => Config.ScannerToUse = 0, () =>
 			{
-				app.Home();
-				app.Do("row clientlist 0");
+				app.OpenClient("Lakeside Gas");
 				app.Do("menu Make order");
 				var screen = app.Do("menu Scan");
 				Assert.Equal("BarcodeReaderActivity", app.Current);
 				Assert.Contains("Barcode Reader", screen);
 				app.Do("back");
 				Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
-			}
-			finally
-			{
-				app.Run(() => Config.ScannerToUse = 0);
-				app.Home();
-			}
+			});
 		}
 
 		#endregion
 
 		#region rules and error paths of self service
 
-		// The company's least quantity and least total for an order (OrderMinimumQty, OrderMinimumTotalPrice).
+		// The check out refuses an order under the company's least quantity and least total (OrderMinimumQty,
+		// OrderMinimumTotalPrice); when the server can't be reached it says it failed and keeps the order, which goes
+		// when the server is back.
 		[Fact]
-		public void CheckOutRefusesAnOrderUnderTheCompanysMinimums()
+		public void CheckOutRefusesAnOrderUnderTheMinimumsAndKeepsItWhileTheServerIsDown()
 		{
 			StartSelfService();
 			try
 			{
-				AddFromCatalog("Main St Pharmacy", "Beverages", 2);
+				int sent = app.Received("orders").Length;
+				AddFromCatalog("Corner Market", "Snacks", 3);
 				app.Do("menu Close");
 
 				app.Run(() => Config.OrderMinimumQty = 5);
@@ -282,7 +213,23 @@ namespace DordeZo.Screens.Tests
 				Assert.Contains("$10.00", screen);
 				app.Do("dialog OK");
 				Assert.Equal("SelfServiceCheckOutActivity", app.Current);
-				DeleteOrder("moreButtonLayout");
+				app.Run(() => Config.OrderMinimumTotalPrice = 0);
+
+				app.WithServerDown(() =>
+				{
+					app.Do("tap sendButton");
+					screen = app.Do("dialog Yes");
+					Assert.Contains("Failed", screen, StringComparison.OrdinalIgnoreCase);
+					screen = app.Do("dialog OK");
+					Assert.Equal("SelfServiceCheckOutActivity", app.Current);
+					Assert.Contains("Qty: 3", screen);
+					Assert.Equal(sent, app.Received("orders").Length);
+				});
+
+				app.Do("tap sendButton");
+				Assert.Contains("Successful", app.Do("dialog Yes"));
+				app.Do("dialog OK");
+				Assert.Contains("<ProductID>201</ProductID><Qty>3</Qty>", app.LastReceived("orders", sent));
 			}
 			finally
 			{
@@ -291,72 +238,10 @@ namespace DordeZo.Screens.Tests
 			}
 		}
 
-		// The server can't be reached: the check out says it failed and keeps the order; it goes when the server is back.
-		[Fact]
-		public void CheckOutKeepsTheOrderWhenTheServerCantBeReached()
-		{
-			StartSelfService();
-			int port = app.Run(() => Config.Port);
-			try
-			{
-				int sent = app.Received("orders").Length;
-				AddFromCatalog("Corner Market", "Snacks", 3);
-				app.Do("menu Close");
-
-				app.Run(() => Config.Port = ClosedPort());
-				app.Do("tap sendButton");
-				var screen = app.Do("dialog Yes");
-				Assert.Contains("Failed", screen, StringComparison.OrdinalIgnoreCase);
-				screen = app.Do("dialog OK");
-				Assert.Equal("SelfServiceCheckOutActivity", app.Current);
-				Assert.Contains("Qty: 3", screen);
-				Assert.Equal(sent, app.Received("orders").Length);
-
-				app.Run(() => Config.Port = port);
-				app.Do("tap sendButton");
-				Assert.Contains("Successful", app.Do("dialog Yes"));
-				app.Do("dialog OK");
-				Assert.Contains("<ProductID>201</ProductID><Qty>3</Qty>", LastSentOrder());
-			}
-			finally
-			{
-				app.Run(() => Config.Port = port);
-				EndSelfService();
-			}
-		}
-
+		// Backing out of the catalog with lines goes to the check out; an order left there opens again for its client.
 		// A quantity of 0 takes the line out once the customer says yes; deleting the order drops it with its visit.
 		[Fact]
-		public void ZeroQuantityTakesTheLineOutAndDeleteDropsTheOrder()
-		{
-			StartSelfService();
-			try
-			{
-				AddFromCatalog("Sunrise Deli", "Snacks", 2);
-				app.Do("menu Close");
-				app.Do("tap qtyButton2");
-				app.Do("type numberEdit 0");
-				Assert.Contains("Are you sure you want to delete this item?", app.Do("dialog Add"));
-				var screen = app.Do("dialog Yes");
-				Assert.Contains("Lines: 0", screen);
-				Assert.Contains("listView [ListView] 0 rows", screen);
-
-				int orders = app.Run(() => Order.Orders.Count);
-				int batches = app.Run(() => Batch.List.Count);
-				DeleteOrder("moreButtonLayout");
-				Assert.Equal("SelfServiceClientListActivity", app.Current);
-				Assert.Equal(orders - 1, app.Run(() => Order.Orders.Count));
-				Assert.Equal(batches - 1, app.Run(() => Batch.List.Count));
-			}
-			finally
-			{
-				EndSelfService();
-			}
-		}
-
-		// Backing out of the catalog with lines goes to the check out; an order left there opens again for its client.
-		[Fact]
-		public void OrderLeftAtTheCheckOutOpensAgainForItsClient()
+		public void OrderLeftAtTheCheckOutOpensAgainAndItsLinesAndItAreDeleted()
 		{
 			StartSelfService();
 			try
@@ -372,7 +257,20 @@ namespace DordeZo.Screens.Tests
 				var screen = app.Do("tap Sunrise Deli");
 				Assert.Equal("SelfServiceCheckOutActivity", app.Current);
 				Assert.Contains("#0 Cola 12oz | Unit of Measure: Each | $1.15 | In Stock | 1", screen);
+
+				app.Do("tap qtyButton2");
+				app.Do("type numberEdit 0");
+				Assert.Contains("Are you sure you want to delete this item?", app.Do("dialog Add"));
+				screen = app.Do("dialog Yes");
+				Assert.Contains("Lines: 0", screen);
+				Assert.Contains("listView [ListView] 0 rows", screen);
+
+				int orders = app.Run(() => Order.Orders.Count);
+				int batches = app.Run(() => Batch.List.Count);
 				DeleteOrder("moreButtonLayout");
+				Assert.Equal("SelfServiceClientListActivity", app.Current);
+				Assert.Equal(orders - 1, app.Run(() => Order.Orders.Count));
+				Assert.Equal(batches - 1, app.Run(() => Batch.List.Count));
 			}
 			finally
 			{
@@ -444,7 +342,7 @@ namespace DordeZo.Screens.Tests
 			app.Run(() =>
 			{
 				Config.EnableSelfServiceModule = selfService;
-				Device.Phone.Start(Manifest(), app.DataFolder);
+				Device.Phone.Start(AppFixture.Manifest, app.DataFolder);
 				return 0;
 			});
 		}
@@ -468,42 +366,9 @@ namespace DordeZo.Screens.Tests
 			app.Do("dialog Yes");
 		}
 
-		// Configuration, Setup scanner, then Next up to the step
-		string WalkToScannerStep(int step)
-		{
-			app.Home();
-			app.Do("menu Configuration");
-			var screen = app.Do("tap setupScanner");
-			for (int i = 1; i < step; i++)
-				screen = app.Do("tap nextButton");
-			return screen;
-		}
-
-		// the newest order the server got, as the app sent it (a zip of the orders' XML)
-		string LastSentOrder()
-		{
-			var file = app.Received("orders").OrderBy(Path.GetFileName).Last();
-			using (var zip = ZipFile.OpenRead(file))
-				return string.Concat(zip.Entries.Select(x => new StreamReader(x.Open()).ReadToEnd()));
-		}
-
-		static int ClosedPort()
-		{
-			var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			return port;
-		}
-
 		static string Day(DateTime date)
 		{
 			return date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-		}
-
-		static string Manifest([System.Runtime.CompilerServices.CallerFilePath] string path = null)
-		{
-			return Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(path))), "002_DordeZo", "Properties", "AndroidManifest.xml");
 		}
 	}
 }

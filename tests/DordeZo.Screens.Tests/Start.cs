@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
 using DrameTia;
@@ -40,9 +39,7 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void EachMenuEntryOpensItsScreenAndBackReturns()
 		{
-			app.Home();
-			SetMenuSettings(true);
-			try
+			app.With(() => MenuSettings(true), () => MenuSettings(false), () =>
 			{
 				Assert.Contains("opened outside the app: Intent { act=android.intent.action.VIEW", app.Do("menu About"));
 				Open("Accept load", "AcceptLoadOrderList", "dialog OK");
@@ -64,40 +61,28 @@ namespace DordeZo.Screens.Tests
 
 				Assert.Contains("Data sync success full", app.Do("menu Update product images"));
 				app.Do("dialog OK");
-				Sync();
-			}
-			finally
-			{
-				SetMenuSettings(false);
-			}
+				app.Sync();
+			});
 		}
 
-		// Send all sends every pending order to the server and leaves nothing pending.
+		// Send all sends every pending order to the server and leaves nothing pending; the sales report comes from
+		// the server: today's sent order is in it, not when the report starts tomorrow.
 		[Fact]
-		public void SendAllSendsThePendingOrders()
+		public void SendAllSendsThePendingOrdersAndTheReportShowsThem()
 		{
 			string comment = "closed " + Guid.NewGuid().ToString("N");
 			NoServiceOrder(comment);
+			var number = app.Run(() => Order.Orders.Last().PrintedOrderId);
 			Assert.Contains("Lakeside Gas | No service", app.Do("tap Transactions"));
-			app.Do("tap Clients");
 			var before = app.Received("orders");
 
 			SendAll();
 
-			var sent = app.Received("orders").Except(before).Select(ZippedText);
+			var sent = app.Received("orders").Except(before).Select(AppFixture.Text);
 			Assert.Contains(sent, x => x.Contains(comment));
 			Assert.Contains("No orders to send", app.Do("tap Transactions"));
-			app.Do("tap Clients");
-		}
 
-		// The sales report comes from the server: today's sent order is in it, not when the report starts tomorrow.
-		[Fact]
-		public void ReportsShowTheSalesReportFromTheServer()
-		{
-			NoServiceOrder("report");
-			var number = app.Run(() => Order.Orders.Last().PrintedOrderId);
-			SendAll();
-
+			app.Home();
 			app.Do("menu Reports");
 			var screen = app.Do("row ReportsLayoutList 0");
 			Assert.Contains("dialog \"Sales report\"", screen);
@@ -216,7 +201,7 @@ namespace DordeZo.Screens.Tests
 			File.WriteAllText(salesmen, saved.Replace("|ana@dorado.example|1234|", "|ana@dorado.example|" + encrypted + "|"));
 			try
 			{
-				Sync();
+				app.Sync();
 				app.Run(() => Config.ButlerCustomization = true);
 				SignOut();
 				Assert.Equal("BottleLoginActivity", app.Current);
@@ -248,9 +233,8 @@ namespace DordeZo.Screens.Tests
 		[Fact]
 		public void ConfigurationSavesTheVendorName()
 		{
-			app.Home();
 			var name = app.Run(() => Config.VendorName);
-			try
+			app.With(() => { }, () => Config.VendorName = name, () =>
 			{
 				Assert.Contains("configurationLayoutDeviceId [TextView] \"dev-ana-0001\"", app.Do("menu Configuration"));
 				app.Do("type configurationLayoutVendorName Ana T. route 1");
@@ -262,26 +246,19 @@ namespace DordeZo.Screens.Tests
 					Config.Initialize();
 					return Config.VendorName;
 				}));
-			}
-			finally
-			{
-				app.Run(() =>
-				{
-					Config.VendorName = name;
-					Config.SaveSystemSettings();
-					return 0;
-				});
-			}
+			});
 		}
 
 		// The beta configuration screen (when the company has it) saves the salesman's name the same way.
 		[Fact]
 		public void BetaConfigurationSavesTheSalesmanName()
 		{
-			app.Home();
 			var name = app.Run(() => Config.VendorName);
-			app.Run(() => Config.BetaConfigurationView = true);
-			try
+			app.With(() => Config.BetaConfigurationView = true, () =>
+			{
+				Config.BetaConfigurationView = false;
+				Config.VendorName = name;
+			}, () =>
 			{
 				Assert.Contains("configurationLayoutPort [EditText] \"" + app.Server.Port + "\"", app.Do("menu Configuration"));
 				Assert.Equal("BetaConfigurationActivity", app.Current);
@@ -290,17 +267,7 @@ namespace DordeZo.Screens.Tests
 				Assert.Equal("MainActivity", app.Current);
 				Assert.Equal("Ana (beta)", app.Run(() => Config.VendorName));
 				Assert.Equal(app.Server.Port, app.Run(() => Config.Port));
-			}
-			finally
-			{
-				app.Run(() =>
-				{
-					Config.BetaConfigurationView = false;
-					Config.VendorName = name;
-					Config.SaveSystemSettings();
-					return 0;
-				});
-			}
+			});
 		}
 
 		// See log on the configuration screen shows the app's log file.
@@ -331,60 +298,29 @@ namespace DordeZo.Screens.Tests
 			Assert.Equal("MainActivity", app.Current);
 		}
 
-		void SetMenuSettings(bool on)
+		static void MenuSettings(bool on)
 		{
-			app.Run(() =>
-			{
-				Config.RouteManagement = Config.TimeSheetCustomization = Config.UseClockInOut = Config.SyncLoadOnDemand = on;
-				app.Phone.Current.InvalidateOptionsMenu();
-				return 0;
-			});
+			Config.RouteManagement = Config.TimeSheetCustomization = Config.UseClockInOut = Config.SyncLoadOnDemand = on;
 		}
 
 		// A no service visit to Lakeside Gas, from its details screen: a pending order.
 		void NoServiceOrder(string comment)
 		{
-			var row = Regex.Match(app.Home(), @"#(\d+) Lakeside Gas").Groups[1].Value;
-			app.Do("row clientlist " + row);
-			app.Do("menu No service");
-			app.Do("type dialog_input " + comment);
-			app.Do("dialog Accept");
+			app.OpenClient("Lakeside Gas");
+			app.NoService(comment);
 			app.Home();
 		}
 
-		// Sync data from the menu, answering its questions as a user; ends on the main screen.
-		string Sync()
-		{
-			var screen = app.Do("menu Sync data");
-			if (screen.Contains("Modified inventory?"))
-				screen = app.Do("dialog Yes");
-			Assert.Contains("Data sync success full", screen);
-			app.Do("dialog OK");
-			return app.Home();
-		}
-
-		// Send all, as a company that doesn't track the truck's inventory has it in the menu; the sync after it
-		// brings the company's settings back.
+		// Send all, as a company that doesn't track the truck's inventory has it in the menu.
 		void SendAll()
 		{
-			app.Home();
-			app.Run(() =>
-			{
-				Config.TrackInventory = false;
-				app.Phone.Current.InvalidateOptionsMenu();
-				return 0;
-			});
-			try
+			app.With(() => Config.TrackInventory = false, () => Config.TrackInventory = true, () =>
 			{
 				app.Do("menu Send all");
 				Assert.Contains("Data sync success full", app.Do("dialog Yes"));
 				app.Do("dialog OK");
-				Sync();
-			}
-			finally
-			{
-				app.Run(() => Config.TrackInventory = true);
-			}
+				app.Sync();
+			});
 		}
 
 		// Sends what is pending, then signs out; answers the login screen.
@@ -404,11 +340,7 @@ namespace DordeZo.Screens.Tests
 			for (int i = 0; i < 5 && Regex.IsMatch(app.Screen(), "^dialog", RegexOptions.Multiline); i++)
 				app.Do("back");
 			if (app.Current != "LoginConfigActivity")
-				app.Run(() =>
-				{
-					app.Phone.Current.StartActivity(typeof(CalbeRix.LoginConfigActivity));
-					return 0;
-				});
+				app.StartActivity("LoginConfigActivity");
 			app.Do("type loginSalesmanIdConfig 1");
 			Assert.Contains("Data sync success full", app.Do("tap buttonSingConfig"));
 			app.Do("dialog OK");
@@ -421,13 +353,6 @@ namespace DordeZo.Screens.Tests
 			if (app.Current == "MainActivity")
 				SignOut();
 			SignIn();
-		}
-
-		static string ZippedText(string file)
-		{
-			using (var zip = ZipFile.OpenRead(file))
-			using (var reader = new StreamReader(zip.Entries[0].Open()))
-				return reader.ReadToEnd();
 		}
 	}
 }

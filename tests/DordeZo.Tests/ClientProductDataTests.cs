@@ -10,24 +10,9 @@ namespace DordeZo.Tests
 	[Collection("DrameTia data")]
 	public class ClientProductDataTests
 	{
-		class DataTestActivity : Android.App.Activity
+		public ClientProductDataTests()
 		{
-		}
-
-		static readonly object gate = new object();
-
-		// the app's folders live under a device data folder of their own
-		static void StartDevice()
-		{
-			lock (gate)
-			{
-				if (Android.App.Application.Context != null)
-					return;
-				Android.App.Host.DataFolder = Path.Combine(Path.GetTempPath(), "dordezo-data-" + Guid.NewGuid().ToString("N"));
-				Android.App.Host.AppAssembly = typeof(Config).Assembly;
-				Android.App.Host.Start(typeof(DataTestActivity));
-				Config.Initialize();
-			}
+			AppHost.Start();
 		}
 
 		static string Row(params string[] values)
@@ -70,7 +55,6 @@ namespace DordeZo.Tests
 		[Fact]
 		public void ClientRowIsReadAndComesBackFromTheStoreFile()
 		{
-			StartDevice();
 			Client.Clear();
 
 			DataAccess.CreateClient(ClientRow(), false);
@@ -88,7 +72,6 @@ namespace DordeZo.Tests
 		[Fact]
 		public void ProductRowIsReadWithItsUnitsOfMeasure()
 		{
-			StartDevice();
 			File.WriteAllLines(Path.Combine(Config.DataPath, "unitofmeasures.cvs"), new[] { Row("1", "Each", "1", "FAM1", "1", "0", "E"), Row("2", "Case", "24", "FAM1", "0", "1", "C") });
 			File.WriteAllLines(Config.ProductStoreFile, new[] { Row("7", "Cola 12oz", "C-7", "0123456789", "2", "1.25", "1.00", "FAM1", "1", "0", "0.75", "24", "0.80", "1", "relateditem=8"),
 				Row("8", "Cola Crate", "CR-8", "", "0", "5", "5", "", "0", "0", "0", "", "5", "0") });

@@ -11,13 +11,6 @@ namespace DordeZo.Tests
 	[Collection("DrameTia data")]
 	public class OrderRulesTests
 	{
-		class OrderTestActivity : Android.App.Activity
-		{
-		}
-
-		static readonly object gate = new object();
-		static bool started;
-
 		readonly Product soda = new Product { ProductId = 701, Name = "Soda", CategoryId = 3, PriceLevel0 = 1.25, UoMFamily = "F701", Taxable = true, Weight = 0.5f };
 		readonly Product bread = new Product { ProductId = 702, Name = "Bread", CategoryId = 3, PriceLevel0 = 3 };
 		readonly Product cheese = new Product { ProductId = 703, Name = "Cheese", CategoryId = 3, PriceLevel0 = 8, SoldByWeight = true, Weight = 2 };
@@ -26,18 +19,7 @@ namespace DordeZo.Tests
 
 		public OrderRulesTests()
 		{
-			lock (gate)
-			{
-				if (!started)
-				{
-					Android.App.Host.DataFolder = Path.Combine(Path.GetTempPath(), "dordezo-data-" + Guid.NewGuid().ToString("N"));
-					Android.App.Host.AppAssembly = typeof(Config).Assembly;
-					Android.App.Host.Start(typeof(OrderTestActivity));
-					Config.Initialize();
-					started = true;
-				}
-			}
-
+			AppHost.Start();
 			Product.Products.RemoveAll(x => x.ProductId >= 701 && x.ProductId <= 703);
 			Product.Products.AddRange(new[] { soda, bread, cheese });
 			UnitOfMeasure.List.RemoveAll(x => x.FamilyId == "F701");
@@ -117,6 +99,16 @@ namespace DordeZo.Tests
 			order.DiscountType = DiscountType.Amount;
 			order.DiscountAmount = 10;
 			Assert.Equal(54, order.OrderTotalCost(), 6);
+
+			// none where the client has no discount
+			var client = NewClient(804);
+			client.ExtraPropertiesAsString = "";
+			var none = new Order(client, false) { DiscountType = DiscountType.Amount, DiscountAmount = 5 };
+			var detail = Line(none, bread, 4, 3);
+			detail.Discount = 1;
+			detail.DiscountType = DiscountType.Amount;
+			Assert.Equal(0, none.CalculateDiscount());
+			Assert.Equal(12, none.OrderTotalCost(), 6);
 		}
 
 		[Fact]
@@ -139,19 +131,6 @@ namespace DordeZo.Tests
 			cases.Qty = 2;
 			Assert.True(order.RecalculateDiscounts());
 			Assert.Equal(30, cases.Price, 6);
-		}
-
-		[Fact]
-		public void NoDiscountWhereTheClientHasNone()
-		{
-			var client = NewClient(804);
-			client.ExtraPropertiesAsString = "";
-			var order = new Order(client, false) { DiscountType = DiscountType.Amount, DiscountAmount = 5 };
-			var detail = Line(order, bread, 4, 3);
-			detail.Discount = 1;
-			detail.DiscountType = DiscountType.Amount;
-			Assert.Equal(0, order.CalculateDiscount());
-			Assert.Equal(12, order.OrderTotalCost(), 6);
 		}
 
 		[Fact]

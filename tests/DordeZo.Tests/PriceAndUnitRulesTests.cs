@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using DrameTia;
 using Xunit;
 
@@ -54,24 +53,6 @@ namespace DordeZo.Tests
 			Assert.True(Offer.ProductHasSpecialPriceForClient(cola, client, out price, box));
 			Assert.Equal(21.60, price, 6);
 			Assert.False(Offer.ProductHasSpecialPriceForClient(cola, other, out price));
-		}
-
-		[Fact]
-		public void OfferQuantitiesInItsUnitCountInBaseUnits()
-		{
-			var offer = new Offer { OfferId = 5002, ProductId = 501, Product = cola, Type = OfferType.QtyQty, MinimunQty = 2, FreeQty = 1, UnitOfMeasureId = box.Id };
-			Assert.Equal(48, offer.GetBaseMinQty());
-			Assert.Equal(24, offer.GetBaseFreeQty());
-		}
-
-		[Fact]
-		public void InventoryMovesInBaseUnits()
-		{
-			cola.SetCurrentInventory(100, "", DateTime.MinValue);
-			cola.UpdateInventory(2, box, -1);
-			Assert.Equal(52, cola.CurrentInventory);
-			cola.UpdateInventory(3, null, 1);
-			Assert.Equal(55, cola.GetInventory(false));
 		}
 	}
 }

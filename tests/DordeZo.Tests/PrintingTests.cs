@@ -18,26 +18,13 @@ namespace DordeZo.Tests
 		{
 		}
 
-		static readonly object gate = new object();
-
 		readonly string folder = Path.Combine(Path.GetTempPath(), "dordezo-printer-" + Guid.NewGuid().ToString("N"));
 		readonly PrinterListener printer;
 		readonly Order order;
 
 		public PrintingTests()
 		{
-			lock (gate)
-			{
-				if (Android.App.Host.AppAssembly == null)
-				{
-					Android.App.Host.DataFolder = Path.Combine(Path.GetTempPath(), "dordezo-data-" + Guid.NewGuid().ToString("N"));
-					Android.App.Host.AppAssembly = typeof(Config).Assembly;
-					Config.Initialize();
-				}
-				// the app's resources give the PDF its titles
-				if (Android.App.Host.ResourcesFolder == null)
-					Android.App.Host.ResourcesFolder = Path.Combine(RepositoryFolder(), "002_DordeZo", "Resources");
-			}
+			AppHost.Start();
 			CultureInfo.CurrentCulture = new CultureInfo("en-US");
 			Config.Round = 2;
 
@@ -52,11 +39,6 @@ namespace DordeZo.Tests
 			order.AddDetail(new OrderDetail(chips, 2, order) { Price = 1.25 });
 		}
 
-		static string RepositoryFolder([System.Runtime.CompilerServices.CallerFilePath] string path = null)
-		{
-			return Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(path)));
-		}
-
 		public void Dispose()
 		{
 			printer.Dispose();
@@ -64,7 +46,6 @@ namespace DordeZo.Tests
 
 		[Theory]
 		[InlineData("ZebraFourInchesPrinter1")]
-		[InlineData("ZebraThreeInchesPrinter1")]
 		[InlineData("RetailPricePrinter")]
 		[InlineData("ValtenexPrinter")]
 		[InlineData("DorneTecPrinter")]

@@ -12,13 +12,6 @@ namespace DordeZo.Tests
 	[Collection("DrameTia data")]
 	public class SyncTests : IDisposable
 	{
-		class StartActivity : Android.App.Activity
-		{
-		}
-
-		static readonly object gate = new object();
-		static bool started;
-
 		readonly string root = Path.Combine(Path.GetTempPath(), "dordezo-sync-" + Guid.NewGuid().ToString("N"));
 		readonly CommunicatorServer server;
 
@@ -35,16 +28,7 @@ namespace DordeZo.Tests
 			server = new CommunicatorServer(data, 0);
 			server.Start();
 
-			lock (gate)
-			{
-				if (!started)
-				{
-					Android.App.Host.DataFolder = Path.Combine(root, "device");
-					Android.App.Host.AppAssembly = typeof(Config).Assembly;
-					Android.App.Host.Start(typeof(StartActivity));
-					started = true;
-				}
-			}
+			AppHost.Start();
 			Config.Initialize();
 			Config.IPAddressGateway = "127.0.0.1";
 			Config.Port = server.Port;

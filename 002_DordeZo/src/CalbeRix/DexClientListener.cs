@@ -10,7 +10,6 @@ namespace CalbeRix
 	/// </summary>
 	public class DexClientListener : BroadcastReceiver
 	{
-		public const string DexFinishedAction = "com.vms.android.VersatileDEX.ACTION_DEX_FINISHED";
 		public const string ResultsExtra = "results";
 		public const string ErrorsExtra = "errors";
 

@@ -14,11 +14,6 @@ namespace CalbeRix
 	{
 		EventHandler rowClick;
 
-		public DraggableListView(Context context) : base(context)
-		{
-			Init();
-		}
-
 		public DraggableListView(Context context, IAttributeSet attrs) : base(context, attrs)
 		{
 			Init();

@@ -10,10 +10,6 @@ namespace CalbeRix
 	/// </summary>
 	public class NonScrollListView : ListView
 	{
-		public NonScrollListView(Context context) : base(context)
-		{
-		}
-
 		public NonScrollListView(Context context, IAttributeSet attrs) : base(context, attrs)
 		{
 		}

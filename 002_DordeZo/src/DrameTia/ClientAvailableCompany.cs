@@ -11,11 +11,10 @@ namespace DrameTia
 
 		public int ClientId { get; set; }
 		public int CompanyId { get; set; }
-		public string ExtraFields { get; set; }
 
 		public static void Add(int clientId, int companyId, string extraFields)
 		{
-			list.Add(new ClientAvailableCompany { ClientId = clientId, CompanyId = companyId, ExtraFields = extraFields });
+			list.Add(new ClientAvailableCompany { ClientId = clientId, CompanyId = companyId });
 		}
 
 		internal static List<int> GetCompanyIds(int clientId)

@@ -7,13 +7,12 @@ namespace DrameTia
 	// the products the clients of a client category may buy
 	public class ClientCategoryProducts
 	{
-		public int CategoryId { get; set; }
 		public List<Product> Products { get; set; }
 
 		public static ClientCategoryProducts Find(int categoryId)
 		{
 			var ids = new HashSet<int>(ProductVisibleSalesman.List.Where(x => x.Id == categoryId).Select(x => x.ProductId));
-			return new ClientCategoryProducts { CategoryId = categoryId, Products = Product.Products.Where(x => ids.Contains(x.ProductId)).ToList() };
+			return new ClientCategoryProducts { Products = Product.Products.Where(x => ids.Contains(x.ProductId)).ToList() };
 		}
 	}
 }

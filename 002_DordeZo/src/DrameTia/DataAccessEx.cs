@@ -21,8 +21,6 @@ namespace DrameTia
 			"CLIENTS", "PRODUCTPRICES", "OFFERS", "CLIENTOFFERS", "INVOICES", "INVOICEDETAILS", "ROUTES", "CONSIGNMENT", "CLIENTDAILYPARLEVEL",
 			"PARLEVELHISTORY", "ORDERHISTORY" };
 
-		public static string Topic;
-
 		// Reads back the data the app had: the tables, the truck's inventory, the orders and payments.
 		public static void Initialize()
 		{
@@ -151,7 +149,7 @@ namespace DrameTia
 				access.WriteStringToNetwork("HELO");
 				access.WriteStringToNetwork(Config.GetAuthString());
 				access.WriteStringToNetwork("GetTopicCommand");
-				Topic = access.ReadStringFromNetwork();
+				access.ReadStringFromNetwork();
 				access.WriteStringToNetwork("Goodbye");
 				access.CloseConnection();
 			}
@@ -167,7 +165,6 @@ namespace DrameTia
 			{
 				Truck.Trucks.Add(new Truck
 				{
-					Id = Convert.ToInt32(parts[0], CultureInfo.InvariantCulture),
 					Name = parts[1],
 					DriverId = Convert.ToInt32(parts[2], CultureInfo.InvariantCulture),
 					InventorySiteId = Convert.ToInt32(parts[3], CultureInfo.InvariantCulture)

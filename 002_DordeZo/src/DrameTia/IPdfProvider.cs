@@ -13,11 +13,7 @@ namespace DrameTia
 
 		string GetInvoicePdf(Invoice invoice, ElmetroActivity activity);
 
-		string GetInvoicesPdf(List<Invoice> invoices, ElmetroActivity activity);
-
 		string GetConsignmentPdf(Order order, bool counting, ElmetroActivity activity);
-
-		string GetLoadPdf(Order order, ElmetroActivity activity);
 
 		string GetTransferPdf(IEnumerable<InventoryLine> sortedList, bool isOn, ElmetroActivity context);
 	}

@@ -39,7 +39,5 @@ namespace DrameTia
 		bool PrintAddInventory(IEnumerable<InventoryLine> lines, bool final);
 
 		bool PrintTransferOnOff(IEnumerable<InventoryLine> lines, bool isOn, bool final, string comment);
-
-		bool PrintLabels(List<Order> orders);
 	}
 }

@@ -29,11 +29,6 @@ namespace DrameTia
 			Details.Add(detail);
 		}
 
-		public static void Clear()
-		{
-			Details.Clear();
-		}
-
 		public static IEnumerable<InvoiceDetail> ClientProduct(int clientId, int productId)
 		{
 			return Details.Where(x => x.ClientId == clientId && x.ProductId == productId).OrderByDescending(x => x.Date);

@@ -20,11 +20,6 @@ namespace DrameTia
 		// the ReasonType bits the reason is offered in
 		public int AvailableIn { get; set; }
 
-		public static void Add(Reason reason)
-		{
-			list.Add(reason);
-		}
-
 		public static void Clear()
 		{
 			list.Clear();

@@ -11,11 +11,10 @@ namespace DrameTia
 
 		public int SalesmanId { get; set; }
 		public int CompanyId { get; set; }
-		public string ExtraFields { get; set; }
 
 		public static void Add(int salesmanId, int companyId, string extraFields)
 		{
-			list.Add(new SalesmanAvailableCompany { SalesmanId = salesmanId, CompanyId = companyId, ExtraFields = extraFields });
+			list.Add(new SalesmanAvailableCompany { SalesmanId = salesmanId, CompanyId = companyId });
 		}
 
 		// the companies both the salesman and the client may use; no list for one of them means all

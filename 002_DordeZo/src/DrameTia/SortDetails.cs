@@ -135,10 +135,5 @@ namespace DrameTia
 		{
 			return Sort(items, x => x.Product, x => x.Product.CurrentInventory);
 		}
-
-		public static IQueryable<Product> SortedDetailsInProduct(this IEnumerable<Product> products)
-		{
-			return Sort(products, x => x, x => x.CurrentInventory);
-		}
 	}
 }

@@ -7,7 +7,6 @@ namespace DrameTia
 	{
 		public static List<Truck> Trucks = new List<Truck>();
 
-		public int Id { get; set; }
 		public string Name { get; set; }
 		public int DriverId { get; set; }
 		public int? InventorySiteId { get; set; }

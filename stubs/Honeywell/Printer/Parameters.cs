@@ -9,7 +9,6 @@ namespace honeywell.printer
 	public class Parameters
 	{
 		string m_Font;
-		int m_FontSize;
 		int m_HorizontalMultiplier = 1;
 		int m_VerticalMultiplier = 1;
 		bool m_IsInverse;
@@ -32,7 +31,6 @@ namespace honeywell.printer
 		protected void setFont(string fontName, int size)
 		{
 			m_Font = fontName;
-			m_FontSize = size;
 		}
 
 		public int getHorizontalMultiplier()

@@ -30,19 +30,13 @@ namespace Android.Animation
 				AnimatedValue = values[values.Length - 1];
 				var handler = Update;
 				if (handler != null)
-					handler(this, new AnimatorUpdateEventArgs(this));
+					handler(this, new AnimatorUpdateEventArgs());
 				OnAnimationEnd();
 			});
 		}
 
 		public class AnimatorUpdateEventArgs : EventArgs
 		{
-			public AnimatorUpdateEventArgs(ValueAnimator animation)
-			{
-				Animation = animation;
-			}
-
-			public ValueAnimator Animation { get; private set; }
 		}
 	}
 }

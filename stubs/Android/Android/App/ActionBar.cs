@@ -21,7 +21,6 @@ namespace Android.App
 			get { return tabs; }
 		}
 
-		internal bool HomeAsUp;
 
 		public ActionBarNavigationMode NavigationMode { get; set; }
 
@@ -83,7 +82,6 @@ namespace Android.App
 
 		public void SetDisplayHomeAsUpEnabled(bool showHomeAsUp)
 		{
-			HomeAsUp = showHomeAsUp;
 		}
 
 		public void SetIcon(int resId)

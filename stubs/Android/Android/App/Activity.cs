@@ -82,11 +82,6 @@ namespace Android.App
 			get { return new DeviceWindowManager(); }
 		}
 
-		public virtual View CurrentFocus
-		{
-			get { return Content != null ? Content.FindFocus() : null; }
-		}
-
 		public string Title
 		{
 			get { return title; }

@@ -81,11 +81,6 @@ namespace Android.App
 				this.context = context;
 			}
 
-			public Context Context
-			{
-				get { return context; }
-			}
-
 			Builder Step(Action<AlertDialog> step)
 			{
 				steps.Add(step);
@@ -112,11 +107,6 @@ namespace Android.App
 				return SetMessage(context.GetString(messageId));
 			}
 
-			public Builder SetIcon(int iconId)
-			{
-				return this;
-			}
-
 			public Builder SetCancelable(bool cancelable)
 			{
 				return Step(d => d.SetCancelable(cancelable));
@@ -125,11 +115,6 @@ namespace Android.App
 			public Builder SetView(View view)
 			{
 				return Step(d => d.ContentView = view);
-			}
-
-			public Builder SetCustomTitle(View customTitleView)
-			{
-				return Step(d => d.CustomTitle = customTitleView);
 			}
 
 			public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler)

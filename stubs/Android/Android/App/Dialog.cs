@@ -36,39 +36,9 @@ namespace Android.App
 
 		public event EventHandler DismissEvent;
 
-		public virtual void SetTitle(string title)
-		{
-			TitleText = title;
-		}
-
-		public virtual void SetTitle(int titleId)
-		{
-			TitleText = Context.GetString(titleId);
-		}
-
 		public virtual void SetCancelable(bool flag)
 		{
 			cancelable = flag;
-		}
-
-		public virtual void SetContentView(int layoutResID)
-		{
-			ContentView = LayoutInflater.From(Context).Inflate(layoutResID, null);
-		}
-
-		public virtual void SetContentView(View view)
-		{
-			ContentView = view;
-		}
-
-		public virtual View FindViewById(int id)
-		{
-			return ContentView != null ? ContentView.FindViewById(id) : null;
-		}
-
-		public T FindViewById<T>(int id) where T : View
-		{
-			return (T)FindViewById(id);
 		}
 
 		public virtual void CloseOptionsMenu()

@@ -23,12 +23,6 @@ namespace Android.App
 			Dialog.Show();
 		}
 
-		public virtual void Dismiss()
-		{
-			if (Dialog != null)
-				Dialog.Dismiss();
-		}
-
 		public virtual void OnDismiss(IDialogInterface dialog)
 		{
 		}

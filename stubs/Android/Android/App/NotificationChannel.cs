@@ -8,14 +8,8 @@ namespace Android.App
 		public NotificationChannel(string id, string name, NotificationImportance importance)
 		{
 			Id = id;
-			Name = name;
-			Importance = importance;
 		}
 
 		public string Id { get; private set; }
-
-		public string Name { get; private set; }
-
-		public NotificationImportance Importance { get; private set; }
 	}
 }

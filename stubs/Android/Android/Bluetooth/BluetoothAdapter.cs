@@ -6,10 +6,6 @@ namespace Android.Bluetooth
 {
 	public sealed class BluetoothAdapter : Java.Lang.Object
 	{
-		BluetoothAdapter()
-		{
-		}
-
 		// null, as on a device without Bluetooth
 		public static BluetoothAdapter DefaultAdapter
 		{

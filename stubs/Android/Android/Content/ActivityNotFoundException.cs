@@ -5,8 +5,5 @@ namespace Android.Content
 {
 	public class ActivityNotFoundException : Exception
 	{
-		public ActivityNotFoundException(string message) : base(message)
-		{
-		}
 	}
 }

@@ -7,15 +7,12 @@ namespace Android.Content
 	{
 		public ComponentName(string pkg, string cls)
 		{
-			PackageName = pkg;
 			ClassName = cls;
 		}
 
 		public ComponentName(Context pkg, string cls) : this(pkg.PackageName, cls)
 		{
 		}
-
-		public string PackageName { get; private set; }
 
 		internal string ClassName { get; private set; }
 	}

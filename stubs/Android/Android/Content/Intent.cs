@@ -48,10 +48,6 @@ namespace Android.Content
 
 		public string Action { get; set; }
 
-		public string Type { get; private set; }
-
-		public string Package { get; private set; }
-
 		public Android.Net.Uri Data { get; private set; }
 
 		public ComponentName Component { get; private set; }
@@ -71,13 +67,11 @@ namespace Android.Content
 
 		public Intent SetType(string type)
 		{
-			Type = type;
 			return this;
 		}
 
 		public Intent SetPackage(string packageName)
 		{
-			Package = packageName;
 			return this;
 		}
 
@@ -119,11 +113,6 @@ namespace Android.Content
 		}
 
 		public Intent PutExtra(string name, int value)
-		{
-			return Put(name, value);
-		}
-
-		public Intent PutExtra(string name, long value)
 		{
 			return Put(name, value);
 		}

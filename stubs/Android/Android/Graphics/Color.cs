@@ -58,11 +58,6 @@ namespace Android.Graphics
 			return (int)value;
 		}
 
-		public static implicit operator int(Color color)
-		{
-			return color.color;
-		}
-
 		public override string ToString()
 		{
 			return string.Format("Color [A={0}, R={1}, G={2}, B={3}]", A, R, G, B);
@@ -116,11 +111,6 @@ namespace Android.Graphics
 		public static Color Red
 		{
 			get { return new Color(unchecked((int)0xFFFF0000)); }
-		}
-
-		public static Color Transparent
-		{
-			get { return new Color(0); }
 		}
 
 		public static Color White

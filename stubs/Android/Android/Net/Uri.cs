@@ -24,15 +24,6 @@ namespace Android.Net
 			return new Uri("file://" + string.Join("/", segments));
 		}
 
-		public string Scheme
-		{
-			get
-			{
-				int colon = uriString.IndexOf(':');
-				return colon > 0 ? uriString.Substring(0, colon) : null;
-			}
-		}
-
 		// the decoded path of a hierarchical URI (scheme://authority/path), else null
 		public string Path
 		{

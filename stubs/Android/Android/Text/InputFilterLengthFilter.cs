@@ -7,9 +7,6 @@ namespace Android.Text
 	{
 		public InputFilterLengthFilter(int max)
 		{
-			Max = max;
 		}
-
-		public int Max { get; private set; }
 	}
 }

@@ -7,8 +7,6 @@ namespace Android.Views
 	{
 		int ItemId { get; }
 
-		bool IsVisible { get; }
-
 		IMenuItem SetVisible(bool visible);
 
 		IMenuItem SetEnabled(bool enabled);

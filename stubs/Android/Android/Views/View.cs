@@ -15,7 +15,6 @@ namespace Android.Views
 
 		public View(Context context)
 		{
-			Context = context;
 			Id = NoId;
 			Enabled = true;
 		}
@@ -23,12 +22,6 @@ namespace Android.Views
 		public View(Context context, IAttributeSet attrs) : this(context)
 		{
 		}
-
-		public View(Context context, IAttributeSet attrs, int defStyle) : this(context)
-		{
-		}
-
-		public Context Context { get; private set; }
 
 		public virtual int Id { get; set; }
 
@@ -56,9 +49,6 @@ namespace Android.Views
 
 		public int MeasuredHeight { get; private set; }
 
-		// the colour set with SetBackgroundColor, for the device to show
-		internal Color? BackgroundColor;
-
 		internal ViewGroup Parent;
 
 		// what a click does when the app set no Click of its own (a dialog's button closes the dialog)
@@ -73,11 +63,6 @@ namespace Android.Views
 					view = view.Parent;
 				return view;
 			}
-		}
-
-		public virtual int Width
-		{
-			get { return LayoutParameters != null && LayoutParameters.Width > 0 ? LayoutParameters.Width : 0; }
 		}
 
 		public virtual int Height
@@ -106,15 +91,6 @@ namespace Android.Views
 			else if (DefaultClick != null)
 				DefaultClick();
 			return handler != null || DefaultClick != null;
-		}
-
-		public virtual bool PerformLongClick()
-		{
-			var handler = LongClick;
-			if (!Enabled || handler == null)
-				return false;
-			handler(this, new LongClickEventArgs());
-			return true;
 		}
 
 		public virtual bool RequestFocus()
@@ -190,7 +166,6 @@ namespace Android.Views
 
 		public virtual void SetBackgroundColor(Color color)
 		{
-			BackgroundColor = color;
 		}
 
 		public virtual void SetBackgroundResource(int resid)

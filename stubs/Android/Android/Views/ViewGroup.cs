@@ -37,12 +37,6 @@ namespace Android.Views
 				Children.Insert(index, child);
 		}
 
-		public virtual void AddView(View child, LayoutParams @params)
-		{
-			child.LayoutParameters = @params;
-			AddView(child, -1);
-		}
-
 		public virtual void RemoveView(View view)
 		{
 			if (Children.Remove(view))

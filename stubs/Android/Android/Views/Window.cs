@@ -8,10 +8,7 @@ namespace Android.Views
 	{
 		internal Window(Context context)
 		{
-			Context = context;
 		}
-
-		public Context Context { get; private set; }
 
 		public virtual void SetSoftInputMode([Android.Runtime.GeneratedEnum] SoftInput mode)
 		{

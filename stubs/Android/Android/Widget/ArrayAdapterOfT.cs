@@ -14,10 +14,5 @@ namespace Android.Widget
 		public ArrayAdapter(Context context, int textViewResourceId, T[] objects) : base(context, textViewResourceId, objects)
 		{
 		}
-
-		public new T GetItem(int position)
-		{
-			return (T)Items[position];
-		}
 	}
 }

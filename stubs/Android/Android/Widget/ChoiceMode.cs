@@ -6,7 +6,6 @@ namespace Android.Widget
 	public enum ChoiceMode
 	{
 		None = 0,
-		Single = 1,
 		Multiple = 2
 	}
 }

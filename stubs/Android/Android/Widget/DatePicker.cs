@@ -13,10 +13,6 @@ namespace Android.Widget
 			DateTime = DateTime.Today;
 		}
 
-		public DatePicker(Context context, IAttributeSet attrs) : this(context)
-		{
-		}
-
 		DateTime date;
 		long minDate;
 

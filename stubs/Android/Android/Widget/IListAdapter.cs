@@ -5,6 +5,5 @@ namespace Android.Widget
 {
 	public interface IListAdapter : IAdapter
 	{
-		bool IsEnabled(int position);
 	}
 }

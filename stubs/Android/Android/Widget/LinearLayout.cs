@@ -26,11 +26,6 @@ namespace Android.Widget
 			{
 			}
 
-			public LayoutParams(int width, int height, float weight) : base(width, height)
-			{
-				Weight = weight;
-			}
-
 			public float Weight { get; set; }
 		}
 	}

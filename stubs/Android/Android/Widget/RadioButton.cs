@@ -7,10 +7,6 @@ namespace Android.Widget
 {
 	public class RadioButton : CompoundButton
 	{
-		public RadioButton(Context context) : base(context)
-		{
-		}
-
 		public RadioButton(Context context, IAttributeSet attrs) : base(context, attrs)
 		{
 		}

@@ -8,10 +8,6 @@ namespace Android.Widget
 {
 	public class RadioGroup : LinearLayout
 	{
-		public RadioGroup(Context context) : base(context)
-		{
-		}
-
 		public RadioGroup(Context context, IAttributeSet attrs) : base(context, attrs)
 		{
 		}

@@ -9,10 +9,6 @@ namespace Android.Widget
 	{
 		string query = "";
 
-		public SearchView(Context context) : base(context)
-		{
-		}
-
 		public SearchView(Context context, IAttributeSet attrs) : base(context, attrs)
 		{
 		}

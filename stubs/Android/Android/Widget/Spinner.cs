@@ -9,10 +9,6 @@ namespace Android.Widget
 	{
 		ISpinnerAdapter adapter;
 
-		public Spinner(Context context) : base(context)
-		{
-		}
-
 		public Spinner(Context context, IAttributeSet attrs) : base(context, attrs)
 		{
 		}

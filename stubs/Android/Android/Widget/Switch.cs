@@ -7,10 +7,6 @@ namespace Android.Widget
 {
 	public class Switch : CompoundButton
 	{
-		public Switch(Context context) : base(context)
-		{
-		}
-
 		public Switch(Context context, IAttributeSet attrs) : base(context, attrs)
 		{
 		}

@@ -7,10 +7,6 @@ namespace Android.Widget
 {
 	public class TableRow : LinearLayout
 	{
-		public TableRow(Context context) : base(context)
-		{
-		}
-
 		public TableRow(Context context, IAttributeSet attrs) : base(context, attrs)
 		{
 		}

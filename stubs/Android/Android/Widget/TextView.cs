@@ -56,11 +56,10 @@ namespace Android.Widget
 			value = value ?? "";
 			if (value == text)
 				return;
-			var before = text;
 			text = value;
 			var changed = TextChanged;
 			if (changed != null)
-				changed(this, new TextChangedEventArgs(value, 0, before.Length, value.Length));
+				changed(this, new TextChangedEventArgs());
 			var after = AfterTextChanged;
 			if (after != null)
 				after(this, new AfterTextChangedEventArgs(null));

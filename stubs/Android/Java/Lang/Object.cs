@@ -91,10 +91,5 @@ namespace Java.Lang
 		{
 			return Convert.ToInt32(Unbox(value), CultureInfo.InvariantCulture);
 		}
-
-		public static explicit operator string(Object value)
-		{
-			return value == null ? null : value.ToString();
-		}
 	}
 }

@@ -4,7 +4,6 @@ namespace iText.Layout.Properties
 	public enum AreaBreakType
 	{
 		NEXT_AREA,
-		NEXT_PAGE,
-		LAST_PAGE
+		NEXT_PAGE
 	}
 }

@@ -25,7 +25,7 @@ namespace Android.Content.PM
 		{
 			if (packageName != Host.PackageName)
 				throw new NameNotFoundException(packageName);
-			return new PackageInfo { PackageName = packageName, VersionName = Host.VersionName };
+			return new PackageInfo { VersionName = Host.VersionName };
 		}
 
 		// the app's activities that answer the Intent's action; nothing outside the app is installed

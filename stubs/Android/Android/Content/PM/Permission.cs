@@ -5,7 +5,6 @@ namespace Android.Content.PM
 {
 	public enum Permission
 	{
-		Granted = 0,
-		Denied = -1
+		Granted = 0
 	}
 }

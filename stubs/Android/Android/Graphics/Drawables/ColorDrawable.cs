@@ -5,11 +5,6 @@ namespace Android.Graphics.Drawables
 {
 	public class ColorDrawable : Drawable
 	{
-		public ColorDrawable(Color color)
-		{
-			Color = color;
-		}
-
 		public Color Color { get; set; }
 	}
 }

@@ -5,6 +5,5 @@ namespace Android.Text.Method
 {
 	public interface ITransformationMethod
 	{
-		string GetTransformation(string source);
 	}
 }

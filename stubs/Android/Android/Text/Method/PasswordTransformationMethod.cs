@@ -6,10 +6,5 @@ namespace Android.Text.Method
 	public class PasswordTransformationMethod : Java.Lang.Object, ITransformationMethod
 	{
 		public static PasswordTransformationMethod Instance { get; } = new PasswordTransformationMethod();
-
-		public string GetTransformation(string source)
-		{
-			return new string('\u2022', source.Length);
-		}
 	}
 }

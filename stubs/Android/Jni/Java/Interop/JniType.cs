@@ -21,15 +21,12 @@ namespace Java.Interop
 
 		public JniType(string classname)
 		{
-			Name = classname;
 			LoadClasses();
 			if (!classes.TryGetValue(classname, out Type type))
 				throw new TypeLoadException("Java class not found: " + classname);
 			JavaClass = type;
 			PeerReference = new JniObjectReference(JNIEnv.NewHandle(type));
 		}
-
-		public string Name { get; }
 
 		public JniObjectReference PeerReference { get; }
 

@@ -25,11 +25,6 @@ namespace Java.Lang
 			get { return handle; }
 		}
 
-		public JniObjectReference PeerReference
-		{
-			get { return new JniObjectReference(handle); }
-		}
-
 		public virtual JniPeerMembers JniPeerMembers
 		{
 			get { return _members; }
