@@ -39,6 +39,8 @@ namespace Device
 			var launcher = manifest.LauncherType(app);
 			if (launcher == null)
 				throw new InvalidOperationException("The launcher activity " + manifest.Launcher + " is not in the app");
+			// the DEX software is installed on the phone beside the app
+			Dex.VersatileDex.Install();
 			Host.Start(launcher);
 			return new Phone();
 		}

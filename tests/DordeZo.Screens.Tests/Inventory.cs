@@ -301,6 +301,38 @@ namespace DordeZo.Screens.Tests
 			Assert.NotEqual(DateTime.MinValue, app.Run(() => Batch.List.First(x => x.Id == order.BatchId).ClockedOut));
 		}
 
+		// the DEX software (a company setting) on the phone takes the batch's orders from the DEX button and answers
+		// which invoices it delivered: an order with no invoice number yet it refuses and the order stays not dexed;
+		// printed (which numbers it) the order goes and comes back dexed
+		[Fact]
+		public void DexDeliversTheBatchsPrintedOrder()
+		{
+			app.WithPrinter(printed => app.With(() => Config.DexAvailable = Config.GeneratePreorderNum = true, () => Config.DexAvailable = Config.GeneratePreorderNum = false, () =>
+			{
+				app.HaveStock();
+				app.Visit("Lakeside Gas");
+				app.Do("menu Order");
+				app.Do("tap +");
+				app.Do("type qtyEntry 2");
+				app.Do("dialog OK");
+				app.Do("tap doneButton");
+				var order = app.Run(() => Order.Orders.OrderBy(x => x.OrderId).Last());
+				app.Do("check itemCheckBox");
+				Assert.Contains("no invoice number", app.Do("tap dexButton"));
+				app.Do("dialog OK");
+				Assert.False(app.Run(() => order.Dexed));
+				app.Do("tap Lakeside Gas");
+				app.Do("menu Print");
+				app.Do("dialog Print");
+				Assert.Contains(app.Run(() => order.PrintedOrderId), printed());
+				app.Do("tap doneButton");
+				app.Do("check itemCheckBox");
+				app.Do("tap dexButton");
+				Assert.True(app.Run(() => order.Dexed));
+				app.CloseVisit();
+			}));
+		}
+
 		// with loads on demand (a company setting) the server's load orders of the day: L-9001, Cola 24 and Chips 12
 		[Fact]
 		public void AcceptLoadOrderListLoadsTheChosenOrders()
@@ -393,6 +425,27 @@ namespace DordeZo.Screens.Tests
 				Assert.Equal("EndOfDayActivity", app.Current);
 				Assert.Equal(reports, app.Received("dayreports").Length);
 			});
+		}
+
+		// with DEX (a company setting) the app asks the DEX software to renew its licence when the day's data is sent,
+		// by Send all (a company not tracking the truck) and by the end of the day: it is refused and the day goes on
+		[Fact]
+		public void DexLicenceRefreshIsRefusedAndTheDayGoesOn()
+		{
+			int refused = app.Run(() => Dex.VersatileDex.RefusedLicenseRefreshes);
+			app.With(() => Config.DexAvailable = true, () => Config.DexAvailable = false, () =>
+			{
+				app.With(() => Config.TrackInventory = false, () => Config.TrackInventory = true, () =>
+				{
+					app.Do("menu Send all");
+					Assert.Contains("Data sync success full", app.Do("dialog Yes"));
+					app.Do("dialog OK");
+				});
+				app.Sync();
+				app.OpenEndOfDay();
+				app.EndTheDay();
+			});
+			Assert.Equal(refused + 2, app.Run(() => Dex.VersatileDex.RefusedLicenseRefreshes));
 		}
 
 		[Fact]

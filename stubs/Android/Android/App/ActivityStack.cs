@@ -48,6 +48,12 @@ namespace Android.App
 		internal static void Launch(Intent intent, Activity from, int requestCode)
 		{
 			var type = Resolve(intent);
+			Action<Intent> app;
+			if (type == null && intent.Package != null && Host.Apps.TryGetValue(intent.Package, out app))
+			{
+				app(intent);
+				return;
+			}
 			if (type == null)
 			{
 				// another app's screen (browser, dialer, file picker): the device notes it; coming back gives no result

@@ -28,6 +28,12 @@ namespace Android.App
 		// screens of other apps the app opened (browser, dialer, file picker), as Intent texts
 		public static readonly List<string> Outside = new List<string>();
 
+		// other apps installed on the device, by package: their version name, as the PackageManager lists them
+		public static readonly Dictionary<string, string> Packages = new Dictionary<string, string>();
+
+		// what those apps do with an Intent the app sends to their package (a screen started, a broadcast): it reaches them first
+		public static readonly Dictionary<string, Action<Intent>> Apps = new Dictionary<string, Action<Intent>>();
+
 		// exceptions the app's UI-thread work did not catch (an Android app would stop on them)
 		public static readonly List<Exception> Errors = new List<Exception>();
 
@@ -182,6 +188,12 @@ namespace Android.App
 
 		internal static void SendBroadcast(Intent intent)
 		{
+			Action<Intent> app;
+			if (intent.Package != null && Apps.TryGetValue(intent.Package, out app))
+			{
+				Post(() => app(intent));
+				return;
+			}
 			foreach (var r in Receivers.ToList())
 			{
 				IntentFilter filter;

@@ -48,6 +48,10 @@ namespace Android.Content
 
 		public string Action { get; set; }
 
+		public string Type { get; private set; }
+
+		public string Package { get; private set; }
+
 		public Android.Net.Uri Data { get; private set; }
 
 		public ComponentName Component { get; private set; }
@@ -67,11 +71,13 @@ namespace Android.Content
 
 		public Intent SetType(string type)
 		{
+			Type = type;
 			return this;
 		}
 
 		public Intent SetPackage(string packageName)
 		{
+			Package = packageName;
 			return this;
 		}
 

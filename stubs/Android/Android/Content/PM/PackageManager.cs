@@ -1,4 +1,4 @@
-// Stand-in for Android.Content.PM.PackageManager (Mono.Android): the installed packages: on the device only the app itself (version from its manifest).
+// Stand-in for Android.Content.PM.PackageManager (Mono.Android): the installed packages: the app itself (version from its manifest) and the other apps the device installed (Host.Packages).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,14 +18,17 @@ namespace Android.Content.PM
 
 		public IList<ApplicationInfo> GetInstalledApplications(PackageInfoFlags flags)
 		{
-			return new List<ApplicationInfo> { new ApplicationInfo { Name = Host.Application != null ? Host.Application.GetType().FullName : null, PackageName = Host.PackageName } };
+			var list = new List<ApplicationInfo> { new ApplicationInfo { Name = Host.Application != null ? Host.Application.GetType().FullName : null, PackageName = Host.PackageName } };
+			list.AddRange(Host.Packages.Keys.Select(x => new ApplicationInfo { PackageName = x }));
+			return list;
 		}
 
 		public PackageInfo GetPackageInfo(string packageName, PackageInfoFlags flags)
 		{
-			if (packageName != Host.PackageName)
+			string version = Host.VersionName;
+			if (packageName != Host.PackageName && !Host.Packages.TryGetValue(packageName, out version))
 				throw new NameNotFoundException(packageName);
-			return new PackageInfo { VersionName = Host.VersionName };
+			return new PackageInfo { VersionName = version };
 		}
 
 		// the app's activities that answer the Intent's action; nothing outside the app is installed
