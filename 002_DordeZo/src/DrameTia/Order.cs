@@ -774,12 +774,12 @@ namespace DrameTia
 			}
 		}
 
-		static string Text(string value)
+		internal static string Text(string value)
 		{
 			return (value ?? string.Empty).Replace(FieldSeparator, ' ').Replace('\r', ' ').Replace('\n', (char)21);
 		}
 
-		static string FromText(string value)
+		internal static string FromText(string value)
 		{
 			return value.Replace((char)21, '\n');
 		}

@@ -282,11 +282,6 @@ namespace DrameTia
 			return lots;
 		}
 
-		static string Text(string value)
-		{
-			return (value ?? string.Empty).Replace(FieldSeparator, ' ').Replace('\r', ' ').Replace('\n', (char)21);
-		}
-
 		internal string Serialize()
 		{
 			var c = CultureInfo.InvariantCulture;
@@ -294,16 +289,16 @@ namespace DrameTia
 				DeliveryScanningChecked, ParLevelDetail, Taxed, ConsignmentSet, ConsignmentCounted, ConsignmentUpdated, ConsignmentSalesItem, ConsignmentCreditItem };
 			var fields = new string[]
 			{
-				OrderDetailId.ToString(c), Id.ToString(c), Text(OriginalId), Product.ProductId.ToString(c), Qty.ToString(c), Ordered.ToString(c), Weight.ToString(c),
+				OrderDetailId.ToString(c), Id.ToString(c), Order.Text(OriginalId), Product.ProductId.ToString(c), Qty.ToString(c), Ordered.ToString(c), Weight.ToString(c),
 				Price.ToString(c), ExpectedPrice.ToString(c), ListPrice.ToString(c), DexPrice.ToString(c), Allowance.ToString(c),
 				UnitOfMeasure != null ? UnitOfMeasure.Id.ToString(c) : "0", OriginalUoM != null ? OriginalUoM.Id.ToString(c) : "0",
-				Text(Comments), Text(Lot), LotExpiration.Ticks.ToString(c), Text(ExtraFields), ReasonId.ToString(c),
+				Order.Text(Comments), Order.Text(Lot), LotExpiration.Ticks.ToString(c), Order.Text(ExtraFields), ReasonId.ToString(c),
 				new string(flags.Select(x => x ? '1' : '0').ToArray()), FromOfferType.ToString(c), OfferDetFreeItem.ToString(c), RelatedOrderDetail.ToString(c),
 				TaxRate.ToString(c), Discount.ToString(c), ((int)DiscountType).ToString(c),
 				ConsignmentOld.ToString(c), ConsignmentNew.ToString(c), ConsignmentCount.ToString(c), ConsignmentPick.ToString(c), ConsignmentPicked.ToString(c),
-				ConsignmentNewPrice.ToString(c), Text(ConsignmentComment),
+				ConsignmentNewPrice.ToString(c), Order.Text(ConsignmentComment),
 				GetConsLotsAsString(ConsignmentCountedLots), GetConsLotsAsString(ConsignmentPickedLots),
-				string.Join(",", DeliveryQty.Select(x => x.ToString(c))), Text(LabelUniqueId), Text(ProductDepartment)
+				string.Join(",", DeliveryQty.Select(x => x.ToString(c))), Order.Text(LabelUniqueId), Order.Text(ProductDepartment)
 			};
 			return string.Join(FieldSeparator.ToString(), fields);
 		}
@@ -334,10 +329,10 @@ namespace DrameTia
 			detail.UnitOfMeasure = uomId == 0 ? null : UnitOfMeasure.List.FirstOrDefault(x => x.Id == uomId);
 			int originalUomId = Convert.ToInt32(parts[13], c);
 			detail.OriginalUoM = originalUomId == 0 ? null : UnitOfMeasure.List.FirstOrDefault(x => x.Id == originalUomId);
-			detail.Comments = parts[14].Replace((char)21, '\n');
+			detail.Comments = Order.FromText(parts[14]);
 			detail.Lot = parts[15];
 			detail.LotExpiration = new DateTime(Convert.ToInt64(parts[16], c));
-			detail.ExtraFields = parts[17].Replace((char)21, '\n');
+			detail.ExtraFields = Order.FromText(parts[17]);
 			detail.ReasonId = Convert.ToInt32(parts[18], c);
 
 			var flags = parts[19].Select(x => x == '1').ToArray();
