@@ -67,6 +67,11 @@ namespace Communicator
 				{
 					return;
 				}
+				catch (InvalidOperationException)
+				{
+					// stopped before the thread got here
+					return;
+				}
 				new Thread(() => Serve(client)) { IsBackground = true }.Start();
 			}
 		}
