@@ -133,10 +133,9 @@ namespace DordeZo.Screens.Tests
 			app.EndTheDay();
 		}
 
-		[Fact]
-		public void EndingInventorySetsTheCountedStock()
+		// the end of day's ending inventory with Cola counted 9, saved
+		void CountColaNine()
 		{
-			app.HaveStock();
 			app.OpenEndOfDay();
 			app.Do("tap makeLoadButton");
 			Assert.Equal("NewEndingInventoryActivity", app.Current);
@@ -150,6 +149,13 @@ namespace DordeZo.Screens.Tests
 			app.Do("dialog Yes");
 			Assert.Contains("The ending inventory is completed", app.Screen());
 			app.Do("dialog OK");
+		}
+
+		[Fact]
+		public void EndingInventorySetsTheCountedStock()
+		{
+			app.HaveStock();
+			CountColaNine();
 			Assert.Equal(9, app.Stock(Cola));
 			app.EndTheDay();
 		}
@@ -446,6 +452,40 @@ namespace DordeZo.Screens.Tests
 				app.EndTheDay();
 			});
 			Assert.Equal(refused + 2, app.Run(() => Dex.VersatileDex.RefusedLicenseRefreshes));
+		}
+
+		// with deliveries (a company setting) the end of day sends the truck's inventory: a counted product goes with the
+		// count as its quantity and its ending inventory, not with what the loads and sales would leave
+		[Fact]
+		public void TheDaysInventoryReportSendsTheCountedEndingInventory()
+		{
+			app.HaveStock();
+			int sent = app.Received("leftoverinventory").Length;
+			app.With(() => Config.Delivery = true, () => Config.Delivery = false, () =>
+			{
+				CountColaNine();
+				app.Do("tap endOfDayButton");
+				app.Do("dialog Yes");
+				app.Do("dialog OK");
+			});
+			app.Sync();
+			var cola = app.LastReceived("leftoverinventory", sent).Split('\n').First(x => x.StartsWith("101\u0014")).Split('\u0014');
+			Assert.Equal(new[] { "9", "9" }, new[] { cola[1], cola[15] });
+		}
+
+		// the summary's sales column counts a sale as the truck's quantity takes it
+		[Fact]
+		public void TheInventorySummaryCountsTheSales()
+		{
+			app.HaveStock();
+			var screen = OpenInventory("InventoryMainActivityCheckInventory");
+			var order = DeliveryWithAnOrder();
+			string name = app.Run(() => order.Details[0].Product.Name);
+			float sales = float.Parse(AppFixture.Line(screen, name).Split('|')[6]);
+			float stock = float.Parse(AppFixture.Line(screen, name).Split('|')[8]);
+			app.CloseVisit();
+			var row = AppFixture.Line(OpenInventory("InventoryMainActivityCheckInventory"), name).Split('|');
+			Assert.Equal(new[] { sales + 2, stock - 2 }, new[] { float.Parse(row[6]), float.Parse(row[8]) });
 		}
 
 		[Fact]

@@ -24,7 +24,12 @@ namespace CalbeRix
 			FindViewById<Button>(Resource.Id.InventoryMainActivityTransferOn).Click += (sender, e) => Transfer("transferOn");
 			FindViewById<Button>(Resource.Id.InventoryMainActivityTransferOff).Click += (sender, e) => Transfer("transferOff");
 			FindViewById<Button>(Resource.Id.InventoryMainActivityViewPrintInventory).Click += (sender, e) => Open(typeof(ViewPrintInventoryActivity));
-			FindViewById<Button>(Resource.Id.InventoryMainActivityCheckInventory).Click += (sender, e) => Open(typeof(CurrentInventorySummaryActivity));
+			FindViewById<Button>(Resource.Id.InventoryMainActivityCheckInventory).Click += (sender, e) =>
+			{
+				// the summary's sales and returns, counted from the orders as the settlement counts them
+				Product.AdjustValuesFromOrder(false);
+				Open(typeof(CurrentInventorySummaryActivity));
+			};
 
 			if (Intent.Extras != null && Intent.Extras.Get("acceptLoad") != null && Convert.ToInt32(Intent.Extras.Get("acceptLoad").ToString()) > 0)
 				Open(typeof(ReceiveLoadActivity));

@@ -196,8 +196,8 @@ namespace DrameTia
 			var rows = SortDetails.SortedDetails(DataAccess.ExtendedSendTheLeftOverInventory(false, true).Where(x => !x.IsEmpty)).ToList();
 			return PrintReport("INVENTORY SUMMARY", ReportNumber(index, count),
 				new[] { "PRODUCT", "BEGIN", "LOAD", "TRANSF", "SALES", "END" },
-				rows.Select(x => new[] { x.Product.Name, Qty(x.BegInv), Qty(x.LoadOut), Qty(x.TransferOn - x.TransferOff), Qty(x.Sales), Qty(x.EndInventory) }),
-				new[] { "Totals:", Qty(rows.Sum(x => x.BegInv)), Qty(rows.Sum(x => x.LoadOut)), Qty(rows.Sum(x => x.TransferOn - x.TransferOff)), Qty(rows.Sum(x => x.Sales)), Qty(rows.Sum(x => x.EndInventory)) });
+				rows.Select(x => new[] { x.Product.Name, Qty(x.BegInv), Qty(x.LoadOut + x.Adj), Qty(x.TransferOn - x.TransferOff), Qty(x.Sales), Qty(x.EndInventory) }),
+				new[] { "Totals:", Qty(rows.Sum(x => x.BegInv)), Qty(rows.Sum(x => x.LoadOut + x.Adj)), Qty(rows.Sum(x => x.TransferOn - x.TransferOff)), Qty(rows.Sum(x => x.Sales)), Qty(rows.Sum(x => x.EndInventory)) });
 		}
 
 		// what the clients didn't take of their deliveries

@@ -399,7 +399,8 @@ namespace DrameTia
 		}
 
 		// Counts again from the orders what each lot sold and took back; with recalculate the
-		// truck's quantity follows: beginning + loaded + transfers - sales + good returns - unloaded - damaged.
+		// truck's quantity follows: beginning + loaded + transfers - sales + good returns - unloaded - damaged,
+		// unless the ending inventory was counted: then the count is the truck's quantity.
 		public static void AdjustValuesFromOrder(bool recalculate)
 		{
 			foreach (var inventory in ProductInventory.CurrentInventories.Values)
@@ -426,7 +427,7 @@ namespace DrameTia
 				}
 			}
 
-			if (!recalculate)
+			if (!recalculate || Config.EndingInventoryCounted)
 				return;
 
 			foreach (var inventory in ProductInventory.CurrentInventories.Values)
