@@ -304,7 +304,7 @@ namespace DordeZo.Screens.Tests
 		}
 
 		// with par in consignment the client's pars of today come as lines of their own beside the consignment; a counted
-		// par sells par - counted, and sending sends the pars and the consignment left
+		// par sells par - counted, which the total follows, and sending sends the pars as pars and the consignment left
 		[Fact]
 		public void ParInConsignmentSellsTheParsAndSendsThem()
 		{
@@ -322,11 +322,12 @@ namespace DordeZo.Screens.Tests
 			app.Do("type consCountTxt 2");
 			screen = app.Do("dialog OK");
 			Assert.EndsWith("| 6 | 6 | 2 | 4 | 0", Line(screen, "Pretzels 3oz"));
+			Assert.EndsWith("Total cost: 7.00\"", Line(screen, "Total cost"));
 			app.Do("menu Done");
 			Assert.Contains("Orders uploaded successfully", app.Do("dialog Yes"));
 			app.Do("dialog OK");
 			Assert.Contains("|1005|202|", Last("dailyparlevels", pars));
-			Assert.Contains("1005|201|10|1.35", Last("consignments", consignments));
+			Assert.Equal("1005|201|10|1.35", Last("consignments", consignments).Trim());
 			Assert.False(app.Run(() => Order.Orders.Any(x => x.OrderType == OrderType.Consignment && x.Client.ClientId == 1005)));
 		}
 

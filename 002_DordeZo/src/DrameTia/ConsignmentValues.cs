@@ -22,6 +22,9 @@ namespace DrameTia
 			foreach (var detail in order.Details)
 			{
 				var cons = ConsStruct.GetStructFromDetail(detail);
+				// the par lines go as the client's par levels (ClientDailyParLevel.Save), not as consignment
+				if (cons.FromPar)
+					continue;
 				var item = values.FirstOrDefault(x => x.Client.ClientId == order.Client.ClientId && x.Product.ProductId == detail.Product.ProductId);
 				if (item == null)
 				{

@@ -431,6 +431,7 @@ namespace CalbeRix
 
 		void UpdateUIForConsPar()
 		{
+			(adapter as ConsParAdapter).UpdateDetails();
 			float total = ((adapter as ConsParAdapter).GetTotalSold());
 			linesNumber.Text = GetString(Resource.String.lines_floating) + total.ToString(System.Globalization.CultureInfo.CurrentCulture);
 
