@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Reflection;
+using System.Xml.Linq;
 using Android.App;
 using Android.Content;
 using Android.Views;
@@ -24,8 +25,9 @@ namespace Device
 		// the extra Zebra DataWedge puts the code in, read by the screens' OnNewIntent
 		public const string DataWedgeExtra = "com.motorolasolutions.emdk.datawedge.data_string";
 
-		// Starts the app from its manifest on the calling thread (which becomes its UI thread).
-		public static Phone Start(string manifestPath = null, string dataFolder = null)
+		// Starts the app from its manifest on the calling thread (which becomes its UI thread); printers: the network
+		// printers paired with the phone (host:port, comma separated), null to keep the ones it has.
+		public static Phone Start(string manifestPath = null, string dataFolder = null, string printers = null)
 		{
 			manifestPath = manifestPath ?? Manifest.Find();
 			var manifest = Manifest.Read(manifestPath);
@@ -36,6 +38,8 @@ namespace Device
 			Host.ResourcesFolder = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(manifestPath))), "Resources");
 			if (dataFolder != null)
 				Host.DataFolder = dataFolder;
+			if (printers != null)
+				PairPrinters(printers);
 			var launcher = manifest.LauncherType(app);
 			if (launcher == null)
 				throw new InvalidOperationException("The launcher activity " + manifest.Launcher + " is not in the app");
@@ -43,6 +47,17 @@ namespace Device
 			Dex.VersatileDex.Install();
 			Host.Start(launcher);
 			return new Phone();
+		}
+
+		// the app finds the phone's printers in its preferences (NetworkPrinters), a file in Android's format
+		static void PairPrinters(string printers)
+		{
+			string path = Path.Combine(Host.DataFolder, "shared_prefs", Host.PackageName + "_preferences.xml");
+			Directory.CreateDirectory(Path.GetDirectoryName(path));
+			var map = File.Exists(path) ? XDocument.Load(path) : new XDocument(new XElement("map"));
+			map.Root.Elements("string").Where(x => (string)x.Attribute("name") == "NetworkPrinters").Remove();
+			map.Root.Add(new XElement("string", new XAttribute("name", "NetworkPrinters"), printers));
+			map.Save(path);
 		}
 
 		public Activity Current

@@ -1,6 +1,7 @@
 // Stand-in for an Android phone running the app (the host's device): starts the launcher activity of
 // 002_DordeZo/Properties/AndroidManifest.xml, writes the screen, and takes one command a line from standard input.
-// Usage: Device [--data FOLDER] [--manifest PATH] [--device-id ID]  (commands: see Phone; "quit" ends)
+// Usage: Device [--data FOLDER] [--manifest PATH] [--device-id ID] [--printers HOST:PORT,...]  (commands: see Phone; "quit" ends)
+// --printers: the network printers paired with the phone
 using System;
 
 namespace Device
@@ -11,6 +12,7 @@ namespace Device
 		{
 			string data = Environment.GetEnvironmentVariable("DORDEZO_DEVICE_DATA");
 			string manifest = null;
+			string printers = null;
 			for (int i = 0; i + 1 < args.Length; i += 2)
 			{
 				if (args[i] == "--data")
@@ -19,8 +21,10 @@ namespace Device
 					manifest = args[i + 1];
 				else if (args[i] == "--device-id")
 					Android.App.Host.AndroidId = args[i + 1];
+				else if (args[i] == "--printers")
+					printers = args[i + 1];
 			}
-			var phone = Phone.Start(manifest, data);
+			var phone = Phone.Start(manifest, data, printers);
 			Console.Write(phone.Screen());
 			string line;
 			while ((line = Console.ReadLine()) != null)

@@ -83,6 +83,8 @@ namespace DrameTia
 		public static string OrderDatePrintFormat = "MM/dd/yyyy hh:mm tt";
 		public static string PrintInvoiceSort = string.Empty;
 		public static string PrintTaxLabel = "Tax";
+		// the printer class the company prints with (PrinterProvider); empty: ZebraFourInchesPrinter1
+		public static string PrinterToUse = string.Empty;
 		public static string RouteName = string.Empty;
 		// the company's own order and credit screens (the screen's class name); empty: the standard ones (DataAccess.ActivityProvider)
 		public static string OrderScreen = string.Empty;

@@ -11,14 +11,13 @@ using Android.Widget;
 namespace DrameTia
 {
 	// The printer the settings name and the way the screens print to it. The printers are network printers
-	// (host:port); the device's preferences list them (NetworkPrinters, comma separated) and name the printer
-	// class the company prints with (PrinterToUse, a class of this namespace).
+	// (host:port); the device's preferences list the ones the phone has (NetworkPrinters, comma separated) and the
+	// company's settings name the printer class it prints with (Config.PrinterToUse, a class of this namespace).
 	public static class PrinterProvider
 	{
 		const string DefaultPrinter = "ZebraFourInchesPrinter1";
 
 		static string printerAddress;
-		static string printerToUse;
 
 		static ISharedPreferences Preferences
 		{
@@ -39,13 +38,8 @@ namespace DrameTia
 
 		public static string PrinterToUse
 		{
-			get
-			{
-				if (printerToUse == null)
-					printerToUse = Preferences.GetString("PrinterToUse", DefaultPrinter);
-				return printerToUse;
-			}
-			set { printerToUse = value; }
+			get { return Config.PrinterToUse; }
+			set { Config.PrinterToUse = value; }
 		}
 
 		public static IList<PrinterDescription> AvailablePrinters()
