@@ -62,6 +62,20 @@ namespace DordeZo.Tests
 		}
 
 		[Fact]
+		public void SyncLoadsTheClientsRetailPrices()
+		{
+			Assert.Null(DataAccessEx.DownloadData(false, false));
+
+			var client = Client.Find(1001);
+			Assert.Contains(RetailPriceLevel.Pricelist, x => x.Id == client.RetailPriceLevelId && x.RetailPriceLevelType == RetailPriceLevelType.NewPricing);
+			Assert.Equal(1.99, RetailProductPrice.Pricelist.Single(x => x.RetailPriceLevelId == client.RetailPriceLevelId && x.ProductId == 101).Price);
+
+			RetailProductPrice.Clear(0);
+			DataAccessEx.Initialize();
+			Assert.Equal(5, RetailProductPrice.Pricelist.Count);
+		}
+
+		[Fact]
 		public void SentOrderReachesTheServersDataFolder()
 		{
 			Assert.Null(DataAccessEx.DownloadData(false, false));

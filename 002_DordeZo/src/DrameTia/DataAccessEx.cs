@@ -19,7 +19,7 @@ namespace DrameTia
 		// the order they load in: a row may point at rows of the sections before it
 		static readonly string[] Tables = { "SALESMEN", "COMPANIES", "UNITOFMEASURES", "CATEGORIES", "PRODUCTS", "CATEGORYPRODUCTS",
 			"CLIENTS", "PRODUCTPRICES", "OFFERS", "CLIENTOFFERS", "INVOICES", "INVOICEDETAILS", "ROUTES", "CONSIGNMENT", "CLIENTDAILYPARLEVEL",
-			"PARLEVELHISTORY", "ORDERHISTORY" };
+			"PARLEVELHISTORY", "ORDERHISTORY", "RETAILPRICELEVEL", "RETAILPRODUCTPRICES" };
 
 		// Reads back the data the app had: the tables, the truck's inventory, the orders and payments.
 		public static void Initialize()
@@ -322,6 +322,12 @@ namespace DrameTia
 				case "PRODUCTPRICES":
 					ProductPrice.Pricelist.Clear();
 					break;
+				case "RETAILPRICELEVEL":
+					RetailPriceLevel.Clear(RetailPriceLevel.Pricelist.Count);
+					break;
+				case "RETAILPRODUCTPRICES":
+					RetailProductPrice.Clear(RetailProductPrice.Pricelist.Count);
+					break;
 				case "OFFERS":
 					Offer.Clear(Offer.OfferList.Count());
 					break;
@@ -374,6 +380,12 @@ namespace DrameTia
 					break;
 				case "PRODUCTPRICES":
 					DataAccess.CreateProductPrice(row);
+					break;
+				case "RETAILPRICELEVEL":
+					DataAccess.CreateRetailPriceLevel(row);
+					break;
+				case "RETAILPRODUCTPRICES":
+					DataAccess.CreateRetailProductPrices(row);
 					break;
 				case "OFFERS":
 					DataAccess.CreateOffer(row);
