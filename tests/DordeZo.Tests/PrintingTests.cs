@@ -109,5 +109,31 @@ namespace DordeZo.Tests
 				Assert.Contains("$10.00", text);
 			}
 		}
+
+		[Fact]
+		public void ThePdfOfAnOrderPaidInCashAndCheckHoldsBothParts()
+		{
+			CompanyInfo.SelectedCompany = new CompanyInfo { CompanyName = "DordeZo Foods", CompanyAddress1 = "1 Depot Rd" };
+			var payment = new InvoicePayment(order.Client) { OrderId = order.UniqueId };
+			payment.Components.Add(new PaymentComponent { PaymentMethod = "Cash", Amount = 4 });
+			payment.Components.Add(new PaymentComponent { PaymentMethod = "Check", Amount = 3.35 });
+			Order.Orders.Add(order);
+			InvoicePayment.List.Add(payment);
+			try
+			{
+				string file = new DefaultPdfProvider().GetOrderPdf(order, new PrintTestActivity());
+				using (var pdf = PdfDocument.Open(file))
+				{
+					string text = string.Join(" ", pdf.GetPages().SelectMany(x => x.GetWords()).Select(x => x.Text));
+					Assert.Contains("$7.35", text);
+					Assert.Contains("$2.65", text);
+				}
+			}
+			finally
+			{
+				Order.Orders.Remove(order);
+				InvoicePayment.List.Remove(payment);
+			}
+		}
 	}
 }

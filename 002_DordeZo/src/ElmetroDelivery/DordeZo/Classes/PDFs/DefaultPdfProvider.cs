@@ -307,7 +307,7 @@ namespace DrameTia
 			if (payment != null && payment.Count > 0)
 			{
 				var equal = payment != null && payment.Sum(x => x.Amount) == order.OrderTotalCost();
-				return payment[0].Amount;
+				return payment.Sum(x => x.Amount);
 			}
 
          return 0;
@@ -452,8 +452,8 @@ namespace DrameTia
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_item_code));
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_UPC));
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_product));
-			AddCellToHeader(table, activity.GetString(Resource.String.pdf_unit_price));
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_quantity_ordered));
+			AddCellToHeader(table, activity.GetString(Resource.String.pdf_unit_price));
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_extension));
 
 			if (invoice.Details != null)
@@ -754,9 +754,9 @@ namespace DrameTia
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_item_code));
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_UPC));
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_product));
-			AddCellToHeader(table, activity.GetString(Resource.String.pdf_unit_price));
-			AddCellToHeader(table, activity.GetString(Resource.String.print_order_um));
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_quantity_ordered));
+			AddCellToHeader(table, activity.GetString(Resource.String.print_order_um));
+			AddCellToHeader(table, activity.GetString(Resource.String.pdf_unit_price));
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_extension));
 
 			if (order.Details != null)
@@ -1097,8 +1097,8 @@ namespace DrameTia
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_item_code));
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_UPC));
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_product));
-			AddCellToHeader(table, activity.GetString(Resource.String.pdf_unit_price));
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_quantity_ordered));
+			AddCellToHeader(table, activity.GetString(Resource.String.pdf_unit_price));
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_extension));
 
 			foreach (var detail in values)
@@ -1518,8 +1518,8 @@ namespace DrameTia
 			Table table = new Table(UnitValue.CreatePercentArray(pointColumnWidths)).UseAllAvailableWidth();
 
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_item_code));
-			AddCellToHeader(table, activity.GetString(Resource.String.pdf_unit_price));
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_quantity_ordered));
+			AddCellToHeader(table, activity.GetString(Resource.String.pdf_unit_price));
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_order_amount));
 
 			float totalQty = 0;
@@ -1557,8 +1557,8 @@ namespace DrameTia
 
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_item_code));
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_warranty_age));
-			AddCellToHeader(table, activity.GetString(Resource.String.pdf_unit_price));
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_quantity_ordered));
+			AddCellToHeader(table, activity.GetString(Resource.String.pdf_unit_price));
 			AddCellToHeader(table, activity.GetString(Resource.String.pdf_order_amount));
 
 			float totalQty = 0;
