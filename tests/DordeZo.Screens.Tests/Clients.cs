@@ -462,6 +462,8 @@ namespace DordeZo.Screens.Tests
 				Assert.Contains("sessionDuration [TextView] \"Clock out: ", screen);
 				Assert.Contains("clockIn [Button] \"Clock in\"\n", screen);
 				Assert.Equal(sent + 1, app.Received("sessions").Length);
+				// the session's first row: id, salesman, clock in, clock out...
+				Assert.NotEqual("0", app.LastReceived("sessions", sent).Split(',')[3]);
 				Assert.Null(app.Run(() => Session.session));
 			});
 		}

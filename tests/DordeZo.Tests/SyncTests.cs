@@ -61,6 +61,71 @@ namespace DordeZo.Tests
 			Assert.Equal(5, Product.Products.Count);
 		}
 
+		// a client made on the phone stays until the server has it, the load the truck took is not offered again and a
+		// delivery taken with it stays on the route
+		[Fact]
+		public void SyncKeepsTheClientsMadeOnThePhoneTheAcceptedLoadAndItsDeliveries()
+		{
+			Assert.Null(DataAccessEx.DownloadData(false, true));
+			Assert.True(DataAccess.PendingLoadToAccept);
+			var client = new Client { ClientId = Client.NextAddedId() - 1, ClientName = "Harbor Bakery", UniqueId = Guid.NewGuid().ToString("N") };
+			Client.AddClient(client);
+			Client.Save();
+			foreach (var product in Product.Products)
+				product.AddLoadedInventory(product.RequestedLoadInventory, null);
+			DataAccess.PendingLoadToAccept = false;
+			var order = new Order(Client.Find(1001), true);
+			RouteEx.Routes.Add(new RouteEx { Id = 9100, Date = DateTime.Today, Client = order.Client, Order = order, Stop = 1, FromDelivery = true });
+
+			Assert.Null(DataAccessEx.DownloadData(false, true));
+			Assert.Same(client, Client.Find(client.ClientId));
+			Assert.False(DataAccess.PendingLoadToAccept);
+			Assert.True(order.IsDelivery);
+
+			order.ForceDelete();
+			RouteEx.ClearAll();
+			Client.Remove(client);
+			Client.Save();
+			ProductInventory.ClearAll();
+			DataAccessEx.SaveInventory();
+		}
+
+		// a restart reads back what the phone kept: its client still editable, departments, the company's trucks, the
+		// stop of a delivery taken with the load and the server's version
+		[Fact]
+		public void RestartReadsBackWhatThePhoneKept()
+		{
+			Assert.Null(DataAccessEx.DownloadData(false, false));
+			var client = new Client { ClientId = Client.NextAddedId() - 1, ClientName = "Harbor Bakery", UniqueId = Guid.NewGuid().ToString("N"), Editable = true };
+			Client.AddClient(client);
+			Client.Save();
+			ClientDepartment.AddDepartment("Dairy", client);
+			var order = new Order(Client.Find(1001), true);
+			order.Save();
+			RouteEx.Routes.Add(new RouteEx { Id = 9100, Date = DateTime.Today, Client = order.Client, Order = order, Stop = 1, FromDelivery = true });
+			RouteEx.Save();
+
+			Client.Clear();
+			ClientDepartment.Clear();
+			Truck.Trucks.Clear();
+			DataAccess.CommunicatorVersion = null;
+			Config.Initialize();
+			DataAccessEx.Initialize();
+
+			Assert.True(Client.Find(client.ClientId).Editable);
+			Assert.Equal("Dairy", Assert.Single(Client.Find(client.ClientId).Departments).Name);
+			Assert.Equal("Truck 10", Assert.Single(Truck.Trucks).Name);
+			Assert.True(Order.Orders.Single(x => x.UniqueId == order.UniqueId).IsDelivery);
+			Assert.Equal(CommunicatorServer.Version, DataAccess.CommunicatorVersion);
+
+			Order.Orders.Single(x => x.UniqueId == order.UniqueId).ForceDelete();
+			RouteEx.ClearAll();
+			ClientDepartment.Clear();
+			ClientDepartment.Save();
+			Client.Remove(Client.Find(client.ClientId));
+			Client.Save();
+		}
+
 		[Fact]
 		public void SentOrderReachesTheServersDataFolder()
 		{

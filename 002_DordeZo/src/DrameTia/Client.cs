@@ -277,7 +277,7 @@ namespace DrameTia
 			Invoices = Invoice.OpenInvoices.Where(x => x.ClientId == ClientId).ToList();
 		}
 
-		// Keeps the clients in the store file, a row each as DataAccess.CreateClient reads it.
+		// Keeps the clients in the store file, a row each as DataAccess.CreateClient reads it, then whether it can be edited.
 		public static void Save()
 		{
 			lock (FileOperationsLocker.lockFilesObject)
@@ -311,7 +311,7 @@ namespace DrameTia
 			var values = new object[] { ClientId, ClientName, ShipToAddress, PriceLevel, Comment, ContactName, ContactPhone, "", OriginalId, OpenBalance, CategoryId,
 				OverCreditLimit ? 1 : 0, ExtraPropertiesAsString, Latitude, Longitude, TaxRate, NonvisibleExtraPropertiesAsString, OneDoc ? 1 : 0, BillToAddress,
 				LicenceNumber, VendorNumber, Notes, CreditLimit, UniqueId, RetailPriceLevelId, StartTimeWindows1.Ticks, EndTimeWindows1.Ticks, StartTimeWindows2.Ticks,
-				EndTimeWindows2.Ticks, Taxable ? 1 : 0 };
+				EndTimeWindows2.Ticks, Taxable ? 1 : 0, Editable ? 1 : 0 };
 			return string.Join("\u0014", values.Select(x => Convert.ToString(x, CultureInfo.InvariantCulture)));
 		}
 

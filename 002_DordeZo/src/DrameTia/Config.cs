@@ -515,6 +515,8 @@ namespace DrameTia
 					DataAccess.LastEndOfDay = DateTime.FromBinary(Convert.ToInt64(value, CultureInfo.InvariantCulture));
 				if (values.TryGetValue("WaitBeforeStart", out value))
 					DataAccess.WaitBeforeStart = Convert.ToInt32(value, CultureInfo.InvariantCulture);
+				if (values.TryGetValue("CommunicatorVersion", out value))
+					DataAccess.CommunicatorVersion = value;
 			}
 
 			if (string.IsNullOrEmpty(DeviceId))
@@ -556,6 +558,7 @@ namespace DrameTia
 			sb.AppendLine("PendingLoadToAccept=" + DataAccess.PendingLoadToAccept.ToString(CultureInfo.InvariantCulture));
 			sb.AppendLine("LastEndOfDay=" + DataAccess.LastEndOfDay.ToBinary().ToString(CultureInfo.InvariantCulture));
 			sb.AppendLine("WaitBeforeStart=" + DataAccess.WaitBeforeStart.ToString(CultureInfo.InvariantCulture));
+			sb.AppendLine("CommunicatorVersion=" + DataAccess.CommunicatorVersion);
 			Directory.CreateDirectory(SettingsPath);
 			File.WriteAllText(AppStatusFile, sb.ToString());
 		}

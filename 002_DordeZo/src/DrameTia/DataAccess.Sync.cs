@@ -15,6 +15,7 @@ namespace DrameTia
 		public static DateTime LastEndOfDay;
 		public static int WaitBeforeStart;
 
+		// kept by Config.SaveAppStatus too
 		public static string CommunicatorVersion;
 		public static double LastLatitude;
 		public static double LastLongitude;
@@ -55,6 +56,9 @@ namespace DrameTia
 
 		public static bool SendCurrentSession(string file)
 		{
+			// the clock-out the time sheet just set
+			if (Session.session != null)
+				Session.session.Save();
 			if (!File.Exists(file))
 				return false;
 			NetAccess.Send("SessionCommand", file);

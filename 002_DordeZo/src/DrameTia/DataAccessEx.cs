@@ -33,6 +33,9 @@ namespace DrameTia
 				foreach (var line in File.ReadAllLines(file))
 					Create(table, line.Split(DataLineSplitter));
 			}
+			if (File.Exists(TableFile("TRUCKS")))
+				LoadTrucks();
+			DataAccess.LoadClientDepartsFile(ClientDepartment.DepartmentsFile);
 			ClientDailyParLevel.LoadCreatedParLevels(false);
 			DataAccess.LoadParLevelHistory();
 			DataAccess.LoadOrderHistory();
@@ -69,6 +72,8 @@ namespace DrameTia
 			DataAccess.LoadOrders();
 			DataAccess.LoadPayments();
 			DataAccess.LoadBatches();
+			// the deliveries' stops point at their orders
+			RouteEx.Load();
 		}
 
 		// The whole sync: the settings, then every table and, when asked, the load for the truck.
@@ -79,7 +84,7 @@ namespace DrameTia
 			bool firstSync = CompanyInfo.Companies.Count == 0;
 			// what the screens may ask of this server (client pictures, notes...) goes by its version
 			NetAccess.GetCommunicatorVersion();
-			if (getSettings)
+			if (getSettings && !firstSync)
 				DataAccess.GetSalesmanSettings();
 
 			string file = Receive("DownloadDataCommand");
@@ -160,8 +165,16 @@ namespace DrameTia
 			string file = Receive("GetTrucksCommand");
 			if (file == null)
 				return;
+			File.Copy(file, TableFile("TRUCKS"), true);
+			File.Delete(file);
+			LoadTrucks();
+		}
+
+		// the trucks as GetTrucks kept them
+		static void LoadTrucks()
+		{
 			Truck.Trucks.Clear();
-			foreach (var parts in File.ReadAllLines(file).Select(x => x.Split(DataLineSplitter)))
+			foreach (var parts in File.ReadAllLines(TableFile("TRUCKS")).Select(x => x.Split(DataLineSplitter)))
 			{
 				Truck.Trucks.Add(new Truck
 				{
@@ -170,7 +183,6 @@ namespace DrameTia
 					InventorySiteId = Convert.ToInt32(parts[3], CultureInfo.InvariantCulture)
 				});
 			}
-			File.Delete(file);
 		}
 
 		// the warehouse's inventory of each product and the truck's, a line per lot
@@ -248,12 +260,20 @@ namespace DrameTia
 		{
 			Directory.CreateDirectory(Config.DataPath);
 			var sections = Rows(file).GroupBy(x => x.Key, x => x.Value).ToDictionary(x => x.Key, x => x.ToList());
+			// the clients made on the device stay until the server sends them (by their unique id)
+			var added = sections.ContainsKey("CLIENTS") ? Client.Clients.Where(x => x.ClientId < 0).ToList() : null;
 			foreach (var table in Tables.Where(sections.ContainsKey))
 			{
 				Clear(table);
 				foreach (var row in sections[table])
 					Create(table, row);
 				File.WriteAllLines(TableFile(table), sections[table].Select(x => string.Join(DataLineSplitter.ToString(), x)));
+			}
+			if (added != null)
+			{
+				foreach (var client in added.Where(x => Client.Clients.All(y => y.UniqueId != x.UniqueId)))
+					Client.AddClient(client);
+				Client.Save();
 			}
 			ClientDailyParLevel.LoadCreatedParLevels(false);
 			DataAccess.LoadParLevelHistory();
@@ -272,8 +292,9 @@ namespace DrameTia
 					if (updateInventory)
 						product.ProductInv.GetLot(string.Empty, DateTime.MinValue).RequestedLoad = Convert.ToSingle(parts[2], CultureInfo.InvariantCulture);
 				}
+				// a load the truck took today stays accepted
 				if (updateInventory)
-					DataAccess.PendingLoadToAccept = Product.Products.Any(x => x.RequestedLoadInventory > 0);
+					DataAccess.PendingLoadToAccept = Product.Products.Any(x => x.RequestedLoadInventory > 0) && !Product.Products.Any(x => x.LoadedInventory > 0);
 				SaveInventory();
 			}
 		}
@@ -335,7 +356,8 @@ namespace DrameTia
 					InvoiceDetail.Details.Clear();
 					break;
 				case "ROUTES":
-					RouteEx.ClearAll();
+					// the deliveries' stops came with the load, not with the route
+					RouteEx.Routes.RemoveAll(x => !x.FromDelivery);
 					break;
 				case "CONSIGNMENT":
 					foreach (var client in Client.Clients)
@@ -371,6 +393,10 @@ namespace DrameTia
 					break;
 				case "CLIENTS":
 					DataAccess.CreateClient(row, false);
+					// Client.Save keeps whether a client made on the device can still be edited
+					var client = row.Length > 30 ? Client.Find(Convert.ToInt32(row[0], CultureInfo.InvariantCulture)) : null;
+					if (client != null)
+						client.Editable = row[30] == "1";
 					break;
 				case "PRODUCTPRICES":
 					DataAccess.CreateProductPrice(row);

@@ -64,6 +64,24 @@ namespace DrameTia
 			return Routes.Where(x => x.Client != null && x.Client.ClientId == clientId && x.Date.Date >= DateTime.Today).OrderBy(x => x.Date).FirstOrDefault();
 		}
 
+		// Reads back the stops Save kept that came with the deliveries still on the device (the server's route comes with its table).
+		public static void Load()
+		{
+			if (!File.Exists(RoutesFile))
+				return;
+			var c = CultureInfo.InvariantCulture;
+			Routes.RemoveAll(x => x.FromDelivery);
+			foreach (var parts in File.ReadAllLines(RoutesFile).Select(x => x.Split('\u0014')).Where(x => x[5] == "1"))
+			{
+				var order = Order.Orders.FirstOrDefault(x => x.UniqueId == parts[3]);
+				if (order == null)
+					continue;
+				Routes.Add(new RouteEx { Id = Convert.ToInt32(parts[0], c), Date = new DateTime(Convert.ToInt64(parts[1], c)), Client = Client.Find(Convert.ToInt32(parts[2], c)),
+					Order = order, Stop = Convert.ToInt32(parts[4], c), FromDelivery = true, Closed = parts[6] == "1", When = new DateTime(Convert.ToInt64(parts[7], c)),
+					Latitude = Convert.ToDouble(parts[8], c), Longitude = Convert.ToDouble(parts[9], c), closedBy = parts[10].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList() });
+			}
+		}
+
 		// Keeps the stops a row each: id, date, client, order, stop, from delivery, closed, when, latitude, longitude, the orders that closed it.
 		public static void Save()
 		{
