@@ -202,7 +202,7 @@ namespace Communicator
 					break;
 				case "GetLoadOrdersCommand":
 					frames.ReadString();
-					frames.Write(Company.ReadFile(Path.Combine("loadorders", salesmanId.ToString(CultureInfo.InvariantCulture) + ".txt")));
+					frames.Write(Company.LoadOrders(salesmanId));
 					break;
 				case "RouteInformation":
 				case "GetDeliveriesInSalesmanSiteCommand":

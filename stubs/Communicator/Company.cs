@@ -121,6 +121,17 @@ namespace Communicator
 			return sb.ToString();
 		}
 
+		// loadorders/<salesmanId>.txt, a NewOrder block each, without the orders the app said it accepted (received/acceptedloads)
+		public string LoadOrders(int salesmanId)
+		{
+			string dir = Path.Combine(ReceivedFolder, "acceptedloads");
+			string suffix = "-" + salesmanId.ToString(CultureInfo.InvariantCulture);
+			var accepted = Directory.Exists(dir) ? Directory.GetFiles(dir).Where(x => x.EndsWith(suffix, StringComparison.Ordinal))
+				.SelectMany(x => File.ReadAllLines(x)[0].Split(',')).ToList() : new List<string>();
+			var orders = ReadText(Path.Combine("loadorders", salesmanId.ToString(CultureInfo.InvariantCulture) + ".txt")).Split(new[] { "NewOrder\n" }, StringSplitOptions.RemoveEmptyEntries);
+			return string.Concat(orders.Where(x => !accepted.Contains(x.Split(DataLineSplitter)[0])).Select(x => "NewOrder\n" + x));
+		}
+
 		// the header line, then id,"name",originalId,email,password,loginname
 		public string SalesmenList()
 		{

@@ -351,6 +351,10 @@ namespace DordeZo.Screens.Tests
 				Assert.Equal("MainActivity", app.Current);
 				Assert.Equal(before + 24, app.Stock(Cola));
 				Assert.StartsWith("9001\n", app.LastReceived("acceptedloads", accepted));
+
+				// the server offers an accepted load no more
+				app.Do("menu Accept load");
+				Assert.DoesNotContain("L-9001", app.Do("dialog OK"));
 			});
 		}
 
