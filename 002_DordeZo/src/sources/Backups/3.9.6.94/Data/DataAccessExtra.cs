@@ -51,7 +51,7 @@ namespace DrameTia
 					}
 
 					CompanyInfo.SelectedCompany = null;
-					CompanyInfo.SelectedCompany = CompanyInfo.Companies [0];
+					CompanyInfo.SelectedCompany = CompanyInfo.Companies.FirstOrDefault ();
 
 					Config.AuthorizationFailed = false;
 
