@@ -355,16 +355,21 @@ namespace DordeZo.Screens.Tests
 					app.Do("menu Asset tracking order");
 					Assert.Equal("AssetTrackingActivity", app.Current);
 
-					// an asset picked but not counted is not kept
-					app.Do("tap productButton");
+					// an asset found by the visit's search ("o": several products, one asset) and picked but not counted is not kept
+					app.Do("tap searchButton");
+					app.Do("type textBox12Number o");
+					var screen = app.Do("dialog OK");
+					Assert.Equal("AssetProductListActivity", app.Current);
+					Assert.Contains("listView [ListView] 1 rows", screen);
 					app.Do("row listView 0");
+					Assert.Contains("Cooler | On hand: 0", app.Screen());
 					Assert.Contains("linesTV [TextView] \"Lines: 1\"", app.Screen());
 					app.Do("tap doneButton");
 					Assert.Equal("BatchActivity", app.Current);
 					Assert.False(app.Run(() => AssetTracking.List.Any(x => x.Client.ClientId == 1002)));
 
 					app.Do("menu Asset tracking order");
-					var screen = app.Do("tap productButton");
+					screen = app.Do("tap productButton");
 					Assert.Equal("AssetProductListActivity", app.Current);
 					Assert.Contains("listView [ListView] 2 rows", screen);
 					app.Do("tap searchButton");

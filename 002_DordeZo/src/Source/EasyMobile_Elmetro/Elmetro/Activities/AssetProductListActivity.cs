@@ -37,7 +37,7 @@ namespace CalbeRix
             searchTerm = string.Empty;
             if (Intent.Extras != null && Intent.Extras.Get("search") != null)
             {
-                searchTerm = Intent.Extras.Get("search").ToString();
+                searchTerm = Intent.Extras.Get("search").ToString().ToUpperInvariant();
             }
 
             if (Intent.Extras != null && Intent.Extras.Get("lastProductId") != null)
@@ -52,7 +52,7 @@ namespace CalbeRix
             listView = FindViewById<ListView>(Resource.Id.listView);
             searchButton = FindViewById<Button>(Resource.Id.searchButton);
 
-            adapter = new ArrayAdapter<string>(this, global::Android.Resource.Layout.SimpleListItem1, products.Select(x => x.Name).ToList());
+            adapter = new ArrayAdapter<string>(this, global::Android.Resource.Layout.SimpleListItem1, products.Where(x => x.Name.ToUpper().Contains(searchTerm)).Select(x => x.Name).ToList());
             listView.Adapter = adapter;
             listView.ItemClick += ItemClicked;
             searchButton.Click += SearchButton_Click;
