@@ -1,14 +1,14 @@
 using System;
 using System.IO;
-using System.Linq;
 using DrameTia;
 using Xunit;
 
 namespace DordeZo.Screens.Tests
 {
 	// The catalog and the add-item screens: the main menu's product catalog (categories, products, a product's details
-	// and picture) and, from a new order of Lakeside Gas (the first client of the day), its categories, products and the
-	// add-item screen the company uses (Config.AddItemScreen, OrderScreen, UseCatalog from the server's settings).
+	// and picture) and, from a new order of Lakeside Gas (the first client of the day), its categories and products, and
+	// the categories and add-item screens the company uses (Config.CategoriesScreen, AddItemScreen, OrderScreen, UseCatalog
+	// from the server's settings).
 	[Collection("App")]
 	public class Catalog
 	{
@@ -268,40 +268,42 @@ namespace DordeZo.Screens.Tests
 			});
 		}
 
-		// No first-commit file opens CategoriesActivityNewSimple or CategoriesActivityNewCatalog (every caller names
-		// CategoriesActivity): they are opened here from the order as its Categories button opens CategoriesActivity.
-		string OpenFromOrder(string screenName)
+		// the company's categories screen (Config.CategoriesScreen) opens from the order's Categories button
+		void FromTheOrdersCategories(string screenName, Action<string> job)
 		{
-			NewOrder();
-			return app.StartActivity(screenName, intent => intent.PutExtra("orderId", Order.Orders.Last().OrderId));
+			app.With(() => Config.CategoriesScreen = screenName, () => Config.CategoriesScreen = string.Empty, () =>
+			{
+				NewOrder();
+				var screen = app.Do("tap categoriesButton");
+				Assert.Equal(screenName, app.Current);
+				job(screen);
+			});
 		}
 
 		[Fact]
 		public void CategoriesActivityNewSimple_OpensTheProductsOfTheCategoryFound()
 		{
-			var screen = OpenFromOrder("CategoriesActivityNewSimple");
-			Assert.Contains("#0 Beverages", screen);
-			app.Do("type SearchbBarCategories sna");
-			screen = app.Do("row 0");
-			Assert.Equal("ProductListActivity", app.Current);
-			Assert.Contains("Potato Chips 2oz", screen);
-			app.Do("back");
-			app.Do("back");
-			app.Home();
+			FromTheOrdersCategories("CategoriesActivityNewSimple", screen =>
+			{
+				Assert.Contains("#0 Beverages", screen);
+				app.Do("type SearchbBarCategories sna");
+				screen = app.Do("row 0");
+				Assert.Equal("ProductListActivity", app.Current);
+				Assert.Contains("Potato Chips 2oz", screen);
+			});
 		}
 
 		[Fact]
 		public void CategoriesActivityNewCatalog_OpensTheProductsOfTheCategoryFound()
 		{
-			var screen = OpenFromOrder("CategoriesActivityNewCatalog");
-			Assert.Contains("#1 Snacks", screen);
-			app.Do("type searchView sna");
-			screen = app.Do("row 0");
-			Assert.Equal("ProductListActivity", app.Current);
-			Assert.Contains("Pretzels 3oz", screen);
-			app.Do("back");
-			app.Do("back");
-			app.Home();
+			FromTheOrdersCategories("CategoriesActivityNewCatalog", screen =>
+			{
+				Assert.Contains("#1 Snacks", screen);
+				app.Do("type searchView sna");
+				screen = app.Do("row 0");
+				Assert.Equal("ProductListActivity", app.Current);
+				Assert.Contains("Pretzels 3oz", screen);
+			});
 		}
 
 		// the rules and branches the jobs rest on

@@ -325,7 +325,7 @@ namespace CalbeRix
                     {
 					    if (Config.UseBattery)
 						{
-							using (var i = new Intent(this, typeof(CategoriesActivity)))
+							using (var i = new Intent(this, DataAccess.ActivityProvider.CreateActivity("CategoriesActivity").GetType()))
 							{
 								i.PutExtra("orderId", order.OrderId);
 								i.PutExtra("consignmentCountingIntent", 1);
@@ -633,7 +633,7 @@ namespace CalbeRix
 
 		void ShowCategoryActivity()
 		{
-			using (var i = new Intent(this, typeof(CategoriesActivity)))
+			using (var i = new Intent(this, DataAccess.ActivityProvider.CreateActivity("CategoriesActivity").GetType()))
 			{
 				i.PutExtra("orderId", order.OrderId);
 				this.StartActivity(i);
@@ -1290,7 +1290,7 @@ namespace CalbeRix
 
 		void AddSalesItemClick(object sender, EventArgs e)
 		{
-			using (var i = new Intent(this, typeof(CategoriesActivity)))
+			using (var i = new Intent(this, DataAccess.ActivityProvider.CreateActivity("CategoriesActivity").GetType()))
 			{
 				i.PutExtra("orderId", order.OrderId);
 				i.PutExtra("consignmentCountingIntent", 1);

@@ -136,7 +136,7 @@ namespace CalbeRix
 
 				hideItemBtn.Click += (object sender, EventArgs e) => 
 				{					
-					using (var intent = new Intent (this, typeof(CategoriesActivity))) {
+					using (var intent = new Intent (this, DataAccess.ActivityProvider.CreateActivity("CategoriesActivity").GetType())) {
 						intent.PutExtra (orderIdIntent, order.OrderId);
 						intent.PutExtra ("hiddenItemIntent", "1");
 						StartActivity (intent);
@@ -145,7 +145,7 @@ namespace CalbeRix
 
 				adjustmentItemBtn.Click += (object sender, EventArgs e) => 
 				{					
-					using (var intent = new Intent (this, typeof(CategoriesActivity)))
+					using (var intent = new Intent (this, DataAccess.ActivityProvider.CreateActivity("CategoriesActivity").GetType()))
 					{
 						intent.PutExtra (orderIdIntent, order.OrderId);
 						intent.PutExtra ("adjustmentItemIntent", "1");
@@ -548,7 +548,7 @@ namespace CalbeRix
 
 		void ShowCategoryActivity()
 		{
-			using (var intent = new Intent (this, typeof(CategoriesActivity))) {
+			using (var intent = new Intent (this, DataAccess.ActivityProvider.CreateActivity("CategoriesActivity").GetType())) {
 				intent.PutExtra (orderIdIntent, order.OrderId);
 				StartActivity (intent);
 			}
@@ -2105,7 +2105,7 @@ namespace CalbeRix
 
 			if (item.ItemId == Resource.Id.hiddenItem)
 			{
-				using (var intent = new Intent (this, typeof (CategoriesActivity))) {
+				using (var intent = new Intent (this, DataAccess.ActivityProvider.CreateActivity ("CategoriesActivity").GetType ())) {
 					intent.PutExtra (orderIdIntent, order.OrderId);
 					intent.PutExtra ("hiddenItemIntent", "1");
 					StartActivity (intent);
@@ -2115,7 +2115,7 @@ namespace CalbeRix
 
 			if (item.ItemId == Resource.Id.adjustmentItem)
 			{
-				using (var intent = new Intent (this, typeof (CategoriesActivity)))
+				using (var intent = new Intent (this, DataAccess.ActivityProvider.CreateActivity ("CategoriesActivity").GetType ()))
 				{
 					intent.PutExtra (orderIdIntent, order.OrderId);
 					intent.PutExtra ("adjustmentItemIntent", "1");

@@ -1157,7 +1157,7 @@ namespace CalbeRix
 
 		void ShowCategoryActivity()
 		{
-			using (var categoriesListIntent = new Intent (this, typeof(CategoriesActivity))) {
+			using (var categoriesListIntent = new Intent (this, DataAccess.ActivityProvider.CreateActivity("CategoriesActivity").GetType())) {
 				categoriesListIntent.PutExtra ("orderId", order.OrderId);
 				this.StartActivity (categoriesListIntent);
 			}

@@ -89,6 +89,8 @@ namespace DrameTia
 		public static string CreditScreen = string.Empty;
 		// the company's own add-item screen, the same way
 		public static string AddItemScreen = string.Empty;
+		// the company's own categories screen for an order, the same way
+		public static string CategoriesScreen = string.Empty;
 		public static string VersatileDEXVersion = string.Empty;
 		public static string ElmetroVersion = string.Empty;
 

@@ -177,6 +177,9 @@ namespace DrameTia
 					case "AddItemActivity":
 						name = !string.IsNullOrEmpty(Config.AddItemScreen) ? Config.AddItemScreen : name;
 						break;
+					case "CategoriesActivity":
+						name = !string.IsNullOrEmpty(Config.CategoriesScreen) ? Config.CategoriesScreen : name;
+						break;
 				}
 				return (Activity)Activator.CreateInstance(typeof(DataAccess).Assembly.GetType("CalbeRix." + name, true));
 			}

@@ -2407,7 +2407,7 @@ namespace CalbeRix
 
 		private void ShowCategoryActivity()
 		{
-			using (Intent categoryIntent = new Intent(this, typeof(CategoriesActivity)))
+			using (Intent categoryIntent = new Intent(this, DrameTia.DataAccess.ActivityProvider.CreateActivity("CategoriesActivity").GetType()))
 			{
 				categoryIntent.PutExtra(orderIdIntent, order.OrderId); // the value of a given key.
 				StartActivity(categoryIntent);

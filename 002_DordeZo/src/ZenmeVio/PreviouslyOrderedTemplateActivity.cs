@@ -69,7 +69,7 @@ namespace CalbeRix
                 return;
             }
 
-            using (var intent = new Intent(this, typeof(CategoriesActivity)))
+            using (var intent = new Intent(this, DrameTia.DataAccess.ActivityProvider.CreateActivity("CategoriesActivity").GetType()))
             {
                 intent.PutExtra(orderIdIntent, order.OrderId);
                 StartActivity(intent);

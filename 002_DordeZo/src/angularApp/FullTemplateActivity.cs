@@ -151,7 +151,7 @@ namespace CalbeRix
 
         void ShowCategoryActivity()
         {
-            using (Intent intent = new Intent(this, typeof(CategoriesActivity)))
+            using (Intent intent = new Intent(this, DataAccess.ActivityProvider.CreateActivity("CategoriesActivity").GetType()))
             {
                 intent.PutExtra(orderIdIntent, _order.OrderId);
                 this.StartActivity(intent);

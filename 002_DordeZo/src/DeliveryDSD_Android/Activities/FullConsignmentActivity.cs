@@ -558,7 +558,7 @@ namespace CalbeRix
 
 		void ShowCategoryActivity()
 		{
-			using (var intent = new Intent(this, typeof(CategoriesActivity)))
+			using (var intent = new Intent(this, DataAccess.ActivityProvider.CreateActivity("CategoriesActivity").GetType()))
 			{
 				intent.PutExtra("orderId", order.OrderId);
 				StartActivity(intent);

@@ -284,7 +284,7 @@ namespace CalbeRix
 
 		void ShowCategoryActivity()
 		{
-			using (var newIntent = new Intent(this, typeof(CategoriesActivity)))
+			using (var newIntent = new Intent(this, DataAccess.ActivityProvider.CreateActivity("CategoriesActivity").GetType()))
 			{
 				newIntent.PutExtra(orderIdIntent, order.OrderId);
 				StartActivity(newIntent);

@@ -1194,7 +1194,7 @@ namespace CalbeRix
 
         void ShowCategoryActivity()
         {
-            using (Intent intent = new Intent(this, typeof(CategoriesActivity)))
+            using (Intent intent = new Intent(this, DataAccess.ActivityProvider.CreateActivity("CategoriesActivity").GetType()))
             {
                 intent.PutExtra(orderIdIntent, order.OrderId);
                 intent.PutExtra("asCreditItem", 1);

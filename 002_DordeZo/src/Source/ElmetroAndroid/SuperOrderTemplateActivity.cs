@@ -538,7 +538,7 @@ namespace CalbeRix
 
 		private void ShowCategoryActivity()
 		{
-			using (Intent intent = new Intent(this, typeof(CategoriesActivity)))
+			using (Intent intent = new Intent(this, DataAccess.ActivityProvider.CreateActivity("CategoriesActivity").GetType()))
 			{
 				intent.PutExtra(orderIdIntent, _order.OrderId);
 				StartActivity(intent);
