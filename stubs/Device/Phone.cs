@@ -318,9 +318,12 @@ namespace Device
 			return null;
 		}
 
-		// Back closes the front dialog if it may be cancelled, else goes to the activity as a key press.
+		// Back closes the camera scanner if it is open, else the front dialog if it may be cancelled, else goes to the
+		// activity as a key press.
 		string Back(Activity activity)
 		{
+			if (ZXing.Mobile.MobileBarcodeScanner.Close())
+				return null;
 			var dialog = activity.Dialogs.LastOrDefault();
 			if (dialog != null)
 			{
@@ -333,16 +336,20 @@ namespace Device
 			return null;
 		}
 
-		// The scanner broadcasts the code to the screen in front (ElmetroScannerActivity listens while resumed),
-		// "scan qr CODE" as a QR code; a screen that takes DataWedge intents instead gets one with the action of its intent filter.
+		// The open camera scanner (ZXing.Mobile) reads the code; else the scanner broadcasts it to the screen in front
+		// (ElmetroScannerActivity listens while resumed), "scan qr CODE" as a QR code; a screen that takes DataWedge intents
+		// instead gets one with the action of its intent filter.
 		string Scan(Activity activity, string barcode)
 		{
 			var broadcast = new Intent(ScanAction);
-			if (barcode.StartsWith("qr ", StringComparison.OrdinalIgnoreCase))
+			bool qr = barcode.StartsWith("qr ", StringComparison.OrdinalIgnoreCase);
+			if (qr)
 			{
 				barcode = barcode.Substring(3).Trim();
 				broadcast.PutExtra(SymbologyExtra, "QR");
 			}
+			if (ZXing.Mobile.MobileBarcodeScanner.Read(barcode, qr ? ZXing.BarcodeFormat.QR_CODE : ZXing.BarcodeFormat.All_1D))
+				return null;
 			broadcast.PutExtra(BarcodeExtra, barcode);
 			if (Host.Receivers.Any(r => r.Key == activity && Host.Filters[r.Value].Matches(broadcast)))
 			{

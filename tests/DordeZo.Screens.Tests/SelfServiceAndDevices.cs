@@ -170,19 +170,30 @@ namespace DordeZo.Screens.Tests
 			Assert.Equal("MainActivity", app.Current);
 		}
 
-		// The company's camera scanner (ScannerToUse 4) puts Scan in an order's menu.
+		// The company's camera scanner (ScannerToUse 4) puts Scan in an order's menu: the barcode reader adds the product
+		// of the code scanned to the order and goes back to it; a code of no product gets the order screens' message.
 		[Fact]
-		public void ScanMenuOpensTheBarcodeReader()
+		public void BarcodeReaderAddsTheScannedProductToTheOrder()
 		{
 			app.With(() => Config.ScannerToUse = 4, () => Config.ScannerToUse = 0, () =>
 			{
 				app.OpenClient("Lakeside Gas");
 				app.Do("menu Make order");
-				var screen = app.Do("menu Scan");
+				app.Do("menu Scan");
 				Assert.Equal("BarcodeReaderActivity", app.Current);
-				Assert.Contains("Barcode Reader", screen);
-				app.Do("back");
+				var screen = app.Do("scan 012345000011");
 				Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
+				Assert.Contains("Cola 12oz | UoM: Each | Price: $1.25", screen);
+				Assert.Contains("subtotalValue [TextView] \"Subtotal: $1.25\"", screen);
+
+				app.Do("menu Scan");
+				screen = app.Do("scan 999999999999");
+				Assert.Contains("dialog \"Attention\"", screen);
+				Assert.Contains("No products found", screen);
+				screen = app.Do("dialog OK");
+				Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
+				Assert.Contains("linesNumber [TextView] \"Lines: 1\"", screen);
+				app.DeleteOrder();
 			});
 		}
 
