@@ -1,5 +1,5 @@
 // The device: starts the app's launcher activity on the host and takes the user's commands
-// (tap, type, check, pick, row, longrow, menu, dialog, back, scan, screen); after each one the app's
+// (tap, type, check, pick, row, longrow, menu, dialog, back, scan, photo, location, screen); after each one the app's
 // UI thread runs until idle and the screen is written. The console program and the tests both use it.
 using System;
 using System.Globalization;
@@ -109,8 +109,12 @@ namespace Device
 					return Back(activity);
 				case "scan":
 					return Scan(activity, rest);
+				case "photo":
+					return Photo(rest);
+				case "location":
+					return Location(rest);
 			}
-			return "unknown command " + command + " (tap, type, check, pick, row, longrow, menu, dialog, back, scan, screen, quit)";
+			return "unknown command " + command + " (tap, type, check, pick, row, longrow, menu, dialog, back, scan, photo, location, screen, quit)";
 		}
 
 		// the views the user can reach: the front dialog's, else the screen's
@@ -363,6 +367,27 @@ namespace Device
 			intent.PutExtra(DataWedgeExtra, barcode);
 			intent.ActivityType = activity.GetType();
 			Host.Post(() => ActivityStack.Launch(intent, null, -1));
+			return null;
+		}
+
+		// "photo FILE": the picture the camera's next shot takes (Plugin.Media's CrossMedia.NextPhotoPath)
+		string Photo(string file)
+		{
+			if (!File.Exists(file))
+				return "photo FILE: no picture file " + file;
+			Plugin.Media.CrossMedia.NextPhotoPath = Path.GetFullPath(file);
+			return null;
+		}
+
+		// "location LATITUDE LONGITUDE": where the phone is from now on (Xamarin.Essentials' Geolocation)
+		string Location(string rest)
+		{
+			var parts = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			double latitude, longitude;
+			if (parts.Length != 2 || !double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out latitude)
+				|| !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out longitude))
+				return "location LATITUDE LONGITUDE";
+			Xamarin.Essentials.Geolocation.DeviceLocation = new Xamarin.Essentials.Location(latitude, longitude);
 			return null;
 		}
 	}

@@ -25,17 +25,13 @@ namespace DordeZo.Screens.Tests
 
 		#region helpers
 
-		// the camera's next shot: a small picture
+		// the camera's next shot: a small picture, handed to the device's camera
 		void NextPhoto()
 		{
 			var path = Path.Combine(app.ServerFolder, "..", Guid.NewGuid().ToString("N") + ".png");
 			using (var image = new Image<Rgba32>(8, 6, new Rgba32(200, 30, 30)))
 				image.SaveAsPng(path);
-			app.Run(() =>
-			{
-				Plugin.Media.CrossMedia.NextPhotoPath = path;
-				return 0;
-			});
+			app.Do("photo " + path);
 		}
 
 		void AddClient(string name, string contact)
@@ -399,6 +395,27 @@ namespace DordeZo.Screens.Tests
 				File.WriteAllText(products, before);
 				app.Sync();
 			}
+		}
+
+		// a client without a location (one just added) gets the phone's position from its menu (a presale company), and
+		// the server gets it
+		[Fact]
+		public void SetLocationSendsThePhonesPositionToTheServer()
+		{
+			AddClient("Birch Bakery", "Liam Ortiz");
+			app.With(() => Config.PreSale = true, () =>
+			{
+				Config.PreSale = false;
+				Xamarin.Essentials.Geolocation.DeviceLocation = null;
+			}, () =>
+			{
+				app.OpenClient("Birch Bakery");
+				int sent = app.Received("clientlocations").Length;
+				app.Do("location 39.7817 -89.6501");
+				Assert.Contains("Location sent succesfully!", app.Do("menu Set location"));
+				app.Do("dialog OK");
+				Assert.Equal(Find("Birch Bakery").ClientId + "|39.7817|-89.6501", app.LastReceived("clientlocations", sent));
+			});
 		}
 
 		[Fact]
