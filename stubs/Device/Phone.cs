@@ -1,5 +1,5 @@
 // The device: starts the app's launcher activity on the host and takes the user's commands
-// (tap, type, check, pick, row, longrow, menu, dialog, back, scan, screen); after each one the app's
+// (tap, type, check, pick, row, longrow, menu, dialog, back, scan, photo, location, screen); after each one the app's
 // UI thread runs until idle and the screen is written. The console program and the tests both use it.
 using System;
 using System.Globalization;
@@ -124,8 +124,12 @@ namespace Device
 					return Back(activity);
 				case "scan":
 					return Scan(activity, rest);
+				case "photo":
+					return Photo(rest);
+				case "location":
+					return Location(rest);
 			}
-			return "unknown command " + command + " (tap, type, check, pick, row, longrow, menu, dialog, back, scan, screen, quit)";
+			return "unknown command " + command + " (tap, type, check, pick, row, longrow, menu, dialog, back, scan, photo, location, screen, quit)";
 		}
 
 		// the views the user can reach: the front dialog's, else the screen's
@@ -333,9 +337,12 @@ namespace Device
 			return null;
 		}
 
-		// Back closes the front dialog if it may be cancelled, else goes to the activity as a key press.
+		// Back closes the camera scanner if it is open, else the front dialog if it may be cancelled, else goes to the
+		// activity as a key press.
 		string Back(Activity activity)
 		{
+			if (ZXing.Mobile.MobileBarcodeScanner.Close())
+				return null;
 			var dialog = activity.Dialogs.LastOrDefault();
 			if (dialog != null)
 			{
@@ -348,16 +355,20 @@ namespace Device
 			return null;
 		}
 
-		// The scanner broadcasts the code to the screen in front (ElmetroScannerActivity listens while resumed),
-		// "scan qr CODE" as a QR code; a screen that takes DataWedge intents instead gets one with the action of its intent filter.
+		// The open camera scanner (ZXing.Mobile) reads the code; else the scanner broadcasts it to the screen in front
+		// (ElmetroScannerActivity listens while resumed), "scan qr CODE" as a QR code; a screen that takes DataWedge intents
+		// instead gets one with the action of its intent filter.
 		string Scan(Activity activity, string barcode)
 		{
 			var broadcast = new Intent(ScanAction);
-			if (barcode.StartsWith("qr ", StringComparison.OrdinalIgnoreCase))
+			bool qr = barcode.StartsWith("qr ", StringComparison.OrdinalIgnoreCase);
+			if (qr)
 			{
 				barcode = barcode.Substring(3).Trim();
 				broadcast.PutExtra(SymbologyExtra, "QR");
 			}
+			if (ZXing.Mobile.MobileBarcodeScanner.Read(barcode, qr ? ZXing.BarcodeFormat.QR_CODE : ZXing.BarcodeFormat.All_1D))
+				return null;
 			broadcast.PutExtra(BarcodeExtra, barcode);
 			if (Host.Receivers.Any(r => r.Key == activity && Host.Filters[r.Value].Matches(broadcast)))
 			{
@@ -371,6 +382,27 @@ namespace Device
 			intent.PutExtra(DataWedgeExtra, barcode);
 			intent.ActivityType = activity.GetType();
 			Host.Post(() => ActivityStack.Launch(intent, null, -1));
+			return null;
+		}
+
+		// "photo FILE": the picture the camera's next shot takes (Plugin.Media's CrossMedia.NextPhotoPath)
+		string Photo(string file)
+		{
+			if (!File.Exists(file))
+				return "photo FILE: no picture file " + file;
+			Plugin.Media.CrossMedia.NextPhotoPath = Path.GetFullPath(file);
+			return null;
+		}
+
+		// "location LATITUDE LONGITUDE": where the phone is from now on (Xamarin.Essentials' Geolocation)
+		string Location(string rest)
+		{
+			var parts = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			double latitude, longitude;
+			if (parts.Length != 2 || !double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out latitude)
+				|| !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out longitude))
+				return "location LATITUDE LONGITUDE";
+			Xamarin.Essentials.Geolocation.DeviceLocation = new Xamarin.Essentials.Location(latitude, longitude);
 			return null;
 		}
 	}

@@ -25,17 +25,13 @@ namespace DordeZo.Screens.Tests
 
 		#region helpers
 
-		// the camera's next shot: a small picture
+		// the camera's next shot: a small picture, handed to the device's camera
 		void NextPhoto()
 		{
 			var path = Path.Combine(app.ServerFolder, "..", Guid.NewGuid().ToString("N") + ".png");
 			using (var image = new Image<Rgba32>(8, 6, new Rgba32(200, 30, 30)))
 				image.SaveAsPng(path);
-			app.Run(() =>
-			{
-				Plugin.Media.CrossMedia.NextPhotoPath = path;
-				return 0;
-			});
+			app.Do("photo " + path);
 		}
 
 		void AddClient(string name, string contact)
@@ -355,16 +351,21 @@ namespace DordeZo.Screens.Tests
 					app.Do("menu Asset tracking order");
 					Assert.Equal("AssetTrackingActivity", app.Current);
 
-					// an asset picked but not counted is not kept
-					app.Do("tap productButton");
+					// an asset found by the visit's search ("o": several products, one asset) and picked but not counted is not kept
+					app.Do("tap searchButton");
+					app.Do("type textBox12Number o");
+					var screen = app.Do("dialog OK");
+					Assert.Equal("AssetProductListActivity", app.Current);
+					Assert.Contains("listView [ListView] 1 rows", screen);
 					app.Do("row listView 0");
+					Assert.Contains("Cooler | On hand: 0", app.Screen());
 					Assert.Contains("linesTV [TextView] \"Lines: 1\"", app.Screen());
 					app.Do("tap doneButton");
 					Assert.Equal("BatchActivity", app.Current);
 					Assert.False(app.Run(() => AssetTracking.List.Any(x => x.Client.ClientId == 1002)));
 
 					app.Do("menu Asset tracking order");
-					var screen = app.Do("tap productButton");
+					screen = app.Do("tap productButton");
 					Assert.Equal("AssetProductListActivity", app.Current);
 					Assert.Contains("listView [ListView] 2 rows", screen);
 					app.Do("tap searchButton");
@@ -394,6 +395,27 @@ namespace DordeZo.Screens.Tests
 				File.WriteAllText(products, before);
 				app.Sync();
 			}
+		}
+
+		// a client without a location (one just added) gets the phone's position from its menu (a presale company), and
+		// the server gets it
+		[Fact]
+		public void SetLocationSendsThePhonesPositionToTheServer()
+		{
+			AddClient("Birch Bakery", "Liam Ortiz");
+			app.With(() => Config.PreSale = true, () =>
+			{
+				Config.PreSale = false;
+				Xamarin.Essentials.Geolocation.DeviceLocation = null;
+			}, () =>
+			{
+				app.OpenClient("Birch Bakery");
+				int sent = app.Received("clientlocations").Length;
+				app.Do("location 39.7817 -89.6501");
+				Assert.Contains("Location sent succesfully!", app.Do("menu Set location"));
+				app.Do("dialog OK");
+				Assert.Equal(Find("Birch Bakery").ClientId + "|39.7817|-89.6501", app.LastReceived("clientlocations", sent));
+			});
 		}
 
 		[Fact]
