@@ -245,8 +245,9 @@ namespace Communicator
 					frames.Write(GotIt);
 					break;
 				case "GetDeepLinkCommand":
+					// the self service invitation: the app waits for "done" once it is kept
 					Company.Keep("deeplink", salesmanId, frames.ReadString());
-					frames.Write(string.Empty);
+					frames.Write("done");
 					break;
 				case "GetExcelFileCommand":
 					frames.ReadString();
@@ -279,7 +280,9 @@ namespace Communicator
 
 				// what the app sends without waiting for an answer
 				case "InvoicesAR":
-					Company.Keep("payments", salesmanId, frames.Read());
+					var payments = frames.Read();
+					Company.Keep("payments", salesmanId, payments);
+					Company.ApplyPayments(payments);
 					break;
 				case "ReceiveTransferCommand":
 					Company.Keep("transfers", salesmanId, frames.Read());
@@ -300,7 +303,10 @@ namespace Communicator
 
 				// files the app sends and waits for "got it"
 				case "OrdersCommand":
-					Keep("orders", salesmanId, frames);
+					var orders = frames.Read();
+					Company.Keep("orders", salesmanId, orders);
+					Company.SetConsignmentFromOrders(orders);
+					frames.Write(GotIt);
 					break;
 				case "SignaturesCommand":
 					Keep("signatures", salesmanId, frames);
@@ -333,7 +339,10 @@ namespace Communicator
 					Keep("buildtoqty", salesmanId, frames);
 					break;
 				case "NewConsignmentCommand":
-					Keep("consignments", salesmanId, frames);
+					var consignment = frames.Read();
+					Company.Keep("consignments", salesmanId, consignment);
+					Company.SetConsignment(consignment);
+					frames.Write(GotIt);
 					break;
 				case "ClientProdSortCommand":
 					Keep("clientprodsort", salesmanId, frames);

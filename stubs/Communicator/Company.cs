@@ -275,6 +275,95 @@ namespace Communicator
 
 		#endregion
 
+		#region what the app sends that changes the company's tables
+
+		// the payments the app sends (a zipped DataSet xml, a row an invoice paid) come off the invoices' balances and their
+		// clients' open balances; an invoice paid in full is no longer open
+		public void ApplyPayments(byte[] content)
+		{
+			if (content == null)
+				return;
+			lock (locker)
+			{
+				var invoices = ReadTable("INVOICES");
+				var clients = ReadTable("CLIENTS");
+				foreach (var payment in DataSetXml(content).Elements("InvoicePayment"))
+				{
+					var invoice = invoices.FirstOrDefault(x => x[0] == (string)payment.Element("ClientId") && x[1] == (string)payment.Element("InvoiceNumber"));
+					if (invoice == null)
+						continue;
+					double amount = (double)payment.Element("Amount");
+					invoice[3] = Money(invoice[3], amount);
+					var client = clients.FirstOrDefault(x => x[0] == invoice[0]);
+					if (client != null)
+						client[9] = Money(client[9], amount);
+				}
+				WriteTable("INVOICES", invoices.Where(x => double.Parse(x[3], CultureInfo.InvariantCulture) > 0));
+				WriteTable("CLIENTS", clients);
+			}
+		}
+
+		static string Money(string balance, double paid)
+		{
+			return Math.Round(double.Parse(balance, CultureInfo.InvariantCulture) - paid, 2).ToString("0.00", CultureInfo.InvariantCulture);
+		}
+
+		// the consignment file the app sends (a row a product: client, product, quantity, price, as CONSIGNMENT's rows)
+		public void SetConsignment(byte[] content)
+		{
+			if (content != null)
+				SetConsignment(Encoding.UTF8.GetString(content).Split('\n').Select(x => x.TrimEnd('\r')).Where(x => x.Length > 0).Select(x => x.Split(DataLineSplitter)));
+		}
+
+		// the orders the app sends (a DataSet xml): each line of a consignment order (type 3) whose consignment was
+		// updated leaves the client that new consignment
+		public void SetConsignmentFromOrders(byte[] content)
+		{
+			if (content == null)
+				return;
+			var orders = DataSetXml(content);
+			var clients = orders.Elements("Order").Where(x => (int)x.Element("OrderType") == 3 && !(bool)x.Element("Voided"))
+				.ToDictionary(x => (string)x.Element("OrderID"), x => (string)x.Element("ClientID"));
+			SetConsignment(orders.Elements("OrderDetail").Where(x => clients.ContainsKey((string)x.Element("OrderID")) && (bool)x.Element("ConsignmentUpdated"))
+				.Select(x => new[] { clients[(string)x.Element("OrderID")], (string)x.Element("ProductID"), (string)x.Element("ConsignmentNew"), (string)x.Element("ConsignmentNewPrice") }).ToList());
+		}
+
+		// each row takes the place of what CONSIGNMENT had for that client and product
+		void SetConsignment(IEnumerable<string[]> rows)
+		{
+			lock (locker)
+			{
+				var consignment = ReadTable("CONSIGNMENT");
+				foreach (var row in rows)
+				{
+					consignment.RemoveAll(x => x[0] == row[0] && x[1] == row[1]);
+					consignment.Add(row);
+				}
+				WriteTable("CONSIGNMENT", consignment);
+			}
+		}
+
+		// the app's DataSet xml, zipped as it sends it (a sent orders package sent again comes unzipped)
+		static XElement DataSetXml(byte[] content)
+		{
+			var stream = new MemoryStream(content);
+			if (content.Length < 2 || content[0] != 'P' || content[1] != 'K')
+				return XElement.Load(stream);
+			using (var zip = new ZipArchive(stream))
+			using (var entry = zip.Entries[0].Open())
+				return XElement.Load(entry);
+		}
+
+		// tables/<TABLE>.txt with its comment lines and the rows
+		void WriteTable(string table, IEnumerable<string[]> rows)
+		{
+			string path = Path.Combine(Folder, "tables", table + ".txt");
+			var comments = File.Exists(path) ? File.ReadAllLines(path).Where(x => x.StartsWith("#", StringComparison.Ordinal)) : Enumerable.Empty<string>();
+			File.WriteAllLines(path, comments.Concat(rows.Select(x => string.Join("|", x.Select(f => f.Replace("|", "\\|"))))).ToList());
+		}
+
+		#endregion
+
 		static List<string[]> ReadRows(string path)
 		{
 			if (!File.Exists(path))

@@ -133,6 +133,13 @@ namespace DordeZo.Screens.Tests
 			return Directory.Exists(folder) ? Directory.GetFiles(folder, "*", SearchOption.AllDirectories) : new string[0];
 		}
 
+		// The server's tables back as its data has them, once a job sent what the server applies to them (payments,
+		// consignment), so that the next sync of another test brings what it expects.
+		public void RestoreServerTables()
+		{
+			CopyFolder(Path.Combine(AppContext.BaseDirectory, "data", "tables"), Path.Combine(ServerFolder, "tables"));
+		}
+
 		// The newest of a kind the server got, which came after the count before.
 		public string LastReceived(string kind, int before)
 		{

@@ -23,10 +23,12 @@ namespace DordeZo.Screens.Tests
 			this.app = app;
 		}
 
-		// the settings put back; a visit left open (a failed test) is voided and clocked out so the next test can go home
+		// the settings and the server's consignment put back; a visit left open (a failed test) is voided and clocked out so
+		// the next test can go home
 		public void Dispose()
 		{
 			Company(Settings, false);
+			app.RestoreServerTables();
 			for (int i = 0; i < 10 && app.Current != "BatchActivity" && app.Current != "MainActivity"; i++)
 				app.Run(() => app.Phone.Do(app.Phone.Current.GetType().Name == "FullConsignmentActivity" ? "menu Delete" : "back"));
 			app.Run(() => app.Phone.Do("dialog Yes"));

@@ -51,13 +51,15 @@ namespace DordeZo.Screens.Tests
 			app.Home();
 		}
 
-		// the payments tab's Send payments, answered Yes
+		// the payments tab's Send payments, answered Yes (the server's invoices then put back)
 		string SendPayments()
 		{
 			app.Home();
 			app.Do("tap Payments");
 			app.Do("tap PaymentFragmentLayoutSendPayments");
-			return app.Do("dialog Yes");
+			var screen = app.Do("dialog Yes");
+			app.RestoreServerTables();
+			return screen;
 		}
 
 		// every payment in the payments tab taken out, as the user deletes them one by one

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Communicator;
@@ -77,6 +79,28 @@ namespace DordeZo.Tests
 			string orders = Path.Combine(server.Company.ReceivedFolder, "orders");
 			Assert.Single(Directory.GetFiles(orders));
 			Assert.DoesNotContain(Batch.List, x => x.Id == batch.Id);
+		}
+
+		// Lakeside Gas pays 50.00 of A-0998 (95.40) and Corner Market all of A-0995 (60.00)
+		[Fact]
+		public void PaymentSentComesOffTheInvoiceAtTheNextSync()
+		{
+			// as the company's settings.txt has it: the invoices come with their balances
+			Config.ShowInvoiceTotal = true;
+			Assert.Null(DataAccessEx.DownloadData(false, false));
+			foreach (var paid in new[] { Tuple.Create("A-0998", 50.0), Tuple.Create("A-0995", 60.0) })
+			{
+				var invoice = Invoice.OpenInvoices.Single(x => x.InvoiceNumber == paid.Item1);
+				var payment = new InvoicePayment(invoice.Client) { InvoicesId = invoice.InvoiceId.ToString(CultureInfo.InvariantCulture) };
+				payment.Components.Add(new PaymentComponent { Amount = paid.Item2, PaymentMethod = "Cash" });
+				payment.Save();
+			}
+
+			DataAccess.SendInvoicePayments(new Dictionary<string, double>());
+			Assert.Null(DataAccessEx.DownloadData(false, false));
+
+			Assert.Equal(45.40, Invoice.OpenInvoices.Single(x => x.InvoiceNumber == "A-0998").Balance, 2);
+			Assert.DoesNotContain(Invoice.OpenInvoices, x => x.InvoiceNumber == "A-0995");
 		}
 
 		[Fact]
