@@ -27,7 +27,7 @@ namespace DordeZo.Screens.Tests
 		{
 			app.Home();
 			var screen = app.Do("tap Invoices");
-			return app.Do("row listView1 " + Row(screen, "Order: " + number));
+			return app.Do("row listView1 " + Row(screen, "Invoice" + number));
 		}
 
 		// one way of paying in the payment screen: the method's place in the drop-down (0 cash, 1 check), amount, number
@@ -98,15 +98,15 @@ namespace DordeZo.Screens.Tests
 		{
 			app.Home();
 			var screen = app.Do("tap Invoices");
-			Assert.Contains("Corner Market | Order: A-0991 | $120.00 | 12/20/2026 | $120.00", screen);
-			Assert.Contains("Corner Market | Order: A-0995 | $60.00", screen);
-			Assert.Contains("Lakeside Gas | Order: A-0998 | $95.40", screen);
+			Assert.Contains("Corner Market | InvoiceA-0991 | $120.00 | 12/20/2026 | $120.00", screen);
+			Assert.Contains("Corner Market | InvoiceA-0995 | $60.00", screen);
+			Assert.Contains("Lakeside Gas | InvoiceA-0998 | $95.40", screen);
 			Assert.Contains("Invoices pending total: $275.40", screen);
 
-			screen = app.Do("row listView1 " + Row(screen, "Order: A-0991"));
+			screen = app.Do("row listView1 " + Row(screen, "InvoiceA-0991"));
 			Assert.Equal("InvoiceDetailsActivity", app.Current);
 			Assert.Contains("\"Corner Market\"", screen);
-			Assert.Contains("Order number: A-0991", screen);
+			Assert.Contains("Consignment number: A-0991", screen);
 			Assert.Contains("Order total: $120.00", screen);
 			Assert.Contains("Cola 12oz | Quantity: 48 | Price: $1.25 | UoM: Each | Total: $60.00", screen);
 			Assert.Contains("Potato Chips 2oz | Quantity: 40 | Price: $1.50 | UoM: Each | Total: $60.00", screen);

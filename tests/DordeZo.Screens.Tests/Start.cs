@@ -27,7 +27,7 @@ namespace DordeZo.Screens.Tests
 		{
 			var screen = app.Home();
 			Assert.Contains("Lakeside Gas", screen);
-			Assert.Contains("Order: A-0998", app.Do("tap Invoices"));
+			Assert.Contains("InvoiceA-0998", app.Do("tap Invoices"));
 			Assert.Contains("textView3", app.Do("tap Transactions"));
 			Assert.Contains("PaymentFragmentLayoutAddPayment", app.Do("tap Payments"));
 			Assert.Contains("clientlist", app.Do("tap Clients"));

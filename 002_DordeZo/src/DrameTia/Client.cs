@@ -152,7 +152,7 @@ namespace DrameTia
 		// how much of the product the client takes a week, from his invoices; -1 when they don't span a week to measure by
 		public double Average(int productId)
 		{
-			var history = InvoiceDetail.ClientProduct(ClientId, productId).Where(x => x.InvoiceType != 1).ToList();
+			var history = InvoiceDetail.ClientProduct(ClientId, productId).Where(x => x.InvoiceType != 3).ToList();
 			if (history.Count < 2 || history[0].Date == history[history.Count - 1].Date)
 				return -1;
 			return LastTwoDetails.FromHistory(history).PerWeek;

@@ -36,7 +36,7 @@ namespace DrameTia
 
 		static IEnumerable<IGrouping<int, InvoiceDetail>> ClientHistory(int clientId, bool onlySales)
 		{
-			return Details.Where(x => x.ClientId == clientId && (!onlySales || x.InvoiceType != 1)).GroupBy(x => x.ProductId);
+			return Details.Where(x => x.ClientId == clientId && (!onlySales || x.InvoiceType != 3)).GroupBy(x => x.ProductId);
 		}
 
 		// per product the client bought: the last and the one before, and how much a week
