@@ -262,7 +262,7 @@ namespace DordeZo.Screens.Tests
 
 				screen = app.Do("tap ProductCatalogImageActivityLayoutAdd");
 				Assert.Equal("PreviouslyOrderedTemplateActivity", app.Current);
-				Assert.Contains("Orange Soda 12oz | Price: $1.20", screen);
+				Assert.Contains("Orange Soda 12oz | UoM: Each | Price: $1.20", screen);
 				Assert.Contains("Subtotal: $4.80", screen);
 				DeleteOrder();
 			});

@@ -227,10 +227,10 @@ namespace DordeZo.Screens.Tests
 				var screen = app.Do("dialog Set");
 				Assert.Contains("Lines :1", screen);
 				Assert.Contains("Qty Sold :6", screen);
-				Assert.Contains("Total: $10.50", screen);
+				Assert.Contains("Total: $11.13", screen);
 				screen = app.Do("tap PreviouslyOrderedTemplateActivityLayoutButtonDone");
 				Assert.Equal("ClientDetailsActivity", app.Current);
-				Assert.Contains("$10.50", Line(screen, "Amount"));
+				Assert.Contains("$11.13", Line(screen, "Amount"));
 			});
 		}
 

@@ -158,6 +158,23 @@ namespace DordeZo.Tests
 			Assert.Equal(0, untaxed.CalculateTax());
 		}
 
+		// a template's line built without the order (CytazoTemplateActivity) and a department line put straight in the details
+		[Fact]
+		public void LineAddedToAnOrderGetsItsTaxRuleAndTheProductsDefaultUnit()
+		{
+			box.IsDefault = true;
+			var order = new Order(NewClient(810, true), false);
+			var built = new OrderDetail(soda, 2, null) { Price = 30 };
+			order.AddDetail(built);
+			Assert.True(built.Taxed);
+			Assert.Same(box, built.UnitOfMeasure);
+			Assert.Equal(4.8, order.CalculateTax(), 6);
+
+			var department = new OrderDetail(soda, 1, order);
+			order.Details.Add(department);
+			Assert.Same(box, department.UnitOfMeasure);
+		}
+
 		[Fact]
 		public void FreeItemsOfTheOffersAreAddedAtNoCharge()
 		{

@@ -54,5 +54,17 @@ namespace DordeZo.Tests
 			Assert.Equal(21.60, price, 6);
 			Assert.False(Offer.ProductHasSpecialPriceForClient(cola, other, out price));
 		}
+
+		// the list price DiscountPerLinePrinter prints (L.PRICE) beside the price the line is sold at
+		[Fact]
+		public void LineCarriesItsProductsListPriceFromWhenItIsPriced()
+		{
+			var detail = new OrderDetail(cola, 3, null) { Price = 1.05 };
+			Assert.Equal(1.25, detail.ListPrice);
+
+			cola.PriceLevel0 = 1.30;
+			detail.Price = 1.00;
+			Assert.Equal(1.25, detail.ListPrice);
+		}
 	}
 }

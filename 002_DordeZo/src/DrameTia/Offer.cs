@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Globalization;
 using System.Collections.Generic;
 
 namespace DrameTia
@@ -91,6 +92,18 @@ namespace DrameTia
 			if (offer == null)
 				return string.Empty;
 			return DataAccess.GetSingleUDF("promoname", offer.ExtraFields);
+		}
+
+		// the offer as the lines' comments name it: its promotion's name, else what it asks and gives
+		public override string ToString()
+		{
+			var name = DataAccess.GetSingleUDF("promoname", ExtraFields);
+			if (!string.IsNullOrEmpty(name))
+				return name;
+			string product = Product != null ? Product.Name : ProductId.ToString(CultureInfo.InvariantCulture);
+			if (FreeQty > 0)
+				return product + ": buy " + MinimunQty.ToString(CultureInfo.CurrentCulture) + ", get " + FreeQty.ToString(CultureInfo.CurrentCulture);
+			return product + ": " + Price.ToString("C", CultureInfo.CurrentCulture);
 		}
 	}
 }

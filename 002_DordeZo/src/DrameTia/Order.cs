@@ -178,10 +178,15 @@ namespace DrameTia
 			return Voided || Finished || Dexed;
 		}
 
+		// a line built without the order gets the order's tax rule, and one without a unit the product's default unit
 		public void AddDetail(OrderDetail detail)
 		{
 			if (detail.OrderDetailId == 0 || Details.Any(x => x.OrderDetailId == detail.OrderDetailId))
 				detail.OrderDetailId = NextDetailId();
+			if (detail.Order == null && detail.Product != null)
+				detail.Taxed = GetTaxForOneProduct(detail.Product) > 0;
+			if (detail.UnitOfMeasure == null && detail.Product != null)
+				detail.UnitOfMeasure = detail.Product.UnitOfMeasures.FirstOrDefault(x => x.IsDefault);
 			detail.Order = this;
 			Details.Add(detail);
 		}

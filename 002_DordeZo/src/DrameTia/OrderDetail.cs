@@ -26,7 +26,18 @@ namespace DrameTia
 		public float Qty { get; set; }
 		public float Ordered { get; set; }
 		public float Weight { get; set; }
-		public double Price { get; set; }
+		double price;
+		// the line carries its product's list price from when it is first priced
+		public double Price
+		{
+			get { return price; }
+			set
+			{
+				price = value;
+				if (ListPrice == 0 && Product != null)
+					ListPrice = Product.PriceLevel0;
+			}
+		}
 		public double ExpectedPrice { get; set; }
 		public double ListPrice { get; set; }
 		public double DexPrice { get; set; }
@@ -95,6 +106,8 @@ namespace DrameTia
 			{
 				OrderDetailId = order.NextDetailId();
 				Taxed = product != null && order.GetTaxForOneProduct(product) > 0;
+				if (product != null)
+					UnitOfMeasure = product.UnitOfMeasures.FirstOrDefault(x => x.IsDefault);
 			}
 		}
 
