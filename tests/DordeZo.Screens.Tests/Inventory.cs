@@ -333,10 +333,16 @@ namespace DordeZo.Screens.Tests
 			}));
 		}
 
-		// with loads on demand (a company setting) the server's load orders of the day: L-9001, Cola 24 and Chips 12
+		// with loads on demand (a company setting) the server's load orders of the day: L-9001, Cola 24 and Chips 12; the
+		// truck's load of the sync is then on the truck, as the inventory's accept load leaves it
 		[Fact]
 		public void AcceptLoadOrderListLoadsTheChosenOrders()
 		{
+			if (!app.Run(() => DataAccess.PendingLoadToAccept))
+			{
+				app.OpenEndOfDay();
+				app.EndTheDay();
+			}
 			float before = app.Stock(Cola);
 			int accepted = app.Received("acceptedloads").Length;
 			app.With(() => Config.SyncLoadOnDemand = true, () => Config.SyncLoadOnDemand = false, () =>
@@ -351,6 +357,7 @@ namespace DordeZo.Screens.Tests
 				Assert.Equal("MainActivity", app.Current);
 				Assert.Equal(before + 24, app.Stock(Cola));
 				Assert.StartsWith("9001\n", app.LastReceived("acceptedloads", accepted));
+				Assert.False(app.Run(() => DataAccess.PendingLoadToAccept));
 			});
 		}
 

@@ -713,6 +713,20 @@ namespace DordeZo.Screens.Tests
 			}, () => Config.AcceptLoadEditable = true, () => Config.AcceptLoadEditable = false);
 		}
 
+		// the accept-load list left without accepting: no load or delivery stays pending on the device (sign out asks for none)
+		[Fact]
+		public void AcceptLoadLeftWithoutAcceptingLeavesNoOrderPending()
+		{
+			WithRoute(() =>
+			{
+				int id = Deliver(1004, 0, "101|12|1.25");
+				Row(AcceptLoad(), "S-" + id);
+				app.Do("back");
+				Assert.Equal("MainActivity", app.Current);
+				Assert.False(app.Run(() => Order.Orders.Any(x => x.PendingLoad)));
+			});
+		}
+
 		[Fact]
 		public void DeliveryCheckingRefusesARepeatedLabelAndAnotherLinesLabel()
 		{

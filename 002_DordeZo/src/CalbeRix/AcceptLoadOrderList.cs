@@ -86,6 +86,8 @@ namespace CalbeRix
 				var state = ActivityState.GetState(GetType().FullName);
 				if (state != null)
 					ActivityState.RemoveState(state);
+				// the loads not accepted stay on the server, none is left pending on the device
+				DataAccess.DeletePengingLoads();
 			}
 
 			return base.OnKeyDown(keyCode, e);
@@ -167,6 +169,9 @@ namespace CalbeRix
 					}
 
 					DataAccessEx.SaveInventory();
+					// the load is on the truck: the inventory's accept load has nothing left to take
+					DataAccess.PendingLoadToAccept = false;
+					Config.SaveAppStatus();
 				}
 				catch (Exception ex)
 				{
