@@ -1,3 +1,4 @@
+using System.Linq;
 using Android.App;
 using Android.Content.PM;
 
@@ -10,5 +11,17 @@ namespace CalbeRix
 	[Activity(Label = "@string/addCreditItems", MainLauncher = false, LaunchMode = LaunchMode.SingleTop)]
 	public class CreditSectionActivity : MineRenOrderCreditActivity
 	{
+		protected override void OnStart()
+		{
+			// an add-item screen brought this screen up with none open (its item was chosen from the order's own screen): this
+			// screen takes the place of the screens that chose it, so that its buttons open the categories and products anew
+			// instead of those screens' states coming back (LoadNextActivity)
+			var orderScreen = order == null ? null : ActivityState.States.FirstOrDefault(x => x.State.ContainsKey(orderIdIntent)
+				&& x.State[orderIdIntent] == order.OrderId.ToString());
+			if (orderScreen != null && ActivityState.GetState(GetType().FullName) == null)
+				ActivityState.RemoveStatesUntilGetType(orderScreen.ActivityType);
+
+			base.OnStart();
+		}
 	}
 }

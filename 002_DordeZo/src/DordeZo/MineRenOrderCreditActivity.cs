@@ -143,7 +143,7 @@ namespace CalbeRix
             var dets = order.Details;
             linesNumber.Text = GetString(Resource.String.numberOfLines) + dets.Count.ToString(CultureInfo.CurrentCulture);
             qty.Text = GetString(Resource.String.qty) +
-                dets.Sum(x => x.IsCredit ? 0 : x.Qty).ToString(CultureInfo.CurrentCulture);
+                dets.Sum(x => x.IsCredit ? x.Qty : 0).ToString(CultureInfo.CurrentCulture);
 
             if (buttons.ContainsKey(GetString(Resource.String.discount)))
                 buttons[GetString(Resource.String.discount)].Text = GetString(Resource.String.discountLabel) + Math.Abs(order.CalculateDiscount()).ToString("C", CultureInfo.CurrentCulture);
