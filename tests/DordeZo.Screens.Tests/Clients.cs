@@ -446,7 +446,7 @@ namespace DordeZo.Screens.Tests
 				Assert.Contains("sessionInfo [TextView] \"Clock in: ", screen);
 				Assert.Contains("sessionInfo [TextView] \"On break\"", app.Do("tap startBreak"));
 				screen = app.Do("tap endBreak");
-				Assert.Contains("#0 Clients are locked until you clock in | ", screen);
+				Assert.Contains("#0 Break | ", screen);
 				Assert.Contains("endBreak [Button] \"End break\" (disabled)", screen);
 
 				// an order not sent keeps the salesman clocked in
