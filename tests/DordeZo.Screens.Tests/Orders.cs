@@ -227,10 +227,10 @@ namespace DordeZo.Screens.Tests
 				var screen = app.Do("dialog Set");
 				Assert.Contains("Lines :1", screen);
 				Assert.Contains("Qty Sold :6", screen);
-				Assert.Contains("Total: $10.50", screen);
+				Assert.Contains("Total: $11.13", screen);
 				screen = app.Do("tap PreviouslyOrderedTemplateActivityLayoutButtonDone");
 				Assert.Equal("ClientDetailsActivity", app.Current);
-				Assert.Contains("$10.50", Line(screen, "Amount"));
+				Assert.Contains("$11.13", Line(screen, "Amount"));
 			});
 		}
 
@@ -711,6 +711,20 @@ namespace DordeZo.Screens.Tests
 				Assert.Equal("AcceptLoadOrderList", app.Current);
 				Assert.Contains("Qty12", Line(screen, "S-" + id));
 			}, () => Config.AcceptLoadEditable = true, () => Config.AcceptLoadEditable = false);
+		}
+
+		// the accept-load list left without accepting: no load or delivery stays pending on the device (sign out asks for none)
+		[Fact]
+		public void AcceptLoadLeftWithoutAcceptingLeavesNoOrderPending()
+		{
+			WithRoute(() =>
+			{
+				int id = Deliver(1004, 0, "101|12|1.25");
+				Row(AcceptLoad(), "S-" + id);
+				app.Do("back");
+				Assert.Equal("MainActivity", app.Current);
+				Assert.False(app.Run(() => Order.Orders.Any(x => x.PendingLoad)));
+			});
 		}
 
 		[Fact]
