@@ -107,7 +107,7 @@ namespace DordeZo.Screens.Tests
 			Assert.Equal("InvoiceDetailsActivity", app.Current);
 			Assert.Contains("\"Corner Market\"", screen);
 			Assert.Contains("Consignment number: A-0991", screen);
-			Assert.Contains("Order total: $120.00", screen);
+			Assert.Contains("Consignment total: $120.00", screen);
 			Assert.Contains("Cola 12oz | Quantity: 48 | Price: $1.25 | UoM: Each | Total: $60.00", screen);
 			Assert.Contains("Potato Chips 2oz | Quantity: 40 | Price: $1.50 | UoM: Each | Total: $60.00", screen);
 			app.Home();
