@@ -484,6 +484,34 @@ namespace DordeZo.Screens.Tests
 			Assert.Equal(new[] { "9", "9" }, new[] { cola[1], cola[15] });
 		}
 
+		// the count survives the app started again on the phone's folder (its settings, status and data read back) before
+		// the end of the day: the day still sends it, counted
+		[Fact]
+		public void TheCountedEndingInventoryIsSentAfterARestart()
+		{
+			app.HaveStock();
+			int sent = app.Received("leftoverinventory").Length;
+			app.With(() => Config.Delivery = true, () => Config.Delivery = false, () =>
+			{
+				CountColaNine();
+				app.Run(() =>
+				{
+					Config.Initialize();
+					DataAccessEx.Initialize();
+					Device.Phone.Start(AppFixture.Manifest, app.DataFolder);
+					return 0;
+				});
+				app.Set(() => Config.Delivery = true);
+				Assert.Equal("EndOfDayActivity", app.Current);
+				app.Do("tap endOfDayButton");
+				app.Do("dialog Yes");
+				app.Do("dialog OK");
+			});
+			app.Sync();
+			var cola = app.LastReceived("leftoverinventory", sent).Split('\n').First(x => x.StartsWith("101\u0014")).Split('\u0014');
+			Assert.Equal(new[] { "9", "9", "1" }, new[] { cola[1], cola[15], cola[cola.Length - 3] });
+		}
+
 		// the summary's sales column counts a sale as the truck's quantity takes it
 		[Fact]
 		public void TheInventorySummaryCountsTheSales()

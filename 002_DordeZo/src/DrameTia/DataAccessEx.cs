@@ -185,7 +185,7 @@ namespace DrameTia
 			}
 		}
 
-		// the warehouse's inventory of each product and the truck's, a line per lot
+		// the warehouse's inventory of each product and the truck's, a line per lot, with the status that says whether the truck's was counted
 		public static void SaveInventory()
 		{
 			lock (FileOperationsLocker.lockFilesObject)
@@ -202,6 +202,7 @@ namespace DrameTia
 							.Select(y => Convert.ToString(y, CultureInfo.InvariantCulture))));
 				}
 				File.WriteAllLines(Config.InventoryStoreFile, lines);
+				Config.SaveAppStatus();
 			}
 		}
 
