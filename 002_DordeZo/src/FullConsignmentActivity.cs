@@ -153,6 +153,7 @@ namespace CalbeRix
                     if (line.FromPar)
                     {
                         line.Detail.Qty = line.Sold;
+                        line.Detail.IsCredit = line.Detail.Damaged = false;
                         if (line.Detail.Qty == 0)
                         {
                             if (line.Return > 0)

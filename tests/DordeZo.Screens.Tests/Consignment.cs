@@ -333,6 +333,31 @@ namespace DordeZo.Screens.Tests
 			Assert.False(app.Run(() => Order.Orders.Any(x => x.OrderType == OrderType.Consignment && x.Client.ClientId == 1005)));
 		}
 
+		// a par kicked out before it is counted is a sale of what the count leaves sold, not a credit of it
+		[Fact]
+		public void ParInConsignmentKickedOutThenCountedSellsWhatWasSold()
+		{
+			int before = app.Received("orders").Length;
+			Company("UseFullConsignment PreSaleConsigment ParInConsignment");
+			app.OpenClient("Westside School");
+			var screen = app.Do("menu Pickup");
+			app.Do("tap button4#" + AppFixture.Row(screen, "Pretzels 3oz"));
+			app.Do("type editText1 1");
+			app.Do("dialog Accept");
+			app.Do("tap button2#" + AppFixture.Row(screen, "Pretzels 3oz"));
+			app.Do("type consCountTxt 2");
+			screen = app.Do("dialog OK");
+			Assert.EndsWith("| 6 | 6 | 2 | 4 | 1", Line(screen, "Pretzels 3oz"));
+			Assert.EndsWith("Total cost: 7.00\"", Line(screen, "Total cost"));
+			app.Do("menu Done");
+			app.Do("dialog Yes");
+			app.Do("dialog OK");
+			var line = Regex.Match(app.LastReceived("orders", before), "<ProductID>202</ProductID>.*?</OrderDetail>").Value;
+			Assert.Contains("<Qty>4</Qty>", line);
+			Assert.Contains("<Damaged>false</Damaged>", line);
+			Assert.Contains("<IsCredit>false</IsCredit>", line);
+		}
+
 		// a warranty past the product's time is refused, and every adjusted item needs its warranty
 		[Fact]
 		public void ConsAdjustmentWarrantyRules()
