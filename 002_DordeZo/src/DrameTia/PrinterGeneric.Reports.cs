@@ -187,7 +187,7 @@ namespace DrameTia
 			var rows = SortDetails.SortedDetails(DataAccess.ExtendedSendTheLeftOverInventory().Where(x => !x.IsEmpty)).ToList();
 			return PrintReport("INVENTORY SETTLEMENT", ReportNumber(index, count),
 				new[] { "PRODUCT", "BEG+LOAD", "SALES", "END", "O/S" },
-				rows.Select(x => new[] { x.Product.Name, Qty(x.BegInv + x.LoadOut), Qty(x.Sales), Qty(x.EndInventory), x.OverShort ?? string.Empty }),
+				rows.Select(x => new[] { x.Product.Name, Qty(x.BegInv + x.LoadOut + x.Adj), Qty(x.Sales), Qty(x.EndInventory), x.OverShort ?? string.Empty }),
 				null);
 		}
 
