@@ -55,7 +55,7 @@ namespace DordeZo.Tests
 			Assert.False(Offer.ProductHasSpecialPriceForClient(cola, other, out price));
 		}
 
-		// the list price DiscountPerLinePrinter prints (L.PRICE) beside the price the line is sold at
+		// the list price DiscountPerLinePrinter prints (L.PRICE) beside the price the line is sold at, in the line's unit
 		[Fact]
 		public void LineCarriesItsProductsListPriceFromWhenItIsPriced()
 		{
@@ -65,6 +65,9 @@ namespace DordeZo.Tests
 			cola.PriceLevel0 = 1.30;
 			detail.Price = 1.00;
 			Assert.Equal(1.25, detail.ListPrice);
+
+			var caseLine = new OrderDetail(cola, 2, null) { UnitOfMeasure = box, Price = 21.60 };
+			Assert.Equal(31.20, caseLine.ListPrice, 6);
 		}
 	}
 }

@@ -35,7 +35,7 @@ namespace DrameTia
 			{
 				price = value;
 				if (ListPrice == 0 && Product != null)
-					ListPrice = Product.PriceLevel0;
+					ListPrice = Product.PriceLevel0 * (UnitOfMeasure != null ? UnitOfMeasure.Conversion : 1);
 			}
 		}
 		public double ExpectedPrice { get; set; }
