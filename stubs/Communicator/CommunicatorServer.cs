@@ -379,7 +379,9 @@ namespace Communicator
 					break;
 				case "UpdateClientNoteCommand":
 					string clientId = frames.ReadString();
-					Company.Keep("clientnotes", salesmanId, clientId + "\n" + frames.ReadString());
+					string note = frames.ReadString();
+					Company.Keep("clientnotes", salesmanId, clientId + "\n" + note);
+					Company.SetClient(clientId, 21, note);
 					frames.Write(GotIt);
 					break;
 				case "GetClientPictures":
@@ -393,7 +395,9 @@ namespace Communicator
 					File.WriteAllBytes(Path.Combine(Company.Folder, "clientpictures", picturesOf + ".zip"), pictures);
 					break;
 				case "ClientLocationCommand":
-					Company.Keep("clientlocations", salesmanId, frames.ReadString());
+					var location = frames.ReadString().Split('|');
+					Company.Keep("clientlocations", salesmanId, string.Join("|", location));
+					Company.SetClient(location[0], 13, location[1], location[2]);
 					frames.Write(GotIt);
 					break;
 				default:

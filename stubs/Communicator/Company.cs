@@ -314,6 +314,20 @@ namespace Communicator
 			}
 		}
 
+		// a client's note (the CLIENTS column 21) or location (13 and 14) the app sends takes the place of what its row had
+		public void SetClient(string clientId, int column, params string[] values)
+		{
+			lock (locker)
+			{
+				var clients = ReadTable("CLIENTS");
+				var client = clients.FirstOrDefault(x => x[0] == clientId);
+				if (client == null)
+					return;
+				values.CopyTo(client, column);
+				WriteTable("CLIENTS", clients);
+			}
+		}
+
 		static string Money(string balance, double paid)
 		{
 			return Math.Round(double.Parse(balance, CultureInfo.InvariantCulture) - paid, 2).ToString("0.00", CultureInfo.InvariantCulture);

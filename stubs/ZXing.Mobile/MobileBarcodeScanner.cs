@@ -2,6 +2,7 @@
 // device's camera and answers the code it reads as ZXing's Result; the camera here is the device's: it reads the
 // code the device gives (Read) while a scan is open, and closing the camera without a code (Close) answers null.
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace ZXing.Mobile
@@ -11,9 +12,14 @@ namespace ZXing.Mobile
 		// the scan the camera is open for
 		static TaskCompletionSource<Result> open;
 
+		// the UI thread's context the scan is awaited on: the wait for a code is the user's, not running work of the app
+		static SynchronizationContext awaiting;
+
 		public Task<Result> Scan()
 		{
 			open = new TaskCompletionSource<Result>();
+			awaiting = SynchronizationContext.Current;
+			awaiting?.OperationCompleted();
 			return open.Task;
 		}
 
@@ -30,6 +36,7 @@ namespace ZXing.Mobile
 			if (scan == null)
 				return false;
 			open = null;
+			awaiting?.OperationStarted();
 			scan.SetResult(result);
 			return true;
 		}

@@ -182,6 +182,25 @@ namespace DordeZo.Tests
 			Assert.DoesNotContain(Invoice.OpenInvoices, x => x.InvoiceNumber == "A-0995");
 		}
 
+		// Sunrise Deli's note edited and Westside School's location set on the phone come back at the next sync
+		[Fact]
+		public void ClientNoteAndLocationSentComeBackAtTheNextSync()
+		{
+			Assert.Null(DataAccessEx.DownloadData(false, false));
+			var client = Client.Find(1002);
+			client.Notes = "Gate code 4471";
+			NetAccess.UpdateClientNote(client);
+			client = Client.Find(1005);
+			client.InsertedLatitude = 39.7817;
+			client.InsertedLongitude = -89.6512;
+			DataAccess.SendClientLocation(client);
+			Assert.Null(DataAccessEx.DownloadData(false, false));
+
+			Assert.Equal("Gate code 4471", Client.Find(1002).Notes);
+			Assert.Equal(39.7817, Client.Find(1005).Latitude);
+			Assert.Equal(-89.6512, Client.Find(1005).Longitude);
+		}
+
 		[Fact]
 		public void WrongAuthStringLeavesTheAppUnauthorized()
 		{

@@ -399,7 +399,7 @@ namespace CalbeRix
 
         private void ShowCategoryActivity()
         {
-            using (Intent i = new Intent(this, typeof(CalbeRix.CategoriesActivity)))
+            using (Intent i = new Intent(this, DrameTia.DataAccess.ActivityProvider.CreateActivity("CategoriesActivity").GetType()))
             {
                 i.PutExtra(MineRenOrderCreditActivity.orderIdIntent, order.OrderId);
                 i.PutExtra("asCreditItem", 1);
