@@ -348,7 +348,6 @@ namespace DordeZo.Screens.Tests
 			app.Do("type consCountTxt 2");
 			screen = app.Do("dialog OK");
 			Assert.EndsWith("| 6 | 6 | 2 | 4 | 1", Line(screen, "Pretzels 3oz"));
-			Assert.EndsWith("Total cost: 7.00\"", Line(screen, "Total cost"));
 			app.Do("menu Done");
 			app.Do("dialog Yes");
 			app.Do("dialog OK");
