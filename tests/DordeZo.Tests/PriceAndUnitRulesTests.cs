@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using DrameTia;
 using Xunit;
 
@@ -68,6 +69,19 @@ namespace DordeZo.Tests
 
 			var caseLine = new OrderDetail(cola, 2, null) { UnitOfMeasure = box, Price = 21.60 };
 			Assert.Equal(31.20, caseLine.ListPrice, 6);
+
+			// a screen that sets the price before the unit, and the line read back from its saved text
+			var pricedFirst = new OrderDetail(cola, 2, null) { Price = 21.60, UnitOfMeasure = box };
+			Assert.Equal(31.20, pricedFirst.ListPrice, 6);
+			AppHost.Start();
+			var order = new Order(new Client { ClientId = 603 }, false);
+			order.AddDetail(pricedFirst);
+			order.Save();
+			Order.AddOrderFromFile(order.Filename);
+			var loaded = Order.Orders.Last();
+			Assert.Equal(31.20, loaded.Details.Single().ListPrice, 6);
+			order.ForceDelete();
+			Order.Orders.Remove(loaded);
 		}
 	}
 }

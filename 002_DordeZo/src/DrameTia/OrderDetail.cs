@@ -34,12 +34,18 @@ namespace DrameTia
 			set
 			{
 				price = value;
-				if (ListPrice == 0 && Product != null)
-					ListPrice = Product.PriceLevel0 * (UnitOfMeasure != null ? UnitOfMeasure.Conversion : 1);
+				if (listPrice == 0 && Product != null)
+					listPrice = Product.PriceLevel0;
 			}
 		}
 		public double ExpectedPrice { get; set; }
-		public double ListPrice { get; set; }
+		// kept by the base unit, given in the line's unit
+		double listPrice;
+		public double ListPrice
+		{
+			get { return listPrice * (UnitOfMeasure != null ? UnitOfMeasure.Conversion : 1); }
+			set { listPrice = value / (UnitOfMeasure != null ? UnitOfMeasure.Conversion : 1); }
+		}
 		public double DexPrice { get; set; }
 		public double Allowance { get; set; }
 		public UnitOfMeasure UnitOfMeasure { get; set; }
@@ -303,7 +309,7 @@ namespace DrameTia
 			var fields = new string[]
 			{
 				OrderDetailId.ToString(c), Id.ToString(c), Order.Text(OriginalId), Product.ProductId.ToString(c), Qty.ToString(c), Ordered.ToString(c), Weight.ToString(c),
-				Price.ToString(c), ExpectedPrice.ToString(c), ListPrice.ToString(c), DexPrice.ToString(c), Allowance.ToString(c),
+				Price.ToString(c), ExpectedPrice.ToString(c), listPrice.ToString(c), DexPrice.ToString(c), Allowance.ToString(c),
 				UnitOfMeasure != null ? UnitOfMeasure.Id.ToString(c) : "0", OriginalUoM != null ? OriginalUoM.Id.ToString(c) : "0",
 				Order.Text(Comments), Order.Text(Lot), LotExpiration.Ticks.ToString(c), Order.Text(ExtraFields), ReasonId.ToString(c),
 				new string(flags.Select(x => x ? '1' : '0').ToArray()), FromOfferType.ToString(c), OfferDetFreeItem.ToString(c), RelatedOrderDetail.ToString(c),
@@ -335,7 +341,7 @@ namespace DrameTia
 			detail.Weight = Convert.ToSingle(parts[6], c);
 			detail.Price = Convert.ToDouble(parts[7], c);
 			detail.ExpectedPrice = Convert.ToDouble(parts[8], c);
-			detail.ListPrice = Convert.ToDouble(parts[9], c);
+			detail.listPrice = Convert.ToDouble(parts[9], c);
 			detail.DexPrice = Convert.ToDouble(parts[10], c);
 			detail.Allowance = Convert.ToDouble(parts[11], c);
 			int uomId = Convert.ToInt32(parts[12], c);
