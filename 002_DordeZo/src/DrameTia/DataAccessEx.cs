@@ -185,11 +185,15 @@ namespace DrameTia
 			}
 		}
 
+		// an order line moved the truck's inventory since it was last saved; the order's save writes it
+		internal static bool InventoryToSave;
+
 		// the warehouse's inventory of each product and the truck's, a line per lot, with the status that says whether the truck's was counted
 		public static void SaveInventory()
 		{
 			lock (FileOperationsLocker.lockFilesObject)
 			{
+				InventoryToSave = false;
 				var lines = new List<string>();
 				foreach (var product in Product.Products)
 				{

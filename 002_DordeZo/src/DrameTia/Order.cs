@@ -230,6 +230,9 @@ namespace DrameTia
 				return;
 			if (OrderType == OrderType.Quote || OrderType == OrderType.Load || OrderType == OrderType.NoService || OrderType == OrderType.Bill)
 				return;
+			// taken off the truck: the batch's screen doesn't take it again
+			if (factor < 0)
+				detail.Substracted = true;
 			if (detail.IsCredit)
 			{
 				if (detail.Damaged)
@@ -725,6 +728,8 @@ namespace DrameTia
 					foreach (var detail in Details)
 						writer.WriteLine(detail.Serialize());
 				}
+				if (DataAccessEx.InventoryToSave)
+					DataAccessEx.SaveInventory();
 			}
 
 			if (!Orders.Contains(this))
@@ -736,6 +741,8 @@ namespace DrameTia
 			foreach (var detail in Details)
 				UpdateInventory(detail, 1);
 			ForceDelete();
+			if (DataAccessEx.InventoryToSave)
+				DataAccessEx.SaveInventory();
 		}
 
 		public void ForceDelete()

@@ -342,7 +342,7 @@ namespace DrameTia
 			return ProductInv.TruckInventories.Where(x => x.Lot == (lot ?? string.Empty)).Sum(x => x.CurrentQty);
 		}
 
-		// factor 1 puts the quantity in the truck, -1 takes it out; the truck's inventory file follows
+		// factor 1 puts the quantity in the truck, -1 takes it out; the truck's inventory file follows at the order's save
 		public void UpdateInventory(float qty, UnitOfMeasure uom = null, int factor = -1)
 		{
 			UpdateInventory(qty, uom, string.Empty, DateTime.MinValue, factor);
@@ -352,7 +352,7 @@ namespace DrameTia
 		{
 			ProductInv.GetLot(lot, expiration).CurrentQty += ToBase(qty, uom) * factor;
 			ProductInv.InventoryChanged = true;
-			DataAccessEx.SaveInventory();
+			DataAccessEx.InventoryToSave = true;
 		}
 
 		public void UpdateWarehouseInventory(float qty, UnitOfMeasure uom = null, int factor = -1)
