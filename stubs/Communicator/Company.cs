@@ -384,7 +384,7 @@ namespace Communicator
 		{
 			string path = Path.Combine(Folder, "tables", table + ".txt");
 			var comments = File.Exists(path) ? File.ReadAllLines(path).Where(x => x.StartsWith("#", StringComparison.Ordinal)) : Enumerable.Empty<string>();
-			File.WriteAllLines(path, comments.Concat(rows.Select(x => string.Join("|", x.Select(f => f.Replace("|", "\\|"))))).ToList());
+			File.WriteAllLines(path, comments.Concat(rows.Select(x => string.Join("|", x.Select(f => f.Replace("\\", "\\\\").Replace("|", "\\|"))))).ToList());
 		}
 
 		#endregion
@@ -394,7 +394,7 @@ namespace Communicator
 			if (!File.Exists(path))
 				return new List<string[]>();
 			return File.ReadAllLines(path).Where(x => x.Length > 0 && !x.StartsWith("#", StringComparison.Ordinal))
-				.Select(x => Regex.Split(x, @"(?<!\\)\|").Select(f => f.Replace("\\|", "|")).ToArray()).ToList();
+				.Select(x => Regex.Split(x, @"(?<=(?<!\\)(?:\\\\)*)\|").Select(f => Regex.Replace(f, @"\\(.)", "$1")).ToArray()).ToList();
 		}
 	}
 }
