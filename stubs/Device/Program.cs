@@ -3,6 +3,7 @@
 // Usage: Device [--data FOLDER] [--manifest PATH] [--device-id ID] [--printers HOST:PORT,...]  (commands: see Phone; "quit" ends)
 // --printers: the network printers paired with the phone
 using System;
+using System.Text.RegularExpressions;
 
 namespace Device
 {
@@ -29,9 +30,11 @@ namespace Device
 			string line;
 			while ((line = Console.ReadLine()) != null)
 			{
+				// a # after a space starts a comment
+				line = Regex.Replace(line, @"(^|\s)#.*", "");
 				if (line.Trim() == "quit")
 					break;
-				if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#"))
+				if (line.Trim().Length == 0)
 					continue;
 				Console.WriteLine("> " + line.Trim());
 				Console.Write(phone.Do(line));
