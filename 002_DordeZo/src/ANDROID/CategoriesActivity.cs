@@ -449,9 +449,11 @@ namespace CalbeRix
 
 							this.StartActivity(intent);
 						}
-
-						ReleaseScanner();
 					}
+					else
+						this.DisplayDialog(GetString(Resource.String.notfound), GetString(Resource.String.upc_not_found));
+
+					ReleaseScanner();
 				}
 				catch (Exception ex)
 				{
@@ -619,7 +621,7 @@ namespace CalbeRix
 			{
 				if (which > -1)
 				{
-					GoToGroupedItemTemplate(selectedProduct, which == 0);
+					GoToGroupedItemTemplate(selectedProduct, which == 1);
 				}
 			});
 
