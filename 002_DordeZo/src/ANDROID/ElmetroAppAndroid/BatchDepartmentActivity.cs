@@ -769,6 +769,7 @@ namespace CalbeRix
                 }
 
                 FinalizeBatch();
+                return true;
             }
 
             return base.OnKeyDown(keyCode, e);
@@ -806,7 +807,7 @@ namespace CalbeRix
                     {
                         foreach (var o in orders)
                         {
-                            if (string.IsNullOrEmpty(orderNumber))
+                            if (string.IsNullOrEmpty(o.PrintedOrderId))
                             {
                                 o.PrintedOrderId = InvoiceIdProvider.CurrentProvider().GetId(o);
                                 o.Save();
@@ -1071,6 +1072,12 @@ namespace CalbeRix
         {
             if (client.OneOrderPerDepartment)
             {
+                if (batch.Orders().Count == 0)
+                {
+                    this.DisplayDialog(GetString(Resource.String.message), GetString(Resource.String.dontsomeorder));
+                    return;
+                }
+
                 if (DrameTia.Config.GeneratePresaleNumber && string.IsNullOrEmpty(orderNumber))
                 {
                     var first = batch.Orders().FirstOrDefault();
