@@ -237,7 +237,7 @@ namespace CalbeRix
                     {
                         string unitSel = Tag.UoM.SelectedItem.ToString();
                         UnitOfMeasure uom = UnitOfMeasure.List.First(x => (x.Name == unitSel && x.FamilyId == Tag.Line.Product.UoMFamily));
-                        double price = Math.Round(Tag.Line.ExpectedPrice * uom.Conversion, Config.Round);
+                        double price = Math.Round((chk.Checked ? priceForDisplay : Tag.Line.ExpectedPrice) * uom.Conversion, Config.Round);
                         Tag.PriceET.Text = price.ToString();
                     }
                     else
