@@ -62,6 +62,7 @@ namespace CalbeRix
 		LinearLayout addItemActivityLayoutOnHandLotLayout;
 		Spinner addItemActivityLayoutUofM;
 		bool updatePricesAfterSetUom;
+		bool uomSelectionShown;
 		List<ProductPrice> priceLevels;
 		int levelId;
 
@@ -303,6 +304,7 @@ namespace CalbeRix
 
 			Spinner spinner = (Spinner)sender;
 			string selectedUnit = spinner.GetItemAtPosition(e.Position).ToString();
+			uomSelectionShown = true;
 
 			if (updatePricesAfterSetUom)
 			{
@@ -394,6 +396,7 @@ namespace CalbeRix
 						k++;
 					}
 
+					bool selectionEventPending = !uomSelectionShown || (k < umoList.Count && addItemActivityLayoutUofM.SelectedItemPosition != k);
 					if (k < umoList.Count)
 					{
 						addItemActivityLayoutUofM.SetSelection(k);
@@ -403,7 +406,7 @@ namespace CalbeRix
 					price = orderDetail.Price;
 					totalLabel.Text = (orderDetail.Qty * orderDetail.Price).ToString("C");
 
-					updatePricesAfterSetUom = true;
+					updatePricesAfterSetUom = selectionEventPending;
 				}
 				else
 				{
@@ -543,7 +546,7 @@ namespace CalbeRix
 		{
 			RecordGAEvent("Last sold price button");
 
-			double price = source.ElementAt(0).Price;
+			price = source.ElementAt(0).Price;
 
 			priceLabel.Text = price.ToString("C");
 			QtyChanged(null, null);
@@ -591,6 +594,7 @@ namespace CalbeRix
 			RecordGAEvent("Free Item button");
 
 			freeBox = true;
+			price = 0;
 			priceLabel.Text = (0d).ToString("C");
 			QtyChanged(null, null);
 		}
@@ -793,7 +797,7 @@ namespace CalbeRix
 			{
 				if (!isVendor)
 				{
-					DrameTia.OrderDetail detailTmp = order.Details.FirstOrDefault(x => x.Product.ProductId == product.ProductId && x.Price == 0);
+					DrameTia.OrderDetail detailTmp = order.Details.FirstOrDefault(x => x.Product.ProductId == product.ProductId && x.Price == 0 && x != orderDetail);
 					if (detailTmp != null)
 					{
 						dialogs.Add(this.DisplayDialog(GetString(Resource.String.errorTitleNotAvailable), GetString(Resource.String.errorFreeProduct)));
@@ -1110,7 +1114,8 @@ namespace CalbeRix
 			if (order.Locked())
 			{
 				this.DisplayDialog(GetString(Resource.String.errorTitleNotAvailable), GetString(Resource.String.errorEditOrder));
-				priceLabel.Text = orderDetail.Price.ToString("C");
+				if (orderDetail != null)
+					priceLabel.Text = orderDetail.Price.ToString("C");
 				return;
 			}
 
@@ -1139,7 +1144,11 @@ namespace CalbeRix
 				{
 					price = priceLevels[which].Price;
 					priceLabel.Text = price.ToString("C");
-					totalLabel.Text = (price * Convert.ToSingle(qtyLabel.Text)).ToString("C");
+					float qtyValue;
+					if (float.TryParse(qtyLabel.Text, out qtyValue))
+						totalLabel.Text = (price * qtyValue).ToString("C");
+					else
+						totalLabel.Text = "";
                     priceChanged = true;
 					levelId = priceLevels[which].PriceLevelId;
 				}
