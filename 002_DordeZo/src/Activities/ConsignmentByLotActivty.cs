@@ -53,7 +53,7 @@ namespace CalbeRix
 
         public string TempFile
         {
-            get { return System.IO.Path.Combine(Config.DataPath, "temp_ConsignmentLotPath.xml"); }
+            get { return System.IO.Path.Combine(Config.DataPath, string.Format(CultureInfo.InvariantCulture, "temp_ConsignmentLotPath_{0}_{1}_{2}.xml", orderId, orderDetId, counting ? 1 : 0)); }
         }
 
         #region Inherit Methods
@@ -200,6 +200,7 @@ namespace CalbeRix
             {
                 FinishMethod();
                 Logger.CreateLog("ClientDetailsActivity OnKeyDown");
+                return true;
             }
             return base.OnKeyDown(keyCode, e);
         }
@@ -246,7 +247,8 @@ namespace CalbeRix
 
         void FinishMethod()
         {
-            bool anyChange = false;
+            var savedLots = counting ? detail.ConsignmentCountedLots : detail.ConsignmentPickedLots;
+            bool anyChange = comment.Text != (detail.ConsignmentComment ?? string.Empty) || lots.Count != savedLots.Count;
 
             foreach (var item in lots)
             {
@@ -511,7 +513,7 @@ namespace CalbeRix
             builder.SetView(view);
             builder.SetPositiveButton(GetString(Resource.String.ok), (sender, e) =>
             {
-                lot = Config.UsePairLotQty || Config.ConsLotAsDate ? ((Button)editText2).Text : ((EditText)editText2).Text;
+                lot = Config.UsePairLotQty || Config.ConsLotAsDate ? ((TextView)editText2).Text : ((EditText)editText2).Text;
                 if (Config.ConsLotAsDate)
 				{
                     DateTime dat = DateTime.Now;
