@@ -294,6 +294,7 @@ namespace CalbeRix
 					{
 						SetViewToCurrentProduct(adapter.Lines, product);
 					}, null);
+					ReleaseScanner();
 					return;
 				}
 
@@ -331,11 +332,13 @@ namespace CalbeRix
 								i.PutExtra("consignmentCountingIntent", 1);
 								this.StartActivity(i);
 							}
+							ReleaseScanner();
 							return;
 						}
                         else
                         {
 							this.DisplayDialog(GetString(Resource.String.lacewarning), GetString(Resource.String.consignmentcounting));
+							ReleaseScanner();
 							return;
 						}
 					}
@@ -356,6 +359,8 @@ namespace CalbeRix
 
 				ReleaseScanner();
 			}
+			else
+				ReleaseScanner();
 		}
 
         private void SetViewToCurrentDetail(List<OrderDetail> source, OrderDetail detail)
@@ -1033,7 +1038,7 @@ namespace CalbeRix
 
 					builder.SetItems(new string[] { GetString(Resource.String.percent), GetString(Resource.String.dollars) }, (sender, e) =>
 					{
-						NewMethod(e.Which == 1 ? DiscountType.Percent : DiscountType.Amount);
+						NewMethod(e.Which == 0 ? DiscountType.Percent : DiscountType.Amount);
 					});
 
 					builder.SetNegativeButton(GetString(Resource.String.cancel), (b, c) =>
@@ -1730,7 +1735,12 @@ namespace CalbeRix
 
 				alert.SetPositiveButton(activity.GetString(Resource.String.ok), (sender1, e1) =>
 				{
-					var val = string.IsNullOrEmpty(edit.Text) ? 0 : Convert.ToSingle(edit.Text);
+					float val = 0;
+					if (!string.IsNullOrEmpty(edit.Text) && !float.TryParse(edit.Text, out val))
+					{
+						activity.DisplayDialog(activity.GetString(Resource.String.error), activity.GetString(Resource.String.invalidquantity));
+						return;
+					}
 
 					Order.UpdateInventory(tag.OrderDetail, 1);
 
@@ -2019,7 +2029,12 @@ namespace CalbeRix
 
 				alert.SetPositiveButton(activity.GetString(Resource.String.ok), (sender1, e1) =>
 				{
-					var val = string.IsNullOrEmpty(edit.Text) ? 0 : Convert.ToSingle(edit.Text);
+					float val = 0;
+					if (!string.IsNullOrEmpty(edit.Text) && !float.TryParse(edit.Text, out val))
+					{
+						activity.DisplayDialog(activity.GetString(Resource.String.error), activity.GetString(Resource.String.invalidquantity));
+						return;
+					}
 
 					Order.UpdateInventory(tag.OrderDetail, 1);
 
