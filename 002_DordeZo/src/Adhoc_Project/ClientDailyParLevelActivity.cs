@@ -1569,11 +1569,10 @@ namespace CalbeRix
 
 			protected void SoldHandler (float qty, T h, string comment)
 			{				
-				if (h.Line.Sold != null)
+				if (h.Line.Sold == null || !h.Line.Sold.AdjustmentItem)
 				{
-					if (!h.Line.Sold.AdjustmentItem)
 					{
-						float checkqty = qty - h.Line.Sold.Qty;
+						float checkqty = qty - (h.Line.Sold != null ? h.Line.Sold.Qty : 0);
 						if (checkqty > 0 && h.Line.Product.CurrentInventory - checkqty < 0 && Config.TrackInventory && !Config.CanGoBelow0)
 						{
 							this.activity.DisplayDialog (activity.GetString (Resource.String.lockedTitle), activity.GetString (Resource.String.cantGetBelowZero));
@@ -1587,7 +1586,10 @@ namespace CalbeRix
 				if (qty == 0) {
 
 					if (h.Line.Sold != null) {
-						this.Order.UpdateInventory (h.Line.Sold, 1);
+						if (!h.Line.Sold.AdjustmentItem)
+						{
+							this.Order.UpdateInventory (h.Line.Sold, 1);
+						}
 
 						this.Order.DeleteRelated (h.Line.Sold, true);
 
@@ -1627,7 +1629,7 @@ namespace CalbeRix
 
 				h.Sold.Text = qty.ToString ();
 
-				if (Config.AlwaysUpdateNewPar) {
+				if (Config.AlwaysUpdateNewPar && h.Line.ParLevel != null) {
 
 					var newQty = qty + h.Line.ParLevel.Counted;
 
@@ -2143,6 +2145,7 @@ namespace CalbeRix
 		void VoidAndClone ()
 		{
 			order = Order.VoidAndClone (order, currentBatchId);
+			adapter.Order = order;
 
 			this.Refresh ();
 
