@@ -309,7 +309,11 @@ namespace AdvancedCatalog
 					arrowIV.Visibility = ViewStates.Invisible;
 					listview.Visibility = ViewStates.Gone;
 					if (listview.Adapter != null)
-						listview.Adapter.Dispose();
+					{
+						var oldAdapter = listview.Adapter;
+						listview.Adapter = null;
+						oldAdapter.Dispose();
+					}
 				}
                 else
                 {
