@@ -150,7 +150,7 @@ namespace AdvancedCatalog
 				result = source.OrderByDescending(x => {
 					if (x.Details.Count() > 0 && x.Details.FirstOrDefault().Detail != null)
 					{
-						return x.Details.Sum(b => b.Detail.Qty);
+						return x.Details.Sum(b => b.Detail != null ? b.Detail.Qty : 0);
 					}
 					else
 					{
@@ -257,7 +257,7 @@ namespace AdvancedCatalog
 
 		public void Refresh () {
 			PrepareList ();
-			listview.Adapter = new LinesAdapter (this, lines);
+			Filter ();
 		}
 
 		private void FilterButton_Click(object sender, EventArgs e)
@@ -407,7 +407,7 @@ namespace AdvancedCatalog
 				var discCat = categoryList.Where(x => x.Product.DiscountCategoryId > 0).Select(y => y.Product.DiscountCategoryId).ToList();
 				var prodsWithOffer = Offer.GetOffersVisibleToClient(order.Client).Where(x => prods.Contains(x.ProductId) || discCat.Contains(x.Product.DiscountCategoryId)).Select(x => x.Product).ToList();
 
-				categoryList = categoryList.Where(x => prodsWithOffer.Any(y => y.ProductId == x.Product.ProductId || y.DiscountCategoryId == x.Product.DiscountCategoryId)).ToList();
+				categoryList = categoryList.Where(x => prodsWithOffer.Any(y => y.ProductId == x.Product.ProductId || (y.DiscountCategoryId > 0 && y.DiscountCategoryId == x.Product.DiscountCategoryId))).ToList();
 			}
 			     
 			
@@ -881,7 +881,7 @@ namespace AdvancedCatalog
 					}
 					else
 					{
-						tag.Detail.Price = Product.GetPriceForProduct(tag.Detail.Product, Order.Client, false);
+						tag.Detail.Price = Product.GetPriceForProduct(tag.Detail.Product, Order.Client, false) * (tag.Detail.UoM != null ? tag.Detail.UoM.Conversion : 1);
 						tag.Detail.ExpectedPrice = tag.Detail.Price;
 						tag.PriceET.Text = activity.GetString (Resource.String.ExtendedPrice) +  tag.Detail.Price.ToString("C");
 
@@ -926,7 +926,11 @@ namespace AdvancedCatalog
 					alert.SetPositiveButton(activity.GetString(Resource.String.Ok), delegate
 					{
 						double p = item.Price;
-						double.TryParse(userInput.Text, out p);
+						if (!double.TryParse(userInput.Text, out p))
+						{
+							activity.DisplayDialog(activity.GetString(Resource.String.Error), activity.GetString(Resource.String.invalidfloatvalue));
+							return;
+						}
 
 						if (!Config.AnyPriceIsAcceptable)
 						{
@@ -1211,6 +1215,8 @@ namespace AdvancedCatalog
 					{
 						Order.UpdateInventory(item.Detail, 1);
 						item.Detail.Qty--;
+						if (item.Detail.Qty < 0)
+							item.Detail.Qty = 0;
 						Order.UpdateInventory(item.Detail, -1);
 
 						if (item.Detail.Qty == 0)
