@@ -644,7 +644,7 @@ namespace CalbeRix
 
 			if (Config.POIsMandatory || order.Client.POIsMandatory)
 			{
-				if (String.IsNullOrEmpty(order.PONumber) && order.Client.POIsMandatory)
+				if (String.IsNullOrEmpty(order.PONumber))
 				{
 					this.DisplayDialog(Resources.GetString(Resource.String.alert), GetString(Resource.String.message_po_empty));
 					return;
@@ -1297,6 +1297,8 @@ namespace CalbeRix
 
 					SendIt();
 				}
+
+				return;
 			}
 
 			// ask for PO
@@ -1658,6 +1660,8 @@ namespace CalbeRix
 					else
 					{
 						tag.Detail.Price = Product.GetPriceForProduct(tag.Detail.Product, Order.Client);
+						if (tag.Detail.UoM != null)
+							tag.Detail.Price *= tag.Detail.UoM.Conversion;
 						tag.Detail.ExpectedPrice = tag.Detail.Price;
 						tag.PriceET.Text = activity.GetString(Resource.String.extprice) + tag.Detail.Price.ToString("C");
 						if (tag.Detail.Detail != null)
@@ -1697,7 +1701,8 @@ namespace CalbeRix
 					alertdialogbuilder.SetCancelable(false).SetPositiveButton(activity.GetString(Resource.String.dontskip), new System.EventHandler<DialogClickEventArgs>((object sender1, DialogClickEventArgs e1) =>
 						{
 							double value = item.Price;
-							double.TryParse(userInput.Text, out value);
+							if (!double.TryParse(userInput.Text, out value))
+								return;
 
 							if (!Config.AnyPriceIsAcceptable)
 							{
