@@ -948,7 +948,7 @@ namespace CalbeRix
                                 nextAct.PutExtra("productSearch", entry);
                                 nextAct.PutExtra("comingFromSearch", "yes");
                                 nextAct.PutExtra("isUPC", 1);
-                                nextAct.PutExtra(asCreditItemIntent, 1);
+                                nextAct.PutExtra(asCreditItemIntent, asCreditItem ? 1 : 0);
 
                                 if (Config.HiddenItemCustomization)
                                 {
@@ -959,8 +959,9 @@ namespace CalbeRix
                                 StartActivity(nextAct);
                             }
                             
-                            ReleaseScanner();
                         }
+
+                        ReleaseScanner();
                     }
                     catch (System.Exception ex)
                     {
@@ -1118,7 +1119,7 @@ namespace CalbeRix
         {
             if (!string.IsNullOrEmpty(Config.DefaultCreditDetType))
             {
-                GoToGroupedItemTemplate(selectedProduct, Config.DefaultCreditDetType == "dump");
+                GoToGroupedItemTemplate(selectedProduct, Config.DefaultCreditDetType.ToLower() == "dump");
                 return;
             }
 
@@ -1453,6 +1454,16 @@ namespace CalbeRix
             public override Java.Lang.Object GetItem(int position)
             {
                 return Source[position].ToJavaObject<object>();
+            }
+
+            public override int ViewTypeCount
+            {
+                get { return 2; }
+            }
+
+            public override int GetItemViewType(int position)
+            {
+                return Source[position] is Category ? 0 : 1;
             }
 
             public override long GetItemId(int position)
