@@ -69,7 +69,7 @@ namespace CalbeRix
 
                 foreach (InvoicePayment payment in InvoicePayment.List)
                 {
-                    if (payment.Orders().Count > 0)
+                    if (openItem != null && payment.Orders().Count > 0)
                     {
                         string orderIdString = x.OrderId.ToString();
 
