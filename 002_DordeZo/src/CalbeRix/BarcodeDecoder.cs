@@ -18,7 +18,7 @@ namespace CalbeRix
 			Expiration = DateTime.MinValue;
 
 			var parts = Data.Split('|');
-			if (parts.Length > 7)
+			if (parts.Length >= 7)
 			{
 				int productId;
 				int.TryParse(parts[2], out productId);
