@@ -304,6 +304,9 @@ namespace CalbeRix
                     var oDetail = order.Details.First(x => x.OrderDetailId == line.OrderDetail.RelatedOrderDetail);
                     order.DeleteDetail(oDetail, true);
                 }
+
+                if (!(Config.DeliveryReasonInLine && order.IsDelivery))
+                    line.OrderDetail = null;
             }
 
             if (Config.Simone)
