@@ -328,7 +328,7 @@ namespace CalbeRix
                         if (Config.DeliveryReasonInLine && order.IsDelivery && l.OrderDetail != null)
                         {
                             reasonId = (int)reasonButton.Tag;
-                            if (l.OrderDetail.Ordered != tmp && reasonId == 0)
+                            if (l.OrderDetail.Ordered != tmp && reasonId == 0 && reasonsList.Count > 0)
                             {
                                 this.DisplayDialog(GetString(Resource.String.reason), GetString(Resource.String.reason_is_needed), (object b,DialogClickEventArgs c) => {
                                     RestOfTheAddDialog(l, damaged, fromEdit, 0);
