@@ -378,11 +378,17 @@ namespace CalbeRix
 				return;
 			}
 
+			if (orderDetail == null && qty == 0)
+			{
+				this.DisplayDialog(GetString(Resource.String.warning), "Quantity must be greater than zero.");
+				return;
+			}
+
 			float conv = currentUoM != null ? currentUoM.Conversion : 1;
 
 			if (freeItem)
 			{
-				var itemInOrder = order.Details.FirstOrDefault(x => x.Product.ProductId == product.ProductId && x.Price == 0);
+				var itemInOrder = order.Details.FirstOrDefault(x => x != orderDetail && x.Product.ProductId == product.ProductId && x.Price == 0);
 				if (itemInOrder != null)
 				{
 					this.DisplayDialog(GetString(Resource.String.warning), GetString(Resource.String.freeItemExists));
