@@ -174,7 +174,7 @@ namespace CalbeRix
 
             if (showingAll)
             {
-                listView.Adapter = new InventoryAdapter(this, products.ToList());
+                listView.Adapter = new InventoryAdapter(this, tmp);
                 filter.Text = GetString(Resource.String.showlinesinv);
             }
             else
