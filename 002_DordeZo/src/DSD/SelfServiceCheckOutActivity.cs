@@ -344,12 +344,11 @@ namespace CalbeRix
                 order.Save();
             });
 
-            var alertDialog = alertDialogBuilder.Create();
-
             alertDialogBuilder.SetNegativeButton(GetString(Resource.String.cancel), (sender, e) =>
             {
-                alertDialog.Cancel();
             });
+
+            var alertDialog = alertDialogBuilder.Create();
 
             alertDialog.Show();
             alertDialog.Window.SetSoftInputMode(SoftInput.StateVisible | SoftInput.AdjustPan);
@@ -434,6 +433,7 @@ namespace CalbeRix
 
         void Refresh()
         {
+            sendButton.Enabled = order.Details.Count > 0;
             linesTV.Text = GetString(Resource.String.Lines_) + order.Details.Count.ToString();
             qtyTV.Text = GetString(Resource.String.Qty_) + order.Details.Sum(x => x.Qty).ToString();
             subtotalTV.Text = GetString(Resource.String.Subtotal_) + order.CalculateItemCost().ToString("C");
