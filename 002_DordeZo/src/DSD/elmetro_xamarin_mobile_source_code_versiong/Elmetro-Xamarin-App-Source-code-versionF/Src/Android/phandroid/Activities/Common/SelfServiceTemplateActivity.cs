@@ -87,11 +87,14 @@ namespace CalbeRix
 
             order = DrameTia.Order.Orders.FirstOrDefault(x => x.OrderId == orderId);
 
-            clientName.Text = order.Client.ClientName;
-            termTV.Text = GetString(Resource.String.term) + order.Term;
+            if (order != null)
+            {
+                clientName.Text = order.Client.ClientName;
+                termTV.Text = GetString(Resource.String.term) + order.Term;
 
-            order.Client.EnsureInvoicesAreLoaded();
-            order.Client.EnsurePreviouslyOrdered();
+                order.Client.EnsureInvoicesAreLoaded();
+                order.Client.EnsurePreviouslyOrdered();
+            }
         }
 
         private void InitializeActivity()
@@ -174,6 +177,9 @@ namespace CalbeRix
         protected override void OnStart()
         {
             base.OnStart();
+
+            if (order == null)
+                return;
 
             ActivityState activityState = ActivityState.GetState(GetType().FullName);
             if (activityState == null)
