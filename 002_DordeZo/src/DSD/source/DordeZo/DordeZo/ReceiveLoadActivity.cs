@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.IO;
+using System.Globalization;
 
 using Android.App;
 using Android.Content;
@@ -131,7 +132,7 @@ namespace CalbeRix
                         var product = productList.FirstOrDefault(x => x.Product.ProductId == id);
                         if (product != null)
                         {
-                            product.Real = Convert.ToSingle(split[1]);
+                            product.Real = Convert.ToSingle(split[1], CultureInfo.InvariantCulture);
                         }
                     }
 
@@ -344,8 +345,8 @@ namespace CalbeRix
                 {
                     foreach (var item in productList)
                     {
-                        if (item.Real > 0)
-                            sw.WriteLine(String.Format("{0},{1}", item.Product.ProductId, item.Real));
+                        if (item.Real > 0 || item.Starting != 0)
+                            sw.WriteLine(String.Format(CultureInfo.InvariantCulture, "{0},{1}", item.Product.ProductId, item.Real));
                     }
                 }
             }
