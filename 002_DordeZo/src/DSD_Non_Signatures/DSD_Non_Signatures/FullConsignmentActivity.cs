@@ -502,7 +502,7 @@ namespace CalbeRix
                         {
                             activity.DisplayDialog(activity.GetString(Resource.String.warning), activity.GetString(Resource.String.notenoughinventory));
                             qty = number;
-                            index.OrderDetail.ConsignmentNew = (qty + index.OrderDetail.ConsignmentCount);
+                            index.OrderDetail.ConsignmentNew = (qty + index.OrderDetail.ConsignmentOld - index.OrderDetail.Qty);
                         }
                     }
                 }
