@@ -272,7 +272,7 @@ namespace DrameTia
 									string coreQty = GetSingleUDF("coreQty", detail.ExtraFields);
 									if (detail.Qty == 0 && string.IsNullOrEmpty(rotatedQty) && string.IsNullOrEmpty(adjustedQty) && string.IsNullOrEmpty(coreQty))
 									{
-										string detailExtraFields = detail.Product.ProductId + "," + detail.ExtraFields.Replace('=', ':').Replace('|', ',');
+										string detailExtraFields = detail.Product.ProductId + "," + (detail.ExtraFields ?? string.Empty).Replace('=', ':').Replace('|', ',');
 										if (zerolines.Length > 0)
 											zerolines += ";";
 
@@ -397,6 +397,12 @@ namespace DrameTia
                         var collapsnedItems = new List<OrderDetail>();
                         foreach (var det in order.Details)
                         {
+                            if (det.Product == null)
+                            {
+                                collapsnedItems.Add(det);
+                                continue;
+                            }
+
                             if (det.UnitOfMeasure != null && det.UnitOfMeasure.Conversion > 1)
                             {
                                 var conversion = det.UnitOfMeasure.Conversion;
@@ -408,7 +414,7 @@ namespace DrameTia
                                 det.Price = Math.Round(det.Price, Config.Round);
                                 det.ExpectedPrice = det.Price;
 
-                                var collapsedDet = collapsnedItems.FirstOrDefault(x => x.Product.ProductId == det.Product.ProductId && x.Price == det.Price);
+                                var collapsedDet = collapsnedItems.FirstOrDefault(x => x.Product != null && x.Product.ProductId == det.Product.ProductId && x.Price == det.Price);
                                 if (collapsedDet != null)
                                 {
                                     collapsedDet.Qty += det.Qty;
@@ -421,7 +427,7 @@ namespace DrameTia
                             }
                             else
                             {
-                                var collapsedDet = collapsnedItems.FirstOrDefault(x => x.Product.ProductId == det.Product.ProductId && x.Price == det.Price);
+                                var collapsedDet = collapsnedItems.FirstOrDefault(x => x.Product != null && x.Product.ProductId == det.Product.ProductId && x.Price == det.Price);
                                 if (collapsedDet != null)
                                 {
                                     collapsedDet.Qty += det.Qty;
@@ -625,6 +631,12 @@ namespace DrameTia
 			var finalOrder = Order.DuplicateorderHeader(firstOrder);
 			foreach (var ord in orders)
 			{
+				if (ord.Details == null)
+				{
+					Logger.CreateLog("order " + ord.UniqueId + " has detail in null");
+					continue;
+				}
+
 				foreach (var det in ord.Details)
 				{
 					det.ExtraFields = SyncSingleUDF("department", ord.DepartmentUniqueId, det.ExtraFields);
