@@ -146,6 +146,8 @@ namespace CalbeRix
 
 					ThreadStart start = () =>
 					{
+						try
+						{
 						var filePath = Path.GetTempFileName() + ".zip";
 						DataAccess.ZipFile(file, filePath);
 
@@ -156,6 +158,11 @@ namespace CalbeRix
 						if (File.Exists(signaturePath))
 						{
 							NetAccess.SendTheSignatures(signaturePath);
+						}
+						}
+						catch (Exception ex)
+						{
+							Logger.CreateLog(ex);
 						}
 					};
 
