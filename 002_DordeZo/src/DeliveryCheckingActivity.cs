@@ -254,7 +254,7 @@ namespace CalbeRix
 					int detailId = 0;
 					int.TryParse(split[0], out detailId);
 					int prodIndex = 0;
-					int.TryParse(split[1], out prodIndex);
+					int.TryParse(split.Length > 1 ? split[1] : string.Empty, out prodIndex);
 
 					if (detailId != detail.Id)
 					{
@@ -316,6 +316,7 @@ namespace CalbeRix
 
 						this.Finish();
 					});
+				return true;
 			}
 
 			return base.OnKeyDown(keyCode, e);
