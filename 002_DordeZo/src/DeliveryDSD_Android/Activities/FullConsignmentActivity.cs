@@ -213,6 +213,7 @@ namespace CalbeRix
 			{
 				FinishMethod();
 				Logger.CreateLog("ClientDetailsActivity OnKeyDown");
+				return true;
 			}
 
 			return base.OnKeyDown(keyCode, e);
@@ -667,7 +668,7 @@ namespace CalbeRix
 			{
 				lastDetail = order.Details.FirstOrDefault(x => x.OrderDetailId == lastOrderDetailId);
 
-				if (!marketRefresh)
+				if (!marketRefresh && lastDetail != null)
 				{
 					lastDetail.Price = Product.GetPriceForProduct(lastDetail.Product, order, false, false, true);
 					lastDetail.ConsignmentNewPrice = lastDetail.Price;
