@@ -586,7 +586,7 @@ namespace CalbeRix
             line.ParLevel.SetNewPar(qty);
             var sold = GetSoldQty(true);
 
-            if (line.Sold != null)
+            if (line.Sold != null && !line.Sold.AdjustmentItem)
             {
                 order.UpdateInventory(line.Sold, 1);
             }
@@ -677,7 +677,7 @@ namespace CalbeRix
             line.ParLevel.SetCountedQty(qty);
             var sold = GetSoldQty(false);
 
-            if (line.Sold != null)
+            if (line.Sold != null && !line.Sold.AdjustmentItem)
             {
                 order.UpdateInventory(line.Sold, 1);
             }
@@ -855,7 +855,8 @@ namespace CalbeRix
             {
                 if (line.Sold != null)
                 {
-                    order.UpdateInventory(line.Sold, 1);
+                    if (!line.Sold.AdjustmentItem)
+                        order.UpdateInventory(line.Sold, 1);
                     order.DeleteRelated(line.Sold, true);
                     order.Details.Remove(line.Sold);
                     line.Sold = null;
