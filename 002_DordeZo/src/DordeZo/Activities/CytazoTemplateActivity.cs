@@ -465,7 +465,7 @@ namespace CalbeRix
 
 			if (order.DiscountAmount > 0)
 			{
-				edit.Text = order.DiscountAmount.ToString();
+				edit.Text = (type == DiscountType.Percent ? order.DiscountAmount * 100 : order.DiscountAmount).ToString();
 				edit.SetSelectAllOnFocus(true);
 				edit.SelectAll();
 			}
@@ -604,6 +604,7 @@ namespace CalbeRix
 				if (state != null)
 					ActivityState.RemoveState(state);
 				Finish ();
+				return;
 			}
 
 			if (order.Details.Count == 0)
@@ -1320,7 +1321,7 @@ namespace CalbeRix
 					if (!float.TryParse(editText.Text, out value))
 					{
 						this.activity.DisplayDialog(this.activity.GetString(Resource.String.error_title), this.activity.GetString(Resource.String.enter_numeric_qty));
-						value = 0;
+						return;
 					}
 
 					if (value == 0 && adding)
@@ -1418,7 +1419,7 @@ namespace CalbeRix
 
 							if (activity.order.OrderType == OrderType.Credit && !t.Line.OrderDetail.Damaged)
 							{
-								t.Line.Product.UpdateInventory(t.Line.OrderDetail.Qty + value, null, -1);
+								t.Line.Product.UpdateInventory(t.Line.OrderDetail.Qty - value, null, -1);
 							}
 
 							t.Line.OrderDetail.Qty = value;
