@@ -95,7 +95,7 @@ namespace CalbeRix
                 }
 
                 RunOnUiThread(() => { progDialog.Hide(); });
-                RunOnUiThread(() => { RequestHelp(); });                
+                RequestHelp();
             });
             
         }
@@ -177,15 +177,15 @@ namespace CalbeRix
                 var success = DataAccess.RequestHelp(salesman.Name, salesman.Phone, salesman.Email);
 
                 if (success)
-                    this.DisplayDialog(GetString(Resource.String.emailSucceded), GetString(Resource.String.receiveContact));
+                    RunOnUiThread(() => { this.DisplayDialog(GetString(Resource.String.emailSucceded), GetString(Resource.String.receiveContact)); });
                 else
-                    this.DisplayDialog(GetString(Resource.String.connectionError), GetString(Resource.String.checkConnection));
+                    RunOnUiThread(() => { this.DisplayDialog(GetString(Resource.String.connectionError), GetString(Resource.String.checkConnection)); });
             }
             catch (Exception ex)
             {
                 Logger.CreateLog(ex);
 
-                this.DisplayDialog(GetString(Resource.String.connectionError), GetString(Resource.String.checkConnection));
+                RunOnUiThread(() => { this.DisplayDialog(GetString(Resource.String.connectionError), GetString(Resource.String.checkConnection)); });
             }
         }
 
