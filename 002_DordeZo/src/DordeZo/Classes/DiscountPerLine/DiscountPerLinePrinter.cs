@@ -476,7 +476,7 @@ namespace DrameTia
 
 						var priceText = ToString(sectionDetailAmount);
 						var totalText = ToString(itemsSum);
-						var orignPrice = lin.ListPrice;
+						var orignPrice = lin.ListPrice * factor;
 						var orignPriceText = ToString(orignPrice);
 						var disc = 0d;
 						if (lin.OrderDetail != null && lin.OrderDetail.Discount > 0)
@@ -494,7 +494,10 @@ namespace DrameTia
 						string discStr = ToString(disc);
 
 						if (Config.HidePriceInPrintedLine)
+						{
 							priceText = string.Empty;
+							orignPriceText = string.Empty;
+						}
 
 						if (Config.HideTotalInPrintedLine)
 							totalText = string.Empty;
