@@ -122,6 +122,7 @@ namespace CalbeRix
             else if (item.ItemId == Resource.Id.mbShipDate)
             {
                 RecordGAEvent("menu option Ship date");
+                fromSend = false;
                 SetShipDate();
             }
             else if (item.ItemId == Resource.Id.mbSendOrder)
