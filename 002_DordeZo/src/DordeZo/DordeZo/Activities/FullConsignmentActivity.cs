@@ -99,7 +99,7 @@ namespace CalbeRix
 							activity.DisplayDialog (activity.GetString (Resource.String.notice), activity.GetString (Resource.String.notenoghinstock));
 							diff1 = existQty;
 
-							prod1.Line.NewValue = diff1 + prod1.Line.Count;
+							prod1.Line.NewValue = diff1 + (prod1.Line.Counted ? prod1.Line.Count : prod1.Line.OldValue);
 						}
 					}
 				}
