@@ -158,7 +158,7 @@ namespace CalbeRix
                 layoutParam.Weight = 0.8f;
 
                 var value = string.Empty;
-                var prop = client.NonVisibleExtraProperties.FirstOrDefault(x => x.Item1.ToLowerInvariant() == toDisplay.ToLowerInvariant());
+                var prop = client.NonVisibleExtraProperties.FirstOrDefault(x => x.Item1.ToLowerInvariant() == fieldName.ToLowerInvariant());
                 if (prop != null)
                     value = prop.Item2;
 
@@ -314,7 +314,9 @@ namespace CalbeRix
             }
 
             client.Taxable = taxCheckBox.Checked;
-            client.TaxRate = Convert.ToSingle(taxRateET.Text);
+            float taxRate;
+            if (float.TryParse(taxRateET.Text, out taxRate))
+                client.TaxRate = taxRate;
 
             foreach (var item in newRows)
             {
