@@ -153,6 +153,8 @@ namespace CalbeRix
 
                 masterList = masterList.OrderByDescending(x => x.Order == null ? x.Invoice.Date : x.Order.Date).ToList();
 
+                RefreshTotal();
+
                 invoiceList.Adapter = new ListAdapter(this, masterList);
 
                 addPayment.Enabled = masterList.Count > 0;
@@ -242,6 +244,8 @@ namespace CalbeRix
                     if (n != null && n.Open > 0)
                         masterList.Add(n);
                 }
+
+                RefreshTotal();
 
                 invoiceList.Adapter = new ListAdapter(this, masterList);
 
