@@ -318,9 +318,9 @@ namespace CalbeRix
                     {
                         System.IO.Compression.ZipFile.CreateFromDirectory(Config.EdittedRoutes, tempFilePath, System.IO.Compression.CompressionLevel.Optimal, true);
 
+                        DataAccess.SaveMultipleRoutes(tempFilePath);
                         Directory.Delete(Config.EdittedRoutes, true);
                         Directory.CreateDirectory(Config.EdittedRoutes);
-                        DataAccess.SaveMultipleRoutes(tempFilePath);
                     }
                 }
                 catch (System.Exception ex)
@@ -672,12 +672,8 @@ namespace CalbeRix
                 txtType.Text = currentRouteDetails.ClientId == 0 ? currentRouteDetails.Order.ClientName : currentRouteDetails.ClientName;
 
                 delete.Tag = currentRouteDetails;
-                delete.Click += (object sender, EventArgs e) =>
-                {
-                    routeDetails[position].Deleted = true;
-                    FixStops();
-                    activity.RefreshAdapter();
-                };
+                delete.Click -= Delete_Click;
+                delete.Click += Delete_Click;
 
                 int clientId = 0;
                 if (currentRouteDetails.ClientId == 0)
@@ -722,6 +718,14 @@ namespace CalbeRix
                 view.TranslationY = 0;
 
                 return view;
+            }
+
+            void Delete_Click(object sender, EventArgs e)
+            {
+                DriverRouteDetails detail = (sender as View).Tag as DriverRouteDetails;
+                detail.Deleted = true;
+                FixStops();
+                activity.RefreshAdapter();
             }
 
             void Layout_Click(object sender, EventArgs e)
@@ -797,8 +801,18 @@ namespace CalbeRix
                 builderSingle.SetView(view);
                 builderSingle.SetPositiveButton(activity.GetString(Resource.String.save), (sender1, e1) =>
                 {
-                    Save(item);
-                    activity.RefreshAdapter();
+                    System.Threading.ThreadPool.QueueUserWorkItem(o =>
+                    {
+                        try
+                        {
+                            Save(item);
+                        }
+                        catch (System.Exception ex)
+                        {
+                            Logger.CreateLog(ex);
+                        }
+                        activity.RunOnUiThread(() => activity.RefreshAdapter());
+                    });
                 });
                 builderSingle.SetNegativeButton(activity.GetString(Resource.String.cancel), (sender1, e1) =>
                 {
