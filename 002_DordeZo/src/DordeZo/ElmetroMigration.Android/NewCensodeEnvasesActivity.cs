@@ -398,14 +398,14 @@ namespace CalbeRix
 
                 alert.SetPositiveButton(activity.GetString(Resource.String.ok), (sender1, e1) =>
                 {
-                    if (string.IsNullOrEmpty(edit1.Text))
+                    double value;
+                    if (string.IsNullOrEmpty(edit1.Text) || !double.TryParse(edit1.Text, out value))
                     {
                         activity.DisplayDialog(activity.GetString(Resource.String.error),
                             activity.GetString(Resource.String.invalidvalue));
 
                         return;
                     }
-                    var value = Convert.ToDouble(edit1.Text);
 
                     switch (type)
                     {
@@ -414,6 +414,8 @@ namespace CalbeRix
                         case 2: answer.Empty = value; break;
                         default: edit1.Text = "0"; break;
                     }
+
+                    NotifyDataSetChanged();
 
                 });
 
