@@ -362,7 +362,7 @@ namespace CalbeRix
 
 			var refreshMItem = menu.FindItem (Resource.Id.invoice_details_menu_refresh);
 			if (refreshMItem != null) {
-				refreshMItem.SetVisible (invoice.Details.Count <= 0);
+				refreshMItem.SetVisible (invoice != null && invoice.Details.Count <= 0);
 			}
 				
 
