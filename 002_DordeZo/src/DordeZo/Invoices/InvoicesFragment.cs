@@ -342,7 +342,7 @@ namespace CalbeRix
 
             RefreshUI();
 
-            totalInList.Visibility = Config.HideOpenInvoiceTotal ? ViewStates.Invisible : ViewStates.Visible;
+            totalInList.Visibility = Config.HidePriceInTransaction ? ViewStates.Gone : (Config.HideOpenInvoiceTotal ? ViewStates.Invisible : ViewStates.Visible);
 
         }
 
@@ -367,6 +367,12 @@ namespace CalbeRix
 
                 return;
             }
+
+            allButton.Enabled = true;
+            from1To30.Enabled = true;
+            from31to60.Enabled = true;
+            from61to90.Enabled = true;
+            plus90.Enabled = true;
 
             if (Invoice.AllOpen.Count == 0 || needRefresh)
             {
@@ -434,14 +440,17 @@ namespace CalbeRix
 
                 if (Invoice.AllOpen.Count == 0)
                 {
+                    double tmp = 0;
                     for (int i = 0; i < Invoice.OpenInvoices.Count; i++)
                     {
                         Invoice iv = Invoice.OpenInvoices[i];
                         if (iv.Balance > 0)
                         {
                             Invoice.AllOpen.Add(iv);
+                            tmp += iv.Balance;
                         }
                     }
+                    Invoice.AllOpenAmount = tmp;
                 }
 
                 Source = Invoice.AllOpen;
