@@ -269,6 +269,7 @@ namespace CalbeRix
                     if (state != null)
                         ActivityState.RemoveState(state);
                     Finish();
+                    return;
                 }
                 if (order.Details.Count == 0)
                 {
@@ -654,7 +655,7 @@ namespace CalbeRix
 
             if (order.DiscountAmount > 0)
             {
-                _userInput.Text = order.DiscountAmount.ToString(CultureInfo.CurrentCulture);
+                _userInput.Text = (order.DiscountType == DrameTia.DiscountType.Percent ? order.DiscountAmount * 100 : order.DiscountAmount).ToString(CultureInfo.CurrentCulture);
                 _userInput.SetSelectAllOnFocus(true);
                 _userInput.SelectAll();
             }
@@ -810,7 +811,7 @@ namespace CalbeRix
 					if (error)
 					{
 						DrameTia.Logger.CreateLog("error downloading salesman ");
-						return;
+						throw new InvalidOperationException("No salesman list file received");
 					}
 
 					LoadSalesman(salesmanFile);
@@ -1525,6 +1526,7 @@ namespace CalbeRix
                     {
                         activity.DisplayDialog(activity.GetString(Resource.String.error), activity.GetString(Resource.String.invalidNumber));
                         currQty = 0;
+                        return;
                     }
                     if (currQty == 0)
                     {
