@@ -535,7 +535,7 @@ namespace CalbeRix
 			EditText edit = new EditText (this);
 
 			if (order.DiscountAmount > 0) {
-				edit.Text = order.DiscountAmount.ToString (CultureInfo.CurrentCulture);
+				edit.Text = (e == DiscountType.Percent ? order.DiscountAmount * 100 : order.DiscountAmount).ToString (CultureInfo.CurrentCulture);
 				edit.SetSelectAllOnFocus (true);
 				edit.SelectAll ();
 			}
@@ -2001,7 +2001,7 @@ namespace CalbeRix
 					float value;
 					if (!float.TryParse (edit1.Text, out value)) {
 						this.activity.DisplayDialog (this.activity.GetString(Resource.String.sendfailed), this.activity.GetString(Resource.String.invalidqty));
-						value = 0;
+						return;
 					}
 
 					value = Convert.ToSingle (Math.Round(value, Config.Round));
@@ -2117,7 +2117,7 @@ namespace CalbeRix
 										}
 
 										if (this.activity.order.OrderType == OrderType.Credit && !index.Line.OrderDetail.Damaged && !this.activity.order.AsPresale) {
-											index.Line.Product.UpdateInventory (index.Line.OrderDetail.Qty * conversion + value * conversion, null, -1);
+											index.Line.Product.UpdateInventory (index.Line.OrderDetail.Qty * conversion - value * conversion, null, -1);
 										}
 									}
 
