@@ -102,7 +102,7 @@ namespace CalbeRix
 		{
          	var socketName = "Socket CHS";
 
-			var sockets = devices.Where (x => x.Name.StartsWith (socketName));
+			var sockets = devices.Where (x => x.Name != null && x.Name.StartsWith (socketName));
 
 			foreach (var device in sockets) 
 			{
