@@ -38,7 +38,7 @@ namespace DrameTia
 
                 if (Config.CasaSelrifenCustomization)
                 {
-                    foreach (Order order in allBatchOrders)
+                    foreach (Order order in allBatchOrders.Where(x => (Config.OnlyPresale || !x.AsPresale) && !x.Voided && !x.Reshipped))
                     {
                         foreach (OrderDetail detail in order.Details)
                         {
@@ -503,9 +503,11 @@ namespace DrameTia
                     DirectoryInfo directoryInfo = new DirectoryInfo(Config.ButlerTransfersOn);
                     foreach (var item in directoryInfo.GetFiles())
                     {
+                        bool sent = false;
                         try
                         {
                             SendTransfer(item.FullName);
+                            sent = true;
                         }
                         catch (Exception e)
                         {
@@ -513,7 +515,7 @@ namespace DrameTia
                         }
                         finally
                         {
-                            if (File.Exists(item.FullName))
+                            if (sent && File.Exists(item.FullName))
                             {
                                 File.Delete(item.FullName);
                             }
@@ -525,9 +527,11 @@ namespace DrameTia
                     DirectoryInfo directoryInfo = new DirectoryInfo(Config.ButlerTransfersOff);
                     foreach (var item in directoryInfo.GetFiles())
                     {
+                        bool sent = false;
                         try
                         {
                             SendTransfer(item.FullName);
+                            sent = true;
                         }
                         catch (Exception e)
                         {
@@ -535,7 +539,7 @@ namespace DrameTia
                         }
                         finally
                         {
-                            if (File.Exists(item.FullName))
+                            if (sent && File.Exists(item.FullName))
                             {
                                 File.Delete(item.FullName);
                             }
