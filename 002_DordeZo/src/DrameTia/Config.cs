@@ -707,7 +707,7 @@ namespace DrameTia
 					else
 						field.SetValue(null, Convert.ChangeType(pair.Value, field.FieldType, CultureInfo.InvariantCulture));
 				}
-				catch (FormatException)
+				catch (Exception e) when (e is FormatException || e is OverflowException || e is InvalidCastException)
 				{
 					Logger.CreateLog("Wrong value for setting " + pair.Key + ": " + pair.Value);
 				}
