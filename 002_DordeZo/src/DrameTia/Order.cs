@@ -696,7 +696,7 @@ namespace DrameTia
 					lines.Add("G83*" + item.ToString(CultureInfo.InvariantCulture) + "*" + (detail.Sign * qty).ToString(CultureInfo.InvariantCulture) + "*" + unit + "*" + (detail.Product.Upc ?? "") + "***" + Math.Round(price, 2).ToString("0.00", CultureInfo.InvariantCulture));
 				}
 				double total = order.OrderTotalCost();
-				lines.Add("G84*" + order.Details.Sum(x => x.Sign * x.Qty).ToString(CultureInfo.InvariantCulture) + "*" + Math.Round(total * 100).ToString(CultureInfo.InvariantCulture));
+				lines.Add("G84*" + order.Details.Sum(x => x.Sign * x.Qty * (uom == "EA" && x.UnitOfMeasure != null && x.UnitOfMeasure.Conversion > 1 ? x.UnitOfMeasure.Conversion : 1)).ToString(CultureInfo.InvariantCulture) + "*" + Math.Round(total * 100).ToString(CultureInfo.InvariantCulture));
 				lines.Add("G86*" + (order.SignatureName ?? ""));
 				lines.Add("G85*" + Math.Abs(order.UniqueId.GetHashCode() % 10000).ToString("0000", CultureInfo.InvariantCulture));
 				segments = lines.Count + 1;
