@@ -349,7 +349,7 @@ namespace DrameTia
 			int originalUomId = Convert.ToInt32(parts[13], c);
 			detail.OriginalUoM = originalUomId == 0 ? null : UnitOfMeasure.List.FirstOrDefault(x => x.Id == originalUomId);
 			detail.Comments = Order.FromText(parts[14]);
-			detail.Lot = parts[15];
+			detail.Lot = Order.FromText(parts[15]);
 			detail.LotExpiration = new DateTime(Convert.ToInt64(parts[16], c));
 			detail.ExtraFields = Order.FromText(parts[17]);
 			detail.ReasonId = Convert.ToInt32(parts[18], c);
@@ -386,7 +386,7 @@ namespace DrameTia
 			detail.ConsignmentPick = Convert.ToSingle(parts[29], c);
 			detail.ConsignmentPicked = Convert.ToSingle(parts[30], c);
 			detail.ConsignmentNewPrice = Convert.ToDouble(parts[31], c);
-			detail.ConsignmentComment = parts[32];
+			detail.ConsignmentComment = Order.FromText(parts[32]);
 			detail.ConsignmentCountedLots = GetConsLotsFromString(parts[33]);
 			detail.ConsignmentPickedLots = GetConsLotsFromString(parts[34]);
 			if (parts[35].Length > 0)
@@ -394,8 +394,8 @@ namespace DrameTia
 				var delivered = parts[35].Split(',').Select(x => Convert.ToInt32(x, c)).ToArray();
 				Array.Copy(delivered, detail.DeliveryQty, Math.Min(delivered.Length, detail.DeliveryQty.Length));
 			}
-			detail.LabelUniqueId = parts[36];
-			detail.ProductDepartment = parts[37];
+			detail.LabelUniqueId = Order.FromText(parts[36]);
+			detail.ProductDepartment = Order.FromText(parts[37]);
 			return detail;
 		}
 	}
