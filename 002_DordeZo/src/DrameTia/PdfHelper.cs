@@ -73,7 +73,7 @@ namespace DrameTia
 				foreach (var order in orders)
 				{
 					order.Save();
-					string excel = Path.Combine(Config.ElmetroStorage, string.Format("order {0}.xlsx", order.PrintedOrderId));
+					string excel = Path.Combine(Config.ElmetroStorage, string.Format("order {0}.xlsx", string.IsNullOrEmpty(order.PrintedOrderId) ? Guid.NewGuid().ToString("N") : order.PrintedOrderId));
 					DataAccess.GetExcelFile(order.Filename, excel);
 					SendByEmail(activity, client, subject, excel, null);
 				}
