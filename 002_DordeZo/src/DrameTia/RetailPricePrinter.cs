@@ -71,7 +71,7 @@ namespace DrameTia
 			{
 				if (preOrder && Config.PrintZeroesOnPickSheet)
 					factor = 0;
-				double retail = GetRetailPrice(order, line.OrderDetail);
+				double retail = GetRetailPrice(order, line.OrderDetail) * factor;
 				double retailAmount = retail * line.Qty * (line.UoM != null ? line.UoM.Conversion : 1);
 				double amount = GetLineAmount(line, factor, order);
 				totalQty += line.Qty;
