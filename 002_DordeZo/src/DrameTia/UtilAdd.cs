@@ -59,7 +59,7 @@ namespace DrameTia
 					available += line.OrderDetail.Qty * (line.OrderDetail.UnitOfMeasure != null ? line.OrderDetail.UnitOfMeasure.Conversion : 1);
 				if (allList != null)
 				{
-					foreach (var other in allList.Where(x => x != line && !x.IsCredit && x.OrderDetail == null))
+					foreach (var other in allList.Where(x => x != line && !x.IsCredit && x.OrderDetail == null && x.Product.ProductId == product.ProductId))
 						available -= other.Qty * (other.UoM != null ? other.UoM.Conversion : 1);
 				}
 
