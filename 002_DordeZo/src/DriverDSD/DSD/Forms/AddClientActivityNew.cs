@@ -450,7 +450,13 @@ namespace CalbeRix
 			if (taxCheckBox.Checked)
 			{
 				client.Taxable = true;
-				client.TaxRate = Convert.ToSingle(taxRateET.Text);
+				float taxRate;
+				if (!float.TryParse(taxRateET.Text, out taxRate))
+				{
+					dialogs.Add(this.DisplayDialog(GetString(Resource.String.error), "Invalid Tax Rate"));
+					return;
+				}
+				client.TaxRate = taxRate;
 			}  
 			
 			if (Config.NewClientCanHaveDiscount)
