@@ -191,12 +191,14 @@ products = Product.Products.Where(x1 => (x1 != null && x1.CategoryId > 0 && x1.N
 					adapter.NotifyDataSetChanged();
 				});
 
-			var alertDialog = alertDialogBuilder.Create();
+			AlertDialog alertDialog = null;
 
 			alertDialogBuilder.SetNegativeButton(GetString(Resource.String.cancel), delegate
 			{
 				alertDialog.Cancel();
 			});
+
+			alertDialog = alertDialogBuilder.Create();
 
 			alertDialog.Show();
 			alertDialog.Window.SetSoftInputMode(SoftInput.StateVisible | SoftInput.AdjustResize);
@@ -246,6 +248,10 @@ if (product != null)
 	var intent = new Intent(this, typeof(ProductDetailsActivity));
 	intent.PutExtra("productId", product.ProductId);
 	StartActivity(intent);
+}
+else
+{
+	ReleaseScanner();
 }
 			});
 		}
