@@ -191,6 +191,7 @@ namespace CalbeRix
 
 						list.RemoveAll(x => x.DriverId > 0);
 
+						orders = list;
 						adapter = new OrdersAdapter(this, list);
                         listView.Adapter = adapter;
                     });
