@@ -208,8 +208,7 @@ namespace CalbeRix
         public void DeleteImage(int position)
         {
             var internet = Xamarin.Essentials.Connectivity.NetworkAccess;
-            if (internet != Xamarin.Essentials.NetworkAccess.None)
-                isOnline = true;
+            isOnline = internet != Xamarin.Essentials.NetworkAccess.None;
 
             if(!isOnline)
             {
@@ -231,8 +230,7 @@ namespace CalbeRix
         private void DoneButton_Click(object sender, EventArgs e)
         {
             var internet = Xamarin.Essentials.Connectivity.NetworkAccess;
-            if (internet != Xamarin.Essentials.NetworkAccess.None)
-                isOnline = true;
+            isOnline = internet != Xamarin.Essentials.NetworkAccess.None;
 
             SendImages();
         }
@@ -244,9 +242,11 @@ namespace CalbeRix
             var dialog = ProgressDialog.Show(this, "", text, true);
             System.Threading.ThreadPool.QueueUserWorkItem(delegate (object stt)
             {
+                bool sent = false;
                 try
                 {
                     client.SendClientPictures(isOnline);
+                    sent = true;
                 }
                 catch (Exception ex)
                 {
@@ -256,7 +256,10 @@ namespace CalbeRix
                 {
                     RunOnUiThread(() => {
                         dialog.Hide();
-                        Finish();
+                        if (sent)
+                            Finish();
+                        else
+                            this.DisplayDialog(GetString(Resource.String.alert), "Could not send client images. Please try again.");
                     });
                 }
             });
