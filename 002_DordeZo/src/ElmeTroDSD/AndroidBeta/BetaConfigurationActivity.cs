@@ -919,10 +919,6 @@ namespace CalbeRix
             {
                 try
                 {
-                    ClearData(false, true);
-                    Config.Initialize();
-                    SaveConfiguration();
-
                     access.OpenConnection();
                     access.WriteStringToNetwork("HELO");
                     access.WriteStringToNetwork(DrameTia.Config.GetAuthString());
@@ -931,6 +927,10 @@ namespace CalbeRix
 
                     access.ReceiveFile(tempFile);
                     access.CloseConnection();
+
+                    ClearData(false, true);
+                    Config.Initialize();
+                    SaveConfiguration();
 
                     
                     responseMessage = DataAccessEx.DownloadStaticData();
