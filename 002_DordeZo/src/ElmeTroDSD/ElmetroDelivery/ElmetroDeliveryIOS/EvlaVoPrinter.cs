@@ -430,7 +430,7 @@ namespace DrameTia
                         if (line.Product.ProductType == ProductType.Discount)
                             qtyLine = string.Empty;
 
-                        bytes.Add(GetSectionRowsInOneDocFixedLine(PrinterGeneric.OrderDetailsLines, startIndex, s, qtyLine, strLinePrice, discStr, strTotal));
+                        bytes.Add(GetSectionRowsInOneDocFixedLine(PrinterGeneric.OrderDetailsLines, startIndex, s, qtyLine, priceStr, discStr, strTotal));
                         startIndex += this.font18Separation;
 
 
