@@ -172,7 +172,7 @@ namespace SelfService
 				else
 				{
 					uomLayout.Visibility = Android.Views.ViewStates.Visible;
-					uomButton.Text = line.UoM.Name;
+					uomButton.Text = line.UoM != null ? line.UoM.Name : string.Empty;
 					uomButton.Tag = new T { SelectedUoM = line.UoM, List = line.Product.UnitOfMeasures };
 
 					uomButton.Click += UomView_Click;
@@ -402,6 +402,7 @@ namespace SelfService
 
 						line.Qty = count;
 
+						activity.order.RecalculateDiscounts();
 						activity.order.Save();
 
                         NotifyDataSetChanged();
