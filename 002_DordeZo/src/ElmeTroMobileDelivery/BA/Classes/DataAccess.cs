@@ -117,9 +117,10 @@ namespace DrameTia
                 if (batchs.FirstOrDefault(x => x.Id == item.BatchId) == null)
                 {
                     var batch = Batch.List.FirstOrDefault(x => x.Id == item.BatchId);
-                    batchs.Add(batch);
+                    if (batch != null)
+                        batchs.Add(batch);
 
-                    if (batch.Client.ClientId != item.Client.ClientId)
+                    if (batch != null && batch.Client.ClientId != item.Client.ClientId)
                         if (clients.FirstOrDefault(x => x.ClientId == batch.Client.ClientId) == null)
                             clients.Add(batch.Client);
                 }
