@@ -18,6 +18,7 @@ namespace CalbeRix
         public const string packageIntent = "packagePath";
 
         public IList<SentPayment> payments;
+        string packagePath;
         ListView list;
         Button sendPackage;
         PackageAdapter adapter;
@@ -29,6 +30,7 @@ namespace CalbeRix
             base.OnCreate(bundle);
 
             payments = new List<SentPayment>();
+            packagePath = Intent.GetStringExtra(packageIntent);
 
             if (SentPaymentPackage.Packages().Count > 0)
             {
@@ -36,6 +38,8 @@ namespace CalbeRix
                 {
                     foreach (var order in item.PackageContent())
                     {
+                        if (packagePath != null && order.PackagePath != packagePath)
+                            continue;
                         payments.Add(order);
                     }
                 }
@@ -72,6 +76,8 @@ namespace CalbeRix
                 {
                     foreach (var order in item.PackageContent())
                     {
+                        if (packagePath != null && order.PackagePath != packagePath)
+                            continue;
                         temporalSentPayments.Add(order);
                     }
                 }
@@ -104,6 +110,8 @@ namespace CalbeRix
                     {
                         foreach (var order in item.PackageContent())
                         {
+                            if (packagePath != null && order.PackagePath != packagePath)
+                                continue;
                             payments.Add(order);
                         }
                     }
