@@ -240,9 +240,9 @@ namespace CalbeRix
 
                                 UnitOfMeasure unit = p.UnitOfMeasures.FirstOrDefault(x => x.IsDefault);
 
-                                boxQty = Math.Round(det.CurrentQty / unit.Conversion, 0);
+                                boxQty = Math.Floor(det.CurrentQty / unit.Conversion);
                                 double piecesQty = Math.Round(det.CurrentQty % unit.Conversion, 0);
-                                boxQty = boxQty > 1 ? boxQty : 0;
+                                boxQty = boxQty >= 1 ? boxQty : 0;
 
                                 foreach (UnitOfMeasure piece in p.UnitOfMeasures)
                                 {
@@ -769,7 +769,8 @@ namespace CalbeRix
 
             builder.SetView(view);
             builder.SetPositiveButton(GetString(Resource.String.ok), (sender1, e1) => {
-                float value = string.IsNullOrEmpty(edit.Text) ? 0 : Convert.ToSingle(edit.Text);
+                float value;
+                float.TryParse(edit.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out value);
 
                 (line as CCSingleTemplateLine).Detail.Qty = value;
                 UpdateUI();
@@ -916,7 +917,8 @@ namespace CalbeRix
 
                 builder.SetView(view);
                 builder.SetPositiveButton(activity.GetString(Resource.String.ok), (sender1, e1) => {
-                    float value = string.IsNullOrEmpty(edit.Text) ? 0 : Convert.ToSingle(edit.Text);
+                    float value;
+                    float.TryParse(edit.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out value);
 
                     (line as CCSingleTemplateLine).Detail.Qty = value;
                     activity.UpdateUI();
