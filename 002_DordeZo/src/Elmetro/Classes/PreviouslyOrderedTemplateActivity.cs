@@ -24,7 +24,7 @@ namespace CalbeRix
 					if (line.PreviousOrderedQty != 0) {
 						double orderedPrice = line.PreviousOrderedPrice;
 						if (line.UoM != null)
-							orderedPrice = line.UoM.Conversion;
+							orderedPrice *= line.UoM.Conversion;
 
 						line.Price = orderedPrice;
 						if (line.OrderDetail != null)
@@ -263,6 +263,7 @@ namespace CalbeRix
 					order.Save ();
 					SendIt ();
 				}
+				return;
 			}
 
 			if (Config.Taltavel) {
