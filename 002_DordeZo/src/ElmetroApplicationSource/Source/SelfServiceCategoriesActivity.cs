@@ -146,6 +146,11 @@ namespace SelfService
                 foreach (var item in filteredCategories.Where(x => x.ParentCategoryId > 0))
                 {
                     var parentCategoryItem = list.FirstOrDefault(x => x.Category.CategoryId == item.ParentCategoryId);
+                    if (parentCategoryItem == null)
+                    {
+                        parentCategoryItem = new CategoryItem { Category = Category.Find(item.ParentCategoryId) };
+                        list.Add(parentCategoryItem);
+                    }
                     if (parentCategoryItem != null)
                     {
                         parentCategoryItem.Subcategories.Add(new CategoryItem
