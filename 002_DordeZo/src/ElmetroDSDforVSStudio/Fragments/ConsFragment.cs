@@ -87,7 +87,8 @@ namespace CalbeRix
 					
 				}
 				else {
-					buttonOther.Enabled = buttonNew.Enabled = btnMore.Enabled = buttonSold.Enabled = buttonCounted.Enabled = true;
+					buttonOther.Enabled = buttonNew.Enabled = btnMore.Enabled = buttonSold.Enabled = true;
+					buttonCounted.Enabled = !x.NewPar;
 				}
 				
 				var tag = new T1 { Line = x, NewValue = buttonNew, Counted = buttonCounted, Sold = buttonSold, Other = buttonOther, Position = position };
