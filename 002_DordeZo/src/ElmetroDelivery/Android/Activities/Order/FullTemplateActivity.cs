@@ -91,6 +91,13 @@ namespace CalbeRix
                         {
                             try
                             {
+                                if (line.OrderDetail.RelatedOrderDetail != 0)
+                                {
+                                    var related = Projection.FindDetail(line.OrderDetail.RelatedOrderDetail);
+                                    related.Qty = line.OrderDetail.Qty;
+                                    continue;
+                                }
+
                                 var relatedProductId = Convert.ToInt32(item.Item2);
                                 var relatedProd = Product.Products.FirstOrDefault(x => x.ProductId == relatedProductId);
                               
