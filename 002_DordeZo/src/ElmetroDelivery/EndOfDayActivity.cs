@@ -627,10 +627,8 @@ namespace CalbeRix
 						var bp = new DrameTia.BatteryPrinter();
 						if (!bp.BatteryInventorySettlement(numCopy, totalReports))
 							return GetString(Resource.String.printererror);
-						return String.Empty;
 					}
-
-					if (!printer.PrintBatteryEndOfDay(numCopy, totalReports))
+					else if (!printer.PrintBatteryEndOfDay(numCopy, totalReports))
 						return GetString(Resource.String.printererror);
 
 					numCopy++;
