@@ -160,13 +160,15 @@ namespace CalbeRix
 				totalLabel.Text = "";
 				return;
 			}
-			adapter.Source = Batch.List.Where(x => x.ClockedIn.Date != DateTime.MinValue.Date).OrderBy(x => x.Client.ClientName).ToList();
+			int position = filterButton.SelectedItemPosition;
+			TransactionType type = position == -1 ? TransactionType.All : (TransactionType)position;
+			adapter.Source = Batch.List.Where(x => x != null && x.Client != null && x.ClockedIn.Date != DateTime.MinValue.Date && (type == TransactionType.All || x.Orders().Any(y => y.TransactionType == type))).OrderBy(x => x.Client.ClientName).ToList();
 			adapter.NotifyDataSetChanged ();
 
 			int numOfOrders = adapter.Source.Count;
 
 			if (numOfOrders > 0)
-					totalLabel.Text = string.Format(CultureInfo.CurrentCulture, GetString(Resource.String.numoforders), numOfOrders.ToString(CultureInfo.CurrentCulture), adapter.Source.Sum(x => x.Total()).ToString("C"));
+					totalLabel.Text = string.Format(CultureInfo.CurrentCulture, GetString(Resource.String.numoforders), numOfOrders.ToString(CultureInfo.CurrentCulture), adapter.Source.Sum(x => x.Total(type)).ToString("C"));
 				else
 					totalLabel.Text = GetString(Resource.String.noorderstosend);
 
