@@ -111,6 +111,7 @@ namespace CalbeRix
         public void DeleteImage(int position)
         {
             order.ImageList.RemoveAt(position);
+            order.Save();
             paths = new List<string>();
             List<string> imgNames = new List<string>();
             var count = 1;
