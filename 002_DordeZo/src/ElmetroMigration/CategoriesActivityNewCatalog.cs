@@ -255,7 +255,7 @@ namespace CalbeRix
 				{
 					currentODLine = currentCatalogItem.Values.Where(x => x.Product.ProductId == line.Product.ProductId &&
 						x.UoM == line.UoM &&
-						x.Lot == line.Lot && !string.IsNullOrEmpty(line.Lot) ? x.Lot == line.Lot : (x.Price == line.Price && x.IsCredit == line.IsCredit && x.Damaged == line.Damaged && x.ReasonId == line.ReasonId)).FirstOrDefault();
+						(x.Lot == line.Lot && !string.IsNullOrEmpty(line.Lot) ? x.Lot == line.Lot : (x.Price == line.Price && x.IsCredit == line.IsCredit && x.Damaged == line.Damaged && x.ReasonId == line.ReasonId))).FirstOrDefault();
 
 					if (currentODLine != null)
 					{
