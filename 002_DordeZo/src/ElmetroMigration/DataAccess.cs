@@ -86,25 +86,28 @@ namespace DrameTia
 						localComponents.Add(new PaymentComponent(item));
 					}
 
+					var local = ip.Invoices();
+					var remaining = new Dictionary<Invoice, double>();
 					foreach (PaymentComponent component in localComponents)
 					{
-						var local = ip.Invoices();
 						foreach (Invoice inv in local)
 						{
-							if (inv.Balance == 0)
+							double balance = remaining.ContainsKey(inv) ? remaining[inv] : inv.Balance;
+							if (balance == 0)
 								continue;
 
 							string uniqueId = ip.UniqueId + "_" + counter.ToString();
 							counter++;
 
 							double amount = component.Amount;
-							if (component.Amount > inv.Balance)
+							if (component.Amount > balance)
 							{
-								amount = inv.Balance;
+								amount = balance;
 								component.Amount = Math.Round(component.Amount - amount, 4);
 							}
 							else
 								component.Amount = 0;
+							remaining[inv] = Math.Round(balance - amount, 4);
 
 							DataRow row = ds.Tables[0].NewRow();
 							row["InvoiceNumber"] = inv.InvoiceNumber;
