@@ -71,7 +71,8 @@ namespace CalbeRix
 
 					int prodId;
 					prodId = 0;
-					int.TryParse(arr[1], out prodId);
+					if (arr.Length > 1)
+						int.TryParse(arr[1], out prodId);
 
 					var prod = order.Details.FirstOrDefault(x => x.Id == index);
 					if (prod == null)
@@ -132,7 +133,12 @@ namespace CalbeRix
 								Product prod = Product.Find(prodId, false);
 								if (prod == null)
 								{
-									this.DisplayDialog(GetString(Resource.String.warning), GetString(Resource.String.qrDoesNotMatch));
+									this.DisplayDialog(GetString(Resource.String.warning), GetString(Resource.String.qrDoesNotMatch),
+									(b, c) =>
+									{
+										ReleaseScanner();
+										return;
+									});
 									return;
 								}
 
