@@ -144,6 +144,7 @@ namespace CalbeRix
 
 			productList = SortDetails.SortedDetails(productList).ToList();
 
+			tempFile = TempFile();
 			if (File.Exists(tempFile))
 				LoadList();
 
