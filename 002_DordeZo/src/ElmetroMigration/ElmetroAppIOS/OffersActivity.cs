@@ -65,7 +65,7 @@ namespace CalbeRix
 
 			//	Offers --------------------------------------------
 
-			offers = Offer.GetOffersVisibleToClient(order.Client).OrderBy(x => x.Product.Name).ToList();
+			offers = Offer.GetOffersVisibleToClient(order.Client).ToList();
 			foreach(Offer off in offers)
 			{
 				if (off.Product == null)
@@ -284,7 +284,9 @@ namespace CalbeRix
 				alert.SetView(alertLinearLayout);
 				
 				alert.SetPositiveButton(activity.GetString( Resource.String.Add ),(sender1, e1) => {
-					float qty = String.IsNullOrEmpty (edit1.Text) ? 0 : Convert.ToSingle(edit1.Text);
+					float qty;
+					if (!float.TryParse(edit1.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out qty) && !float.TryParse(edit1.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out qty))
+						qty = 0;
 					
 					if (qty >= offer.MinimunQty) {
 						activity.AddOfferToOrder(offer, qty);
@@ -309,9 +311,9 @@ namespace CalbeRix
 		{
 			base.OnDestroy ();
 	
-			adapter.Dispose ();
-			clientName.Dispose ();
-			detailsList.Dispose ();
+			adapter?.Dispose ();
+			clientName?.Dispose ();
+			detailsList?.Dispose ();
 		}
 		
 		public override bool OnKeyDown (Keycode keyCode, KeyEvent e)
@@ -358,7 +360,8 @@ namespace CalbeRix
 			ActivityState.RemoveStatesUntilGetType(type.FullName);
 			Intent intent = new Intent (this, typeof(SelfServiceCheckOutActivity));
 			intent.AddFlags(ActivityFlags.ClearTop);
-			intent.PutExtra ("orderIdIntent", order.OrderId);
+			if (order != null)
+				intent.PutExtra ("orderIdIntent", order.OrderId);
 			StartActivity (intent);
 		}
 		
@@ -370,7 +373,7 @@ namespace CalbeRix
 			}
 
 			Intent intent;
-			Type type = ActivityProvider.CreateActivity ("OrderDetailsActivity", order.Client).GetType ();
+			Type type = ActivityProvider.CreateActivity ("OrderDetailsActivity", order?.Client).GetType ();
 			intent = new Intent (this, type);
 			ActivityState.RemoveStatesUntilGetType(type.FullName);
 			
@@ -379,7 +382,7 @@ namespace CalbeRix
 			if (order != null)
 				intent.PutExtra (orderIdIntent, order.OrderId);
 			
-			if (order.Details.Count > 0)
+			if (order != null && order.Details.Count > 0)
 				intent.PutExtra ("lastDetail", order.Details [order.Details.Count - 1].OrderDetailId);
 			
 			StartActivity (intent);			
