@@ -415,7 +415,8 @@ namespace DrameTia
 				}
 
 				int type = rp < 0 ? 1 : 0;
-				Invoice.InvoiceTypeDic.TryGetValue (detail.InvoiceId, out type);
+				if (!Invoice.InvoiceTypeDic.TryGetValue (detail.InvoiceId, out type))
+					type = rp < 0 ? 1 : 0;
 				detail.InvoiceType = type;
 
 				InvoiceDetail.Add (detail);
