@@ -117,7 +117,7 @@ namespace CalbeRix
 						if (_projection.ShipDate != DateTime.MinValue)
 							_shipDate.Text = GetString(Resource.String.shipDate) + " " + _projection.ShipDate.DayOfWeek + " " + _projection.ShipDate.ToShortDateString();
 					}
-                    else if (!Config.GenerateProjection)
+                    else if (!Config.GenerateProjection && clientProjection != null)
                     {
                         layoutNextServiceDate.Visibility = ViewStates.Visible;
                         nextServiceDateButton = FindViewById<Button>(Resource.Id.nextServiceDateButton);
@@ -144,7 +144,7 @@ namespace CalbeRix
 						if (_projection.ShipDate != DateTime.MinValue)
 							_shipDate.Text = GetString(Resource.String.shipDate) + " " + _projection.ShipDate.DayOfWeek + " " + _projection.ShipDate.ToShortDateString();
 					}
-					else if(!Config.GenerateProjection)
+					else if(!Config.GenerateProjection && clientProjection != null)
                     {
                         layoutNextServiceDate.Visibility = ViewStates.Visible;
                         nextServiceDateButton = FindViewById<Button>(Resource.Id.nextServiceDateButton);
