@@ -233,6 +233,7 @@ namespace CalbeRix
 							foreach (var d in order.Details) {
 								d.Qty = d.Ordered;
 							}
+							order.Save ();
 							GoBackToLoadList ();
 						});
 					return true;
@@ -487,7 +488,9 @@ namespace CalbeRix
 				alert.SetView (view);
 
 				alert.SetPositiveButton (activity.GetString(Resource.String.ok_option), (sender1, e1) => {	
-					float newQty = string.IsNullOrEmpty (edit1.Text) ? 0 : Convert.ToSingle (edit1.Text);
+					float newQty;
+					if (!float.TryParse (edit1.Text, out newQty))
+						newQty = 0;
 
 					if (!activity.changed) {
 						if (detail.Qty != newQty) {
