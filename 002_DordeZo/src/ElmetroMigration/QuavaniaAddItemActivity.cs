@@ -103,7 +103,11 @@ namespace CalbeRix {
                         return;
                     }
 
-                    float qty = Convert.ToSingle(edit1.Text);
+                    float qty;
+                    if (!float.TryParse(edit1.Text, out qty))
+                    {
+                        return;
+                    }
 
                     if (qty > orderDetail.Qty)
                     {
@@ -668,7 +672,7 @@ namespace CalbeRix {
 
             if (freeBox || price == 0) {
 				OrderDetail detail = (from x in order.Details
-									  where x.Product.ProductId == product.ProductId && x.Price == 0
+									  where x.Product.ProductId == product.ProductId && x.Price == 0 && x != orderDetail
 									  select x).FirstOrDefault();
 
 				if (detail != null) {
@@ -687,7 +691,7 @@ namespace CalbeRix {
 
 
 			if (order.OrderType == OrderType.Order && Config.AlwaysAddItemsToOrder && !asCreditItem) {                
-				if (Config.TrackInventory && product.CurrentInventory < qty && !Config.CanGoBelow0) {
+				if (Config.TrackInventory && product.CurrentInventory + (orderDetail != null ? orderDetail.Qty : 0) < qty && !Config.CanGoBelow0) {
                     dialogs.Add(this.DisplayDialog(GetString(Resource.String.lockedorder), GetString(Resource.String.no_enough_inventory)));
                     return;
 				}
