@@ -136,6 +136,7 @@ namespace CalbeRix
 
 		private void Timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
 		{
+			RunOnUiThread(() => {
 			if (Session.session != null)
 			{
 				try
@@ -148,6 +149,7 @@ namespace CalbeRix
 					sessionDuration.Text = GetString(Resource.String.SD_ClockOut) + ": " + DateTime.Now.ToShortTimeString();
 				}
 			}
+			});
 		}
 
 		void ClockIn_Click(object sender, EventArgs e)
@@ -237,8 +239,6 @@ namespace CalbeRix
 					this.startBreak.Enabled = false;
 					this.endBreak.Enabled = false;
 					this.clockIn.Enabled = true;
-
-					Session.session.Save();
 				}
 				else
 				{
