@@ -279,10 +279,11 @@ namespace DrameTia
 					if (orderLine != null)
 					{
 						orderLine.Qty += det.Qty;
+						orderLine.ParticipatingDetails.AddRange(det.ParticipatingDetails);
 					}
 					else
 					{
-						ret.Add(det);
+						ret.Add(new OrderLine { Product = det.Product, OrderDetail = det.OrderDetail, ParticipatingDetails = new List<OrderDetail>(det.ParticipatingDetails), Qty = det.Qty, Price = det.Price, ListPrice = det.ListPrice, UoM = det.UoM });
 					}
 				}
 				else
@@ -291,10 +292,11 @@ namespace DrameTia
 					if (orderLine != null)
 					{
 						orderLine.Qty += det.Qty;
+						orderLine.ParticipatingDetails.AddRange(det.ParticipatingDetails);
 					}
 					else
 					{
-						ret.Add(det);
+						ret.Add(new OrderLine { Product = det.Product, OrderDetail = det.OrderDetail, ParticipatingDetails = new List<OrderDetail>(det.ParticipatingDetails), Qty = det.Qty, Price = det.Price, ListPrice = det.ListPrice, UoM = det.UoM });
 					}
 				}
 			}
