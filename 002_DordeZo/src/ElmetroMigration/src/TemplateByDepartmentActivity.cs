@@ -1072,7 +1072,7 @@ namespace CalbeRix
 				if (holder.Line.Sold != null)
 					Order.UpdateInventory(holder.Line.Sold, 1);
 
-				if (toSell > holder.Line.Product.CurrentInventory && Config.TrackInventory && !Config.CanGoBelow0)
+				if (toSell > holder.Line.Product.CurrentInventory && activity.CheckInventory())
 					toSell = holder.Line.Product.CurrentInventory;
 
 				if (toSell == 0)
@@ -1180,7 +1180,7 @@ namespace CalbeRix
 				float toSell = GetSoldQty(holder.Line, false);
 				if (holder.Line.Sold != null)
 					Order.UpdateInventory(holder.Line.Sold, 1);
-				if (toSell > holder.Line.Product.CurrentInventory && Config.TrackInventory && !Config.CanGoBelow0)
+				if (toSell > holder.Line.Product.CurrentInventory && activity.CheckInventory())
 					toSell = holder.Line.Product.CurrentInventory;
 
 
