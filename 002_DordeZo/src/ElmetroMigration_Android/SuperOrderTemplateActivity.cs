@@ -314,7 +314,7 @@ namespace CalbeRix
 
                 if (DrameTia.Config.LanteLioCustomization)
                 {
-                    var lstOrders = DrameTia.Order.Orders.Where(x => x != activity._order).ToList();
+                    var lstOrders = DrameTia.Order.Orders.Where(x => x != activity._order && !x.Voided && x.Client.ClientId == Order.Client.ClientId).ToList();
 
                     foreach (var order in lstOrders)
                     {
