@@ -716,7 +716,8 @@ namespace CalbeRix
 									}
 									price = price * stline.UoM.Conversion;
 								}
-								stline.Detail.Price = price;
+								if (stline.Detail != null)
+									stline.Detail.Price = price;
 							}
 							else
 							{
@@ -1333,6 +1334,7 @@ namespace CalbeRix
 					ActivityState.RemoveState(state);
 				}
 				Finish();
+				return;
 			}
 
 
@@ -2993,6 +2995,7 @@ namespace CalbeRix
 					qtyView.Text = line.Product.SoldByWeight ? detail.Weight.ToString() : detail.Qty.ToString();
 					lotView.Text = detail.Lot ?? "";
 					expView.Text = detail.LotExpiration.ToShortDateString();
+					expView.Tag = detail.LotExpiration.Ticks;
 					uomView.Text = detail.UnitOfMeasure != null ? detail.UnitOfMeasure.Name : "";
 					priceView.Text = detail.Price.ToString();
 
