@@ -209,7 +209,7 @@ namespace CalbeRix
 								intent.PutExtra("productSearch", capturedScannedData);
 								intent.PutExtra("comingFromSearch", "yes");
 								intent.PutExtra("isUPC", 1);
-								intent.PutExtra(asCreditItemIntent, 1);
+								intent.PutExtra(asCreditItemIntent, asCreditItem ? "1" : "0");
 
 								if (Config.HiddenItemCustomization)
 								{
@@ -219,9 +219,9 @@ namespace CalbeRix
 
 								StartActivity(intent);
 							}
-
-							ReleaseScanner();
 						}
+
+						ReleaseScanner();
 					}
 					catch (Exception ex)
 					{
