@@ -66,6 +66,16 @@ namespace CalbeRix
                 return Source[position].ToJavaObject();
             }
 
+            public override int ViewTypeCount
+            {
+                get { return 2; }
+            }
+
+            public override int GetItemViewType(int position)
+            {
+                return Source[position] is Category ? 0 : 1;
+            }
+
             public override long GetItemId(int position)
             {
                 return position;
