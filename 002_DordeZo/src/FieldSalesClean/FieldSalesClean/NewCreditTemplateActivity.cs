@@ -532,7 +532,7 @@ namespace CalbeRix
                     float quantity = 0;
                     foreach (var od in orderDetailsList)
                         {
-                            if (!od.IsCredit && !od.SkipDetailQty(order))
+                            if (od.IsCredit && !od.SkipDetailQty(order))
                                 quantity = quantity + od.Qty;
                         }
                     qty.Text = GetString(Resource.String.qtyBig) + quantity.ToString(CultureInfo.CurrentCulture);
@@ -1410,7 +1410,7 @@ namespace CalbeRix
                     builder.SetItems(new string[] { GetString(Resource.String.byPercentage), GetString(Resource.String.byAmount) },
                         (EventHandler<DialogClickEventArgs>)((sender, e) =>
                         {
-                            NewMethod((e.Which == 1 ? DiscountType.Percent : DiscountType.Amount));
+                            NewMethod((e.Which == 0 ? DiscountType.Percent : DiscountType.Amount));
                         }));
                     builder.SetNegativeButton(GetString(Resource.String.Cancel), (b, c) => { return; });
                     builder.SetCancelable(false);
