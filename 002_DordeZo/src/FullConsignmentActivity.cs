@@ -191,7 +191,10 @@ namespace CalbeRix
                         if (!string.IsNullOrEmpty(adj))
                         {
                             var aux = adj.Split(',');
-                            line.Detail.Qty += aux.Length;
+                            if (Config.CoreAsCredit)
+                                line.Detail.Qty += int.Parse(adj);
+                            else
+                                line.Detail.Qty += aux.Length;
                         }                        
                     }
                 }
