@@ -184,6 +184,8 @@ namespace DrameTia
 					foreach (var projection in salesProjections)
 					{
 						var nextRoute = RouteEx.Routes.Where(x => x.Date > date && x.Client.ClientId == projection.Client.ClientId).OrderBy(x => x.Date).FirstOrDefault();
+						if (nextRoute == null)
+							continue;
 
 						projection.SetNextServiceDateForLoad(date, nextRoute.Date);
 
@@ -492,6 +494,13 @@ namespace DrameTia
 					QtyButton = button
 				};
 
+				lytHist1.Visibility = ViewStates.Visible;
+				lytHist2.Visibility = ViewStates.Visible;
+				lytHist3.Visibility = ViewStates.Visible;
+				txtDate1.Visibility = ViewStates.Visible;
+				txtDate2.Visibility = ViewStates.Visible;
+				txtDate3.Visibility = ViewStates.Visible;
+
 				if (det.history.Count() > 2)
 				{
 					lytHist1.Text = det.history[2].qty.ToString();
@@ -581,7 +590,9 @@ namespace DrameTia
 				alert.SetView(view);
 				alert.SetPositiveButton(activity.GetString(Resource.String.ok), delegate(object sender1, DialogClickEventArgs e1)
 				{
-					float qty = string.IsNullOrEmpty(edit1.Text) ? 0 : Convert.ToSingle(edit1.Text);
+					float qty = 0;
+					if (!string.IsNullOrEmpty(edit1.Text) && !float.TryParse(edit1.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out qty))
+						return;
 
 					orderDet.OrderDet.qty = qty;
 
