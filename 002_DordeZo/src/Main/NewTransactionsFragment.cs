@@ -857,6 +857,15 @@ namespace CalbeRix
 
                         break;
 
+                    case SelectedOption.Consignment_Invoice:
+                    case SelectedOption.ParLevel_Invoice:
+                    case SelectedOption.No_Service:
+
+                        foreach (var section in adapter.Source.Values)
+                            selectedOrders.AddRange(section.GetOrders());
+
+                        break;
+
                     default: 
 
                         selectedOrders = Order.Orders.ToList();
@@ -1012,6 +1021,7 @@ namespace CalbeRix
             var progressDialog = ProgressDialog.Show(Activity, GetString(Resource.String.please_wait), GetString(Resource.String.sending_orders), true);
 
             string responseMessage = null;
+            var activity = Activity;
 
             ThreadPool.QueueUserWorkItem(state =>
             {
@@ -1021,14 +1031,17 @@ namespace CalbeRix
                 }
                 catch (Exception originalEx)
                 {
-                    responseMessage = GetString(Resource.String.could_not_Send);
+                    responseMessage = activity.GetString(Resource.String.could_not_Send);
 
                     Logger.CreateLog(originalEx);
                 }
                 finally
                 {
-                    Activity.RunOnUiThread(() =>
+                    activity.RunOnUiThread(() =>
                     {
+                        if (Activity == null)
+                            return;
+
                         string title = GetString(Resource.String.attention);
                         bool error = true;
 
@@ -1057,7 +1070,7 @@ namespace CalbeRix
                         dialog.Show();
                     });
 
-                    Activity.RunOnUiThread(() => progressDialog.Hide());
+                    activity.RunOnUiThread(() => progressDialog.Hide());
                 }
             });
         }
