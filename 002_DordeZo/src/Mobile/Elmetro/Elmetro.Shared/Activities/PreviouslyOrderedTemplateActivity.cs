@@ -13,6 +13,7 @@ using ElmetroMigration;
 
 using Android.Support.V7.App;
 using Android.Support.V7.Widget;
+using AlertDialog = Android.App.AlertDialog;
 using System.Globalization;
 using DrameTia;
 using ServiceIOS.Services;
@@ -292,6 +293,10 @@ namespace CalbeRix {
 							noDeliveryReason.Enabled = false;
 						}
 					}
+					if (reasonsList.Count > 0 && reasonId == 0) {
+						noDeliveryReasonLayout.Visibility = ViewStates.Visible;
+						noDeliveryReason.Click += (s, e) => SelectReasonFromList(noDeliveryReason, reasonsList);
+					}
 				}
 
 				noDeliveryReason.Tag = reasonId;
@@ -400,7 +405,7 @@ namespace CalbeRix {
                         var selectedUnit = tagg.UoM.SelectedItem.ToString();
                         UnitOfMeasure uom = null;
 						uom = UnitOfMeasure.List.First(x => x.Name == selectedUnit && x.FamilyId == tagg.Line.Product.UoMFamily);
-						double newPrice = Math.Round(tagg.Line.ExpectedPrice * uom.Conversion, Config.Round);
+						double newPrice = Math.Round((cb.Checked ? price : tagg.Line.ExpectedPrice) * uom.Conversion, Config.Round);
 
 						if (tagg.PriceET != null) {
 							tagg.PriceET.Text = newPrice.ToString();
@@ -413,6 +418,25 @@ namespace CalbeRix {
 				} catch (Exception ex) {
 					Logger.CreateLog(ex);
 				}
+			}
+
+			private void SelectReasonFromList(Button button, List<Reason> reasons) {
+				var builder = new AlertDialog.Builder(activity);
+				builder.SetTitle(activity.GetString(Resource.String.selectreason));
+				int which = -1;
+				builder.SetSingleChoiceItems(reasons.Select(x => x.Description).ToArray(), which, (s1, e1) => {
+					which = e1.Which;
+				});
+				builder.SetPositiveButton(activity.GetString(Resource.String.ok), (s1, e1) => {
+					if (which != -1) {
+						button.Tag = reasons[which].Id;
+						button.Text = reasons[which].Description;
+					}
+				});
+				builder.SetNegativeButton(activity.GetString(Resource.String.cancel), (s1, e1) => {
+				});
+				builder.SetCancelable(true);
+				builder.Create().Show();
 			}
 
 			void SelectNoDeliveryReason(object sender, EventArgs e) {
