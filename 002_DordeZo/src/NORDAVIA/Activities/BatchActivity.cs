@@ -454,7 +454,7 @@ namespace CalbeRix
                             this.DisplayDialog(GetString(Resource.String.warning), GetString(Resource.String.printererror));
                         });
                     }
-                    else
+                    else if (number >= 1)
                     {
                         preOrderPrinted = true;
 
@@ -527,6 +527,7 @@ namespace CalbeRix
                     }
 
                     order.Save();
+                    del.Save();
                 }
             }
         }
@@ -834,7 +835,7 @@ namespace CalbeRix
                             this.DisplayDialog(GetString(Resource.String.warning), GetString(Resource.String.printererror));
                         });
                     }
-                    else
+                    else if (number >= 1)
                     {
                         preOrderPrinted = true;
 
@@ -2557,7 +2558,8 @@ namespace CalbeRix
                 });
                 dialog.SetNegativeButton(GetString(Resource.String.cancel), (sender, e) =>
                 {
-                    batch.Delete();
+                    if (order.Details.Count == 0)
+                        order.Delete();
                 });
                 alert = dialog.Create();
                 alert.Show();
@@ -2596,7 +2598,8 @@ namespace CalbeRix
                         });
                         dialog.SetNegativeButton(GetString(Resource.String.cancel), (sender, e) =>
                         {
-                            batch.Delete();
+                            if (order.Details.Count == 0)
+                                order.Delete();
                         });
                         alert = dialog.Create();
                         alert.Show();
