@@ -1160,6 +1160,7 @@ namespace CalbeRix
             {
                 DateTime t = (DateTime)sender1;
                 lotExp = t;
+                datePicker.Tag = t.Ticks;
                 datePicker.Text = t.ToShortDateString();
                 datePicker.SetTextColor(Android.Graphics.Color.Black);
 
@@ -1600,7 +1601,7 @@ namespace CalbeRix
 
             if (freeBox)
             {
-                OrderDetail preAdded = order.Details.FirstOrDefault(x => x.Product.ProductId == product.ProductId && x.Price == 0);
+                OrderDetail preAdded = order.Details.FirstOrDefault(x => x != orderDetail && x.Product.ProductId == product.ProductId && x.Price == 0);
                 if (preAdded != null)
                 {
                     ActivityExtensionMethods.DisplayDialog(this, GetString(Resource.String.error), GetString(Resource.String.productalreadyaded));
