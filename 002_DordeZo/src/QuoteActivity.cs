@@ -102,6 +102,7 @@ namespace CalbeRix
                     {
                         var date = (DateTime)p;
                         order.EndDate = DateTime.Now;
+                        order.ReshipDate = date;
                         order.Reshipped = true;
                         order.Finished = true;
                         order.Modified = true;
@@ -444,7 +445,7 @@ namespace CalbeRix
                 sku.Text = pp.UnitOfMeasure != null ? this.activity.GetString(Resource.String.UOM) + pp.UnitOfMeasure.Name : "";
                 lot.Text = !String.IsNullOrEmpty(pp.Lot) ? this.activity.GetString(Resource.String.LOT) + pp.Lot : "";
                 price.Text = this.activity.GetString(Resource.String.Price) + (pp.IsCredit ? pp.Price * -1 : pp.Price).ToString("C");
-                returnTV.Text = pp.IsCredit ? pp.Damaged ? this.activity.GetString(Resource.String.Return) : this.activity.GetString(Resource.String.Damaged) : "";
+                returnTV.Text = pp.IsCredit ? pp.Damaged ? this.activity.GetString(Resource.String.Damaged) : this.activity.GetString(Resource.String.Return) : "";
                 inventory.Text = this.activity.GetString(Resource.String.Inv) + inv.ToString();
                 originalOrdered.Text = "Org. Qty=" + pp.Ordered.ToString();
 
