@@ -279,7 +279,9 @@ namespace CalbeRix
 				builder.SetView (layout);
 
 				builder.SetPositiveButton (activity.GetString (Resource.String.ok), delegate (object sender1, DialogClickEventArgs e1) {
-					float qty = string.IsNullOrEmpty (edit1.Text) ? 0 : Convert.ToSingle (edit1.Text);
+					float qty = 0;
+					if (!string.IsNullOrEmpty (edit1.Text) && !float.TryParse (edit1.Text, out qty))
+						return;
 
 					line.Qty = qty;
 
