@@ -79,7 +79,7 @@ namespace CalbeRix
 
 			foreach (var detail in orderedList)
 			{
-				if (detail.Last.Product == null || detail.Last.Product.IsRelatedProduct || detail.Last.Quantity <= 0 || detail.Last.Product.CategoryId == 0)
+				if (detail.Last.Product == null || detail.Last.Product.IsRelatedProduct || (detail.Last.Quantity <= 0 && detail.Last.Date != DateTime.MaxValue) || detail.Last.Product.CategoryId == 0)
 					continue;
 
 				if (categoryFilter != null && !categoryFilter.Contains(detail.Last.Product.ProductId))
@@ -398,7 +398,8 @@ namespace CalbeRix
 					// Delete batch of presale before
 					if (order.AsPresale)
 					{
-						UpdateRoute(false);
+						if (_order.IsEmpty && _credit.IsEmpty)
+							UpdateRoute(false);
 
 						Batch batch = Batch.List.FirstOrDefault(x => x.Id == order.BatchId);
 						if (batch != null && batch.Orders().Count == 1)
