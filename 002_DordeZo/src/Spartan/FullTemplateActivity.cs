@@ -84,7 +84,7 @@ namespace CalbeRix
                         String selectedUnit = holder.UoM.SelectedItem.ToString();
                         UnitOfMeasure uom = null;
                         uom = UnitOfMeasure.List.First(x => x.Name == selectedUnit && x.FamilyId == holder.Line.Product.UoMFamily);
-                        double price2 = Math.Round(holder.Line.ExpectedPrice * uom.Conversion, Config.Round);
+                        double price2 = Math.Round((cb.Checked ? last : holder.Line.ExpectedPrice) * uom.Conversion, Config.Round);
                         holder.PriceET.Text = price2.ToString();
                     }
                     else
