@@ -135,7 +135,7 @@ namespace CalbeRix
                     if (_projection.ShipDate != DateTime.MinValue)
                         _shipDate.Text = GetString(Resource.String.nextDelivery) + " " + _projection.ShipDate.DayOfWeek + " " + _projection.ShipDate.ToShortDateString();
                 }
-                else if (!Config.GenerateProjection)
+                else if (!Config.GenerateProjection && clientProjection != null)
                 {
                     dailyServiceView.Visibility = ViewStates.Visible;
                     nextServiceDateButton = FindViewById<Button>(Resource.Id.nextServiceDateButton);
@@ -159,7 +159,7 @@ namespace CalbeRix
                         if (_projection.ShipDate != DateTime.MinValue)
                             _shipDate.Text = GetString(Resource.String.nextDelivery) + " " + _projection.ShipDate.DayOfWeek + " " + _projection.ShipDate.ToShortDateString();
                     }
-                    else if (!Config.GenerateProjection)
+                    else if (!Config.GenerateProjection && clientProjection != null)
                     {
                         dailyServiceView.Visibility = ViewStates.Visible;
                         nextServiceDateButton = FindViewById<Button>(Resource.Id.nextServiceDateButton);
