@@ -116,7 +116,7 @@ namespace CalbeRix
 								var truckToGo = Truck.Trucks.FirstOrDefault(x => x.InventorySiteId == transferTruckSiteId);
 								if (truckToGo != null)
 								{
-									routeSpinner.SetSelection(Truck.Trucks.IndexOf(truckToGo));
+									SelectRouteByName(truckToGo.Name);
 								}
 							} catch { }
 						}
@@ -139,7 +139,7 @@ namespace CalbeRix
 								var truckToGo = Truck.Trucks.FirstOrDefault(x => x.InventorySiteId == transferTruckSiteId);
 								if (truckToGo != null)
 								{
-									routeSpinner.SetSelection(Truck.Trucks.IndexOf(truckToGo));
+									SelectRouteByName(truckToGo.Name);
 								}
 							}
 							catch { }
@@ -314,6 +314,19 @@ namespace CalbeRix
 
 			routeSpinner.SetSelection(locationList.Count - 1);
 
+		}
+
+		private void SelectRouteByName(string name)
+		{
+			for (int i = 0; i < routeSpinner.Count; i++)
+			{
+				var entry = routeSpinner.GetItemAtPosition(i);
+				if (entry != null && entry.ToString() == name)
+				{
+					routeSpinner.SetSelection(i);
+					return;
+				}
+			}
 		}
 
 		void RouteSpinner_ItemSelected(object sender, AdapterView.ItemSelectedEventArgs e)
@@ -900,15 +913,6 @@ namespace CalbeRix
 								date = new DateTime(Convert.ToInt64(parts[4]));
 							}
 
-							if (Config.ButlerCustomization)
-							{
-								if (um != null)
-								{
-									qty = qty / (float)um.Conversion;
-								}
-									
-							}
-
 							var line1 = productList.FirstOrDefault(x => x.Product.ProductId == productID);
 							if (line1 != null) {
 								var det = new TransferLineDet ();
@@ -1367,7 +1371,7 @@ namespace CalbeRix
 						}
 
 						
-						if (transferAction == TransferAction.Off && convertedQty > inventoryLine.Product.CurrentInventory - transLine.QtyTransferred - baseQty && !Config.CanGoBelow0)
+						if (transferAction == TransferAction.Off && convertedQty > inventoryLine.Product.CurrentInventory - transLine.QtyTransferred + baseQty && !Config.CanGoBelow0)
 						{
 							this.DisplayDialog(GetString(Resource.String.error), string.Format(GetString(Resource.String.invalidTransferValue), inventoryLine.Product.CurrentInventory));
 							return;
