@@ -41,7 +41,7 @@ namespace CalbeRix
 			dialog.DatePicker.DateTime = Date;
 			if (_minDate != DateTime.MinValue)
 			{
-				dialog.DatePicker.MinDate = (long)(_minDate - new DateTime(1970, 1, 1)).TotalMilliseconds;
+				dialog.DatePicker.MinDate = (long)(_minDate.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
 			}
 
 			if (!string.IsNullOrEmpty(title))
