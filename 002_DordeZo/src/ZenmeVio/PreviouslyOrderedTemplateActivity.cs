@@ -182,12 +182,13 @@ namespace CalbeRix
 
             });
 
-            var alertDialog = builder.Create();
+            Android.App.AlertDialog alertDialog = null;
             builder.SetNegativeButton(GetString(Resource.String.cancel), (EventHandler<DialogClickEventArgs>)delegate(object sender, DialogClickEventArgs e)
             {
                 alertDialog.Cancel();
             });
 
+            alertDialog = builder.Create();
             alertDialog.Show();
             alertDialog.Window.SetSoftInputMode(SoftInput.StateAlwaysVisible);
         }
@@ -217,6 +218,7 @@ namespace CalbeRix
                     ActivityState.RemoveState(state);
                 }
                 Finish();
+                return;
             }
 
             if (order.Details.Count == 0 || (order.Details.Count == 1 && order.Details[0].Product.ProductId == DrameTia.Config.DefaultItem))
@@ -225,7 +227,7 @@ namespace CalbeRix
                 if (order.AsPresale)
                 {
                     UpdateRoute(false);
-                    if (order.Details.Count == 1 && order.Details[0].Product.ProductId == DrameTia.Config.DefaultItem || (order.Details.Count == 0 && DrameTia.Order.Orders.Count(x => x.BatchId == order.BatchId) == 1))
+                    if ((order.Details.Count == 1 && order.Details[0].Product.ProductId == DrameTia.Config.DefaultItem || order.Details.Count == 0) && DrameTia.Order.Orders.Count(x => x.BatchId == order.BatchId) == 1)
                     {
                         var batch = DrameTia.Batch.List.FirstOrDefault(x => x.Id == order.BatchId);
                         if (batch != null)
@@ -291,7 +293,7 @@ namespace CalbeRix
 
             if (DrameTia.Config.POIsMandatory || order.Client.POIsMandatory)
             {
-                if (string.IsNullOrEmpty(order.PONumber) && order.Client.POIsMandatory)
+                if (string.IsNullOrEmpty(order.PONumber))
                 {
                     ActivityExtensionMethods.DisplayDialog(this, GetString(Resource.String.alert), GetString(Resource.String.po_number_required));
                     return;
