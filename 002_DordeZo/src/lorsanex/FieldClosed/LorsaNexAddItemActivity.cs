@@ -607,7 +607,7 @@ namespace CalbeRix
 				if (order.Locked())
 				{
 					this.DisplayDialog(GetString(Resource.String.warning), GetString(Resource.String.priceIsBlocked));
-					priceLabel.Text = orderDetail.Price.ToString("C");
+					priceLabel.Text = orderDetail != null ? orderDetail.Price.ToString("C") : price.ToString("C");
 					return;
 				}
 
@@ -656,7 +656,7 @@ namespace CalbeRix
 				if (order.Locked())
 				{
 					this.DisplayDialog(GetString(Resource.String.warning), GetString(Resource.String.qtyIsBlocked));
-					qtyLabel.Text = orderDetail.Qty.ToString();
+					qtyLabel.Text = orderDetail != null ? orderDetail.Qty.ToString() : "1";
 					return;
 				}
 
@@ -808,7 +808,7 @@ namespace CalbeRix
 			{
 				if (!isVendor)
 				{
-					var freeBoxOrderDetail = order.Details.FirstOrDefault(x => x.Product.ProductId == product.ProductId && x.Price == 0);
+					var freeBoxOrderDetail = order.Details.FirstOrDefault(x => x.Product.ProductId == product.ProductId && x.Price == 0 && x != orderDetail);
 					if (freeBoxOrderDetail != null)
 					{
 						dialogs.Add(this.DisplayDialog(GetString(Resource.String.warning), GetString(Resource.String.theresAFreeBox)));
