@@ -1465,7 +1465,7 @@ namespace CalbeRix
 						continue;
 				}
 
-				var client = item.Client != null ? item.Client : item.Order.Client;
+				var client = item.Client != null ? item.Client : item.Order?.Client;
 				if (client == null)
 					continue;
 
