@@ -697,7 +697,7 @@ namespace CalbeRix
                     var selectedUnit = tag.UoM.SelectedItem.ToString();
                     UnitOfMeasure uom = null;
                     uom = UnitOfMeasure.List.First(x => x.Name == selectedUnit && x.FamilyId == tag.Line.Product.UoMFamily);
-                    var price = Math.Round(tag.Line.ExpectedPrice * uom.Conversion, Config.Round);
+                    var price = Math.Round((cb.Checked ? amount : tag.Line.ExpectedPrice) * uom.Conversion, Config.Round);
                     tag.PriceET.Text = price.ToString();
                 }
                 else
