@@ -457,7 +457,7 @@ namespace DrameTia
                 {
                     if (zeroProd.Length > 0)
                         zeroProd += ";";
-                    string str = det.Product.ProductId.ToString() + "," + det.ExtraFields.Replace('=',':').Replace('|',',');
+                    string str = det.Product.ProductId.ToString() + "," + (det.ExtraFields ?? string.Empty).Replace('=',':').Replace('|',',');
                     zeroProd += str;
                     order.Details.RemoveAt(i);
                     i--;
