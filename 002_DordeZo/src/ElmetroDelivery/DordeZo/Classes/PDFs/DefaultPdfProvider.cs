@@ -578,7 +578,7 @@ namespace DrameTia
 		
 		public virtual string GetOrderPdf(Order order, ElmetroActivity activity)
 		{
-			var fileName = string.Format("order {0}.pdf", order.PrintedOrderId);
+			var fileName = string.Format("order {0}.pdf", string.IsNullOrEmpty(order.PrintedOrderId) ? Guid.NewGuid().ToString("N") : order.PrintedOrderId);
 			string dest = System.IO.Path.Combine(Config.ElmetroStorage, fileName);
 
 			if (File.Exists(dest))
