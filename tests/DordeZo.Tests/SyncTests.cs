@@ -182,6 +182,23 @@ namespace DordeZo.Tests
 			Assert.DoesNotContain(Invoice.OpenInvoices, x => x.InvoiceNumber == "A-0995");
 		}
 
+		// Corner Market pays A-0991 (120.00) and A-0995 (60.00) with 150.00 cash and a 30.00 check: both are paid off
+		[Fact]
+		public void PaymentOfTwoComponentsOverTwoInvoicesPaysBoth()
+		{
+			Config.ShowInvoiceTotal = true;
+			Assert.Null(DataAccessEx.DownloadData(false, false));
+			var payment = new InvoicePayment(Client.Find(1001)) { InvoicesId = "5001,5002" };
+			payment.Components.Add(new PaymentComponent { Amount = 150, PaymentMethod = "Cash" });
+			payment.Components.Add(new PaymentComponent { Amount = 30, PaymentMethod = "Check", Ref = "881" });
+			payment.Save();
+
+			DataAccess.SendInvoicePayments(new Dictionary<string, double>());
+			Assert.Null(DataAccessEx.DownloadData(false, false));
+
+			Assert.DoesNotContain(Invoice.OpenInvoices, x => x.InvoiceNumber == "A-0991" || x.InvoiceNumber == "A-0995");
+		}
+
 		// Sunrise Deli's note edited and Westside School's location set on the phone come back at the next sync
 		[Fact]
 		public void ClientNoteAndLocationSentComeBackAtTheNextSync()
