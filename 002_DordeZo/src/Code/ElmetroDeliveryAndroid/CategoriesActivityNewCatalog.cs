@@ -381,7 +381,7 @@ namespace CalbeRix
 				if (Config.DeliveryReasonInLine && order.IsDelivery && l.OrderDetail != null)
 				{
                     reasonId = (int)reasonButton.Tag;
-                    if (l.OrderDetail.Ordered != qty && reasonId == 0)
+                    if (l.OrderDetail.Ordered != qty && reasonId == 0 && reasonsList.Count > 0)
 					{
                         this.DisplayDialog(GetString(Resource.String.warning), GetString(Resource.String.selectAReasonFor_NoDelivery), (b, c) => { RestOfTheAddDialog(l, damaged, fromEdit, 0); });
                         return;
