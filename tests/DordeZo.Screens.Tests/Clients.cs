@@ -321,8 +321,12 @@ namespace DordeZo.Screens.Tests
 				Assert.Contains("#0 COLA12 | Cola 12oz | 0 | 0 | 0", screen);
 				Assert.Contains("#1 ORNG12 | Orange Soda 12oz | 0 | 0 | 0", screen);
 				app.Do("tap fullAmount");
-				app.Do("type dialogEditText 6");
+				app.Do("type dialogEditText 6x");
+				Assert.Contains("Invalid value", app.Do("dialog OK"));
 				app.Do("dialog OK");
+				app.Do("tap fullAmount");
+				app.Do("type dialogEditText 6");
+				Assert.Contains("#0 COLA12 | Cola 12oz | 6 | 0 | 0", app.Do("dialog OK"));
 				app.Do("tap saveButton");
 				Assert.Equal("101;6;0;0/102;0;0;0", app.Run(() => DataAccess.GetSingleUDF("CensoDeEnvases", order.ExtraFields)));
 
