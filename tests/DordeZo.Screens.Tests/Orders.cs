@@ -420,6 +420,24 @@ namespace DordeZo.Screens.Tests
 			});
 		}
 
+		// a case line made free and back again is priced by the case again
+		[Fact]
+		public void AdvancedTemplateFreeCaseLineBackToItsCasePrice()
+		{
+			app.With(() => Config.AllowFreeItems = true, () => Config.AllowFreeItems = false, () => WithOrderScreen("AdvancedTemplateActivity", () =>
+			{
+				app.OpenClient("Lakeside Gas");
+				app.Do("menu Make order");
+				app.Do("tap qtyTV");
+				app.Do("type editText 2");
+				app.Do("dialog Don't skip");
+				Assert.Contains("Subtotal: $0.00", app.Do("check freeItemChk"));
+				Assert.Contains("Subtotal: $47.52", app.Do("check freeItemChk"));
+				app.DeleteOrder();
+				app.Home();
+			}));
+		}
+
 		[Fact]
 		public void OffersAddTheFreeItemsOfABuyXGetYOffer()
 		{
