@@ -1494,6 +1494,7 @@ namespace CalbeRix
             if (item.ItemId == Resource.Id.cmnu_shipDate)
             {
                 RecordGAEvent("menu option Ship date");
+                fromSend = false;
                 SetShipDate();
                 return true;
             }
