@@ -504,6 +504,7 @@ namespace CalbeRix
 			if (item.ItemId == Resource.Id.ordertemplatemenu_presaledate)
 			{
 				RecordGAEvent("menu option Ship date");
+				fromSend = false;
 				SetShipDate();
 				return true;
 			}
