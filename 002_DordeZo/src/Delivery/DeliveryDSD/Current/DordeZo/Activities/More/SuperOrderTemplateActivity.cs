@@ -130,6 +130,13 @@ namespace CalbeRix
 						{
 							try
 							{
+								if (line.OrderDetail.RelatedOrderDetail != 0)
+								{
+									var related = Projection.FindDetail(line.OrderDetail.RelatedOrderDetail);
+									related.Qty = line.OrderDetail.Qty;
+									continue;
+								}
+
 								int relatedProductId = Convert.ToInt32(item.Item2);
 
 								Product relatedProduct = Product.Products.FirstOrDefault(x=>x.ProductId == relatedProductId);
