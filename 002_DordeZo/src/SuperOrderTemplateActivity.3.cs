@@ -284,12 +284,13 @@ namespace CalbeRix
                 _order.Comments = val;
                 _order.Save();
             });
-            AlertDialog alertDialog = builder1.Create();
+            AlertDialog alertDialog = null;
 
             builder1.SetNegativeButton(GetString(Resource.String.cancel), (sender, e) =>
             {
                 alertDialog.Cancel();
             });
+            alertDialog = builder1.Create();
 
             alertDialog.Show();
 
