@@ -350,10 +350,11 @@ namespace CalbeRix
 				positiveAction(new1.Text);
 			});
 
-			var alertDialog = builder.Create();
+			AlertDialog alertDialog = null;
 			builder.SetNegativeButton (GetString (Resource.String.cancel), delegate(object sender1, DialogClickEventArgs e1) {
 				alertDialog.Cancel();
 			});
+			alertDialog = builder.Create();
 			alertDialog.Show();
 		}
 
