@@ -124,7 +124,7 @@ namespace DrameTia
 						var priceValue = group.Price * factor;
 
 						totalPrice += totalP;
-						totalPrice1 += subtotal;
+						totalPrice1 += subtotal * factor;
 
 						var qtyvalue = Math.Round((float)group.Qty, 2).ToString(CultureInfo.CurrentCulture);
 						if (group.OrderDetail.UnitOfMeasure != null)
@@ -141,7 +141,7 @@ namespace DrameTia
 						string.Format(CultureInfo.InvariantCulture,
 							linesTemplates[RetailPriceTableLine],
 							startIndex,
-							line, qtyvalue, price.ToString("C"), subtotal.ToString("C"),
+							line, qtyvalue, (price * factor).ToString("C"), (subtotal * factor).ToString("C"),
 							totalstring,
 							totalstring1));
 
