@@ -147,6 +147,24 @@ namespace DordeZo.Screens.Tests
 		}
 
 		[Fact]
+		public void AddedClientWithATaxRateNotANumberIsAskedForIt()
+		{
+			app.Home();
+			app.Do("menu Add client");
+			app.Do("type nameText Willow Market");
+			app.Do("type address1Text 9 Birch Rd");
+			app.Do("check taxcheckBox");
+			app.Do("type taxRateET 7%");
+			Assert.Contains("Invalid Tax Rate", app.Do("tap btnSave"));
+			app.Do("dialog OK");
+			Assert.Equal("AddClientActivity", app.Current);
+			app.Do("type taxRateET 7");
+			app.Do("tap btnSave");
+			Assert.Equal("MainActivity", app.Current);
+			Assert.Equal(7f, Find("Willow Market").TaxRate);
+		}
+
+		[Fact]
 		public void BillToAddressTakesTheShipToAndIsChangedBeforeSaving()
 		{
 			app.Home();
