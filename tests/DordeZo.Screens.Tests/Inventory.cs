@@ -567,6 +567,35 @@ namespace DordeZo.Screens.Tests
 			Assert.Equal("MainActivity", app.Current);
 		}
 
+		// a new order of the visit whose salesman is not chosen (a company setting) goes, the visit and its order stay
+		[Fact]
+		public void ABatchStaysWhenTheSalesmanOfANewOrderIsCancelled()
+		{
+			var order = DeliveryWithAnOrder();
+			app.Set(() => Config.SelectSalesRepForInvoice = true);
+			try
+			{
+				app.Do("menu Order");
+				app.Do("dialog Cancel");
+			}
+			finally
+			{
+				app.Set(() =>
+				{
+					Config.SelectSalesRepForInvoice = false;
+					Config.SaveSettings();
+				});
+			}
+			Assert.Equal("BatchActivity", app.Current);
+			Assert.True(app.Run(() => Batch.List.Any(x => x.Id == order.BatchId)));
+			app.Do("check itemCheckBox");
+			app.Do("tap voidButton");
+			app.Do("dialog Yes");
+			app.Do("tap clockOutButton");
+			app.Do("dialog Yes");
+			Assert.Equal("MainActivity", app.Current);
+		}
+
 		[Fact]
 		public void AnOrderOfAClientAlreadyAStopIsRefused()
 		{
