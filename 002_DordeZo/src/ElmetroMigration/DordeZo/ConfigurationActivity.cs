@@ -588,13 +588,6 @@ namespace CalbeRix
 
 			ThreadPool.QueueUserWorkItem (delegate {
 				try {
-					ClearData(false, true);
-
-					Config.Initialize();
-
-					// We need to save the default configuration.
-					SaveConfiguration();
-
 					netAccess.OpenConnection ();
 					netAccess.WriteStringToNetwork ("HELO");
 					netAccess.WriteStringToNetwork (Config.GetAuthString());
@@ -602,6 +595,13 @@ namespace CalbeRix
 					netAccess.WriteStringToNetwork (fileName);
 					netAccess.ReceiveFile (tempFile);
 					netAccess.CloseConnection ();
+
+					ClearData(false, true);
+
+					Config.Initialize();
+
+					// We need to save the default configuration.
+					SaveConfiguration();
 
 					responseMessage = DataAccessEx.DownloadStaticData ();
 
