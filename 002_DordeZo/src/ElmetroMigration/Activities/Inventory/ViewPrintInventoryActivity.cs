@@ -271,8 +271,8 @@ namespace CalbeRix
 				if (product != null)
 				{
 					SetViewToCurrentProduct(product);
-					ReleaseScanner();
 				}
+				ReleaseScanner();
 			});
 		}
 
