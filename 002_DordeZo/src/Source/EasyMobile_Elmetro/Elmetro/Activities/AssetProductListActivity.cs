@@ -139,8 +139,8 @@ namespace CalbeRix
             if (product != null)
             {
                 GoToNextActivity(product);
-                ReleaseScanner();
             }
+            ReleaseScanner();
         }
 
         void SearchButton_Click(object sender, EventArgs e)
