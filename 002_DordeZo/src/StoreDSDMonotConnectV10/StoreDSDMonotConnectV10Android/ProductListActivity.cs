@@ -391,8 +391,8 @@ namespace CalbeRix
 			if (product != null)
 			{
 				GoToNextActivity(product);
-				ReleaseScanner();
 			}
+			ReleaseScanner();
 
 		}
 
