@@ -711,9 +711,8 @@ namespace CalbeRix
 				} else {
 					UtilAdd.AddNewLineInConsignment (this, product, order, RefreshList, SetViewToCurrentDetail);
 				}
-
-				ReleaseScanner ();
 			}
+			ReleaseScanner ();
 		}
 	}
 }
