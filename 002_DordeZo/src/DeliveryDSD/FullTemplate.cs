@@ -84,7 +84,7 @@ namespace CalbeRix
 				//check if product is related
 				if (detail.Last.Product.IsRelatedProduct)
 					continue;
-				if (detail.Last.Quantity <= 0)
+				if (detail.Last.Quantity <= 0 && detail.Last.Date != DateTime.MaxValue)
 					continue;
 				if (detail.Last.Product.CategoryId == 0)
 					continue;
