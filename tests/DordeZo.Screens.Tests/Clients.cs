@@ -207,6 +207,21 @@ namespace DordeZo.Screens.Tests
 			Assert.Contains("#3 Phone number: 555-0399", screen);
 		}
 
+		// an emptied tax rate leaves the client's rate as it was and the edit is saved
+		[Fact]
+		public void EditedClientWithAnEmptyTaxRateIsSaved()
+		{
+			AddClient("Elm Pantry", "Ada Moss");
+			app.OpenClient("Elm Pantry");
+			app.Do("menu Edit client");
+			app.Do("type ContacttEditText Ben Cole");
+			app.Do("check taxableCheckBox");
+			app.Do("type taxRateEditText");
+			var screen = app.Do("tap saveOrderButton");
+			Assert.Equal("ClientDetailsActivity", app.Current);
+			Assert.Contains("#1 Contact: Ben Cole", screen);
+		}
+
 		[Fact]
 		public void ClientPicturesAreTakenShownAndSentToTheServer()
 		{
