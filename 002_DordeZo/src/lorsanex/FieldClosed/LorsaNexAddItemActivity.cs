@@ -66,6 +66,7 @@ namespace CalbeRix
 		private Spinner addItemActivityLayoutUofM;
 		private TextView randomWeightLabel;
 		bool updatePricesAfterSetUom;
+		bool uomSelectionShown;
 		bool isVendor;
 
 		bool priceChanged;
@@ -301,6 +302,7 @@ namespace CalbeRix
 			var s = sender as Spinner;
 
 			string selectedUnit = s.GetItemAtPosition(e.Position).ToString();
+			uomSelectionShown = true;
 
 			// if we are not receiving an order detail it means we are creating a new item, so we need to update the price based on the new UM
 			if (updatePricesAfterSetUom)
@@ -394,6 +396,7 @@ namespace CalbeRix
 						index++;
 					}
 
+					bool selectionEventPending = !uomSelectionShown || (index < ums.Count && addItemActivityLayoutUofM.SelectedItemPosition != index);
 					if (index < ums.Count)
 						addItemActivityLayoutUofM.SetSelection(index);
 
@@ -401,7 +404,7 @@ namespace CalbeRix
 					price = orderDetail.Price;
 					totalLabel.Text = (orderDetail.Qty * orderDetail.Price).ToString("C");
 
-					updatePricesAfterSetUom = true;
+					updatePricesAfterSetUom = selectionEventPending;
 				}
 				else
 				{
