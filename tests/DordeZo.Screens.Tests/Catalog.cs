@@ -175,6 +175,15 @@ namespace DordeZo.Screens.Tests
 		}
 
 		[Fact]
+		public void TommyAddItemActivity_AddsAFreeItemAtNoCharge()
+		{
+			string screen = null;
+			app.With(() => Config.AllowFreeItems = true, () => Config.AllowFreeItems = false, () =>
+				screen = AddWith("TommyAddItemActivity", "addItemActivityLayout_qtyLabel", "addItemActivityLayout_addToOrderButton", "tap addItemActivityLayout_freeItemButton"));
+			Assert.Contains("Cola 12oz | UoM: Each | Price: $0.00", screen);
+		}
+
+		[Fact]
 		public void BrivovexAddItemActivity_AddsUnitsPricedByTheirWeight()
 		{
 			var screen = AddWith("BrivovexAddItemActivity", "qtyET", "addItemButton");
