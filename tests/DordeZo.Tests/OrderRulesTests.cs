@@ -63,6 +63,16 @@ namespace DordeZo.Tests
 		}
 
 		[Fact]
+		public void DexInEachesCountsTheCasesInEachesInItsTotal()
+		{
+			var order = new Order(NewClient(809), false);
+			Line(order, soda, 2, soda.PriceLevel0 * box.Conversion, box);
+			Line(order, soda, 3, soda.PriceLevel0, each);
+
+			Assert.Contains("G84*51*", Order.DexUs(new List<Order> { order }, "EA"));
+		}
+
+		[Fact]
 		public void WeighedProductsArePricedByWeightOnceDelivered()
 		{
 			var order = new Order(NewClient(802), false);
