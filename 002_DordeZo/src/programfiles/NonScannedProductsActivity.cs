@@ -625,7 +625,7 @@ namespace DordeZo.Activities
                         UnitOfMeasure u = null;
 
                         u = UnitOfMeasure.List.First(x => x.Name == selectedUnit && x.FamilyId == tag.Line.Product.UoMFamily);
-                        double conv = System.Math.Round((tag.Line.ExpectedPrice * u.Conversion), Config.Round);
+                        double conv = System.Math.Round(((checkbox.Checked ? priceValue : tag.Line.ExpectedPrice) * u.Conversion), Config.Round);
 
                         tag.PriceET.Text = conv.ToString();
                     }
