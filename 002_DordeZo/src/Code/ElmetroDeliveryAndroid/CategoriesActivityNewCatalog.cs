@@ -487,7 +487,7 @@ namespace CalbeRix
 				
 				if (t.UoM != null)
 				{
-					var newP = Math.Round(t.Line.ExpectedPrice * t.UoM.Conversion, Config.Round);
+					var newP = Math.Round((cb.Checked ? p : t.Line.ExpectedPrice) * t.UoM.Conversion, Config.Round);
 					t.Price.Text = newP.ToString();
 				}
 				else
