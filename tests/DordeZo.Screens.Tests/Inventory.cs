@@ -160,6 +160,30 @@ namespace DordeZo.Screens.Tests
 			app.EndTheDay();
 		}
 
+		// with the Butler customization the ending inventory starts from the truck's stock in the default unit (Each for
+		// Cola): a single Cola on the truck starts the count at 1
+		[Fact]
+		public void ButlerEndingInventoryStartsFromASingleUnitOnTheTruck()
+		{
+			app.HaveStock();
+			float before = app.Stock(Cola);
+			app.Run(() => { Product.Find(Cola, true).UpdateInventory(before - 1); return 0; });
+			try
+			{
+				app.With(() => Config.ButlerCustomization = true, () => Config.ButlerCustomization = false, () =>
+				{
+					var screen = app.StartActivity("NewEndingInventoryActivity");
+					Assert.Contains("Cola 12oz | 1 | UoM: Each", screen);
+					app.Do("back");
+					app.Do("dialog Yes");
+				});
+			}
+			finally
+			{
+				app.Run(() => { Product.Find(Cola, true).UpdateInventory(before - 1, null, 1); return 0; });
+			}
+		}
+
 		[Fact]
 		public void EndOfDaySendsTheDayAndEmptiesTheTruck()
 		{
