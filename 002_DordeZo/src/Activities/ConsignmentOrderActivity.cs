@@ -784,7 +784,7 @@ namespace CalbeRix
 
 			if (order.DiscountAmount > 0)
 			{
-				edit.Text = order.DiscountAmount.ToString(CultureInfo.CurrentCulture);
+				edit.Text = (e == DiscountType.Percent ? order.DiscountAmount * 100 : order.DiscountAmount).ToString(CultureInfo.CurrentCulture);
 				edit.SetSelectAllOnFocus(true);
 				edit.SelectAll();
 			}
