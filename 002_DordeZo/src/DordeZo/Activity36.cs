@@ -425,7 +425,7 @@ namespace CalbeRix
 			// Set an EditText view to get user input 
 			EditText input = new EditText (this);
 			if (order.DiscountAmount > 0) {
-				input.Text = order.DiscountAmount.ToString (System.Globalization.CultureInfo.CurrentCulture);
+				input.Text = (e == DrameTia.DiscountType.Percent ? order.DiscountAmount * 100 : order.DiscountAmount).ToString (System.Globalization.CultureInfo.CurrentCulture);
 				input.SetSelectAllOnFocus (true);
 				input.SelectAll ();
 			}
