@@ -377,7 +377,10 @@ namespace DrameTia
 					}
 					if (!string.IsNullOrEmpty (adjusment)) {
 						var serialArr = adjusment.Split (new char[]{ ',' });
-						cons.Detail.Qty += serialArr.Length;
+						if (Config.CoreAsCredit)
+							cons.Detail.Qty += Int32.Parse (adjusment);
+						else
+							cons.Detail.Qty += serialArr.Length;
 					}
 				}
 
