@@ -76,6 +76,29 @@ namespace DordeZo.Tests
 		}
 
 		[Fact]
+		public void ButlerPrinterTotalsAProductSoldInTwoUnitsOnce()
+		{
+			var each = new UnitOfMeasure { Id = 9131, Name = "Each", Conversion = 1, FamilyId = "F913", IsBase = true };
+			var box = new UnitOfMeasure { Id = 9132, Name = "Box", Conversion = 12, FamilyId = "F913" };
+			UnitOfMeasure.List.RemoveAll(x => x.FamilyId == "F913");
+			UnitOfMeasure.List.Add(each);
+			UnitOfMeasure.List.Add(box);
+			var water = new Product { ProductId = 913, Name = "Water Bottle", Code = "C913", UoMFamily = "F913" };
+			var boxes = new Order(order.Client, false) { PrintedOrderId = "INV-78" };
+			boxes.AddDetail(new OrderDetail(water, 1, boxes) { Price = 12, UnitOfMeasure = box });
+			boxes.AddDetail(new OrderDetail(water, 12, boxes) { Price = 1, UnitOfMeasure = each });
+			PrinterProvider.PrinterToUse = "ButlerPrinter";
+
+			Assert.True(PrinterProvider.CurrentPrinter().PrintOrder(boxes, false));
+
+			string text = File.ReadAllText(printer.WaitForJob(TimeSpan.FromSeconds(10)));
+			Assert.Contains("^FD24^FS", text);
+			Assert.Contains("$24.00", text);
+			Assert.DoesNotContain("$12.00", text);
+			Assert.DoesNotContain("$36.00", text);
+		}
+
+		[Fact]
 		public void NoPrinterListeningIsAFailedPrint()
 		{
 			var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
