@@ -285,6 +285,24 @@ namespace DordeZo.Screens.Tests
 			app.DeleteOrder("Yes");
 		}
 
+		// a new consignment over what the warehouse has is cut to the warehouse, on top of the client's old consignment
+		[Fact]
+		public void FullConsignmentNewOverTheWarehouseKeepsTheOldConsignment()
+		{
+			app.With(() => Config.CheckInventoryInPreSale = true, () => Config.CheckInventoryInPreSale = false, () =>
+			{
+				OpenFullConsignment("");
+				app.Do("tap newCons");
+				app.Do("dialog Remove from consignment");
+				app.Do("type dialogEditText 600");
+				Assert.Contains("Not enough inventory", app.Do("dialog OK"));
+				var screen = app.Do("dialog OK");
+				// old 24, warehouse 500: new 524, picked 500
+				Assert.EndsWith("| 24 | 524 | + | 500 | 0", Line(screen, "Cola 12oz"));
+				app.DeleteOrder("Yes");
+			});
+		}
+
 		// the visit's count can't be over the old consignment nor be no number
 		[Fact]
 		public void ConsignmentCountRefusesMoreThanTheOldConsignment()
