@@ -1309,11 +1309,12 @@ namespace CalbeRix
 				order.Comments = userInput.Text;
 				order.Save();
 			});
-			var dialog = alert.Create();
+			AlertDialog dialog = null;
 			alert.SetNegativeButton(GetString(Resource.String.Cancel), delegate {
 				dialog.Cancel();
 			});
 
+			dialog = alert.Create();
 			dialog.Show();
 			dialog.Window.SetSoftInputMode(SoftInput.StateAlwaysVisible);
 		}
@@ -1345,8 +1346,8 @@ namespace CalbeRix
 				{
 					UpdateRoute(false);
 
-					if ((order.Details.Count == 1 && order.Details[0].Product.ProductId == Config.DefaultItem) ||
-						(order.Details.Count == 0 && Order.Orders.Count(x => x.BatchId == order.BatchId) == 1))
+					if (((order.Details.Count == 1 && order.Details[0].Product.ProductId == Config.DefaultItem) ||
+						order.Details.Count == 0) && Order.Orders.Count(x => x.BatchId == order.BatchId) == 1)
 					{
 						// Delete the batch
 						Batch batch = Batch.List.FirstOrDefault(x => x.Id == order.BatchId);
