@@ -148,6 +148,28 @@ namespace DordeZo.Screens.Tests
 		}
 
 
+		// Replace cases puts the price the client last paid on every line: Pretzels 1.75 on Lakeside Gas's 12/01 invoice
+		[Fact]
+		public void PreviouslyOrderedTemplatePutsTheLastSoldPriceOnEveryLine()
+		{
+			app.With(() => Config.LspInAllLines = true, () => Config.LspInAllLines = false, () =>
+			{
+				int before = app.Received("orders").Length;
+				app.OpenClient("Lakeside Gas");
+				app.Do("menu Make order");
+				app.Do("tap +");
+				app.Do("type qtyEntry 5");
+				app.Do("dialog OK");
+				app.Do("menu Replace cases");
+				var screen = app.Do("dialog Yes");
+				Assert.Contains("Subtotal: $8.75", Line(screen, "Pretzels 3oz"));
+				app.Do("tap sendOrderButton");
+				app.Do("dialog Yes");
+				app.Do("dialog OK");
+				Assert.Contains("<Price>1.75</Price>", app.LastReceived("orders", before));
+			});
+		}
+
 		[Fact]
 		public void SuperOrderTemplateTakesTheSoldQuantityAndSends()
 		{
