@@ -161,6 +161,25 @@ namespace DordeZo.Screens.Tests
 			app.DeleteOrder("Yes");
 		}
 
+		// leaving the lots with back asks to save them, and Yes keeps them on the line
+		[Fact]
+		public void ConsignmentByLotAsksToSaveTheLotsOnBack()
+		{
+			OpenFullConsignment("UseConsignmentLot");
+			app.Do("tap countedtext");
+			app.Do("tap addButton");
+			app.Do("type value1 15");
+			app.Do("type value2 L100");
+			app.Do("dialog OK");
+			app.Do("back");
+			Assert.Equal("ConsignmentByLotActivty", app.Current);
+			var screen = app.Do("dialog Yes");
+			Assert.Equal("FullConsignmentActivity", app.Current);
+			// old 24, new 15, counted 15, sold 9
+			Assert.EndsWith("| 24 | 15 | 15 | 9 | 0", Line(screen, "Cola 12oz"));
+			app.DeleteOrder("Yes");
+		}
+
 		[Fact]
 		public void ConsAdjustmentKeepsTheWarrantyOfEachAdjustedItem()
 		{
