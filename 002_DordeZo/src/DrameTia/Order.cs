@@ -843,13 +843,13 @@ namespace DrameTia
 			order.ReshipDate = new DateTime(Convert.ToInt64(parts[8], c));
 			order.Comments = FromText(parts[9]);
 			order.PONumber = FromText(parts[10]);
-			order.PrintedOrderId = parts[11];
+			order.PrintedOrderId = FromText(parts[11]);
 			order.PrintedCopies = Convert.ToInt32(parts[12], c);
 			order.SalesmanId = Convert.ToInt32(parts[13], c);
 			order.OriginalSalesmanId = Convert.ToInt32(parts[14], c);
 			order.OriginalOrderId = Convert.ToInt32(parts[15], c);
 			order.CompanyId = Convert.ToInt32(parts[16], c);
-			order.CompanyName = parts[17];
+			order.CompanyName = FromText(parts[17]);
 			order.ExtraFields = FromText(parts[18]);
 			order.TaxRate = Convert.ToSingle(parts[19], c);
 			order.DiscountType = (DiscountType)Convert.ToInt32(parts[20], c);
@@ -879,13 +879,13 @@ namespace DrameTia
 			order.PriceLevelId = Convert.ToInt32(reasonAndLevel[1], c);
 			order.QuoteId = Convert.ToInt32(parts[27], c);
 			order.FromInvoiceId = Convert.ToInt32(parts[28], c);
-			order.RelationUniqueId = parts[29];
-			order.RenroVoDepartment = parts[30];
-			order.DepartmentUniqueId = parts[31];
+			order.RelationUniqueId = FromText(parts[29]);
+			order.RenroVoDepartment = FromText(parts[30]);
+			order.DepartmentUniqueId = FromText(parts[31]);
 			if (!string.IsNullOrEmpty(order.DepartmentUniqueId) && client.Departments != null)
 				order.Department = client.Departments.FirstOrDefault(x => x.UniqueId == order.DepartmentUniqueId);
-			order.SignatureName = parts[32];
-			order.SignatureUniqueId = parts[33];
+			order.SignatureName = FromText(parts[32]);
+			order.SignatureUniqueId = FromText(parts[33]);
 			order.SignaturePoints = DeserializeSignature(parts[34]);
 			order.ImageList = parts[35].Length == 0 ? new List<string>() : parts[35].Split('|').ToList();
 			return order;
