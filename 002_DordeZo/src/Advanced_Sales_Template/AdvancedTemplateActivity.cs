@@ -586,7 +586,7 @@ namespace CalbeRix
 				{
 					UpdateRoute(false);
 
-					if ((order.Details.Count == 1 && order.Details[0].Product.ProductId == Config.DefaultItem) || (order.Details.Count == 0 && Order.Orders.Count(x => x.BatchId == order.BatchId) == 1))
+					if (((order.Details.Count == 1 && order.Details[0].Product.ProductId == Config.DefaultItem) || order.Details.Count == 0) && Order.Orders.Count(x => x.BatchId == order.BatchId) == 1)
 					{
 						var presaleBatch = Batch.List.FirstOrDefault(x => x.Id == order.BatchId);
 						if (presaleBatch != null)
