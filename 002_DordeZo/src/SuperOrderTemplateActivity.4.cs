@@ -408,7 +408,7 @@ namespace CalbeRix
 					if (Config.DeliveryReasonInLine && Projection.IsDelivery && line.OrderDetail != null)
 					{
 						reasonId = (int)reasonButton.Tag;
-						if (line.OrderDetail.Ordered != qty && reasonId == 0)
+						if (line.OrderDetail.Ordered != qty && reasonId == 0 && noDeliveryReaonsList.Count > 0)
 						{
 							activity.DisplayDialog(activity.GetString(Resource.String.empty), activity.GetString(Resource.String.inform_reason_not_delivered), (b, c) =>
 							{
