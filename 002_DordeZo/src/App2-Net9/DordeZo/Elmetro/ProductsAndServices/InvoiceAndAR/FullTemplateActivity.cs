@@ -432,7 +432,7 @@ namespace CalbeRix
                         && line.OrderDetail != null)
                     {
                         reasonId = (int)reasonButton.Tag;
-                        if (line.OrderDetail.Ordered != qty && reasonId == 0)
+                        if (line.OrderDetail.Ordered != qty && reasonId == 0 && nodeliveryList.Count > 0)
                         {
                             activity.DisplayDialog(activity.GetString(Resource.String.warning), activity.GetString(Resource.String.doYouWish2SelectDNDReason), (b, c) =>
                             {
