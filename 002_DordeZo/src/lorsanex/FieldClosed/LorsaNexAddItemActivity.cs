@@ -841,7 +841,7 @@ namespace CalbeRix
 				if (order.OrderType == OrderType.Order && Config.AlwaysAddItemsToOrder && !asCreditItem)
 				{
 					// If track inventory and we don't allow negative values, we need to verify we have inventory available
-					if (Config.TrackInventory && product.CurrentInventory < qty * factor && !Config.CanGoBelow0)
+					if (Config.TrackInventory && product.CurrentInventory + (orderDetail != null ? orderDetail.Qty * factor : 0) < qty * factor && !Config.CanGoBelow0)
 					{
 						dialogs.Add(this.DisplayDialog(GetString(Resource.String.warning), GetString(Resource.String.noInventory)));
 						return;
