@@ -1441,7 +1441,7 @@ namespace CalbeRix
             {
                 int reasonId = (int)reasonButton.Tag;
 
-                if (orderDetail.Ordered != qty && reasonId == 0)
+                if (orderDetail.Ordered != qty && reasonId == 0 && reasonList.Count > 0)
                 {
                     ActivityExtensionMethods.DisplayDialog(this, GetString(Resource.String.error), GetString(Resource.String.shortageNoReason));
                     return;
