@@ -151,7 +151,7 @@ namespace CalbeRix
 					processingList = processingList.OrderByDescending(x =>
 																			{
 																				if (x.Details.Count() > 0 && x.Details.FirstOrDefault().Detail != null)
-																					return x.Details.Sum(b => b.Detail.Qty);
+																					return x.Details.Sum(b => b.Detail != null ? b.Detail.Qty : 0);
 
 																				return 0;
 																			}).ToList();
@@ -1967,6 +1967,8 @@ namespace CalbeRix
 					{
 						Order.UpdateInventory(item.Detail, 1);
 						item.Detail.Qty--;
+						if (item.Detail.Qty < 0)
+							item.Detail.Qty = 0;
 						Order.UpdateInventory(item.Detail, -1);
 
 						if (item.Detail.Qty == 0)
