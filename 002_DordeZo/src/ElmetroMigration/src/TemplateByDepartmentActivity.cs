@@ -771,13 +771,14 @@ namespace CalbeRix
 					order.Save();
 				});
 
-			var alertDialog = alertDialogBuilder.Create();
+			Android.App.AlertDialog alertDialog = null;
 
 			alertDialogBuilder.SetNegativeButton(GetString(Resource.String.cancel), delegate
 			{
 				alertDialog.Cancel();
 				return;
 			});
+			alertDialog = alertDialogBuilder.Create();
 
 			// show it
 			alertDialog.Show();
