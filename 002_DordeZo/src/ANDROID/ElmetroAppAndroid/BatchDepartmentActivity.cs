@@ -1147,11 +1147,12 @@ namespace CalbeRix
                 SaveState();
             });
 
-            var alertDialog = alertdialogbuilder.Create();
+            AlertDialog alertDialog = null;
             alertdialogbuilder.SetNegativeButton(GetString(Resource.String.cancel), (sender, e) =>
             {
                 alertDialog.Cancel();
             });
+            alertDialog = alertdialogbuilder.Create();
 
             alertDialog.Show();
             alertDialog.Window.SetSoftInputMode(SoftInput.IsVisible);
