@@ -862,12 +862,13 @@ namespace CalbeRix
                 SaveList();
 			});
 
-			var alertDialog = builder.Create();
+			AlertDialog alertDialog = null;
 
 			builder.SetNegativeButton(GetString(Resource.String.cancel), (sender, e) =>
 			{
 				alertDialog.Cancel();
 			});
+			alertDialog = builder.Create();
 			alertDialog.Show();
 			alertDialog.Window.SetSoftInputMode(SoftInput.StateAlwaysVisible);
 		}
