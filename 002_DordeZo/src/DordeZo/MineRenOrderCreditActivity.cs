@@ -357,11 +357,12 @@ namespace CalbeRix
                 StartActivity(i);
             });
 
-            var alertDialog = alertDialogBuilder.Create();
+            Android.App.AlertDialog alertDialog = null;
             alertDialogBuilder.SetNegativeButton(GetString(Resource.String.cancel), (sender, e) =>
             {
                 alertDialog.Cancel();
             });
+            alertDialog = alertDialogBuilder.Create();
             alertDialog.Show();
 
             alertDialog.Window.SetSoftInputMode(SoftInput.StateAlwaysVisible);
@@ -986,11 +987,12 @@ namespace CalbeRix
 				order.Comments = userInput.Text;
 			});
 
-			var alertDialog = alertDialogBuilder.Create();
+			Android.App.AlertDialog alertDialog = null;
 			alertDialogBuilder.SetNegativeButton(GetString(Resource.String.cancel), (sender, e) =>
 			{
 				alertDialog.Cancel();
 			});
+			alertDialog = alertDialogBuilder.Create();
 			alertDialog.Show();
 
 			alertDialog.Window.SetSoftInputMode(SoftInput.StateAlwaysVisible);
