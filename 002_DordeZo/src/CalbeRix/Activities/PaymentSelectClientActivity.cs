@@ -236,12 +236,13 @@ namespace CalbeRix
                 adapter.NotifyDataSetChanged();
             });
 
-            AlertDialog alertDialog = alert.Create();
+            AlertDialog alertDialog = null;
 
             alert.SetNegativeButton(Resource.String.cancelButton, (senderAlert, args) =>
             {
                 alertDialog.Cancel();
             });
+            alertDialog = alert.Create();
 
             alertDialog.Show();
             alertDialog.Window.SetSoftInputMode(SoftInput.StateAlwaysVisible);
