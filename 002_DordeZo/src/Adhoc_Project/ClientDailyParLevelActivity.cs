@@ -2185,13 +2185,14 @@ namespace CalbeRix
 			});
 
 			// create alert dialog
-			AlertDialog alertDialog = alertDialogBuilder.Create ();
+			AlertDialog alertDialog = null;
 
 			alertDialogBuilder.SetNegativeButton (GetString (Resource.String.cancel),
 				delegate(object sender, DialogClickEventArgs e) {
 					alertDialog.Cancel ();
 				}
 			);
+			alertDialog = alertDialogBuilder.Create ();
 
 			// show it
 			alertDialog.Show ();
