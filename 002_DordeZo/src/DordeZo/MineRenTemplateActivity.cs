@@ -939,11 +939,12 @@ namespace CalbeRix
 				order.Save();
 			});
 
-			var alertDialog = alertDialogBuilder.Create ();
+			AlertDialog alertDialog = null;
 
 			alertDialogBuilder.SetNegativeButton (this.GetString(Resource.String.cancel), (sender, e) => {
 				alertDialog.Cancel();
 			});
+			alertDialog = alertDialogBuilder.Create ();
 
 			alertDialog.Show ();
 			alertDialog.Window.SetSoftInputMode (SoftInput.StateAlwaysVisible);
@@ -1111,13 +1112,14 @@ namespace CalbeRix
 				DoSearchResult(searchedTerm, null);
 			});
 
-			AlertDialog alertDialog = alertDialogBuilder.Create ();
+			AlertDialog alertDialog = null;
 
 
 
 			alertDialogBuilder.SetNegativeButton (this.GetString(Resource.String.cancel), (sender, e) => {
 				alertDialog.Cancel();
 			});
+			alertDialog = alertDialogBuilder.Create ();
 
 			userInput.AfterTextChanged += UserInput_AfterTextChanged;
 
