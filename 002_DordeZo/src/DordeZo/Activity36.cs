@@ -513,10 +513,11 @@ namespace CalbeRix
 					order.Comments = userInput.Text;
 				});
 
-			AlertDialog alertDialog = orderBuilder.Create ();
+			AlertDialog alertDialog = null;
 			orderBuilder.SetNegativeButton (GetString (Resource.String.cancel), (sender, e) => {
 				alertDialog.Cancel ();
 			});
+			alertDialog = orderBuilder.Create ();
 
 			alertDialog.Show ();
 
