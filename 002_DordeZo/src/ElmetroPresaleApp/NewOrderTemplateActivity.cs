@@ -2121,6 +2121,7 @@ namespace CalbeRix
 			{
 				RecordGAEvent("menu option Ship date");
 
+				fromSend = false;
 				SetShipDate();
 
 				return true;
