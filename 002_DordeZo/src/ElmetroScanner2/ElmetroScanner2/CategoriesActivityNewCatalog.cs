@@ -372,7 +372,7 @@ namespace CalbeRix
 		{
 			if (!string.IsNullOrEmpty(Config.DefaultCreditDetType))
 			{
-				GoToGroupedItemTemplate(selectedProduct, Config.DefaultCreditDetType == "dump");
+				GoToGroupedItemTemplate(selectedProduct, Config.DefaultCreditDetType.ToLower() == "dump");
 				return;
 			}
 
@@ -392,7 +392,7 @@ namespace CalbeRix
 				{
 					if (which > -1)
 					{
-						GoToGroupedItemTemplate(selectedProduct, which == 0);
+						GoToGroupedItemTemplate(selectedProduct, which == 1);
 					}
 
 				});
