@@ -556,7 +556,7 @@ namespace CalbeRix
 						if (Config.TrackInventory && !Config.CanGoBelow0) {
 							activity.DisplayDialog(activity.GetString( Resource.String.warning), activity.GetString( Resource.String.not_enough_inventory));
 							num3 = num4;
-							y1.Line.NewValue = num3 + y1.Line.Count;
+							y1.Line.NewValue = num3 + y1.Line.OldValue - y1.Line.Sold;
 						}
 					}
 				}
