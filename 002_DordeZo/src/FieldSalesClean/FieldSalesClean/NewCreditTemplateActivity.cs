@@ -2446,7 +2446,7 @@ namespace CalbeRix
 
                 if (!string.IsNullOrEmpty(Config.DefaultCreditDetType))
                 {
-                    item.Damaged = Config.DefaultCreditDetType == "dump";
+                    item.Damaged = Config.DefaultCreditDetType.ToLower() == "dump";
 
                     ContinueQty_Click(item);
                     return;
