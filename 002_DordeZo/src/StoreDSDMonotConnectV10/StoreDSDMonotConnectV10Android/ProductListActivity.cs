@@ -670,7 +670,7 @@ namespace CalbeRix
         {
             if (!string.IsNullOrEmpty(Config.DefaultCreditDetType))
             {
-                GoToGroupedItemTemplate(selectedProduct, Config.DefaultCreditDetType == "dump");
+                GoToGroupedItemTemplate(selectedProduct, Config.DefaultCreditDetType.ToLower() == "dump");
                 return;
             }
 
