@@ -295,8 +295,8 @@ namespace DrameTia
 
 			double itemCost = CalculateItemCost();
 			double lineDiscounts = LineDiscounts();
-			double orderDiscount = OrderDiscount(itemCost - lineDiscounts);
 			double net = itemCost - lineDiscounts;
+			double orderDiscount = OrderDiscount(net);
 
 			double tax = 0;
 			foreach (var detail in Details.Where(x => x.Taxed))
