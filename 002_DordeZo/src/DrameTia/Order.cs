@@ -676,7 +676,6 @@ namespace DrameTia
 			foreach (var order in orders)
 			{
 				group++;
-				int segments = 0;
 				var lines = new List<string>();
 				lines.Add("ST*894*" + group.ToString("0000", CultureInfo.InvariantCulture));
 				lines.Add("G82*" + (order.OrderType == OrderType.Credit || order.OrderType == OrderType.Return ? "C" : "D") + "*" + order.PrintedOrderId + "*" + (order.Client.DUNS ?? "") + "*" + (order.Client.Location ?? "") + "*" + (company != null ? company.DUNS : "") + "*" + (company != null ? company.Location : "") + "*" + now);
@@ -699,7 +698,7 @@ namespace DrameTia
 				lines.Add("G84*" + order.Details.Sum(x => x.Sign * x.Qty * (uom == "EA" && x.UnitOfMeasure != null && x.UnitOfMeasure.Conversion > 1 ? x.UnitOfMeasure.Conversion : 1)).ToString(CultureInfo.InvariantCulture) + "*" + Math.Round(total * 100).ToString(CultureInfo.InvariantCulture));
 				lines.Add("G86*" + (order.SignatureName ?? ""));
 				lines.Add("G85*" + Math.Abs(order.UniqueId.GetHashCode() % 10000).ToString("0000", CultureInfo.InvariantCulture));
-				segments = lines.Count + 1;
+				int segments = lines.Count + 1;
 				lines.Add("SE*" + segments.ToString(CultureInfo.InvariantCulture) + "*" + group.ToString("0000", CultureInfo.InvariantCulture));
 				foreach (var line in lines)
 					sb.Append(line + "\r\n");
