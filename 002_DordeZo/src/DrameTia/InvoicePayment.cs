@@ -11,7 +11,7 @@ namespace DrameTia
 	{
 		public static List<InvoicePayment> List = new List<InvoicePayment>();
 
-		const char FieldSeparator = (char)20;
+		const char FieldSeparator = DataAccessEx.DataLineSplitter;
 
 		public int Id { get; set; }
 		public string UniqueId { get; set; }

@@ -14,7 +14,7 @@ namespace DrameTia
 		static int lastOrderId;
 		int lastDetailId;
 
-		const char FieldSeparator = (char)20;
+		const char FieldSeparator = DataAccessEx.DataLineSplitter;
 
 		public int OrderId { get; set; }
 		public string UniqueId { get; set; }

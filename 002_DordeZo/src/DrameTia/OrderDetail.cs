@@ -13,7 +13,7 @@ namespace DrameTia
 			public const DiscountType Percentage = DiscountType.Percent;
 		}
 
-		const char FieldSeparator = (char)20;
+		const char FieldSeparator = DataAccessEx.DataLineSplitter;
 
 		int[] deliveryQty;
 
