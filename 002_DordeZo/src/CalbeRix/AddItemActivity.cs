@@ -2208,11 +2208,11 @@ namespace CalbeRix
                 var prod = this.FindScannedProduct(d, order);
 
                 if (prod != null)
-                    ScannerDoTheThing(prod, d);
+                    HandleScannedProduct(prod, d);
             });
         }
 
-        void ScannerDoTheThing(Product prod, string data)
+        void HandleScannedProduct(Product prod, string data)
         {
             if (prod.ProductId != product.ProductId)
             {

@@ -112,7 +112,7 @@ namespace CalbeRix
         void handleDecodeData(Intent i)
         {
             var prod = this.FindScannedProduct(ourIntentAction, i);
-            ScannerDoTheThing(prod);
+            HandleScannedProduct(prod);
         }
 
         protected override void OnNewIntent(Intent intent)
@@ -129,12 +129,12 @@ namespace CalbeRix
 
                 var code = (string)sender;
                 var prod = this.FindScannedProduct(code);
-                ScannerDoTheThing(prod);
+                HandleScannedProduct(prod);
 
             });
         }
 
-        void ScannerDoTheThing(Product product)
+        void HandleScannedProduct(Product product)
         {
             if (product != null)
             {

@@ -397,7 +397,7 @@ namespace CalbeRix
 		{
 			var product = this.FindScannedProduct(ourIntentAction, i,order);
 
-			ScannerDoTheThing(product);
+			HandleScannedProduct(product);
 		}
 
 		protected override void OnNewIntent(Intent intent)
@@ -421,7 +421,7 @@ namespace CalbeRix
 					if (productList != null && productList.Count > 0)
 					{
 						if (productList.Count == 1 && productList[0] != null)
-							this.ScannerDoTheThing(productList[0]);
+							this.HandleScannedProduct(productList[0]);
 						else if (productList.Count > 1)
 						{
 							var intent = new Intent(this, DrameTia.DataAccess.ActivityProvider.CreateActivity("ProductListActivity").GetType());
@@ -464,7 +464,7 @@ namespace CalbeRix
 			});
 		}
 
-		void ScannerDoTheThing(Product product)
+		void HandleScannedProduct(Product product)
 		{
 			if (product != null)
 			{

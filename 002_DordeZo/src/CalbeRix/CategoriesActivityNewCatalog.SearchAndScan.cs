@@ -170,7 +170,7 @@ namespace CalbeRix
 	    {
 	        var p = this.FindScannedProduct (ourIntentAction, i, order);
 
-	        ScannerDoTheThing(p);
+	        HandleScannedProduct(p);
 	    }
 
 		protected override void OnNewIntent (Intent intent)
@@ -195,7 +195,7 @@ namespace CalbeRix
 						{
 							if (all.Count == 1 && all[0] !=null)
 							{
-								ScannerDoTheThing(all[0]);
+								HandleScannedProduct(all[0]);
 							}
 							else if (all.Count > 1)
 							{
@@ -232,7 +232,7 @@ namespace CalbeRix
 				});
 		}
 
-	    void ScannerDoTheThing (DrameTia.Product product)
+	    void HandleScannedProduct (DrameTia.Product product)
 	    {
 	        if (product != null)
 	        {

@@ -908,7 +908,7 @@ namespace CalbeRix
         private void handleDecodeData(Intent i)
         {
             var product = this.FindScannedProduct(ourIntentAction, i, order);
-            ScannerDoTheThing(product);
+            HandleScannedProduct(product);
         }
 
         protected override void OnNewIntent(Intent intent)
@@ -932,7 +932,7 @@ namespace CalbeRix
                         {
                             if (list.Count == 1 && list[0] != null)
                             {
-                                ScannerDoTheThing(list[0]);
+                                HandleScannedProduct(list[0]);
                             }
                             else if (list.Count > 1)
                             {
@@ -972,7 +972,7 @@ namespace CalbeRix
               });
         }
 
-        void ScannerDoTheThing(Product product)
+        void HandleScannedProduct(Product product)
         {
             // We get the product from UPC if it exists pass it.
             if (product != null)

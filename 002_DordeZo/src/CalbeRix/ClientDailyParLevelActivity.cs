@@ -672,7 +672,7 @@ namespace CalbeRix
 				{
 					result = result.Trim();
 
-					ScannerDoTheThing(result);
+					HandleScannedUpc(result);
 				}
 			}
 		}
@@ -684,12 +684,12 @@ namespace CalbeRix
 				var h = (sender != null) ? (string)sender : string.Empty;
 				SetScannerWorking ();
 
-				ScannerDoTheThing (h);
+				HandleScannedUpc (h);
 			});
 
 		}
 
-		public void ScannerDoTheThing(string upc)
+		public void HandleScannedUpc(string upc)
 		{
 			try
 			{

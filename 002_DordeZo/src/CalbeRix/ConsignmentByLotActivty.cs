@@ -394,7 +394,7 @@ namespace CalbeRix
 
                 string result = (string)sender;
 
-                ScannerDoTheThing(result);
+                HandleScannedLot(result);
             });
 
         }
@@ -406,11 +406,11 @@ namespace CalbeRix
             {
                 string result = intent.GetStringExtra("com.motorolasolutions.emdk.datawedge.data_string");
 
-                ScannerDoTheThing(result);
+                HandleScannedLot(result);
             }
         }
 
-        void ScannerDoTheThing(string lot)
+        void HandleScannedLot(string lot)
         {
             if(Config.ConsLotAsDate)
             {

@@ -259,7 +259,7 @@ namespace CalbeRix
 			}
 
 			Product product = this.FindScannedProduct(ourIntentAction, i, order);
-			ScannerDoTheThing(product);
+			HandleScannedProduct(product);
 		}
 
 		public override void OnDecodeData(object sender, EventArgs e)
@@ -279,11 +279,11 @@ namespace CalbeRix
 
 				var barcode = (string)sender;
 				Product product = this.FindScannedProduct(barcode, null);
-				ScannerDoTheThing(product);
+				HandleScannedProduct(product);
 			});
 		}
 
-		private void ScannerDoTheThing(Product product)
+		private void HandleScannedProduct(Product product)
         {
 			if (product != null)
             {

@@ -680,7 +680,7 @@ namespace CalbeRix
 			}
 
 			var product = ActivityExtensionMethods.FindScannedProduct (this, ourIntentAction, i, order);
-			ScannerDoTheThing (product);
+			HandleScannedProduct (product);
 		}
 
 		public override void OnDecodeData (object sender, EventArgs e)
@@ -699,11 +699,11 @@ namespace CalbeRix
 
 				var dataString = (string) sender;
 				var product = ActivityExtensionMethods.FindScannedProduct(this, dataString, null);
-				ScannerDoTheThing(product);
+				HandleScannedProduct(product);
 			});
 		}
 
-		void ScannerDoTheThing(Product product)
+		void HandleScannedProduct(Product product)
 		{
 			if (product != null)
 			{

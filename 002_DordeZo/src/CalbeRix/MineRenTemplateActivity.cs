@@ -1386,7 +1386,7 @@ namespace CalbeRix
 		void handleDecodeData (Intent i)
 		{
 			Product p = ActivityExtensionMethods.FindScannedProduct (this, ourIntentAction, i, order);
-			ScannerDoTheThing (p);
+			HandleScannedProduct (p);
 		}
 
 		public override void OnDecodeData (object sender, EventArgs e)
@@ -1395,11 +1395,11 @@ namespace CalbeRix
 				string scanData = (string)sender;
 
 				Product p = ActivityExtensionMethods.FindScannedProduct (this, scanData, order);
-				ScannerDoTheThing (p);
+				HandleScannedProduct (p);
 			});
 		}
 
-		private void ScannerDoTheThing (Product product)
+		private void HandleScannedProduct (Product product)
 		{
 			if (product != null) {
 

@@ -2070,7 +2070,7 @@ namespace CalbeRix
                 List<Product> foundProducts = this.FindScannedProducts(data, order);
 
                 if (foundProducts != null)
-                    this.ScannerDoTheThing(foundProducts, data);
+                    this.HandleScannedProducts(foundProducts, data);
             });
         }
 
@@ -2106,7 +2106,7 @@ namespace CalbeRix
             alert.Show();
         }
 
-        private void ScannerDoTheThing(List<Product> products, string data)
+        private void HandleScannedProducts(List<Product> products, string data)
         {
             if (responseDialog != null && responseDialog.IsShowing)
                 responseDialog.Dismiss();

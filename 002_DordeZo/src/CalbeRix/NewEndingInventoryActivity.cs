@@ -679,7 +679,7 @@ namespace CalbeRix
                 try
                 {
                     Product p = this.FindScannedProduct(barcode, null);
-                    ScannerDoTheThing(p);
+                    HandleScannedProduct(p);
 
                     ReleaseScanner();
                 }
@@ -693,7 +693,7 @@ namespace CalbeRix
             });
         }
 
-        void ScannerDoTheThing(DrameTia.Product product)
+        void HandleScannedProduct(DrameTia.Product product)
         {
             if (Config.SellaraCustomization)
             {

@@ -2595,11 +2595,11 @@ namespace CalbeRix
 				List<Product> prods = this.FindScannedProducts(data, order);
 
 				if (prods != null)
-					ScannerDoTheThing(prods, data);
+					HandleScannedProducts(prods, data);
 			});
 		}
 
-		void ScannerDoTheThing(List<Product> products, string data)
+		void HandleScannedProducts(List<Product> products, string data)
 		{
 			if (responseDialog != null && responseDialog.IsShowing)
 				responseDialog.Dismiss();
@@ -2729,7 +2729,7 @@ namespace CalbeRix
 						return;
 					}
 
-					ScannerDoTheThingWithQR(decoder.Data, decoder.Product, decoder.Lot, decoder.UoMId, decoder.Qty, decoder.Expiration);
+					HandleScannedQR(decoder.Data, decoder.Product, decoder.Lot, decoder.UoMId, decoder.Qty, decoder.Expiration);
 				}
 				catch (Exception ex)
 				{
@@ -2753,7 +2753,7 @@ namespace CalbeRix
 			responseDialog.Show();
 		}
 
-		void ScannerDoTheThingWithQR(string data, Product product, string lot, int uomId, double qty, DateTime lotExp)
+		void HandleScannedQR(string data, Product product, string lot, int uomId, double qty, DateTime lotExp)
 		{
 			if (product.SoldByWeight || product.UseLot || product.UseLotAsReference)
 			{

@@ -979,7 +979,7 @@ namespace CalbeRix
 			// THIS IS FOR A TRANSFER
 			var product = this.FindScannedProduct(ourIntentAction, i, null);
 
-			ScannerDoTheThing(product);
+			HandleScannedProduct(product);
 		}
 
 		public override void OnDecodeData(object sender, EventArgs e)
@@ -991,13 +991,13 @@ namespace CalbeRix
 
 				var product = this.FindScannedProduct(barcode, null);
 
-				ScannerDoTheThing(product);
+				HandleScannedProduct(product);
 
 				ReleaseScanner ();
 			});
 		}
 
-		public void ScannerDoTheThing(Product product)
+		public void HandleScannedProduct(Product product)
 		{
 			if (product != null)
 			{

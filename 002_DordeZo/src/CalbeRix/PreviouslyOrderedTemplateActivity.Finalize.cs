@@ -597,7 +597,7 @@ namespace CalbeRix
             string barcodeString = String.Empty;
             List<DrameTia.Product> products = ActivityExtensionMethods.FindScannedProducts(this, ourIntentAction, i, ref barcodeString);
 
-            ScannerDoTheThing(products, barcodeString);
+            HandleScannedProducts(products, barcodeString);
         }
 
         public override void OnDecodeData(object sender, EventArgs e)
@@ -645,7 +645,7 @@ namespace CalbeRix
 
                var products = ActivityExtensionMethods.FindScannedProducts(this, str2, order);
 
-                ScannerDoTheThing(products, str2);
+                HandleScannedProducts(products, str2);
             });            
         }
     }

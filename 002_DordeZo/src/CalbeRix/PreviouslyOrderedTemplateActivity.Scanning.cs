@@ -188,7 +188,7 @@ namespace CalbeRix
 			});
 		}
 
-		private void ScannerDoTheThing(List<Product> products, string data)
+		private void HandleScannedProducts(List<Product> products, string data)
 		{
 			try
 			{

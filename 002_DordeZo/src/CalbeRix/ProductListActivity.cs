@@ -361,7 +361,7 @@ namespace CalbeRix
 		void handleDecodeData(Intent i)
 		{
 			Product theProduct = this.FindScannedProduct(ourIntentAction, i, order);
-			ScannerDoTheThing(theProduct);
+			HandleScannedProduct(theProduct);
 		}
 
 		protected override void OnNewIntent(Intent intent)
@@ -379,14 +379,14 @@ namespace CalbeRix
 				string text = (string)sender;
 
 				Product theProduct = this.FindScannedProduct(text, order);
-				ScannerDoTheThing(theProduct);
+				HandleScannedProduct(theProduct);
 
 			});
 
 		}
 
 
-		void ScannerDoTheThing(Product product)
+		void HandleScannedProduct(Product product)
 		{
 			if (product != null)
 			{

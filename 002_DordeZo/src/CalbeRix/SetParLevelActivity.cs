@@ -609,7 +609,7 @@ namespace CalbeRix
 		private void handleDecodeData(Intent i)
 		{
 			Product product = this.FindScannedProduct(ourIntentAction, i, null);
-			ScannerDoTheThing(product);
+			HandleScannedProduct(product);
 		}
 
 		public override void OnDecodeData(object sender, EventArgs e)
@@ -618,11 +618,11 @@ namespace CalbeRix
 			{
 				string barcode = (string)sender;
 				Product product = this.FindScannedProduct(barcode, null);
-				ScannerDoTheThing(product);
+				HandleScannedProduct(product);
 			});
 		}
 
-		void ScannerDoTheThing(Product product)
+		void HandleScannedProduct(Product product)
 		{
 			if (product != null)
 			{
