@@ -1201,7 +1201,7 @@ namespace CalbeRix
 				builder.SetView(edit);
 
 				builder.SetPositiveButton("Add", (sender1, e1) => {
-					DoTheThing(edit, true);
+					SetQtyFromDialog(edit, true);
 				});
 
 				builder.SetNegativeButton(activity.GetString(Resource.String.cancel), (sender1, e1) => {
@@ -1286,7 +1286,7 @@ namespace CalbeRix
 				builder.SetView(edit);
 
 				builder.SetPositiveButton("Set", (sender1, e1) => {
-					DoTheThing(edit);
+					SetQtyFromDialog(edit);
 				});
 
 				builder.SetNegativeButton(activity.GetString(Resource.String.cancel), (sender1, e1) => {
@@ -1302,7 +1302,7 @@ namespace CalbeRix
 				alert.Window.SetSoftInputMode(SoftInput.StateVisible | SoftInput.AdjustResize);
 			}
 
-			void DoTheThing(object sender, bool adding = false)
+			void SetQtyFromDialog(object sender, bool adding = false)
 			{
 				var editText = sender as EditText;
 				var t = editText.Tag as T;

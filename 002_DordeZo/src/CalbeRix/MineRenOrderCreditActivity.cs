@@ -1497,7 +1497,7 @@ namespace CalbeRix
 
                 alert.SetPositiveButton(activity.GetString(Resource.String.set), (sender1, e1) =>
                 {
-                    DoTheThing(edit);
+                    SetQtyFromDialog(edit);
                 });
 
                 alert.SetNegativeButton(activity.GetString(Resource.String.cancel), (sender1, e1) =>
@@ -1511,7 +1511,7 @@ namespace CalbeRix
                 dialog.Window.SetSoftInputMode(SoftInput.StateAlwaysVisible);
             }
 
-            void DoTheThing(object sender)
+            void SetQtyFromDialog(object sender)
             {
                 EditText editText = sender as EditText;
                 T theTag = editText.Tag as T;

@@ -1971,7 +1971,7 @@ namespace CalbeRix
 
 				alert.SetView (dialog);
 				alert.SetPositiveButton (this.activity.GetString(Resource.String.ok), (sender1, e1) => {
-					DoTheThing (edit1, edit2, edit3);
+					SetQtyFromDialog (edit1, edit2, edit3);
 				});
 				alert.SetNegativeButton (this.activity.GetString(Resource.String.cancel), (sender1, e1) => {
 					// Do nothing.
@@ -1987,7 +1987,7 @@ namespace CalbeRix
 			}
 
 			// This is the dialog events
-			void DoTheThing (EditText edit1, EditText edit2, EditText edit3)
+			void SetQtyFromDialog (EditText edit1, EditText edit2, EditText edit3)
 			{
 				T index = edit1.Tag as T;
 

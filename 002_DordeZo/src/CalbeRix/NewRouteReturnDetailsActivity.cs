@@ -303,7 +303,7 @@ public class NewRouteReturnDetailsActivity : ElmetroActivity
             builder.SetView(edit);
             builder.SetPositiveButton(activity.GetString(Resource.String.accept), (sender1, e1) =>
             {
-                DoTheThing(edit, 0, button);
+                SetQtyFromDialog(edit, 0, button);
             });
 
             builder.SetNegativeButton(activity.GetString(Resource.String.cancel_caption), (sender1, e1) => { });
@@ -333,7 +333,7 @@ public class NewRouteReturnDetailsActivity : ElmetroActivity
             builder.SetView(edit);
             builder.SetPositiveButton(activity.GetString(Resource.String.accept), (sender1, e1) =>
             {
-                DoTheThing(edit, 1, button);
+                SetQtyFromDialog(edit, 1, button);
             });
 
             builder.SetNegativeButton(activity.GetString(Resource.String.cancel_caption), (sender1, e1) => { });
@@ -346,7 +346,7 @@ public class NewRouteReturnDetailsActivity : ElmetroActivity
         }
 
 
-        void DoTheThing(object sender, int i, Button button)
+        void SetQtyFromDialog(object sender, int i, Button button)
         {
             var edit = sender as EditText;
             var t = edit.Tag as T;
