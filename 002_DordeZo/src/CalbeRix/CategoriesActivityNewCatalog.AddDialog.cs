@@ -410,7 +410,7 @@ namespace CalbeRix
 					}
 				}
 
-				DoTheThing(qty, lotEntry, commentEntry, priceEntry, freeItem, uomSpinner, damaged, fromEdit, reasonId, expEntry);
+				SaveLineFromDialog(qty, lotEntry, commentEntry, priceEntry, freeItem, uomSpinner, damaged, fromEdit, reasonId, expEntry);
 
 				if (Config.AllowDiscountPerLine && !fromEdit)
 					l.Discount = 0;

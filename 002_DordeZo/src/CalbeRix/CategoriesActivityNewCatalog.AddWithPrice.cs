@@ -342,7 +342,7 @@ namespace CalbeRix
                                 l.OrderDetail.ReasonId = reasonId;
                         }
 
-                        this.DoTheThing(tmp, lotEntry, edit3, edit4, cb2, uomSpinner, damaged, fromEdit, reasonId, expEntry);
+                        this.SaveLineFromDialog(tmp, lotEntry, edit3, edit4, cb2, uomSpinner, damaged, fromEdit, reasonId, expEntry);
 
                         if (Config.AllowDiscountPerLine && !fromEdit)
                             l.Discount = 0;

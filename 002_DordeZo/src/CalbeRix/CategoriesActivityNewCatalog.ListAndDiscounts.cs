@@ -335,7 +335,7 @@ namespace CalbeRix
 			return pq * od.Discount / 100;
 		}
 
-		private void DoTheThing(float qty, object lotEntry, EditText commentEntry, EditText priceEntry, CheckBox freeItemEntry, Spinner uomEntry, bool damaged, bool fromEdit, int reasonId, Button expEntry)
+		private void SaveLineFromDialog(float qty, object lotEntry, EditText commentEntry, EditText priceEntry, CheckBox freeItemEntry, Spinner uomEntry, bool damaged, bool fromEdit, int reasonId, Button expEntry)
 		{
 			try
 			{

@@ -362,7 +362,7 @@ namespace CalbeRix {
 						}
 					}
 
-					DoTheThing1(qty, lotEntry, commentEntry, priceEntry, freeItem, uomSpinner, reasonId, expEntry);
+					SaveLineFromDialog(qty, lotEntry, commentEntry, priceEntry, freeItem, uomSpinner, reasonId, expEntry);
 				});
 
 				builder.SetNegativeButton(activity.GetString(Resource.String.cancel), (sender1, e1) => {

@@ -190,7 +190,7 @@ namespace CalbeRix
 				return discountAmount;
 			}
 
-			protected void DoTheThing1(float qty, object lotEntry, EditText commentEntry, EditText priceEntry, CheckBox freeItemEntry,
+			protected void SaveLineFromDialog(float qty, object lotEntry, EditText commentEntry, EditText priceEntry, CheckBox freeItemEntry,
 			    				   Spinner uomEntry, int reasonId, Button expEntry)
 			{
 				T index = commentEntry.Tag as T;
