@@ -96,7 +96,7 @@ namespace CalbeRix
 				frag.Show(activity.FragmentManager, null);
 			}
 
-			protected void DoTheThingWithOffer(float qty, Offer offer, T index, UnitOfMeasure uom)
+			protected void ApplyOfferToLine(float qty, Offer offer, T index, UnitOfMeasure uom)
 			{
 				bool changedSomething = false;
 				float quantity = qty;
