@@ -1921,9 +1921,9 @@ namespace CalbeRix
 				LinearLayout dialog = new LinearLayout (this.activity);
 				dialog.Orientation = Orientation.Vertical;
 
-				EditText edit1 = new EditText (this.activity);
-				EditText edit2 = new EditText (this.activity);
-				EditText edit3 = new EditText (this.activity);
+				EditText qtyEdit = new EditText (this.activity);
+				EditText lotEdit = new EditText (this.activity);
+				EditText commentsEdit = new EditText (this.activity);
 
 
 				alert.SetMessage ("");
@@ -1931,47 +1931,47 @@ namespace CalbeRix
 
 				alert.SetTitle (t.Line.Product.Name);
 
-				edit1.InputType = InputTypes.ClassNumber | InputTypes.NumberFlagDecimal;
-				edit1.SetSelectAllOnFocus (true);
+				qtyEdit.InputType = InputTypes.ClassNumber | InputTypes.NumberFlagDecimal;
+				qtyEdit.SetSelectAllOnFocus (true);
 
-				edit2.InputType = InputTypes.ClassPhone;
-				edit1.SetSelectAllOnFocus (true);
+				lotEdit.InputType = InputTypes.ClassPhone;
+				qtyEdit.SetSelectAllOnFocus (true);
 
-				edit1.Tag = t;
-				edit2.Tag = t;
-				edit3.Tag = t;
-				edit2.Visibility = (Config.UseLot || Config.LotIsMandatory ) ? ViewStates.Visible : ViewStates.Gone;
+				qtyEdit.Tag = t;
+				lotEdit.Tag = t;
+				commentsEdit.Tag = t;
+				lotEdit.Visibility = (Config.UseLot || Config.LotIsMandatory ) ? ViewStates.Visible : ViewStates.Gone;
 
 				if (t != null && t.Line.OrderDetail != null) {
 					if (t.Line.Product.SoldByWeight) {
-						edit1.Text = t.Line.OrderDetail.Weight.ToString (CultureInfo.CurrentCulture);
+						qtyEdit.Text = t.Line.OrderDetail.Weight.ToString (CultureInfo.CurrentCulture);
 					}
 					else
-						edit1.Text = t.Line.OrderDetail.Qty.ToString (CultureInfo.CurrentCulture);
+						qtyEdit.Text = t.Line.OrderDetail.Qty.ToString (CultureInfo.CurrentCulture);
 
-					edit2.Text = t.Line.OrderDetail.Lot;
-					edit3.Text = t.Line.OrderDetail.Comments;
+					lotEdit.Text = t.Line.OrderDetail.Lot;
+					commentsEdit.Text = t.Line.OrderDetail.Comments;
 				}
 
-				if (string.IsNullOrEmpty (edit3.Text)) {
-					edit3.Hint = "Comments";
+				if (string.IsNullOrEmpty (commentsEdit.Text)) {
+					commentsEdit.Hint = "Comments";
 				}
-				if (string.IsNullOrEmpty (edit2.Text)) {
-					edit2.Hint = "Lot";
+				if (string.IsNullOrEmpty (lotEdit.Text)) {
+					lotEdit.Hint = "Lot";
 				}
 
-				edit2.SetSelectAllOnFocus (true);
-				edit3.InputType = InputTypes.ClassText;
+				lotEdit.SetSelectAllOnFocus (true);
+				commentsEdit.InputType = InputTypes.ClassText;
 
-				dialog.AddView (edit1);
-				dialog.AddView (edit2);
-				dialog.AddView (edit3);
+				dialog.AddView (qtyEdit);
+				dialog.AddView (lotEdit);
+				dialog.AddView (commentsEdit);
 
-				edit1.RequestFocus ();
+				qtyEdit.RequestFocus ();
 
 				alert.SetView (dialog);
 				alert.SetPositiveButton (this.activity.GetString(Resource.String.ok), (sender1, e1) => {
-					SetQtyFromDialog (edit1, edit2, edit3);
+					SetQtyFromDialog (qtyEdit, lotEdit, commentsEdit);
 				});
 				alert.SetNegativeButton (this.activity.GetString(Resource.String.cancel), (sender1, e1) => {
 					// Do nothing.
@@ -1987,9 +1987,9 @@ namespace CalbeRix
 			}
 
 			// This is the dialog events
-			void SetQtyFromDialog (EditText edit1, EditText edit2, EditText edit3)
+			void SetQtyFromDialog (EditText qtyEdit, EditText lotEdit, EditText commentsEdit)
 			{
-				T index = edit1.Tag as T;
+				T index = qtyEdit.Tag as T;
 
 				bool update = false;
 
@@ -1998,10 +1998,10 @@ namespace CalbeRix
 				}
 
 				// For some reason when you pressed add, even if you deleted the text, it checks for a null value, so I had to add this length check 
-				if (edit1.Text.Length > 0) {
+				if (qtyEdit.Text.Length > 0) {
 
 					float value;
-					if (!float.TryParse (edit1.Text, out value)) {
+					if (!float.TryParse (qtyEdit.Text, out value)) {
 						this.activity.DisplayDialog (this.activity.GetString(Resource.String.sendfailed), this.activity.GetString(Resource.String.invalidqty));
 						return;
 					}
@@ -2093,8 +2093,8 @@ namespace CalbeRix
 										}
 									}
 
-									index.Line.OrderDetail.Lot = edit2.Text;
-									index.Line.OrderDetail.Comments = edit3.Text;
+									index.Line.OrderDetail.Lot = lotEdit.Text;
+									index.Line.OrderDetail.Comments = commentsEdit.Text;
 
 									this.activity.order.AddDetail (index.Line.OrderDetail);
 									this.activity.Changed = true;
@@ -2124,8 +2124,8 @@ namespace CalbeRix
 									}
 
 									index.Line.OrderDetail.Qty = value;
-									index.Line.OrderDetail.Lot = edit2.Text;
-									index.Line.OrderDetail.Comments = edit3.Text;
+									index.Line.OrderDetail.Lot = lotEdit.Text;
+									index.Line.OrderDetail.Comments = commentsEdit.Text;
 
 									this.activity.Changed = true;
 									this.activity.order.Save ();
