@@ -18,7 +18,7 @@ namespace CalbeRix
 {
     public partial class CategoriesActivityNewCatalog : ElmetroScannerActivity
     {
-        void RestOfTheAddDialog_(DrameTia.OdLine l, double price, bool damaged = false, bool fromEdit = false)
+        void RestOfTheAddDialogWithPrice(DrameTia.OdLine l, double price, bool damaged = false, bool fromEdit = false)
         {
             RecordGAEvent("RestOfTheAddDialog Product Catalog");
 

@@ -309,10 +309,10 @@ namespace CalbeRix {
 
 			if (asCreditItem) {
 				if (Config.UseReturnInvoice && order.OrderType == OrderType.Credit) {
-					RestOfTheAddDialog_(l, price, !asReturnItem, false);
+					RestOfTheAddDialogWithPrice(l, price, !asReturnItem, false);
 				}
 				else if (!string.IsNullOrEmpty(Config.DefaultCreditDetType)) {
-					RestOfTheAddDialog_(l, price, Config.DefaultCreditDetType.ToLower() == "dump", false);
+					RestOfTheAddDialogWithPrice(l, price, Config.DefaultCreditDetType.ToLower() == "dump", false);
 				}
 				else {
 					AlertDialog.Builder alert = new AlertDialog.Builder(this);
@@ -325,7 +325,7 @@ namespace CalbeRix {
 
 					alert.SetPositiveButton(GetString(Resource.String.ok), (sender1, e1) => {
 						if (which > -1) {
-							RestOfTheAddDialog_(l, price, which == 0, false);
+							RestOfTheAddDialogWithPrice(l, price, which == 0, false);
 						}
 					});
 
@@ -337,7 +337,7 @@ namespace CalbeRix {
 				}
 			}
 			else {
-				RestOfTheAddDialog_(l, price, false, false);
+				RestOfTheAddDialogWithPrice(l, price, false, false);
 			}
 		}
 	}
