@@ -27,17 +27,17 @@ namespace CalbeRix
 
             LayoutInflater inflater = LayoutInflater.From(this);
             View view = inflater.Inflate(Resource.Layout.dialog_qty_items_with_uoms, null);
-            var edit1 = view.FindViewById<EditText>(Resource.Id.dialog_quantity_edittext);
-            edit1.InputType = Android.Text.InputTypes.ClassNumber | Android.Text.InputTypes.NumberFlagDecimal;
+            var qtyEntry = view.FindViewById<EditText>(Resource.Id.dialog_quantity_edittext);
+            qtyEntry.InputType = Android.Text.InputTypes.ClassNumber | Android.Text.InputTypes.NumberFlagDecimal;
 
-            edit1.SetSelectAllOnFocus(true);
-            edit1.Tag = l;
-            edit1.Text = l.Qty.ToString(CultureInfo.CurrentCulture);
+            qtyEntry.SetSelectAllOnFocus(true);
+            qtyEntry.Tag = l;
+            qtyEntry.Text = l.Qty.ToString(CultureInfo.CurrentCulture);
             if (!fromEdit)
-                edit1.Text = "1";
+                qtyEntry.Text = "1";
 
             if (order.AsPresale && Config.DontAllowDecimalsInQty)
-                edit1.InputType = Android.Text.InputTypes.ClassNumber;
+                qtyEntry.InputType = Android.Text.InputTypes.ClassNumber;
 
             LinearLayout lotLayout = view.FindViewById<LinearLayout>(Resource.Id.lot_layout);
             LinearLayout buttonLayout = view.FindViewById<LinearLayout>(Resource.Id.button_lot_layout);
@@ -105,38 +105,38 @@ namespace CalbeRix
                 buttonLayout.Visibility = ViewStates.Gone;
             }
 
-            EditText edit3 = view.FindViewById<EditText>(Resource.Id.dialog_comment_edittext);
+            EditText commentEntry = view.FindViewById<EditText>(Resource.Id.dialog_comment_edittext);
             if (Config.HideItemComment && (order.OrderType == OrderType.Order || order.OrderType == OrderType.Credit))
-                edit3.Visibility = ViewStates.Invisible;
+                commentEntry.Visibility = ViewStates.Invisible;
             else
             {
-                edit3.InputType = Android.Text.InputTypes.ClassText;
-                edit1.SetSelectAllOnFocus(true);
-                edit3.Text = l.Comments;
-                if (String.IsNullOrEmpty(edit3.Text))
-                    edit3.Hint = GetString(Resource.String.sale_comments);
+                commentEntry.InputType = Android.Text.InputTypes.ClassText;
+                qtyEntry.SetSelectAllOnFocus(true);
+                commentEntry.Text = l.Comments;
+                if (String.IsNullOrEmpty(commentEntry.Text))
+                    commentEntry.Hint = GetString(Resource.String.sale_comments);
             }
-            edit3.Tag = l;
+            commentEntry.Tag = l;
 
             LinearLayout priceLayout = view.FindViewById<LinearLayout>(Resource.Id.price_layout);
 
-            EditText edit4 = null;
+            EditText priceEntry = null;
             var canChangePrice = Config.CanChangePrice(order, l.Product, l.IsCredit);
             if (canChangePrice || isVendor)
             {
-                edit4 = view.FindViewById<EditText>(Resource.Id.dialog_price_edittext);
-                edit4.InputType = Android.Text.InputTypes.ClassNumber | Android.Text.InputTypes.NumberFlagDecimal;
-                edit4.SetSelectAllOnFocus(true);
+                priceEntry = view.FindViewById<EditText>(Resource.Id.dialog_price_edittext);
+                priceEntry.InputType = Android.Text.InputTypes.ClassNumber | Android.Text.InputTypes.NumberFlagDecimal;
+                priceEntry.SetSelectAllOnFocus(true);
 
                 if (fromEdit)
-                    edit4.Text = l.Price.ToString();
+                    priceEntry.Text = l.Price.ToString();
                 else
-                    edit4.Text = Math.Round(price, Config.Round).ToString();
+                    priceEntry.Text = Math.Round(price, Config.Round).ToString();
             }
             else
                 priceLayout.Visibility = ViewStates.Gone;
 
-            T2 cbTag = new T2() { Price = edit4, Line = l };
+            T2 cbTag = new T2() { Price = priceEntry, Line = l };
 
             LinearLayout uoMLayout = view.FindViewById<LinearLayout>(Resource.Id.uom_layout);
             Spinner uomSpinner = null;
@@ -191,8 +191,8 @@ namespace CalbeRix
             else
                 uoMLayout.Visibility = ViewStates.Gone;
 
-            CheckBox cb2 = null;
-            CheckBox cb3 = view.FindViewById<CheckBox>(Resource.Id.use_lsp_checkbox);
+            CheckBox freeItem = null;
+            CheckBox usePriceCB = view.FindViewById<CheckBox>(Resource.Id.use_lsp_checkbox);
             if (order.OrderType == OrderType.Order && Config.AllowFreeItems && l.Offer == null)
             {
                 LinearLayout freeLayout = view.FindViewById<LinearLayout>(Resource.Id.free_layout);
@@ -201,23 +201,23 @@ namespace CalbeRix
                     priceLayout.Visibility = ViewStates.Visible;
                     freeLayout.Visibility = ViewStates.Gone;
                 }
-                cb2 = view.FindViewById<CheckBox>(Resource.Id.free_checkbox);
+                freeItem = view.FindViewById<CheckBox>(Resource.Id.free_checkbox);
 
-                cb2.Visibility = ViewStates.Visible;
-                cb2.Checked = l.FreeItem;
+                freeItem.Visibility = ViewStates.Visible;
+                freeItem.Checked = l.FreeItem;
 
-                if (edit4 != null)
+                if (priceEntry != null)
                 {
-                    edit4.Enabled = !cb2.Checked;
+                    priceEntry.Enabled = !freeItem.Checked;
 
-                    cbTag.PriceCB = cb3;
-                    cb2.Tag = cbTag;
-                    cb2.Click += new EventHandler(FreeItemClicked);
+                    cbTag.PriceCB = usePriceCB;
+                    freeItem.Tag = cbTag;
+                    freeItem.Click += new EventHandler(FreeItemClicked);
                 }
                 else
                 {
-                    cb2.Tag = new T2() { Price = new EditText(this), Line = l, PriceCB = cb3 };
-                    cb2.Click += new EventHandler(FreeItemClicked);
+                    freeItem.Tag = new T2() { Price = new EditText(this), Line = l, PriceCB = usePriceCB };
+                    freeItem.Click += new EventHandler(FreeItemClicked);
                 }
             }
 
@@ -229,19 +229,19 @@ namespace CalbeRix
                     priceLayout.Visibility = ViewStates.Visible;
                     freeLayout.Visibility = ViewStates.Gone;
                 }
-                cb3.Visibility = ViewStates.Visible;
-                cb3.Checked = (l.Price == l.PreviousOrderedPrice);
+                usePriceCB.Visibility = ViewStates.Visible;
+                usePriceCB.Checked = (l.Price == l.PreviousOrderedPrice);
 
-                if (edit4 != null)
+                if (priceEntry != null)
                 {
-                    edit4.Enabled = !cb3.Checked;
-                    cb3.Tag = new T2() { Price = edit4, Line = l, PriceCB = cb2 };
-                    cb3.Click += new EventHandler(UseLastSoldPriceClicked);
+                    priceEntry.Enabled = !usePriceCB.Checked;
+                    usePriceCB.Tag = new T2() { Price = priceEntry, Line = l, PriceCB = freeItem };
+                    usePriceCB.Click += new EventHandler(UseLastSoldPriceClicked);
                 }
                 else
                 {
-                    cb3.Tag = new T2() { Price = new EditText(this), Line = l, UoM = cbTag.UoM, PriceCB = cb2 };
-                    cb3.Click += new EventHandler(UseLastSoldPriceClicked);
+                    usePriceCB.Tag = new T2() { Price = new EditText(this), Line = l, UoM = cbTag.UoM, PriceCB = freeItem };
+                    usePriceCB.Click += new EventHandler(UseLastSoldPriceClicked);
                 }
             }
 
@@ -292,9 +292,9 @@ namespace CalbeRix
             alert.SetPositiveButton(GetString(Resource.String.accept), (sender1, e1) =>
                     {
                         float tmp = 0;
-                        if (edit1.Text.Length > 0)
+                        if (qtyEntry.Text.Length > 0)
                         {
-                            if (!Single.TryParse(edit1.Text, out tmp))
+                            if (!Single.TryParse(qtyEntry.Text, out tmp))
                             {
                                 this.DisplayDialog(GetString(Resource.String.qty), GetString(Resource.String.invalid_quantity));
                                 return;
@@ -342,7 +342,7 @@ namespace CalbeRix
                                 l.OrderDetail.ReasonId = reasonId;
                         }
 
-                        this.SaveLineFromDialog(tmp, lotEntry, edit3, edit4, cb2, uomSpinner, damaged, fromEdit, reasonId, expEntry);
+                        this.SaveLineFromDialog(tmp, lotEntry, commentEntry, priceEntry, freeItem, uomSpinner, damaged, fromEdit, reasonId, expEntry);
 
                         if (Config.AllowDiscountPerLine && !fromEdit)
                             l.Discount = 0;
