@@ -352,11 +352,11 @@ namespace CalbeRix
 
             alert.SetCancelable(false);
 
-            if (testDialog == null || (testDialog != null && !testDialog.IsShowing))
+            if (addDialog == null || (addDialog != null && !addDialog.IsShowing))
             {
-                testDialog = alert.Create();
-                testDialog.Show();
-                testDialog.Window.SetSoftInputMode(SoftInput.StateAlwaysVisible);
+                addDialog = alert.Create();
+                addDialog.Show();
+                addDialog.Window.SetSoftInputMode(SoftInput.StateAlwaysVisible);
             }
         }
 

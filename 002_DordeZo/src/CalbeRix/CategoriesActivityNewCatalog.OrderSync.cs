@@ -55,7 +55,7 @@ namespace CalbeRix
         string _searchCriteria;
         string tempFile;
 
-        AlertDialog testDialog;
+        AlertDialog addDialog;
         RadioButton inCategories;
         RadioButton inProducts;
 

@@ -30,7 +30,7 @@ namespace CalbeRix
     {
         DateTime lastRouteDate = DateTime.Today;
 
-        ListAdapter testAdapter;
+        ListAdapter clientListAdapter;
         enum WhatToDisplay
         {
             All,
@@ -207,9 +207,9 @@ namespace CalbeRix
 
             if (!string.IsNullOrEmpty(Config.GroupClientsByCat) && Client.Clients.Count > 0 && whatToDisplay == WhatToDisplay.All)
             {
-                if (testAdapter != null)
+                if (clientListAdapter != null)
                 {
-                    testAdapter.Dispose();
+                    clientListAdapter.Dispose();
                 }
 
                 var sortedDictionary = Client.GroupClients(Client.Clients.ToList());
@@ -221,8 +221,8 @@ namespace CalbeRix
                     source1.Add(cg);
                 }
 
-                testAdapter = new ListAdapter(Activity, source1);
-                clientList.Adapter = testAdapter;
+                clientListAdapter = new ListAdapter(Activity, source1);
+                clientList.Adapter = clientListAdapter;
             }
             else
             {
@@ -281,10 +281,10 @@ namespace CalbeRix
 
             if (!string.IsNullOrEmpty(Config.GroupClientsByCat))
             {
-                testAdapter = new ListAdapter(Activity, new List<ClientGroup>());
+                clientListAdapter = new ListAdapter(Activity, new List<ClientGroup>());
                 clientList = view.FindViewById<ListView>(Resource.Id.clientlist);
                 clientList.ChoiceMode = ChoiceMode.Multiple;
-                clientList.Adapter = testAdapter;
+                clientList.Adapter = clientListAdapter;
             }
             else
             {
@@ -349,9 +349,9 @@ namespace CalbeRix
         {
             if (!string.IsNullOrEmpty(Config.GroupClientsByCat) && whatToDisplay == WhatToDisplay.All)
             {
-                if (testAdapter != null)
+                if (clientListAdapter != null)
                 {
-                    testAdapter.Dispose();
+                    clientListAdapter.Dispose();
                 }
 
                 if (source1 == null)
@@ -398,8 +398,8 @@ namespace CalbeRix
                     }
 
                     
-                    testAdapter = new ListAdapter(Activity, final);
-                    clientList.Adapter = testAdapter;
+                    clientListAdapter = new ListAdapter(Activity, final);
+                    clientList.Adapter = clientListAdapter;
                 }
                 else
                 {
@@ -407,8 +407,8 @@ namespace CalbeRix
                     if (tmp.Count == 1)
                         tmp.FirstOrDefault().Open = true;
                        
-                    testAdapter = new ListAdapter(Activity, tmp);
-                    clientList.Adapter = testAdapter;
+                    clientListAdapter = new ListAdapter(Activity, tmp);
+                    clientList.Adapter = clientListAdapter;
                 }
             }
             else
@@ -622,13 +622,13 @@ namespace CalbeRix
 
                     if (!string.IsNullOrEmpty(Config.GroupClientsByCat))
                     {
-                        if (testAdapter != null)
+                        if (clientListAdapter != null)
                         {
-                            testAdapter.Dispose();
+                            clientListAdapter.Dispose();
                         }
 
-                        testAdapter = new ListAdapter(Activity, new List<ClientGroup>());
-                        clientList.Adapter = testAdapter;
+                        clientListAdapter = new ListAdapter(Activity, new List<ClientGroup>());
+                        clientList.Adapter = clientListAdapter;
                     }
                     else
                     {

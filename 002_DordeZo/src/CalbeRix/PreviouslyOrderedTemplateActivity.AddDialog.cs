@@ -370,10 +370,10 @@ namespace CalbeRix {
 
 				builder.SetCancelable(false);
 
-				if (testDialog1 == null || (testDialog1 != null && !testDialog1.IsShowing)) {
-					testDialog1 = builder.Create();
-					testDialog1.Show();
-					testDialog1.Window.SetSoftInputMode(SoftInput.StateAlwaysVisible);
+				if (addDialog == null || (addDialog != null && !addDialog.IsShowing)) {
+					addDialog = builder.Create();
+					addDialog.Show();
+					addDialog.Window.SetSoftInputMode(SoftInput.StateAlwaysVisible);
 				}
 			}
 

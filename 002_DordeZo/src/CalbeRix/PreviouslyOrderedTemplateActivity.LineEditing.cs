@@ -156,11 +156,11 @@ namespace CalbeRix
 
 				builder.SetCancelable(false);
 
-				if (testDialog == null || (testDialog != null && !testDialog.IsShowing))
+				if (discountDialog == null || (discountDialog != null && !discountDialog.IsShowing))
 				{
-					testDialog = builder.Create();
-					testDialog.Show();
-					testDialog.Window.SetSoftInputMode(SoftInput.StateAlwaysVisible);
+					discountDialog = builder.Create();
+					discountDialog.Show();
+					discountDialog.Window.SetSoftInputMode(SoftInput.StateAlwaysVisible);
 				}
 			}
 

@@ -249,8 +249,8 @@ namespace CalbeRix
 		{
 			protected PreviouslyOrderedTemplateActivity activity;
 			bool isDelivery;
-			public AlertDialog testDialog1;
-			AlertDialog testDialog;
+			public AlertDialog addDialog;
+			AlertDialog discountDialog;
 
 			public List<OdLine> Lines { get; set; }
 			public List<int> RelatedLines { get; set; }
