@@ -774,7 +774,7 @@ namespace CalbeRix
 			return true;
 		}
 
-		void NewMethod(DiscountType e)
+		void AskForOrderDiscount(DiscountType e)
 		{
 			AlertDialog.Builder dialogBuilder = new AlertDialog.Builder(this);
 			dialogBuilder.SetMessage(string.Format(GetString(Resource.String.discountdialog), e.ToString(this)));
@@ -1027,7 +1027,7 @@ namespace CalbeRix
 			{
 				if (order.DiscountAmount > 0)
 				{
-					NewMethod(order.DiscountType);
+					AskForOrderDiscount(order.DiscountType);
 				}
 				else
 				{
@@ -1038,7 +1038,7 @@ namespace CalbeRix
 
 					builder.SetItems(new string[] { GetString(Resource.String.percent), GetString(Resource.String.dollars) }, (sender, e) =>
 					{
-						NewMethod(e.Which == 0 ? DiscountType.Percent : DiscountType.Amount);
+						AskForOrderDiscount(e.Which == 0 ? DiscountType.Percent : DiscountType.Amount);
 					});
 
 					builder.SetNegativeButton(GetString(Resource.String.cancel), (b, c) =>

@@ -410,7 +410,7 @@ namespace CalbeRix
 			{
 				if (order.DiscountAmount > 0)
 				{
-					NewMethod(order.DiscountType);
+					AskForOrderDiscount(order.DiscountType);
 				}
 				else
 				{
@@ -418,7 +418,7 @@ namespace CalbeRix
 					AlertDialog.Builder builder = new AlertDialog.Builder(this);
 					builder.SetTitle(GetString(Resource.String.selectOption));
 					builder.SetItems(new []{GetString(Resource.String.amount), GetString(Resource.String.percentage)}, (object sender, DialogClickEventArgs e) => {
-						NewMethod(e.Which == 1 ? DiscountType.Percent : DiscountType.Amount);
+						AskForOrderDiscount(e.Which == 1 ? DiscountType.Percent : DiscountType.Amount);
 					});
 
 					builder.SetNegativeButton(GetString(Resource.String.cancel), delegate { });
@@ -455,7 +455,7 @@ namespace CalbeRix
 			return base.OnOptionsItemSelected(item);
 		}
 
-		void NewMethod(DiscountType type)
+		void AskForOrderDiscount(DiscountType type)
 		{
 			AlertDialog.Builder builder = new AlertDialog.Builder(this);
 			builder.SetMessage(string.Format(GetString(Resource.String.add_value), type.ToString(this)));

@@ -233,7 +233,7 @@ namespace CalbeRix
 			if (menuItemId == Resource.Id.discountMenu)
 			{
 				if (order.DiscountAmount > 0)
-					NewMethod(order.DiscountType);
+					AskForOrderDiscount(order.DiscountType);
 				else
 				{
 					RecordGAEvent("menu option Discount");
@@ -242,7 +242,7 @@ namespace CalbeRix
 					builder.SetTitle(GetString(Resource.String.discount));
 					builder.SetItems(new string[] { GetString(Resource.String.dollar), GetString(Resource.String.percent) }, (sender, e) =>
 						{
-							NewMethod(e.Which == 1 ? DiscountType.Percent : DiscountType.Amount);
+							AskForOrderDiscount(e.Which == 1 ? DiscountType.Percent : DiscountType.Amount);
 						});
 					builder.SetNegativeButton(GetString(Resource.String.cancel), (b, c) => { });
 					builder.SetCancelable(false);
@@ -416,7 +416,7 @@ namespace CalbeRix
 			dialog.Window.SetSoftInputMode(SoftInput.StateAlwaysVisible);
 		}
 
-		void NewMethod (DrameTia.DiscountType e)
+		void AskForOrderDiscount (DrameTia.DiscountType e)
 		{
 			AlertDialog.Builder alert = new AlertDialog.Builder (this);
 			alert.SetMessage (string.Format (GetString (Resource.String.enterdiscountamount), e.ToString (this)));

@@ -460,7 +460,7 @@ namespace CalbeRix
             return true;
         }
 
-        void NewMethod(DiscountType e)
+        void AskForOrderDiscount(DiscountType e)
         {
             AlertDialog.Builder builder = new AlertDialog.Builder(this);
             builder.SetMessage(string.Format(GetString(Resource.String.enter_x), e.ToString(this)));

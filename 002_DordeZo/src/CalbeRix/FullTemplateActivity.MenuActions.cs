@@ -78,7 +78,7 @@ namespace CalbeRix
             {
                 if (_order.DiscountAmount > 0)
                 {
-                    NewMethod(_order.DiscountType);
+                    AskForOrderDiscount(_order.DiscountType);
                 }
                 else
                 {
@@ -90,7 +90,7 @@ namespace CalbeRix
                     builderSingle.SetItems(new[] { GetString(Resource.String.discount_amount), GetString(Resource.String.discount_percent) }, (object sender, DialogClickEventArgs e)
                     =>
                     {
-                        NewMethod(e.Which == 1 ? DiscountType.Percent : DiscountType.Amount);
+                        AskForOrderDiscount(e.Which == 1 ? DiscountType.Percent : DiscountType.Amount);
                     });
 
                     builderSingle.SetNegativeButton(GetString(Resource.String.cancel), (object b, DialogClickEventArgs c) =>

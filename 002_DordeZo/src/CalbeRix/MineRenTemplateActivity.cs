@@ -527,7 +527,7 @@ namespace CalbeRix
 			return true;
 		}
 
-		void NewMethod (DiscountType e)
+		void AskForOrderDiscount (DiscountType e)
 		{
 			AlertDialog.Builder builder = new AlertDialog.Builder (this);
 			builder.SetMessage (string.Format(GetString (Resource.String.enter_percent_amount), e.ToString(this)));
@@ -679,7 +679,7 @@ namespace CalbeRix
 			if (item.ItemId == Resource.Id.previouslyOrderedTemplateActivityMenuMenuTakePaymentPreSales || item.ItemId == Resource.Id.previouslyOrderedTemplateActivityMenuMenuTakePayment) {
 
 				if (order.DiscountAmount > 0) {
-					NewMethod (order.DiscountType);
+					AskForOrderDiscount (order.DiscountType);
 				} else {
 					RecordGAEvent("menu option Discount");
 
@@ -687,7 +687,7 @@ namespace CalbeRix
 					builder.SetTitle (this.GetString(Resource.String.discount_type));
 					builder.SetItems(new string[] {this.GetString(Resource.String.amount), this.GetString(Resource.String.percent)}, (sender, e) => {
 
-						NewMethod(e.Which == 1 ? DiscountType.Percent : DiscountType.Amount);
+						AskForOrderDiscount(e.Which == 1 ? DiscountType.Percent : DiscountType.Amount);
 
 					});
 					builder.SetNegativeButton(this.GetString(Resource.String.cancel), (b, c) => {

@@ -1398,7 +1398,7 @@ namespace CalbeRix
             {
                 if (order.DiscountAmount > 0)
                 {
-                    NewMethod(order.DiscountType);
+                    AskForOrderDiscount(order.DiscountType);
                 }
                 else
                 {
@@ -1410,7 +1410,7 @@ namespace CalbeRix
                     builder.SetItems(new string[] { GetString(Resource.String.byPercentage), GetString(Resource.String.byAmount) },
                         (EventHandler<DialogClickEventArgs>)((sender, e) =>
                         {
-                            NewMethod((e.Which == 0 ? DiscountType.Percent : DiscountType.Amount));
+                            AskForOrderDiscount((e.Which == 0 ? DiscountType.Percent : DiscountType.Amount));
                         }));
                     builder.SetNegativeButton(GetString(Resource.String.Cancel), (b, c) => { return; });
                     builder.SetCancelable(false);
@@ -1593,7 +1593,7 @@ namespace CalbeRix
             StartActivity(intent);
         }
 
-        private void NewMethod(DiscountType e)
+        private void AskForOrderDiscount(DiscountType e)
         {
             AlertDialog.Builder builder = new AlertDialog.Builder(this);
             builder.SetMessage(String.Format(GetString(Resource.String.enterTheDiscountFormat), e.ToString(this)));

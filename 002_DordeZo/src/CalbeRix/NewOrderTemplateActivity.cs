@@ -1880,7 +1880,7 @@ namespace CalbeRix
 			return true;
 		}
 
-		void NewMethod(DiscountType e)
+		void AskForOrderDiscount(DiscountType e)
 		{
 			AlertDialog.Builder alert = new AlertDialog.Builder(this);
 			alert.SetMessage(string.Format(GetString(Resource.String.entervalue), e.ToString(this)));
@@ -2049,7 +2049,7 @@ namespace CalbeRix
 			{
 				if (order.DiscountAmount > 0)
 				{
-					NewMethod(order.DiscountType);
+					AskForOrderDiscount(order.DiscountType);
 				}
 				else
 				{
@@ -2059,7 +2059,7 @@ namespace CalbeRix
 					alert.SetItems(new[] { GetString(Resource.String.discountperamount_1), GetString(Resource.String.discountperpercent) },
 						(object sender, DialogClickEventArgs e) =>
 						{
-							NewMethod(e.Which == 1 ? DiscountType.Percent : DiscountType.Amount);
+							AskForOrderDiscount(e.Which == 1 ? DiscountType.Percent : DiscountType.Amount);
 						});
 					alert.SetNegativeButton(GetString(Resource.String.cancel), (sender1, e1) =>
 					{

@@ -255,7 +255,7 @@ namespace CalbeRix
 			return true;
 		}
 
-		private void NewMethod(DiscountType e)
+		private void AskForOrderDiscount(DiscountType e)
 		{
 			var builder = new AlertDialog.Builder(this);
 			builder.SetMessage(String.Format(GetString(Resource.String.order_discount_invoice), e.ToString(this)));
@@ -448,7 +448,7 @@ namespace CalbeRix
 			if (item.ItemId == Resource.Id.ordertemplatemenu_discount || item.ItemId == Resource.Id.ordertemplatemenu_presalediscount)
 			{
 				if (_order.DiscountAmount > 0)
-					NewMethod(_order.DiscountType);
+					AskForOrderDiscount(_order.DiscountType);
 				else
 				{
 					RecordGAEvent("menu option Discount");
@@ -457,7 +457,7 @@ namespace CalbeRix
 					builder.SetTitle(GetString(Resource.String.discount_type));
 					builder.SetItems(new string[] { GetString(Resource.String.amount_upper), GetString(Resource.String.percent_upper) }, new EventHandler<DialogClickEventArgs>((sender, e) =>
 					{
-						NewMethod(e.Which == 1 ? DiscountType.Percent : DiscountType.Amount);
+						AskForOrderDiscount(e.Which == 1 ? DiscountType.Percent : DiscountType.Amount);
 					}));
 					builder.SetNegativeButton(GetString(Resource.String.cancel), (b, c) =>
 					{
