@@ -530,10 +530,10 @@ namespace CalbeRix
 			}
 
 			this.DisplayDialog(GetString(Resource.String.appname), GetString(Resource.String.areyousureclockout), false, GetString(Resource.String.ok), GetString(Resource.String.cancel),
-				HandleEventHandler2, null);
+				ClockOutConfirmed, null);
 		}
 
-		private void HandleEventHandler2(object sender, DialogClickEventArgs e)
+		private void ClockOutConfirmed(object sender, DialogClickEventArgs e)
 		{
 			DrameTia.SalesmanSession.CloseSession();
 			clockedOut = true;
