@@ -262,8 +262,8 @@ namespace CalbeRix
                     continue;
                 }
 
-                // this other section is to set the order to the value of the last invoice
-                OdLine order = new OdLine()
+                // this other section is to set the headerLine to the value of the last invoice
+                OdLine headerLine = new OdLine()
                 {
                     Product = p,
                     ExpectedPrice = Product.GetPriceForProduct(p, this.order, asCreditItem, hasExc: true),
@@ -274,9 +274,9 @@ namespace CalbeRix
 
 
                 if (key != null)
-                    order.History = d[key].OrderByDescending(x => x.Date).ToList();
+                    headerLine.History = d[key].OrderByDescending(x => x.Date).ToList();
 
-                order.LastInvoiceDetail = order.History.FirstOrDefault();
+                headerLine.LastInvoiceDetail = headerLine.History.FirstOrDefault();
 
                 if (!string.IsNullOrEmpty(p.UoMFamily))
                 {
@@ -286,38 +286,38 @@ namespace CalbeRix
                     else
                         uom = UnitOfMeasure.List.FirstOrDefault(x => x.FamilyId == p.UoMFamily && x.IsDefault);
 
-                    if (Config.UseLastUoM && order.LastInvoiceDetail != null)
+                    if (Config.UseLastUoM && headerLine.LastInvoiceDetail != null)
                     {
-                        int lastUomId = order.LastInvoiceDetail.UnitOfMeasureId;
+                        int lastUomId = headerLine.LastInvoiceDetail.UnitOfMeasureId;
                         uom = UnitOfMeasure.List.FirstOrDefault(x => x.Id == lastUomId);
                     }
 
-                    order.UoM = uom;
+                    headerLine.UoM = uom;
 
-                    if (order.UoM != null)
-                        order.ExpectedPrice = order.ExpectedPrice * order.UoM.Conversion;
+                    if (headerLine.UoM != null)
+                        headerLine.ExpectedPrice = headerLine.ExpectedPrice * headerLine.UoM.Conversion;
                 }
 
 
                 if (Config.UseLSP)
-                    if (order.LastInvoiceDetail != null)
-                        order.PreviousOrderedPrice = System.Math.Round(order.LastInvoiceDetail.Price, Config.Round);
+                    if (headerLine.LastInvoiceDetail != null)
+                        headerLine.PreviousOrderedPrice = System.Math.Round(headerLine.LastInvoiceDetail.Price, Config.Round);
 
                 if (Config.HidePriceInTransaction)
                 {
-                    order.PreviousOrderedPrice = 0;
-                    order.ExpectedPrice = 0;
-                    order.Price = 0;
+                    headerLine.PreviousOrderedPrice = 0;
+                    headerLine.ExpectedPrice = 0;
+                    headerLine.Price = 0;
                 }
 
                 if (Config.ShowAvgInCatalog)
                 {
-                    order.AvgSale = this.order.Client.Average(order.Product.ProductId);
-                    if (order.AvgSale == -1)
-                        order.AvgSale = order.History.Count > 0 ? order.History.Sum(x => x.Quantity) / order.History.Count : 0;
+                    headerLine.AvgSale = this.order.Client.Average(headerLine.Product.ProductId);
+                    if (headerLine.AvgSale == -1)
+                        headerLine.AvgSale = headerLine.History.Count > 0 ? headerLine.History.Sum(x => x.Quantity) / headerLine.History.Count : 0;
                 }
 
-                list.Add(new CatalogItem() { Product = p, Line = order, Values = new List<OdLine>() });
+                list.Add(new CatalogItem() { Product = p, Line = headerLine, Values = new List<OdLine>() });
             }
 
             foreach (OrderDetail detail in this.order.Details)
@@ -432,7 +432,7 @@ namespace CalbeRix
 
             foreach (Product p in product_)
             {
-                OdLine order = new OdLine()
+                OdLine headerLine = new OdLine()
                 {
                     Product = p,
                     ExpectedPrice = Product.GetPriceForProduct(p, this.order, asCreditItem, hasExc: true),
@@ -443,9 +443,9 @@ namespace CalbeRix
 
                 Product key = d.Keys.FirstOrDefault(x => x.ProductId == p.ProductId);
                 if (key != null)
-                    order.History = d[key].OrderByDescending(x => x.Date).ToList();
+                    headerLine.History = d[key].OrderByDescending(x => x.Date).ToList();
 
-                order.LastInvoiceDetail = order.History.FirstOrDefault();
+                headerLine.LastInvoiceDetail = headerLine.History.FirstOrDefault();
 
                 if (!string.IsNullOrEmpty(p.UoMFamily))
                 {
@@ -455,38 +455,38 @@ namespace CalbeRix
                     else
                         uom = UnitOfMeasure.List.FirstOrDefault(x => x.FamilyId == p.UoMFamily && x.IsDefault);
 
-                    if (Config.UseLastUoM && order.LastInvoiceDetail != null)
+                    if (Config.UseLastUoM && headerLine.LastInvoiceDetail != null)
                     {
-                        int lastUomId = order.LastInvoiceDetail.UnitOfMeasureId;
+                        int lastUomId = headerLine.LastInvoiceDetail.UnitOfMeasureId;
                         uom = UnitOfMeasure.List.FirstOrDefault(x => x.Id == lastUomId);
                     }
 
-                    order.UoM = uom;
+                    headerLine.UoM = uom;
 
-                    if (order.UoM != null)
-                        order.ExpectedPrice = order.ExpectedPrice * order.UoM.Conversion;
+                    if (headerLine.UoM != null)
+                        headerLine.ExpectedPrice = headerLine.ExpectedPrice * headerLine.UoM.Conversion;
                 }
 
 
                 if (Config.UseLSP)
-                    if (order.LastInvoiceDetail != null)
-                        order.PreviousOrderedPrice = System.Math.Round(order.LastInvoiceDetail.Price, Config.Round);
+                    if (headerLine.LastInvoiceDetail != null)
+                        headerLine.PreviousOrderedPrice = System.Math.Round(headerLine.LastInvoiceDetail.Price, Config.Round);
 
                 if (Config.HidePriceInTransaction)
                 {
-                    order.PreviousOrderedPrice = 0;
-                    order.ExpectedPrice = 0;
-                    order.Price = 0;
+                    headerLine.PreviousOrderedPrice = 0;
+                    headerLine.ExpectedPrice = 0;
+                    headerLine.Price = 0;
                 }
 
                 if (Config.ShowAvgInCatalog)
                 {
-                    order.AvgSale = this.order.Client.Average(order.Product.ProductId);
-                    if (order.AvgSale == -1)
-                        order.AvgSale = order.History.Count > 0 ? order.History.Sum(x => x.Quantity) / order.History.Count : 0;
+                    headerLine.AvgSale = this.order.Client.Average(headerLine.Product.ProductId);
+                    if (headerLine.AvgSale == -1)
+                        headerLine.AvgSale = headerLine.History.Count > 0 ? headerLine.History.Sum(x => x.Quantity) / headerLine.History.Count : 0;
                 }
 
-                list.Add(new CatalogItem() { Product = p, Line = order, Values = new List<OdLine>() });
+                list.Add(new CatalogItem() { Product = p, Line = headerLine, Values = new List<OdLine>() });
             }
 
             foreach (OrderDetail detail in this.order.Details)
