@@ -274,19 +274,19 @@ namespace CalbeRix
 					while ((line = reader.ReadLine ()) != null) {
 						parsed = line.Split (new char[] {(char)20}).ToList();
 
-						InvoiceDetail order = new InvoiceDetail ();
-						order.InvoiceId = Convert.ToInt32(parsed [0]);
-						order.Comments = parsed [1];
-						order.Price = Math.Round (Convert.ToDouble (parsed [2]), Config.Round);
-						order.ProductId = Convert.ToInt32 (parsed [3]);
-						order.Quantity = Math.Round (Convert.ToDouble (parsed [4]), Config.Round);
+						InvoiceDetail detail = new InvoiceDetail ();
+						detail.InvoiceId = Convert.ToInt32(parsed [0]);
+						detail.Comments = parsed [1];
+						detail.Price = Math.Round (Convert.ToDouble (parsed [2]), Config.Round);
+						detail.ProductId = Convert.ToInt32 (parsed [3]);
+						detail.Quantity = Math.Round (Convert.ToDouble (parsed [4]), Config.Round);
 
 						if (!string.IsNullOrEmpty (parsed [5]))
-							order.UnitOfMeasureId = Convert.ToInt32 (parsed [5]);
+							detail.UnitOfMeasureId = Convert.ToInt32 (parsed [5]);
 
-						order.ClientId = invoice.ClientId;
+						detail.ClientId = invoice.ClientId;
 
-						result.Add (order);
+						result.Add (detail);
 					}
 					return result;
 				}

@@ -64,15 +64,15 @@ namespace CalbeRix
 				using (RadioButton checkBoxNo = v.FindViewById<RadioButton>(Resource.Id.checkBoxNo))
 				using (RadioButton checkBoxYes = v.FindViewById<RadioButton>(Resource.Id.checkBoxYes))
 				{
-					SurveyQuestion order = activity.questions[position];
-					labelQuestion.Text = order.question;
+					SurveyQuestion surveyQuestion = activity.questions[position];
+					labelQuestion.Text = surveyQuestion.question;
 
-					checkBoxNo.Tag = new T() { qO = order };
-					checkBoxYes.Tag = new T() { qO = order };
+					checkBoxNo.Tag = new T() { qO = surveyQuestion };
+					checkBoxYes.Tag = new T() { qO = surveyQuestion };
 
-					if (order.answer != null)
+					if (surveyQuestion.answer != null)
                     {
-						if(order.answer == true)
+						if(surveyQuestion.answer == true)
                         {
 							checkBoxYes.Checked = true;
 							checkBoxNo.Checked = false;
