@@ -21,7 +21,7 @@ using ServiceIOS.Services;
 namespace CalbeRix {
 	public partial class PreviouslyOrderedTemplateActivity : TemplateActivity {
 		partial class ListAdapter : ElmeTroTemplateAdapter {
-			void RestOfTheAddDialog1(T l) {
+			void RestOfTheAddDialog(T l) {
 				var builder = new AlertDialog.Builder(activity);
 				builder.SetTitle(l.Line.Product.Name);
 
@@ -339,7 +339,7 @@ namespace CalbeRix {
 						if (l.Line.OrderDetail.Ordered != qty && reasonId == 0) {
 							//selected different.. need to assign reason
 							activity.DisplayDialog(activity.GetString(Resource.String.Warning), activity.GetString(Resource.String.varianceinordereddelivered), (b, c) => {
-								RestOfTheAddDialog1(l);
+								RestOfTheAddDialog(l);
 							});
 
 							return;
@@ -355,7 +355,7 @@ namespace CalbeRix {
 						if (qty > 0 && reasonId == 0) {
 							//selected different.. need to assign reason
 							activity.DisplayDialog(activity.GetString(Resource.String.Warning), activity.GetString(Resource.String.varianceinordereddelivered), (b, c) => {
-								RestOfTheAddDialog1(l);
+								RestOfTheAddDialog(l);
 							});
 
 							return;

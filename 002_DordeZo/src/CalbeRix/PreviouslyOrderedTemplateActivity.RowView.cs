@@ -682,7 +682,7 @@ namespace CalbeRix
 						}
 					}
 
-					RestOfTheAddDialog1(t);
+					RestOfTheAddDialog(t);
                 }
             }
         }

@@ -9,7 +9,7 @@ namespace DrameTia
 	{
 		protected override IEnumerable<string> GetSectionRowsInOneDoc(ref int startIndex, IList<OrderLine> lines, string sectionName, int factor, Order order, bool preOrder)
 		{
-			double GetRetailPrice1(Order order1, OrderDetail detail)
+			double GetRetailPriceForDetail(Order order1, OrderDetail detail)
 			{
 				var finalPrice = 0.0;
 
@@ -96,7 +96,7 @@ namespace DrameTia
 				IList<string> lineSegments = GetDetailsRowsSplitProductName1(concatName);
 
 				var price = group.Price;
-				price = GetRetailPrice1(order, group.OrderDetail);
+				price = GetRetailPriceForDetail(order, group.OrderDetail);
 
 				var subtotal = price;
 				subtotal *= group.Qty;
