@@ -132,6 +132,7 @@ namespace CalbeRix
 					}
 					else
 					{
+						activity.order.UpdateInventory(index.Line.OrderDetail, 1);
 						index.Line.OrderDetail.Qty = qty;
 						index.Line.OrderDetail.Price = price;
 						index.Line.OrderDetail.FromOffer = true;
@@ -140,7 +141,6 @@ namespace CalbeRix
 						index.Line.OrderDetail.ExpectedPrice = price;
 						index.Line.OrderDetail.Comments = string.Format(activity.GetString(Resource.String.fromOffer2), offer.ToString());
 						index.Line.OrderDetail.OfferDetFreeItem = detailFree.OrderDetailId;
-						activity.order.UpdateInventory(index.Line.OrderDetail, 1);
 					}
 
 					activity.order.AddDetail(detailFree);
@@ -188,6 +188,7 @@ namespace CalbeRix
 					}
 					else
 					{
+						activity.order.UpdateInventory(index.Line.OrderDetail, 1);
 						index.Line.OrderDetail.Qty = qty;
 						index.Line.OrderDetail.Price = offerPrice;
 						index.Line.OrderDetail.UnitOfMeasure = uom;
@@ -195,7 +196,6 @@ namespace CalbeRix
 						index.Line.OrderDetail.FromOfferType = 2;
 						index.Line.OrderDetail.ExpectedPrice = offerPrice;
 						index.Line.OrderDetail.Comments = activity.GetString(Resource.String.priceOf) + offer.ToString();
-						activity.order.UpdateInventory(index.Line.OrderDetail, 1);
 					}
 
 					activity.order.UpdateInventory(index.Line.OrderDetail, -1);
@@ -232,6 +232,7 @@ namespace CalbeRix
 					}
 					else
 					{
+						activity.order.UpdateInventory(index.Line.OrderDetail, 1);
 						index.Line.OrderDetail.Qty = qty;
 						index.Line.OrderDetail.Price = price;
 						index.Line.OrderDetail.FromOffer = true;
@@ -240,7 +241,6 @@ namespace CalbeRix
 						index.Line.OrderDetail.ExpectedPrice = price;
 						index.Line.OrderDetail.Comments = string.Format(activity.GetString(Resource.String.fromOffer2), offer.ToString());
 						index.Line.OrderDetail.OfferDetFreeItem = detailFree.OrderDetailId;
-						activity.order.UpdateInventory(index.Line.OrderDetail, 1);
 					}
 
 					activity.order.AddDetail(detailFree);
