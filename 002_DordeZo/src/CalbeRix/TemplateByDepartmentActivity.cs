@@ -178,7 +178,7 @@ namespace CalbeRix
 
 				line.Enable = true;
 
-				var history = ParLevelHistory.Histories.Where(x => x.Client.ClientId == order.Client.ClientId && x.Department == order.DepartmentUniqueId).OrderByDescending(x => x.Date).FirstOrDefault();
+				var history = ParLevelHistory.Histories.Where(x => x.Client.ClientId == order.Client.ClientId && x.Product.ProductId == par.Product.ProductId && x.Department == order.DepartmentUniqueId).OrderByDescending(x => x.Date).FirstOrDefault();
 				if (history != null)
 				{
 					line.LastCountedDate = history.Date;
