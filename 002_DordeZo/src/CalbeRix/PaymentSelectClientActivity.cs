@@ -77,13 +77,15 @@ namespace CalbeRix
                         {
                             if (paymentOrder == x)
                             {
-                                if (payment.TotalPaid >= openItem.Open)
+                                // the payment goes to its orders in turn: what the ones before this took isn't for it
+                                double paidForOrder = Math.Max(0, payment.TotalPaid - payment.Orders().TakeWhile(o => o != x).Sum(o => o.OrderTotalCost()));
+                                if (paidForOrder >= openItem.Open)
                                 {
                                     openItem = null;
                                     break;
                                 }
                                 else
-                                    openItem.Open = openItem.Open - payment.TotalPaid;
+                                    openItem.Open = openItem.Open - paidForOrder;
                             }
                         }
                     }

@@ -135,13 +135,14 @@ namespace CalbeRix
                             {
                                 if (paymentOrderId == aux)
                                 {
-                                    if (payment.TotalPaid >= n.Open)
+                                    double paidForOrder = Math.Max(0, payment.TotalPaid - payment.Orders().TakeWhile(o => o != aux).Sum(o => o.OrderTotalCost()));
+                                    if (paidForOrder >= n.Open)
                                     {
                                         n = null;
                                         break;
                                     }
                                     else
-                                        n.Open -= payment.TotalPaid;
+                                        n.Open -= paidForOrder;
                                 }
                             }
                         }
@@ -229,13 +230,14 @@ namespace CalbeRix
                             {
                                 if (paymentOrderId == aux)
                                 {
-                                    if (payment.TotalPaid >= n.Open)
+                                    double paidForOrder = Math.Max(0, payment.TotalPaid - payment.Orders().TakeWhile(o => o != aux).Sum(o => o.OrderTotalCost()));
+                                    if (paidForOrder >= n.Open)
                                     {
                                         n = null;
                                         break;
                                     }
                                     else
-                                        n.Open -= payment.TotalPaid;
+                                        n.Open -= paidForOrder;
                                 }
                             }
                         }
