@@ -1791,6 +1791,7 @@ namespace CalbeRix
                     }
                     return;
                 }
+            }
 
                 // find the batch
                 var batch = Batch.List.FirstOrDefault(x => x.Id == order.BatchId);
@@ -1799,8 +1800,8 @@ namespace CalbeRix
                     // iterate all orders and see if the crate info is there
                     foreach (var ord in batch.Orders().Where(x => x.OrderId != order.OrderId && ((x.OrderType == OrderType.Order) || x.OrderType == OrderType.Credit)))
                     {
-                        condIn = (prodIn == null) || (prodIn != null && ord.Details.FirstOrDefault(x => x.Product.ProductId == prodIn.ProductId) != null);
-                        condOut = (prodOut == null) || (prodOut != null && ord.Details.FirstOrDefault(x => x.Product.ProductId == prodOut.ProductId) != null);
+                        bool condIn = (prodIn == null) || (prodIn != null && ord.Details.FirstOrDefault(x => x.Product.ProductId == prodIn.ProductId) != null);
+                        bool condOut = (prodOut == null) || (prodOut != null && ord.Details.FirstOrDefault(x => x.Product.ProductId == prodOut.ProductId) != null);
 
                         if (condIn && condOut)
                         {
@@ -1822,7 +1823,6 @@ namespace CalbeRix
                         }
                     }
                 }
-            }
 
             CrateInOutPromp(prodIn, crateInLine, prodOut, crateOutLine, exit, state);
         }

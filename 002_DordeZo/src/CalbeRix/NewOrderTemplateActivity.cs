@@ -1549,14 +1549,15 @@ namespace CalbeRix
 					}
 					return;
 				}
+			}
 
 				var batch = Batch.List.FirstOrDefault(x => x.Id == order.BatchId);
 				if (batch != null)
 				{
 					foreach (Order o in batch.Orders().Where(x => x.OrderId != order.OrderId && (x.OrderType == OrderType.PreSale || x.OrderType == OrderType.Credit)))
 					{
-						sr1 = (prodIn == null) || (prodIn != null && o.Details.FirstOrDefault(x => x.Product.ProductId == prodIn.ProductId) != null);
-						sr2 = (prodOut == null) || (prodOut != null && o.Details.FirstOrDefault(x => x.Product.ProductId == prodOut.ProductId) != null);
+						bool sr1 = (prodIn == null) || (prodIn != null && o.Details.FirstOrDefault(x => x.Product.ProductId == prodIn.ProductId) != null);
+						bool sr2 = (prodOut == null) || (prodOut != null && o.Details.FirstOrDefault(x => x.Product.ProductId == prodOut.ProductId) != null);
 
 						if (sr1 && sr2)
 						{
@@ -1576,7 +1577,6 @@ namespace CalbeRix
 						}
 					}
 				}
-			}
 
 			CrateInOutPromp(prodIn, crateInLine, prodOut, crateOutLine, exit, state);
 		}

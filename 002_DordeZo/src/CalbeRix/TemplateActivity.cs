@@ -424,6 +424,7 @@ namespace CalbeRix
                         return;
                     }
                 }
+            }
 
             var batch = Batch.List.FirstOrDefault(x => x.Id == order.BatchId);
             if (batch != null)
@@ -445,7 +446,6 @@ namespace CalbeRix
                         return;
                     }
                 }
-            }
             }
 
             CrateInOutPromp(prodIn, crateInLine, prodOut, crateOutLine, exit, state);
