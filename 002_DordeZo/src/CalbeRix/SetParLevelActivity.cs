@@ -201,7 +201,7 @@ namespace CalbeRix
 			message.Append(GetString(Resource.String.pitem));
 			message.Append(System.Environment.NewLine);
 
-			foreach (LoadOrderDetail detail in LoadOrder.List)
+			foreach (var detail in DrameTia.ParLevel.List)
 			{
 				line = detail.Qty.ToString(CultureInfo.InvariantCulture);
 				line = line + new string(' ', 20 - line.Length) + detail.Product.Name;
