@@ -1476,6 +1476,10 @@ namespace CalbeRix
                 if (Config.DisplayTaxOnCatalogAndPrint)
                 {
                     tempPrice = Product.GetPriceForProduct(product, order, out appliedOffer, asCreditItem, damaged, currentUoM);
+                    // the label shows the price with its tax: a free item's or a typed price is taken from it, less the tax
+                    double tax = order.GetTaxForOneProduct(product);
+                    if ((freeItemCheckBox.Checked || priceLabel.Enabled) && double.Parse(priceLabel.Text) != Math.Round(tempPrice + tempPrice * tax, Config.Round, MidpointRounding.AwayFromZero))
+                        tempPrice = double.Parse(priceLabel.Text) / (1 + tax);
                 }
                 else
                 {
