@@ -791,7 +791,7 @@ namespace CalbeRix
 		{
 			if (keyCode == Keycode.Back)
 			{
-				if (order.Details.Count == 0)  {
+				if (order.Details.Count == 0 && !order.Voided && string.IsNullOrEmpty(order.PrintedOrderId) && !RouteEx.Routes.Any(x => x.Order != null && x.Order.OrderId == order.OrderId))  {
 					order.Delete ();
 				} 
 

@@ -1228,7 +1228,8 @@ namespace CalbeRix
 						orderBatch.Delete ();
 				}
 
-				if (order.Details.Count == 0)
+				// a printed, voided or route's order is kept, as the done button keeps it
+				if (order.Details.Count == 0 && !order.Voided && string.IsNullOrEmpty (order.PrintedOrderId) && !RouteEx.Routes.Any (x => x.Order != null && x.Order.OrderId == order.OrderId))
 					order.Delete ();
 				else if (order.EndDate == DateTime.MinValue) {
 					order.EndDate = DateTime.Now;
