@@ -94,5 +94,19 @@ namespace DordeZo.Tests
 			Assert.Null(Product.Find(8));
 			Assert.NotNull(Product.Find(8, true));
 		}
+
+		// the server's CATEGORYPRODUCTS rows: an order for a client of a client category lists its category's products only
+		[Fact]
+		public void ClientOfAClientCategoryIsOfferedOnlyItsCategorysProducts()
+		{
+			Product.Products.RemoveAll(x => x.ProductId == 721 || x.ProductId == 722);
+			Product.Products.Add(new Product { ProductId = 721, Name = "Juice", CategoryId = 3 });
+			Product.Products.Add(new Product { ProductId = 722, Name = "Crackers", CategoryId = 3 });
+			DataAccess.CreateCategoryProduct(new[] { "1", "721", "5" });
+			DataAccess.CreateCategoryProduct(new[] { "2", "722", "6" });
+
+			var order = new Order(new Client { ClientId = 821, ClientName = "School", CategoryId = 5 }, false) { AsPresale = true };
+			Assert.Equal(new[] { "Juice" }, Product.GetProductListForOrder(order, false, 0).Select(x => x.Name).ToArray());
+		}
 	}
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace DrameTia
 {
-	// a product that also shows in another category
+	// a product the clients of a client category may buy (the server's CATEGORYPRODUCTS)
 	public class CategoryProduct
 	{
 		public static List<CategoryProduct> List = new List<CategoryProduct>();

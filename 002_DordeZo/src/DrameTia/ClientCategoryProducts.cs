@@ -11,7 +11,7 @@ namespace DrameTia
 
 		public static ClientCategoryProducts Find(int categoryId)
 		{
-			var ids = new HashSet<int>(ProductVisibleSalesman.List.Where(x => x.Id == categoryId).Select(x => x.ProductId));
+			var ids = new HashSet<int>(CategoryProduct.List.Where(x => x.categoryId == categoryId).Select(x => x.productId));
 			return new ClientCategoryProducts { Products = Product.Products.Where(x => ids.Contains(x.ProductId)).ToList() };
 		}
 	}

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace DrameTia
 {
-	// a product the clients of a category may buy: Id is the client category
+	// a product visible to the salesman
 	public class ProductVisibleSalesman
 	{
 		public static List<ProductVisibleSalesman> List = new List<ProductVisibleSalesman>();
