@@ -183,6 +183,16 @@ namespace DordeZo.Screens.Tests
 			Assert.Contains("Cola 12oz | UoM: Each | Price: $0.00", screen);
 		}
 
+		// with the prices shown with their tax, a free item is still added at no charge
+		[Fact]
+		public void AddItemActivity_ShowingPricesWithTaxAddsAFreeItemAtNoCharge()
+		{
+			string screen = null;
+			app.With(() => Config.AllowFreeItems = Config.DisplayTaxOnCatalogAndPrint = true, () => Config.AllowFreeItems = Config.DisplayTaxOnCatalogAndPrint = false, () =>
+				screen = AddWith("AddItemActivity", "qtyLabel", "addToOrderButtonId", "check freeItemCheckBoxId"));
+			Assert.Contains("Cola 12oz | UoM: Each | Price: $0.00", screen);
+		}
+
 		[Fact]
 		public void BrivovexAddItemActivity_AddsUnitsPricedByTheirWeight()
 		{
