@@ -256,6 +256,33 @@ namespace DordeZo.Screens.Tests
 			});
 		}
 
+		// an order given its number at done, then emptied and left with back, is kept (to be voided), as done keeps it
+		[Fact]
+		public void CytazoTemplateKeepsAnEmptiedNumberedOrderOnBack()
+		{
+			app.HaveStock();
+			WithOrderScreen("CytazoTemplateActivity", () =>
+			{
+				app.OpenClient("Lakeside Gas");
+				app.Do("menu Make order");
+				app.Do("tap +");
+				app.Do("type EditText 6");
+				app.Do("dialog Set");
+				var screen = app.Do("tap PreviouslyOrderedTemplateActivityLayoutButtonDone");
+				var number = Line(screen, "Amount$11.13").Split("#: ")[1].Split(' ')[0];
+				app.Do("row OrderList " + Row(screen, number));
+				app.Do("tap 6");
+				app.Do("type EditText 0");
+				app.Do("dialog Set");
+				app.Do("dialog OK");
+				app.Do("back");
+				Assert.Equal("ClientDetailsActivity", app.Current);
+				var order = app.Run(() => Order.Orders.FirstOrDefault(x => x.PrintedOrderId == number));
+				Assert.NotNull(order);
+				app.Run(() => { order.Delete(); return 0; });
+			});
+		}
+
 		[Fact]
 		public void CreditSectionTakesTheCreditOfAOneDocumentClient()
 		{
