@@ -196,6 +196,55 @@ namespace DordeZo.Screens.Tests
 			DeletePayments();
 		}
 
+		// a payment of two orders goes to them in turn: what it leaves of the second stays open, and the client owes it
+		[Fact]
+		public void PaymentOfTwoOrdersLeavesTheRestOfTheSecondOpen()
+		{
+			DeletePayments();
+			app.HaveStock();
+			app.Visit("Sunrise Deli");
+			for (int i = 0; i < 2; i++)
+			{
+				app.Do("menu Order");
+				app.Do("scan 012345000011");
+				app.Do("type qtyLabel 10");
+				app.Do("tap addToOrderButtonId");
+				app.Do("back");
+			}
+			app.Do("check itemCheckBox#0");
+			app.Do("check itemCheckBox#1");
+			app.Do("tap finalizeButton");
+			app.Do("dialog Yes");
+			app.Do("tap finalizeactivitylayoutDone");
+			app.Do("tap clockOutButton");
+			app.Do("dialog Yes");
+			app.OpenClient("Sunrise Deli");
+			app.Do("menu Invoice");
+			app.Do("check checkBox#0");
+			app.Do("check checkBox#1");
+			app.Do("tap addPayment");
+			AddComponent(0, "20");
+			app.Do("tap PaymentSetValuesActivityLayoutSavePayment");
+
+			app.OpenClient("Sunrise Deli");
+			var screen = app.Do("menu Invoice");
+			Assert.Contains("invoiceList [ListView] 1 rows", screen);
+			Assert.Contains("Balance: $4.62", screen);
+			app.Home();
+			app.Do("tap Payments");
+			Assert.Contains("Sunrise Deli", app.Do("tap PaymentFragmentLayoutAddPayment"));
+			DeletePayments();
+			app.Run(() =>
+			{
+				foreach (var order in Order.Orders.Where(x => x.Client.ClientId == 1002 && x.Finished && x.OrderType == OrderType.Order).ToList())
+				{
+					Batch.List.FirstOrDefault(x => x.Id == order.BatchId)?.Delete();
+					order.Delete();
+				}
+				return 0;
+			});
+		}
+
 		// The payments sent, by their package (no screen of the app opens the list of packages: it is opened as Android
 		// opens a declared activity) and all from the menu, where the ones chosen are sent again.
 		[Fact]
