@@ -448,6 +448,48 @@ namespace DordeZo.Screens.Tests
 			});
 		}
 
+		// each product's line shows its own last count in the department, not the department's latest count of any product
+		[Fact]
+		public void TemplateByDepartmentShowsEachProductsOwnLastCount()
+		{
+			app.With(() => Config.SalesByDepartment = true, () => Config.SalesByDepartment = false, () =>
+			{
+				string department = "Bar " + Guid.NewGuid().ToString("N").Substring(0, 4);
+				app.OpenClient("Main St Pharmacy");
+				app.Do("menu Make order");
+				app.Do("tap newDepartmentTv");
+				app.Do("type popup_input " + department);
+				app.Do("dialog OK");
+				// the par levels of the department and their counts, Cola's two days ago and Orange Soda's yesterday
+				var pars = new System.Collections.Generic.List<ClientDailyParLevel>();
+				var counts = new System.Collections.Generic.List<ParLevelHistory>();
+				app.Run(() =>
+				{
+					var client = Client.Find(1004);
+					var uniqueId = ClientDepartment.GetDepartmentsForClient(client).First(x => x.Name == department).UniqueId;
+					foreach (var count in new[] { Tuple.Create(101, 4f, 2), Tuple.Create(102, 1f, 1) })
+					{
+						var product = Product.Find(count.Item1);
+						pars.Add(new ClientDailyParLevel { Id = 9000 + count.Item1, ClientId = 1004, Client = client, ProductId = product.ProductId, Product = product, DayOfWeek = (int)DateTime.Now.DayOfWeek, Department = uniqueId, Qty = 6 });
+						counts.Add(new ParLevelHistory { Client = client, Product = product, Date = DateTime.Today.AddDays(-count.Item3), Counted = count.Item2, Department = uniqueId });
+					}
+					ClientDailyParLevel.List.AddRange(pars);
+					ParLevelHistory.Histories.AddRange(counts);
+					return 0;
+				});
+				var screen = app.Do("tap additemsButton");
+				Assert.Contains("Last count qty: 4", Line(screen, "Cola 12oz"));
+				Assert.Contains("Last count qty: 1", Line(screen, "Orange Soda 12oz"));
+				app.Run(() =>
+				{
+					ClientDailyParLevel.List.RemoveAll(x => pars.Contains(x));
+					ParLevelHistory.Histories.RemoveAll(x => counts.Contains(x));
+					return 0;
+				});
+				app.Home();
+			});
+		}
+
 		[Fact]
 		public void AdvancedTemplateSellsByTheCaseAndSends()
 		{
