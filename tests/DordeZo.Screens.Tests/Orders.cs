@@ -490,6 +490,32 @@ namespace DordeZo.Screens.Tests
 			});
 		}
 
+		// the cases in and out of a visit are entered once: from the menu of its second order, the first one's are refused
+		[Fact]
+		public void CasesInOutFromTheMenuAreRefusedWhenAnotherOrderOfTheVisitHasThem()
+		{
+			app.HaveStock();
+			app.With(() => { Config.MustEnterCaseInOut = true; Product.Find(103).ExtraPropertiesAsString = "caseInOut=1"; },
+				() => { Config.MustEnterCaseInOut = false; Product.Find(103).ExtraPropertiesAsString = string.Empty; }, () =>
+			{
+				app.Visit("Lakeside Gas");
+				app.Do("menu Order");
+				app.Do("menu Enter case in out");
+				app.Do("type PromptCasesInOutEnterDateEditText 3");
+				app.Do("dialog Done");
+				app.Do("back");
+				app.Do("menu Order");
+				Assert.Contains("This item was loaded in a previous order", app.Do("menu Enter case in out"));
+				app.Do("dialog OK");
+				app.Do("back");
+				app.Do("check itemCheckBox#0");
+				app.Do("tap voidButton");
+				app.Do("dialog Yes");
+				app.Do("tap clockOutButton");
+				app.Do("dialog Yes");
+			});
+		}
+
 		[Fact]
 		public void AdvancedTemplateSellsByTheCaseAndSends()
 		{
