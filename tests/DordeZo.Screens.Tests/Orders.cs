@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DrameTia;
@@ -461,8 +462,8 @@ namespace DordeZo.Screens.Tests
 				app.Do("type popup_input " + department);
 				app.Do("dialog OK");
 				// the par levels of the department and their counts, Cola's two days ago and Orange Soda's yesterday
-				var pars = new System.Collections.Generic.List<ClientDailyParLevel>();
-				var counts = new System.Collections.Generic.List<ParLevelHistory>();
+				var pars = new List<ClientDailyParLevel>();
+				var counts = new List<ParLevelHistory>();
 				app.Run(() =>
 				{
 					var client = Client.Find(1004);
